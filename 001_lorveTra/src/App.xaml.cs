@@ -1,0 +1,7 @@
+namespace lorveTra;
+
+using System.Windows;
+
+public partial class App : Application
+{
+}

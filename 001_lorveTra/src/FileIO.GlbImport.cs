@@ -1,0 +1,5 @@
+namespace lorveTra;
+
+public static partial class FileIO
+{
+}

@@ -1,0 +1,9 @@
+using System.Numerics;
+
+namespace lorveTra;
+
+/// A continuous-coverage stroke sample: world hit point + hit-face normal.
+public readonly record struct StrokePt(Vector3 P, Vector3 N);
+
+public sealed record SculptOptions(
+    BrushShape Brush, float Size, float Depth, float Strength, bool Add, bool Smooth);
