@@ -11,6 +11,12 @@ using System.Text.Json;
 
 namespace lorveTra
 {
+    // What an HTTP call to a license endpoint came back with.
+    internal enum LicenseCall { Ok, NotFound, Forbidden, Unprocessable, ServerError, Unreachable }
+
+    // A validate answer: only Invalid may lock someone out.
+    internal enum ValidateOutcome { Valid, Invalid, Inconclusive }
+
     // Calls the public Dodo Payments license endpoints straight over HTTPS. These endpoints need
     // no API key, so nothing secret ships in the app.
     internal static class DodoClient

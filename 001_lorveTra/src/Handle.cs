@@ -2,6 +2,9 @@ using System.Numerics;
 
 namespace lorveTra;
 
+/// <summary>What a handle manipulates.</summary>
+public enum HandleKind { Face, Corner, Lift, Rotate }
+
 /// <summary>A drawn transform handle.</summary>
 public sealed class Handle
 {

@@ -19,7 +19,7 @@ namespace lorveTra;
 /// </summary>
 public sealed class LicenseDialog : Window
 {
-    private const string BuyUrl = "https://checkout.dodopayments.com/buy/PRODUCT_ID?quantity=1";
+    private const string BuyUrl = LicenseConfig.PurchaseUrl;
 
     private readonly TextBlock _status;
     private readonly TextBlock _detail;

@@ -12,6 +12,8 @@ using System.Threading.Tasks;
 
 namespace lorveTra
 {
+    public enum LicenseStatus { Trial, Licensed, Demo }
+
     /// <summary>
     /// Message is meant for display whether Ok is true or false.
     /// </summary>

@@ -46,9 +46,9 @@ internal sealed class MeshBuilder {
     public void Map(Func<Vector3, Vector3> f) { for (int i = 0; i < _p.Count; i++) _p[i] = f(_p[i]); }
     // For a closed mesh, every triangle is flipped when the signed volume comes out negative,
     // so the faces point outward.
-    public EditMesh Build(bool closed = true) {
+    public EditMesh Build(bool flat = true) {
         var ind = _i.ToArray();
-        if (closed) {
+        if (flat) {
             double vol = 0;
             for (int t = 0; t < ind.Length; t += 3) vol += Vector3.Dot(_p[ind[t]], Vector3.Cross(_p[ind[t + 1]], _p[ind[t + 2]]));
             if (vol < 0) for (int t = 0; t < ind.Length; t += 3) (ind[t + 1], ind[t + 2]) = (ind[t + 2], ind[t + 1]);

@@ -2,6 +2,9 @@ using System.Numerics;
 
 namespace lorveTra;
 
+/// Carve/add brush shapes, in the order of the brush-shape list.
+public enum BrushShape { Sphere, Cone, Cylinder, Box }
+
 /// A continuous-coverage stroke sample: world hit point + hit-face normal.
 public readonly record struct StrokePt(Vector3 P, Vector3 N);
 

@@ -1,5 +1,8 @@
 namespace lorveTra;
 
+/// <summary>The gizmo's tool; None shows no manipulator.</summary>
+public enum TransformMode { None, Move, Rotate, Scale }
+
 /// <summary>An object's placement, as the gizmo reads, edits, and restores it.</summary>
 public readonly record struct Xform(System.Numerics.Vector3 Position,
     System.Numerics.Quaternion Rotation, System.Numerics.Vector3 Scale)

@@ -1,0 +1,60 @@
+namespace lorveTra;
+
+using System;
+using System.Windows;
+using System.Windows.Controls;
+
+// The program's message box: a text and a row of buttons, in the theme's colours and with the
+// dark title bar of the other dialogs.
+public sealed class MessageDialog : Window
+{
+    private int _choice = -1;
+
+    private MessageDialog(Window owner, string text, string title, string[] buttons)
+    {
+        Owner = owner;
+        WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        Title = title;
+        SourceInitialized += (_, _) => TitleBar.Apply(this, true);
+        SizeToContent = SizeToContent.WidthAndHeight;
+        ResizeMode = ResizeMode.NoResize;
+        ShowInTaskbar = false;
+        Background = (System.Windows.Media.Brush)Application.Current.Resources["PanelBrush"];
+        Foreground = (System.Windows.Media.Brush)Application.Current.Resources["TextBrush"];
+
+        var panel = new StackPanel { Margin = new Thickness(20, 18, 20, 16), MaxWidth = 460 };
+        panel.Children.Add(new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap });
+        var row = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            HorizontalAlignment = HorizontalAlignment.Right,
+            Margin = new Thickness(0, 16, 0, 0)
+        };
+        for (int i = 0; i < buttons.Length; i++)
+        {
+            int index = i;
+            // The first button takes Enter; the last one of several takes Esc.
+            var button = new Button
+            {
+                Content = buttons[i], MinWidth = 84, Margin = new Thickness(8, 0, 0, 0),
+                IsDefault = i == 0, IsCancel = buttons.Length > 1 && i == buttons.Length - 1
+            };
+            button.Click += (_, _) => { _choice = index; Close(); };
+            row.Children.Add(button);
+        }
+        panel.Children.Add(row);
+        Content = panel;
+    }
+
+    public static void Show(Window owner, string text, string title = "lorveTra") => Choose(owner, text, title, "OK");
+
+    public static bool Confirm(Window owner, string text, string title) => Choose(owner, text, title, "Yes", "No") == 0;
+
+    // The index of the button clicked, or -1 when the window is closed without one.
+    public static int Choose(Window owner, string text, string title, params string[] buttons)
+    {
+        var dialog = new MessageDialog(owner, text, title, buttons);
+        dialog.ShowDialog();
+        return dialog._choice;
+    }
+}
