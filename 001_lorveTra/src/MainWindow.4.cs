@@ -17,9 +17,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using System.Numerics;
 using Silk.NET.OpenGL;
-using lorveTra.ScriptDiagnostics;
-using lorveTra.ScriptIncludes;
-using lorveTra.ScriptIntelliSense;
 
 namespace lorveTra
 {

@@ -521,9 +521,6 @@ namespace lorveTra
 
         // ---------------- Draw Shape ---------------------------------------
 
-        /// <summary>What a drawn shape becomes on finish.</summary>
-        private enum DrawKind { Extrude, Revolve }
-
         // Default height for drawn shapes; also the paste step for a copy
         // with no width.
         private const float DrawHeight = 10f;

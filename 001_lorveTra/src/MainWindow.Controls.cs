@@ -20,7 +20,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using SelectionTool = lorveTra.Tools.SelectionTool;
 using MediaColor = System.Windows.Media.Color;
 using Button = System.Windows.Controls.Button;
 using TextBox = System.Windows.Controls.TextBox;

@@ -15,8 +15,6 @@ namespace lorveTra;
 
 public partial class MainWindow
 {
-    private sealed record Slot(SceneNode Node, SceneNode Parent, int Index);
-
     /// <summary>
     /// Indices are read from the live tree, so this must run before any of the nodes is removed;
     /// every node is assumed to have a parent.

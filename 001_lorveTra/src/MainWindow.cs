@@ -74,6 +74,8 @@ namespace lorveTra
         /// width or the clipboard carries no readable shift.
         /// </summary>
         private const float DrawHeight = 10f;
+        /// <summary>What a drawn shape becomes on finish.</summary>
+        private enum DrawKind { Extrude, Revolve }
         private DrawKind? _drawKind;
         private Vector2? _drawCur;
         private (DrawNode, int, int)? _drawDrag;
@@ -127,9 +129,6 @@ namespace lorveTra
         /// The manual's web address, fixed at build time and never built from scene or user data.
         /// </summary>
         private const string ManualUrl = "https://docs.example/manual/";
-
-        /// <summary>Which end of the magnet drag is being picked, or none.</summary>
-        private enum MagnetSide { None, A, B }
 
         /// <summary>Magnet mode is on, so a body can be snapped to another by dragging it in the viewport.</summary>
         private bool _magnetOn;
@@ -263,7 +262,7 @@ namespace lorveTra
         /// thread. Passing the same id as both min and max filters it to that one message.
         /// </summary>
         [DllImport("user32.dll", EntryPoint = "PeekMessage")]
-        private static extern bool PeekMessage(out NativeMsg msg, nint hwnd, uint min, uint max, uint remove);
+        private static extern bool PeekMessage(out System.Windows.Interop.MSG msg, nint hwnd, uint min, uint max, uint remove);
 
         /// <summary>Box painting is switched on in the paint panel.</summary>
         private bool BoxOn => PaintBoxBtn.IsChecked == true;
