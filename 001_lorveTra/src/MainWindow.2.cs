@@ -81,6 +81,9 @@ public partial class MainWindow
         });
     }
 
+    /// <summary>True while a drawing tool is active.</summary>
+    private bool IsDrawing => _drawKind != null;
+
     /// <summary>
     /// Resets only the sketch and leaves _drawKind alone, so the tool stays active; Esc and
     /// SetDrawKind(null) both use it.
@@ -460,6 +463,35 @@ public partial class MainWindow
     private void Chamfer_Click(object sender, RoutedEventArgs e) => SetEdgeOp(ChamferBtn.IsChecked == true ? EdgeOp.Chamfer : null);
     private void Fillet_Click(object sender, RoutedEventArgs e) => SetEdgeOp(FilletBtn.IsChecked == true ? EdgeOp.Fillet : null);
     private void Facet_Click(object sender, RoutedEventArgs e) => SetEdgeOp(FacetBtn.IsChecked == true ? EdgeOp.Facet : null);
+
+    /// <summary>
+    /// The single way in and out of the edge tools. A non-null op turns off the competing tools
+    /// and clears the selection; plane picking runs as an edge operation, so either way it ends
+    /// here. The hover, buttons, help pill and status text are then brought into line with _edgeOp.
+    /// </summary>
+    private void SetEdgeOp(EdgeOp? op)
+    {
+        if (op != null)
+        {
+            SetRuler(false);
+            SetMagnet(false);
+            SetDrawKind(null);
+            if (Sculpting || Painting || TextureBtn.IsChecked == true) SelectBtn.IsChecked = true;
+            _scene.Selected = null;
+        }
+        if (_planePicking) SetPlanePicking(false);
+        _edgeOp = op;
+        _edgeHover = null;
+        ChamferBtn.IsChecked = op == EdgeOp.Chamfer;
+        FilletBtn.IsChecked = op == EdgeOp.Fillet;
+        FacetBtn.IsChecked = op == EdgeOp.Facet;
+        if (op is { } edgeOp)
+            ShowToolHelp(edgeOp.ToString().ToUpperInvariant(),
+                "Hover a sharp edge to light it up\nClick: " + edgeOp.ToString().ToLowerInvariant() +
+                " that edge\nEsc: exit");
+        else if (!IsDrawing) HideToolHelp();
+        Info(op is { } picked ? picked + ": click a sharp edge of a shape. Esc cancels." : "Ready");
+    }
 
     /// <summary>Hover picking: the sharp edge under the cursor lights up in the op's colour.</summary>
     private bool EdgeMove(int x, int y)

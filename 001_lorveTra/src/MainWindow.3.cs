@@ -87,8 +87,8 @@ namespace lorveTra
                     await YieldToPaint();
                     var progress = BusyProgress();
                     combined = await MeshBoolean.RunBig(
-                        () => MeshOps.RoundEdge(oldMesh, edge, size,
-                            op, segs, progress));
+                        () => EdgeMods.Apply(oldMesh, scale, edge,
+                            op, size, segs, progress));
                 }
                 catch (Exception ex)
                 {
@@ -106,6 +106,19 @@ namespace lorveTra
                 Info($"{def.Name} applied ({combined.TriangleCount:N0} triangles).");
             }
             finally { _edgeBusy = false; }
+        }
+
+        /// <summary>
+        /// Installs a mesh that has the node's scale baked in: unit scale, and the template data
+        /// dropped as the mesh no longer comes from it. Given the source mesh the result was made
+        /// from, the picked texture side moves onto the result.
+        /// </summary>
+        void BakeIn(SceneNode node, EditMesh mesh, EditMesh? source)
+        {
+            node.Mesh = mesh;
+            node.Scale = Vector3.One;
+            node.ResetForEdit();
+            if (source != null) RelocateStencil(node, source, mesh);
         }
 
         bool EyedropperActive =>

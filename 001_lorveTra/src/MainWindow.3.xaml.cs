@@ -460,7 +460,7 @@ public partial class MainWindow : Window
         if (_magnetOn && SelectBtn.IsChecked != true) SetMagnet(false);
         // Checked in this order, and the first checked toggle wins. With none checked, the mode is
         // None, which is the plain select tool.
-        _gizmo.Mode = MoveBtn.IsChecked == true ? TransformMode.Translate
+        _gizmo.Mode = MoveBtn.IsChecked == true ? TransformMode.Move
             : RotateBtn.IsChecked == true ? TransformMode.Rotate
             : ScaleBtn.IsChecked == true ? TransformMode.Scale
             : TransformMode.None;

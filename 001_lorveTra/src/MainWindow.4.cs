@@ -298,6 +298,26 @@ namespace lorveTra
         }
 
         /// <summary>
+        /// An edit rebuilds the triangles, so a texture side picked on the body moves to the
+        /// result's triangle nearest the centre of the picked one; source and result share the
+        /// scaled body space. Nothing is picked when the result has no triangles.
+        /// </summary>
+        private void RelocateStencil(SceneNode node, EditMesh source, EditMesh result)
+        {
+            if (!ReferenceEquals(node, _pickedNode) || _pickedTri < 0 || _pickedTri * 3 + 2 >= source.Indices.Length) return;
+            static Vector3 Centre(EditMesh m, int t) =>
+                (m.Positions[m.Indices[t * 3]] + m.Positions[m.Indices[t * 3 + 1]] + m.Positions[m.Indices[t * 3 + 2]]) / 3f;
+            var at = Centre(source, _pickedTri);
+            int best = -1; float bestD = float.MaxValue;
+            for (int t = 0; t < result.Indices.Length / 3; t++)
+            {
+                float d = Vector3.DistanceSquared(Centre(result, t), at);
+                if (d < bestD) { bestD = d; best = t; }
+            }
+            _pickedMesh = result; _pickedVersion = result.Version; _pickedTri = best;
+        }
+
+        /// <summary>
         /// With System.Numerics row vectors, the rotation applies first, then the position, then
         /// the parent transform; the scale is left out.
         /// </summary>

@@ -384,6 +384,44 @@ public partial class MainWindow
         UpdateTexHint();
     }
 
+    /// <summary>
+    /// Bakes the texture into each body off the UI thread, on its mesh with the scale applied,
+    /// and installs the results as one undo step. A failure is reported and changes nothing.
+    /// </summary>
+    private async Task ApplyTextureJob(
+        List<(SceneNode Node, EditMesh Mesh, string? ShapeId, float[]? ShapeParams, Vector3 Scale)> inputs,
+        Texturing.Field field, bool engrave, float size, float depth, float angle, bool whole, int seedTri,
+        IProgress<double> progress)
+    {
+        var results = new List<EditMesh>();
+        try
+        {
+            for (int i = 0; i < inputs.Count; i++)
+            {
+                EditMesh src = WithScaleApplied(inputs[i].Mesh, inputs[i].Scale);
+                IProgress<double>? part = WorkProgress.Map(progress, (double)i / inputs.Count, 1.0 / inputs.Count);
+                results.Add(await MeshBoolean.RunBig(() => Texturing.Bake(src, field, size, depth, engrave,
+                    whole ? null : Texturing.SelectRegion(src, seedTri)
+                        ?? throw new InvalidOperationException("The picked side was not found."), angle, part)));
+            }
+        }
+        catch (Exception ex)
+        {
+            Fail("Could not apply texture", ex);
+            return;
+        }
+        void Bake() { for (int i = 0; i < inputs.Count; i++) BakeIn(inputs[i].Node, results[i], null); }
+        Bake();
+        _undo.Push("Texture " + NamesOf(inputs.Select(i => i.Node)), () =>
+        {
+            foreach (var (node, mesh, shapeId, shapeParams, scale) in inputs)
+            {
+                node.Mesh = mesh; node.Scale = scale; node.RestoreShapeData(shapeId, shapeParams);
+            }
+        }, Bake);
+        Info("Texture applied.");
+    }
+
     private void ApplyTheme()
     {
         ResourceDictionary res = Application.Current.Resources;

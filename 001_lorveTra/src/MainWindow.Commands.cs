@@ -167,6 +167,13 @@ public partial class MainWindow
     _scene.SetSelection(sel);
   }
 
+  /// <summary>World points in viewport pixels; points behind the camera are left out.</summary>
+  IEnumerable<Vector2> ProjectToView(IEnumerable<Vector3> points)
+  {
+    var project = _gl.Projector();
+    return points.Select(project).OfType<Vector2>();
+  }
+
   /// <summary>
   /// The bits of i choose min or max for each axis. For example, i = 5 (binary 101) gives (max.X,
   /// min.Y, max.Z).

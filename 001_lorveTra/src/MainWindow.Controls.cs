@@ -186,7 +186,7 @@ public partial class MainWindow
         // The new transform is applied first; PushTransforms then gets the node with its pre-edit
         // transform.
         edited.Apply(n);
-        PushTransforms("Edit", (n, before));
+        PushTransforms("Edit", [(n, before)]);
         RefreshProps();
     }
 

@@ -120,7 +120,7 @@ public partial class MainWindow
         // reads the selection.
         IsEnabled = false;
         string busyMessage = "Duplicating " + name + "...";
-        ShowBusy(busyMessage, progress: false);
+        ShowBusy(busyMessage, showProgress: false);
         var watch = Stopwatch.StartNew();
         // Elapsed seconds, so a long run visibly still works
         var ticker = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
@@ -168,7 +168,7 @@ public partial class MainWindow
         _scene.SetSelection(copies);
         // Undo and redo reuse the same copy objects, so nothing is cloned again.
         _undo.Push("Duplicate " + name,
-            () => { foreach (var c in copies) _scene.Root.RemoveChild(c); _scene.SetSelection([]); },
+            () => { foreach (var c in copies) _scene.Remove(c); _scene.SetSelection([]); },
             () =>   { foreach (var c in copies) _scene.Add(c);              _scene.SetSelection(copies);  },
             () => copies.Count > 0);
     }
@@ -203,6 +203,6 @@ public partial class MainWindow
             () => taken.Count > 0);
 
         // Deletes now and again on redo
-        void RemoveTakenSlots() { foreach (var s in taken) s.Parent.RemoveChild(s.Node); }
+        void RemoveTakenSlots() { foreach (var s in taken) _scene.Remove(s.Node); }
     }
 }

@@ -533,6 +533,45 @@ public partial class MainWindow
         /// Group_Click sets this to the same list as slots.
         /// </summary>
         public List<Slot> taken;
+
+        /// <summary>A member stays in the group unless it is a hole that cut or a consumed solid.</summary>
+        public bool IsKept(SceneNode m) => !usedHoles.Contains(m) && !consumed.Contains(m);
+
+        /// <summary>A consumed solid inside a selected subgroup, which the group step removes itself.</summary>
+        public bool IsNestedGone((SceneNode, EditMesh, EditMesh) cut) => cut.Item3 == null && !members.Contains(cut.Item1);
+
+        public void Apply()
+        {
+            foreach (var s in taken) window._scene.Remove(s.Node);
+            foreach (var s in nestedGone) window._scene.Remove(s.Node);
+            window._scene.Insert(group, parent, Math.Min(index, parent.Children.Count));
+            foreach (var m in kept)
+            {
+                group.AddChild(m);
+                memberXforms[members.IndexOf(m)].Apply(m);
+            }
+            for (int i = 0; i < meshes.Count; i++) meshes[i].Color = unifyColor ? groupColor : oldColors[i];
+            foreach (var (node, _, after) in cuts)
+                if (after != null) node.Mesh = after;
+            window._scene.Selected = group;
+        }
+
+        public void Revert()
+        {
+            window._scene.Remove(group);
+            window.RestoreSlots(taken);
+            window.RestoreSlots(nestedGone);
+            for (int i = 0; i < meshes.Count; i++)
+            {
+                meshes[i].PreGroupColor = null;
+                if (unifyColor) meshes[i].Color = oldColors[i];
+            }
+            foreach (var (node, before, after) in cuts)
+                if (after != null) node.Mesh = before;
+            window._scene.SetSelection(taken.Select(s => s.Node));
+        }
+
+        public bool CanRedo() => window._scene.Contains(parent);
     }
 
     /// <summary>What an ungrouping step needs to apply and revert itself.</summary>
@@ -544,6 +583,39 @@ public partial class MainWindow
         /// and combined Xform.
         /// </summary>
         public List<(SceneNode, Slot, List<(SceneNode, Xform, Xform)>)> steps;
+
+        /// <summary>Releases every child into the group's parent at the group's place, keeping it where it stands.</summary>
+        public void Apply()
+        {
+            foreach (var (group, slot, children) in steps)
+            {
+                window._scene.Remove(group);
+                int at = Math.Min(slot.Index, slot.Parent.Children.Count);
+                foreach (var (child, _, now) in children)
+                {
+                    now.Apply(child);
+                    window._scene.Insert(child, slot.Parent, at++);
+                }
+            }
+            window._scene.SetSelection(steps.SelectMany(s => s.Item3.Select(c => c.Item1)));
+        }
+
+        public void Revert()
+        {
+            foreach (var (group, slot, children) in steps)
+            {
+                foreach (var (child, was, _) in children)
+                {
+                    window._scene.Remove(child);
+                    group.AddChild(child);
+                    was.Apply(child);
+                }
+                window._scene.Insert(group, slot.Parent, Math.Min(slot.Index, slot.Parent.Children.Count));
+            }
+            window._scene.SetSelection(steps.Select(s => s.Item1));
+        }
+
+        public bool CanRedo() => steps.All(s => window._scene.Contains(s.Item1));
     }
 
     /// <summary>What a join step needs to apply and revert itself.</summary>
@@ -562,6 +634,23 @@ public partial class MainWindow
         public SceneNode parent;
         public int index;
         public List<Slot> taken;
+
+        public void Apply()
+        {
+            foreach (var s in taken) window._scene.Remove(s.Node);
+            window._scene.Insert(node, parent, Math.Min(index, parent.Children.Count));
+            window._scene.Selected = node;
+        }
+
+        /// <summary>Back to the originals.</summary>
+        public void Revert()
+        {
+            window._scene.Remove(node);
+            window.RestoreSlots(slots);
+            window._scene.SetSelection(slots.Select(s => s.Node));
+        }
+
+        public bool CanRedo() => window._scene.Contains(parent);
     }
 
     /// <summary>What a separate step needs to apply and revert itself.</summary>
@@ -579,5 +668,56 @@ public partial class MainWindow
         /// </summary>
         public List<(int, List<SceneNode>)> splits;
         public List<(SceneNode, Slot, List<SceneNode>)> plan;
+
+        /// <summary>
+        /// Splits each snapshot into its connected pieces off the UI thread; a source of more than
+        /// one piece adds its pieces, placed in the world where the source stood, to splits.
+        /// </summary>
+        public async Task Split(IProgress<double> progress)
+        {
+            for (int k = 0; k < snaps.Count; k++)
+            {
+                var (name, color, hole, world, mesh) = snaps[k];
+                progress.Report((double)k / snaps.Count);
+                var pieces = await MeshBoolean.RunBig(() => mesh.SplitComponents());
+                if (pieces.Count <= 1) continue;
+                var nodes = pieces.Select((piece, i) =>
+                {
+                    var n = FileIO.Centered($"{name} {i + 1}", piece);
+                    n.Color = color;
+                    n.IsHole = hole;
+                    Matrix4x4.Decompose(n.LocalMatrix * world, out var scale, out var rotation, out var position);
+                    new Xform(position, rotation, scale).Apply(n);
+                    return n;
+                }).ToList();
+                splits.Add((k, nodes));
+            }
+        }
+
+        public (SceneNode, Slot, List<SceneNode>) ToPlan((int, List<SceneNode>) split) =>
+            (sources[split.Item1], window.SlotsOf([sources[split.Item1]])[0], split.Item2);
+
+        /// <summary>Each source gives way to its pieces at its own place.</summary>
+        public void Apply()
+        {
+            foreach (var (source, slot, pieces) in plan)
+            {
+                int at = Math.Min(slot.Index, slot.Parent.Children.Count);
+                window._scene.Remove(source);
+                foreach (var n in pieces) window._scene.Insert(n, slot.Parent, at++);
+            }
+            window._scene.SetSelection(plan.SelectMany(p => p.Item3));
+        }
+
+        public void Revert()
+        {
+            foreach (var (_, _, pieces) in plan)
+                foreach (var n in pieces) window._scene.Remove(n);
+            foreach (var (source, slot, _) in plan)
+                window._scene.Insert(source, slot.Parent, Math.Min(slot.Index, slot.Parent.Children.Count));
+            window._scene.SetSelection(plan.Select(p => p.Item1));
+        }
+
+        public bool CanRedo() => plan.All(p => window._scene.Contains(p.Item2.Parent));
     }
 }

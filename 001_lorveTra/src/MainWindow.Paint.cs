@@ -197,7 +197,7 @@ namespace lorveTra
             var srcs = jobs.Select(j => WithScaleApplied(j.Node.Mesh!, j.Node.Scale)).ToList();
             var baseColors = jobs.Select(j => j.Node.Color).ToList();
             Info("Painting in progress. This may take a moment.");
-            ShowBusy("Painting...", showCancel: true);
+            ShowBusy("Painting...", showProgress: true);
             try
             {
                 IProgress<double> progress = BusyProgress();
@@ -217,7 +217,7 @@ namespace lorveTra
                 }
                 string what2 = jobs.Count == 1 ? jobs[0].Node.Name : $"{jobs.Count} bodies";
                 _undo.Push($"Paint {what2} ({what})", () => { for (int i = 0; i < jobs.Count; i++) SetMesh(jobs[i].Node, olds[i].Item2, olds[i].Item3, olds[i].Item4, olds[i].Item5, false); },
-                                                  () => { for (int i = 0; i < jobs.Count; i++) jobs[i].Node.Mesh = results[i]; });
+                                                  () => { for (int i = 0; i < jobs.Count; i++) SetMesh(jobs[i].Node, results[i], Vector3.One, olds[i].Item4, olds[i].Item5, false); });
                 Info("Paint done. Painted shapes are multicolor and locked. Clear Paint removes the paint.");
             }
             catch (Exception ex) { Info("Paint failed. The body was not changed."); MessageDialog.Show(this, "Could not paint: " + ex.Message, "Paint"); }
@@ -238,6 +238,23 @@ namespace lorveTra
             SetMeshes(nodes, plain);
             _undo.Push("Clear paint " + NamesOf(nodes), () => SetMeshes(nodes, painted, false), () => SetMeshes(nodes, plain));
             Info("Paint cleared. Shapes return to their node color.");
+        }
+
+        // Puts a mesh back on a body with its scale and creation memory; notify raises the scene's
+        // change so the panels and the paint lock follow at once (a history step leaves that to the
+        // history's own refresh).
+        private void SetMesh(SceneNode node, EditMesh mesh, Vector3 scale, string? shapeId, float[]? shapeParams, bool notify = true)
+        {
+            node.Shape = new NodeShape(shapeId, mesh, shapeParams);
+            node.Scale = scale;
+            if (notify) _scene.NotifyChanged();
+        }
+
+        // Gives each body the mesh at its index; scale and creation memory stay.
+        private void SetMeshes(List<SceneNode> nodes, List<EditMesh> meshes, bool notify = true)
+        {
+            for (int i = 0; i < nodes.Count; i++) nodes[i].Mesh = meshes[i];
+            if (notify) _scene.NotifyChanged();
         }
 
         // ----- brush preview (shared overlay with sculpt lines) -----

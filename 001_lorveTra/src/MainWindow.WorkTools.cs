@@ -269,8 +269,8 @@ public partial class MainWindow
             var pts = WorldBounds(node).ToList();
             // Shapes with no bounds are left out and do not count toward the two needed.
             if (pts.Count == 0) continue;
-            items.Add((node, pts.Min(b => AxisOf(b.Min, axis)),
-                              pts.Max(b => AxisOf(b.Max, axis))));
+            items.Add((node, pts.Min(b => AxisOf(b.min, axis)),
+                              pts.Max(b => AxisOf(b.max, axis))));
         }
         if (items.Count < 2) { Info("Select two or more shapes to align."); return; }
 

@@ -78,7 +78,7 @@ namespace lorveTra
         private enum DrawKind { Extrude, Revolve }
         private DrawKind? _drawKind;
         private Vector2? _drawCur;
-        private (DrawNode, int, int)? _drawDrag;
+        private (DrawNode Node, int X, int Y)? _drawDrag;
         private long _drawClickTick;
         private int _drawClickX;
         private int _drawClickY;
@@ -88,7 +88,7 @@ namespace lorveTra
 
         private const float EdgePickPixels = 12f;
         private EdgeOp? _edgeOp;
-        private (SceneNode, SharpEdge, Vector3, Vector3)? _edgeHover;
+        private (SceneNode node, SharpEdge edge, Vector3 a, Vector3 b)? _edgeHover;
         private bool _edgeBusy;
 
         private bool _eyeOn;
@@ -236,8 +236,8 @@ namespace lorveTra
         private bool _marqueeDrawn;
         private bool _marqueeIsPaint;
 
-        /// <summary>The rest pose of the selected body while a transform is being dragged, or null.</summary>
-        private Xform? _dragStart;
+        /// <summary>The rest pose of the selected body while a transform is being dragged.</summary>
+        private Xform _dragStart;
         /// <summary>The node <see cref="_dragStart"/> belongs to.</summary>
         private SceneNode? _dragNode;
 
@@ -251,7 +251,7 @@ namespace lorveTra
         private FitRequest? _fitWanted;
         private bool _fitRunning;
         private int _fitEpoch;
-        private List<(SceneNode, Xform)>? _nudgeStart;
+        private List<(SceneNode Node, Xform Start)>? _nudgeStart;
         private int _treeCount;
         private bool _historyScrollPending;
         private bool _treeScrollPending;
@@ -445,6 +445,23 @@ namespace lorveTra
 
             // Queued key presses are dropped only when the last nested caller has finished.
             DiscardQueuedKeyDowns();
+        }
+
+        /// <summary>Hides the overlay once for a caller that may reach several hide points; the flag is cleared on the first.</summary>
+        private void HideBusy(ref bool shown) {
+            if (!shown) {
+                return;
+            }
+
+            shown = false;
+            HideBusy();
+        }
+
+        /// <summary>Replaces the busy overlay's text while it is up.</summary>
+        private void SetBusyMessage(string message) {
+            if (_busyText != null) {
+                _busyText.Text = message;
+            }
         }
 
         /// <summary>Drops key presses typed while the window was busy, so they don't act once it is free.</summary>

@@ -519,33 +519,13 @@ public partial class MainWindow : Window
 
     private async void OnLicenseLoaded(object sender, RoutedEventArgs e)
     {
-        // A trial key that demanded the activation email is ticked off the moment the
-        // email stamps it - apply the stamp before anything reports the license's state.
-        var hadTrialStamp = LicenseManager.TrialReminder != null;
-        // The stamp is applied before anything reads licence state. The notice appears only when
-        // this call introduced the reminder, not on every start where one was already set.
-        LicenseStore.ApplyTrialReminder();
-        if (LicenseManager.TrialReminder != null && !hadTrialStamp)
-            MessageDialog.Show(this, "Your license key is set to remind you to send its activation email, so lorveTra is reminding you until your first save or export. Send the email - the aid number and computer ID it finishes with are on the email - and lorveTra will stop complaining. If you never received one, write to info@support.example.");
-
         // turn from a demo into a licensed workspace. This can be a slow check-in (up to 15s).
-        await LicenseManager.RevalidateAtStartup();
-        // Refreshed after revalidation, so the status shows the checked state.
-        UpdateLicenseStatus();
-        var url = LicenseManager.InfoUrl;
-        // An offline-verified licence that can still save opens the licence dialog straight away
-        // when the server sent no message address. Otherwise it opens only when the second button
-        // is chosen.
-        if (LicenseManager.NeedsVerification && LicenseManager.CanSave
-            && (url == null || MessageDialog.Choose(this, "Your license was verified offline because the license server could not be reached. You can keep saving and exporting for the next week, but please connect to the internet soon.", "Verify lorveTra", "OK", "Details Online...") == 1))
+        await LicenseManager.RefreshAsync();
+        // Refreshed after revalidation, so the title shows the checked state.
+        SetTitle();
+        // An offline-verified licence that can still save opens the licence dialog straight away.
+        if (LicenseManager.NeedsVerification && LicenseManager.CanSave)
             ShowLicenseDialog();
-        // A server message is offered on its own. Only the second button opens its address, and
-        // any failure to open it is shown in a message.
-        if (url != null && MessageDialog.Choose(this, "This copy of lorveTra has a message from the license server.", "lorveTra", "OK", "Details...") == 1)
-        {
-            try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
-            catch (Exception ex) { MessageDialog.Show(this, $"Could not open the message from the license server.\n\n{ex.Message}"); }
-        }
     }
 
     // Magnet (move together): the first click picks a side of one object, the second a side of

@@ -40,6 +40,21 @@ public sealed class SceneNode
     public Dictionary<string, double>? GenParams { get; set; }
     /// The fun instance's roof child.
     public SceneNode? GenRoof { get; set; }
+    /// A text shape's options, from which its mesh was built (null = not a text shape).
+    public TextOptions? TextSpec { get; set; }
+
+    /// The mesh together with the creation memory it goes with.
+    public NodeShape Shape { set { Mesh = value.Mesh; ShapeId = value.Id; ShapeParams = value.Params; } }
+
+    /// The mesh was edited past its template, so the creation memory no longer describes it.
+    public void ResetForEdit() => RestoreShapeData(null, null);
+
+    /// Puts back the creation memory an edit took away.
+    public void RestoreShapeData(string? shapeId, float[]? shapeParams)
+    {
+        ShapeId = shapeId;
+        ShapeParams = shapeParams;
+    }
 
     /// Local transform: Scale * Rotation * Translation (row vectors).
     public Matrix4x4 LocalMatrix =>
@@ -86,4 +101,10 @@ public sealed class SceneNode
         for (int i = 0; i < o.Count && i < c.Count; i++)
             if (o[i].GenRoof is SceneNode r && map.TryGetValue(r, out var cr)) c[i].GenRoof = cr;
     }
+}
+
+/// A mesh with the template id and parameters it was built from; a plain mesh has neither.
+public sealed record NodeShape(string? Id, EditMesh Mesh, float[]? Params = null)
+{
+    public static implicit operator NodeShape(EditMesh mesh) => new(null, mesh);
 }
