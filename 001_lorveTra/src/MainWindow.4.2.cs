@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Media;
 
 namespace lorveTra
 {
@@ -97,7 +98,8 @@ namespace lorveTra
         internal TextBox DimX;
         internal TextBox DimY;
         internal TextBox DimZ;
-        internal CheckBox HoleBox;
+        internal RadioButton SolidBtn;
+        internal RadioButton HoleBtn;
         internal WrapPanel Swatches;
         internal ToggleButton MulticolorBtn;
         internal TextBox TransparencyBox;
@@ -125,11 +127,17 @@ namespace lorveTra
         internal Border ViewportHost;
         internal Border ViewStrip;
 
+        internal TextBox CalcMmBox;
+        internal TextBox CalcInBox;
+        internal TextBox CalcFtInBox;
+
         void InitializeComponent()
         {
             PreviewKeyDown += Window_PreviewKeyDown;
             PreviewKeyUp += Window_PreviewKeyUp;
             PreviewMouseDown += Window_PreviewMouseDown;
+            Resources["AccentBrush"] = new SolidColorBrush(Color.FromRgb(37, 99, 235));
+            Resources["OnAccentBrush"] = Brushes.White;
 
             // Menu bar
             var export = Submenu("_Export",
@@ -166,12 +174,21 @@ namespace lorveTra
                 SculptModeMenuItem = new MenuItem { Header = "Sculpt" },
                 TextureMenuItem = new MenuItem { Header = "Texture" },
                 DrawShapeMenuItem = new MenuItem { Header = "Draw shape" },
-                RevolveMenuItem = new MenuItem { Header = "Revolve" });
+                RevolveMenuItem = new MenuItem { Header = "Revolve" },
+                Item("Text...", Text_Click),
+                Item("Edit text...", EditText_Click));
             var generate = new MenuItem { Header = "_Generate" };
-            for (int i = 0; i < 8; i++)
-                generate.Items.Add(Item(null, Generator_Click));
+            foreach (var def in Generators.All)
+            {
+                var item = Item(def.Title, Generator_Click);
+                item.Tag = def.Id;
+                generate.Items.Add(item);
+            }
             generate.Items.Add(Item("Model re-scaler", ModelReScaler_Click));
-            AlignAxisMenu = Submenu("Align axis");
+            AlignAxisMenu = Submenu("Align axis",
+                new MenuItem { Header = "X" },
+                new MenuItem { Header = "Y" },
+                new MenuItem { Header = "Z" });
             var modify = Submenu("_Modify",
                 ChamferMenuItem = new MenuItem { Header = "Chamfer" },
                 FilletMenuItem = new MenuItem { Header = "Fillet" },
@@ -189,14 +206,22 @@ namespace lorveTra
                 Item("Mirror Y", MirrorY_Click),
                 Item("Mirror Z", MirrorZ_Click));
             SculptToolMenu = Submenu("Tool");
+            foreach (var tool in Enum.GetValues<SculptTool>())
+                SculptToolMenu.Items.Add(new MenuItem { Header = SculptEngine.Label(tool) });
             BrushShapeMenu = Submenu("Brush shape");
+            foreach (var shape in Enum.GetValues<BrushShape>())
+                BrushShapeMenu.Items.Add(new MenuItem { Header = shape.ToString() });
             SculptMenu = Submenu("_Sculpt",
                 SculptToolMenu,
                 BrushShapeMenu,
                 Item("Restore", SculptRestore_Click),
                 Item("Help", SculptHelp_Click));
-            for (int i = 0; i < 4; i++)
-                SculptMenu.Items.Add(Item(null, SculptFix_Click));
+            foreach (var (header, tag) in new[] { ("Fix: strong", "1"), ("Fix: medium", "0.5"), ("Fix: small", "0.25"), ("Fix: custom", "custom") })
+            {
+                var item = Item(header, SculptFix_Click);
+                item.Tag = tag;
+                SculptMenu.Items.Add(item);
+            }
             SculptMenu.Items.Add(Item("Last dot", LastDot_Click));
             SculptMenu.Items.Add(Item("Clear dots", ClearDots_Click));
             var arrange = Submenu("_Arrange",
@@ -211,8 +236,11 @@ namespace lorveTra
                 Item("Drop to plane", PlaneDrop_Click),
                 Item("Lay flat", LayFlat_Click),
                 RulerMenuItem = new MenuItem { Header = "Ruler" });
+            var help = Submenu("_Help",
+                Item("Manual", Manual_Click),
+                Item("About", About_Click));
             var menu = new Menu();
-            foreach (var top in new[] { file, edit, tools, generate, modify, SculptMenu, arrange })
+            foreach (var top in new[] { file, edit, tools, generate, modify, SculptMenu, arrange, help })
                 menu.Items.Add(top);
 
             // Toolbar
@@ -263,8 +291,10 @@ namespace lorveTra
                 Btn("Redo", Redo_Click),
                 Btn("Flatten", FlattenHistory_Click));
             var modes = new WrapPanel();
+            SelectBtn = Mode("Select");
+            SelectBtn.IsChecked = true;
             Add(modes,
-                SelectBtn = Mode("Select"),
+                SelectBtn,
                 MoveBtn = Mode("Move"),
                 RotateBtn = Mode("Rotate"),
                 ScaleBtn = Mode("Scale"),
@@ -283,7 +313,8 @@ namespace lorveTra
                 ChamferBtn = Toggle("Chamfer", Chamfer_Click),
                 FilletBtn = Toggle("Fillet", Fillet_Click),
                 FacetBtn = Toggle("Facet", Facet_Click),
-                SnapBox,
+                new TextBlock { Text = "Snap" },
+                new StackPanel { Children = { SnapBox } },
                 Btn("Group", Group_Click),
                 Btn("Ungroup", Ungroup_Click),
                 Btn("Join", Join_Click),
@@ -298,7 +329,7 @@ namespace lorveTra
                 Btn("Drop", PlaneDrop_Click),
                 Btn("Lay flat", LayFlat_Click),
                 RulerBtn = Toggle("Ruler", Ruler_Click),
-                AlignAxis = new ComboBox(),
+                AlignAxis = new ComboBox { Items = { "X", "Y", "Z" }, SelectedIndex = 0 },
                 Btn("Min", AlignMin_Click),
                 Btn("Centre", AlignCentre_Click),
                 Btn("Max", AlignMax_Click),
@@ -314,8 +345,12 @@ namespace lorveTra
 
             // Generators
             var generators = new StackPanel();
-            for (int i = 0; i < 8; i++)
-                generators.Children.Add(Btn(null, Generator_Click));
+            foreach (var def in Generators.All)
+            {
+                var button = Btn(def.Title, Generator_Click);
+                button.Tag = def.Id;
+                generators.Children.Add(button);
+            }
             generators.Children.Add(Btn("Model re-scaler", ModelReScaler_Click));
 
             // Paint panel
@@ -342,6 +377,9 @@ namespace lorveTra
             // Sculpt panel
             ToolBox = new ComboBox();
             ToolBox.SelectionChanged += SculptTool_Changed;
+            foreach (var tool in Enum.GetValues<SculptTool>())
+                ToolBox.Items.Add(SculptEngine.Label(tool));
+            ToolBox.SelectedIndex = 0;
             SizePanel = new StackPanel();
             Add(SizePanel, SizeSlider = new Slider());
             DepthPanel = new StackPanel();
@@ -351,17 +389,17 @@ namespace lorveTra
             FixPanel = new WrapPanel();
             Add(FixPanel,
                 DotSlider = new Slider(),
-                Btn(null, SculptFix_Click),
-                Btn(null, SculptFix_Click),
-                Btn(null, SculptFix_Click),
+                Fix("Strong", "1"),
+                Fix("Medium", "0.5"),
+                Fix("Small", "0.25"),
                 FixCustomBox = new TextBox(),
-                Btn(null, SculptFix_Click),
+                Fix("Custom", "custom"),
                 Btn("Last dot", LastDot_Click),
                 Btn("Clear dots", ClearDots_Click));
             SculptPanel = new StackPanel();
             Add(SculptPanel,
                 ToolBox,
-                BrushShapeBox = new ComboBox(),
+                BrushShapeBox = new ComboBox { ItemsSource = Enum.GetValues<BrushShape>(), SelectedIndex = 0 },
                 SizePanel,
                 DepthPanel,
                 StrengthPanel,
@@ -378,19 +416,21 @@ namespace lorveTra
                 StatusText = new TextBlock());
 
             // Properties
-            HoleBox = new CheckBox { Content = "Hole" };
-            HoleBox.Click += Hole_Click;
+            SolidBtn = new RadioButton { Content = "Solid", IsChecked = true };
+            SolidBtn.Click += Solid_Click;
+            HoleBtn = new RadioButton { Content = "Hole" };
+            HoleBtn.Click += Hole_Click;
+            var holeMode = new StackPanel { Orientation = Orientation.Horizontal };
+            Add(holeMode, SolidBtn, HoleBtn);
             TransparencyBox = new TextBox();
             TransparencyBox.KeyDown += Transparency_KeyDown;
             var properties = new StackPanel();
             Add(properties,
-                Btn("Save shape", SaveUserShape_Click),
-                Palette = new WrapPanel(),
                 SelName = new TextBlock(),
                 PosX = Prop(), PosY = Prop(), PosZ = Prop(),
                 RotX = Prop(), RotY = Prop(), RotZ = Prop(),
                 DimX = Prop(), DimY = Prop(), DimZ = Prop(),
-                HoleBox,
+                holeMode,
                 Swatches = new WrapPanel(),
                 MulticolorBtn = Toggle("Multicolor", Multicolor_Click),
                 TransparencyBox,
@@ -399,13 +439,14 @@ namespace lorveTra
             // Texture panel
             TexFacesBtn = new RadioButton { Content = "Faces" };
             TexFacesBtn.Checked += TexMode_Checked;
+            TexFacesBtn.IsChecked = true;
             TexBodyBtn = new RadioButton { Content = "Body" };
             TexBodyBtn.Checked += TexMode_Checked;
             var texMode = new StackPanel { Orientation = Orientation.Horizontal };
             Add(texMode, TexFacesBtn, TexBodyBtn);
             var texRelief = new StackPanel { Orientation = Orientation.Horizontal };
             Add(texRelief,
-                TexRaisedBtn = new RadioButton { Content = "Raised" },
+                TexRaisedBtn = new RadioButton { Content = "Raised", IsChecked = true },
                 TexEngravedBtn = new RadioButton { Content = "Engraved" });
             TexturePanel = new StackPanel();
             Add(TexturePanel,
@@ -439,19 +480,35 @@ namespace lorveTra
                 ParamTitleBar = new Border(),
                 ParamPanel = new StackPanel());
 
-            var left = new StackPanel();
-            Add(left, generators, PaintPanel, SculptPanel);
+            // Length converter
+            var calc = new WrapPanel();
+            Add(calc,
+                new TextBlock { Text = "mm" }, CalcMmBox = Calc(),
+                new TextBlock { Text = "in" }, CalcInBox = Calc(),
+                new TextBlock { Text = "ft-in" }, CalcFtInBox = Calc());
 
-            var view = new Grid();
-            Add(view, ViewportHost = new Border(), ViewStrip = new Border());
+            var left = new StackPanel();
+            Add(left, generators, calc, PaintPanel, SculptPanel);
+
+            // Shape palette
+            var saveShape = Btn("Save shape", SaveUserShape_Click);
+            DockPanel.SetDock(saveShape, Dock.Top);
+            var shapes = new DockPanel();
+            Add(shapes, saveShape, new ScrollViewer { Content = Palette = new WrapPanel() });
+            var palette = new Border { Child = shapes };
+
+            var view = new DockPanel();
+            Add(view, ViewStrip = new Border(), ViewportHost = new Border());
+            DockPanel.SetDock(ViewStrip, Dock.Top);
 
             var root = new DockPanel();
             DockPanel.SetDock(menu, Dock.Top);
             DockPanel.SetDock(toolbar, Dock.Top);
             DockPanel.SetDock(status, Dock.Bottom);
             DockPanel.SetDock(left, Dock.Left);
+            DockPanel.SetDock(palette, Dock.Left);
             DockPanel.SetDock(right, Dock.Right);
-            Add(root, menu, toolbar, status, left, right, view);
+            Add(root, menu, toolbar, status, left, palette, right, view);
             Content = root;
         }
 
@@ -489,6 +546,21 @@ namespace lorveTra
             var radio = new RadioButton { Content = content };
             radio.Checked += Mode_Checked;
             return radio;
+        }
+
+        Button Fix(string content, string strength)
+        {
+            var button = Btn(content, SculptFix_Click);
+            button.Tag = strength;
+            return button;
+        }
+
+        TextBox Calc()
+        {
+            var box = new TextBox { Width = 60 };
+            box.TextChanged += CalcBox_TextChanged;
+            box.KeyDown += CalcBox_KeyDown;
+            return box;
         }
 
         TextBox Prop()
