@@ -360,7 +360,7 @@ namespace lorveTra
             PaintBoxBtn = new ToggleButton { Content = "Box" };
             PaintBoxBtn.Checked += PaintBox_Changed;
             PaintBoxBtn.Unchecked += PaintBox_Changed;
-            PaintTolPanel = new StackPanel();
+            PaintTolPanel = new StackPanel { Visibility = Visibility.Collapsed };
             Add(PaintTolPanel, PaintTolSlider = new Slider());
             PaintPanel = new StackPanel();
             Add(PaintPanel,
@@ -448,7 +448,7 @@ namespace lorveTra
             Add(texRelief,
                 TexRaisedBtn = new RadioButton { Content = "Raised", IsChecked = true },
                 TexEngravedBtn = new RadioButton { Content = "Engraved" });
-            TexturePanel = new StackPanel();
+            TexturePanel = new StackPanel { Visibility = Visibility.Collapsed };
             Add(TexturePanel,
                 texMode,
                 TexPickBtn = Toggle("Pick", TexPick_Click),
@@ -462,7 +462,7 @@ namespace lorveTra
                 Btn("Done", TexDone_Click));
 
             // Generator panel
-            GenPanel = new StackPanel();
+            GenPanel = new StackPanel { Visibility = Visibility.Collapsed };
             Add(GenPanel,
                 GenTitle = new TextBlock(),
                 GenTarget = new TextBlock(),
