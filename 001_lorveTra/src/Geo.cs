@@ -687,6 +687,8 @@ internal static class Geo
             int j = (i + 1) % ThreadN;
             b.Tri(tip, Cyl(ThreadR(rMin, rMax, pitch, teardrop, j), baseY + teardrop, j),
                 Cyl(ThreadR(rMin, rMax, pitch, teardrop, i), baseY + teardrop, i), 21);
+            b.Tri(new Vector3(0, baseY, 0), Cyl(ThreadR(rMin, rMax, pitch, 0, i), baseY, i),
+                Cyl(ThreadR(rMin, rMax, pitch, 0, j), baseY, j), 22);
         }
         return b.Build(flat: true);
     }
