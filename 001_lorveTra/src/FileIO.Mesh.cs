@@ -66,7 +66,7 @@ public static partial class FileIO
         node.Rotation = new Quaternion(d.Rotation[0], d.Rotation[1], d.Rotation[2], d.Rotation[3]);
         node.Scale = new Vector3(d.Scale[0], d.Scale[1], d.Scale[2]);
         node.Color = new Vector3(d.Color[0], d.Color[1], d.Color[2]);
-        node.PreGroupColor = d.PreGroupColor is { Length: 3 } c ? new Vector3(c[0], c[1], c[2]) : null;
+        node.PreGroupColor = d.PreGroupColor is { Length: 3 } pg ? new Vector3(pg[0], pg[1], pg[2]) : null;
         // A missing Alpha means opaque.
         node.Alpha = System.Math.Clamp(d.Alpha ?? 1f, 0f, 1f);
         node.Visible = d.Visible;

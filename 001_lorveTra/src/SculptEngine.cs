@@ -934,10 +934,25 @@ public static class SculptEngine
 		return Finish( V, s.T, s.C );
 	}
 
+	/// <summary>Fill-hole click: caps the one open hole nearest along the ray
+	/// whose gap the ray crosses or whose edge it passes within tol of.</summary>
+	public static EditMesh FillHoleAtRay( EditMesh src, Vector3 origin, Vector3 dir, float tol ) =>
+		FillHole( src, Array.Empty<StrokePt>(), tol, new Ray( origin, dir ) );
+
+	/// <summary>Ray parameter where the ray passes within tol of segment ab, else MaxValue.</summary>
+	static float RayEdge( Ray ray, Vector3 a, Vector3 b, float tol )
+	{
+		var d = ray.Direction; var e = b - a; var w = ray.Origin - a;
+		float dd = Vector3.Dot( d, d ), de = Vector3.Dot( d, e ), ee = Vector3.Dot( e, e ), den = dd * ee - de * de;
+		var t = den > 1e-12f ? Math.Clamp( (dd * Vector3.Dot( e, w ) - de * Vector3.Dot( d, w )) / den, 0, 1 ) : 0;
+		var s = MathF.Max( 0, Vector3.Dot( a + e * t - ray.Origin, d ) / dd );
+		return Vector3.Distance( ray.Origin + d * s, a + e * t ) < tol ? s : float.MaxValue;
+	}
+
 	/// <summary>Close open holes under the brush: each boundary ring of up to
 	/// 200 vertices that the brush touches is capped with a fan to its
-	/// centroid.</summary>
-	static EditMesh FillHole( EditMesh src, IReadOnlyList<StrokePt> pts, float r )
+	/// centroid. With a ray, only the ring FillHoleAtRay picks is capped.</summary>
+	static EditMesh FillHole( EditMesh src, IReadOnlyList<StrokePt> pts, float r, Ray? ray = null )
 	{
 		var s = Weld( src ); // fill from the welded soup: disjoint duplicates seal nothing
 		var pos = s.V;
@@ -973,11 +988,31 @@ public static class SculptEngine
 			}
 			rings.Add( ring );
 		}
+		var pick = -1;
+		if ( ray is Ray rr )
+		{
+			var best = float.MaxValue;
+			for ( var ri = 0; ri < rings.Count; ri++ )
+			{
+				if ( rings[ri].Count > 200 ) continue;
+				// The ring's cap fan, as FillHole builds it, stands in for the gap.
+				var fp = new List<Vector3> { rings[ri].Aggregate( Vector3.Zero, ( acc, v ) => acc + pos[v] ) / rings[ri].Count };
+				var fi = new List<int>();
+				foreach ( var (u, v) in bnd )
+				{
+					if ( comp[u] != ri ) continue;
+					fi.AddRange( new[] { fp.Count, fp.Count + 1, 0 } ); fp.Add( pos[v] ); fp.Add( pos[u] );
+					var te = RayEdge( rr, pos[u], pos[v], r );
+					if ( te < best ) { best = te; pick = ri; }
+				}
+				if ( new EditMesh( fp.ToArray(), fi.ToArray() ).Raycast( rr, out var tg, out _ ) && tg < best ) { best = tg; pick = ri; }
+			}
+		}
 		var capCenter = new Dictionary<int, int>();
 		for ( var ri = 0; ri < rings.Count; ri++ )
 		{
 			var ring = rings[ri];
-			if ( ring.Count > 200 || !ring.Any( within ) ) continue;
+			if ( ring.Count > 200 || (ray != null ? ri != pick : !ring.Any( within )) ) continue;
 			var sum = Vector3.Zero;
 			var sc = Vector3.Zero;
 			foreach ( var v in ring ) { sum += pos[v]; if ( s.C != null ) sc += s.C[v]; }

@@ -2,6 +2,9 @@ using System.Numerics;
 
 namespace lorveTra;
 
+/// Sculpt tools, in the order of the tool list (SculptEngine.Label).
+public enum SculptTool { Carve, Add, Pull, Simplify, Smooth, Fix, Flatten, Inflate, Crease, Pinch, Relax, Grab, Fill }
+
 /// Carve/add brush shapes, in the order of the brush-shape list.
 public enum BrushShape { Sphere, Cone, Cylinder, Box }
 
