@@ -4,6 +4,8 @@ using ManifoldSharp;
 
 namespace lorveTra;
 
+public enum EdgeOp { Chamfer, Fillet, Facet }
+
 /// <summary>Finds and modifies the edges of a shape in edit mode.</summary>
 public static class EdgeMods
 {

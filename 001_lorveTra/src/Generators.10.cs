@@ -519,7 +519,7 @@ public static partial class Generators
         else if (b.On("pegs"))
         {
             // Key blocks locate the detached roof on the walls.
-            parts.AddRange(StoreKeyBlocks(b, fp));
+            parts.AddRange(StoreKeyBlocks(b, fp, false));
         }
         Tm shell = UnionParts(parts, false, .02) ?? throw new InvalidOperationException("Could not join the building parts.");
         // Every part is joined into one shell before Finish builds the final mesh.

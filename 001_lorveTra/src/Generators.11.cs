@@ -16,19 +16,6 @@ using System.Runtime.InteropServices;
 namespace lorveTra;
 
 public static partial class Generators {
-    /// <summary>
-    /// Listed in the same order as MainDoorWalls, so entry i of each names the same side.
-    /// </summary>
-    private static readonly string[] MainDoorKeys = ["doorFront", "doorBack", "doorLeft", "doorRight"];
-    private static readonly string[] MainDoorWalls = ["front", "back", "left", "right"];
-    private static readonly string[] HayDoorKeys = ["hayFront", "hayBack"];
-    /// <summary>
-    /// Along-wall axis is +x and depth is +y. EndFrame swaps them, and in both frames height is
-    /// always +z.
-    /// </summary>
-    private static readonly WallFrame RidgeFrame = new(Vector3.Zero, Vector3.UnitX, Vector3.UnitY);
-    private static readonly WallFrame EndFrame = new(Vector3.Zero, Vector3.UnitY, Vector3.UnitX);
-
     /// <summary>Every generator's dialog fields and build.</summary>
     public static IReadOnlyList<GenDef> All { get; } = [
         new GenDef("landscape", "Landscape Generator", "Landscape", Hex(0x4CAF50),
@@ -160,9 +147,9 @@ public static partial class Generators {
     /// spikeMax. With spikeChance 0.1 and a hash of 0.95 it gives spikeMax * 0.05 / 0.1, half of
     /// spikeMax. Otherwise it returns 0.
     /// </summary>
-    private static double ss(double i, double j, double k, ref cf a) {
-        double id = Hash(i + a.off, j + 101.7, k + 53.1);
-        return id > 1 - a.spikeChance ? a.spikeMax * (id - (1 - a.spikeChance)) / a.spikeChance : 0;
+    private static double ss(double i, double j, double k, double spikeChance, double spikeMax, double off) {
+        double id = Hash(i + off, j + 101.7, k + 53.1);
+        return id > 1 - spikeChance ? spikeMax * (id - (1 - spikeChance)) / spikeChance : 0;
     }
     /// <summary>
     /// Adds a hashed base of up to a quarter cell (if the hash lies in 0 to 1) to the largest of
@@ -170,24 +157,26 @@ public static partial class Generators {
     /// neighbour's first index into 0 to wrap - 1, so with wrap 12 an index of -1 becomes 11 and
     /// the ring has no seam.
     /// </summary>
-    private static double st(double i, double j, double k, (int, int, int)[] steps, [Optional, DefaultParameterValue(0)] int wrap, ref cf a) {
-        double b = 0.25 * a.cell * Hash(i + a.off, j, k), v = ss(i, j, k, ref a);
-        foreach (var (di, dj, dk) in steps) { double x = i + di; if (wrap > 0) x = (x % wrap + wrap) % wrap; v = Math.Max(v, 0.5 * ss(x, j + dj, k + dk, ref a)); }
+    private static double SpikeLift(double i, double j, double k, (int, int, int)[] steps, [Optional, DefaultParameterValue(0)] int wrap,
+        string shape, double cell, double spikeChance, double spikeMax, double off) {
+        double b = 0.25 * cell * Hash(i + off, j, k), v = ss(i, j, k, spikeChance, spikeMax, off);
+        foreach (var (di, dj, dk) in steps) { double x = i + di; if (wrap > 0) x = (x % wrap + wrap) % wrap; v = Math.Max(v, 0.5 * ss(x, j + dj, k + dk, spikeChance, spikeMax, off)); }
         return b + v;
     }
-    private static Vector3 sv(int i, int j, ref cf a, ref ch b) {
+    private static Vector3 DomeVertex(int i, int j, int sides, int rings, double ea, double eb, double eh, string shape, double cell,
+        double spikeChance, double spikeMax, double off, (int, int, int)[] domeSteps) {
         // i steps around the ring and j climbs from the equator (j = 0) to the top (j = rings).
-        double an = a.TwoPi * i / b.sides, az = Math.PI / 2 * j / b.rings;
+        double an = 2 * Math.PI * i / sides, az = Math.PI / 2 * j / rings;
         double cz = Math.Cos(az), x = cz * Math.Cos(an), y = cz * Math.Sin(an), z = Math.Sin(az);
         // The pear profile joins two elliptic arcs at z = 0.4, where both give 1. It narrows to
         // 0.5 at the base and 0.3 at the top. Other shapes grow from 0.7 at the equator to 1 once
         // the elevation reaches 0.4π.
-        double k = a.shape == "pear" ? z < 0.4 ? 0.5 + 0.5 * Math.Sqrt(1 - Math.Pow((0.4 - z) / 0.4, 2)) : 0.3 + 0.7 * Math.Sqrt(1 - Math.Pow((z - 0.4) / 0.6, 2))
+        double k = shape == "pear" ? z < 0.4 ? 0.5 + 0.5 * Math.Sqrt(1 - Math.Pow((0.4 - z) / 0.4, 2)) : 0.3 + 0.7 * Math.Sqrt(1 - Math.Pow((z - 0.4) / 0.6, 2))
             : 0.7 + 0.3 * Math.Sin(Math.Min(1, az / (0.4 * Math.PI)) * Math.PI / 2);
-        var p = new Vector3((float)(k * b.ea * x), (float)(k * b.eb * y), (float)(b.eh * z));
-        // Pushes the point outward along its own radius by the st bump. sides is the wrap, so
-        // bumps match across the ring seam, and the constant 7 fills st's third index.
-        float m = p.Length(); return p * (float)((m + st(i, j, 7, a.domeSteps, b.sides, ref a)) / m);
+        var p = new Vector3((float)(k * ea * x), (float)(k * eb * y), (float)(eh * z));
+        // Pushes the point outward along its own radius by the SpikeLift bump. sides is the wrap, so
+        // bumps match across the ring seam, and the constant 7 fills SpikeLift's third index.
+        float m = p.Length(); return p * (float)((m + SpikeLift(i, j, 7, domeSteps, sides, shape, cell, spikeChance, spikeMax, off)) / m);
     }
 
     // --- Square Building Generator ---

@@ -26,17 +26,17 @@ public static partial class Generators {
         if (!Detached(b)) return null;
         if (DeckRoof(b)) {
             // the flat roof is cut down to the plug that sits in the deck opening
-            var plug = Meet(UnionParts(RoofParts(b, b.H - SlideOverlap * b.K), writeResult: false)
+            var plug = Meet(UnionParts(RoofParts(b, b.H - SlideOverlap * b.K), false)
                 ?? throw new InvalidOperationException("Could not build the roof."), DeckBox(b, b.M("pegFit"), b.H));
             // The plug's DeckBox is inset by pegFit more than the opening that DeckRim cuts with
             // fit 0, so the plug clears the opening by pegFit on every side.
-            return Finish(plug.P, plug.I);
+            return Finish(plug.P, plug.I, 30f);
         }
-        var roof = SeatRoof(UnionParts(RoofParts(b, b.H), writeResult: false)
+        var roof = SeatRoof(UnionParts(RoofParts(b, b.H), false)
             ?? throw new InvalidOperationException("Could not build the roof."), b.H);
         // The sockets receive the pegs that PegParts stands on the wall tops.
         if (b.On("pegs")) roof = Carve(roof, SocketParts(b), what: "the roof sockets");
-        return Finish(roof.P, roof.I);
+        return Finish(roof.P, roof.I, 30f);
     }
 
     // Everything of the roof below the wall top is cut away, so it rests on a flat seat.
@@ -136,7 +136,7 @@ public static partial class Generators {
     }
 
     // Opening outline in the facade plane, grown by g on every side
-    private static List<Vector2> HoleRing(WallHole h, double g) {
+    private static List<Vector2> HoleRing(WallHole h, double g = 0) {
         // span is the half-width and uc the centre of the opening along the wall.
         double span = (h.U1 - h.U0) / 2, uc = (h.U0 + h.U1) / 2; var ring = new List<Vector2>();
         switch (h.Shape) {

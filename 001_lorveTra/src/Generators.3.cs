@@ -383,6 +383,10 @@ private static string RoofStyle(BuildSpec b)
 private static bool HasDormers(BuildSpec b)
     => !b.HalfRound && b.V.Has("dormers") && b.V.I("dormers") > 0 && RoofStyle(b) == "gable";
 
+// Window and dormer widths, window height, slope run, the window's rise above the dormer foot,
+// the foot (wall dip), wall and peak heights.
+private readonly record struct DormerSpec(double Ww, double Dw, double Wh, double Run, double Gap, double Foot, double Wall, double Peak);
+
 // Geometry only: dormer widths, window height, slope run, wall dip, wall and peak heights.
 private static DormerSpec DormerGeom(BuildSpec b)
 {
@@ -477,7 +481,7 @@ private static List<Tm> RoofParts(BuildSpec b, double zb)
     // Order matters: dormers replace the roof list before the chimney measures its top from it,
     // and rooftop units go only on flat roofs.
     var fp = RoofFootprint(b);
-    var solid = RoofSolids(b, zb, fp.x0, 0, fp.w, b.D);
+    var solid = RoofSolids(b, zb, fp.X0, 0, fp.Span, b.D);
     if (HasDormers(b))
     {
         solid = WithDormers(b, zb, solid);
@@ -490,7 +494,7 @@ private static List<Tm> RoofParts(BuildSpec b, double zb)
 
     if (RoofStyle(b) == "flat")
     {
-        solid.AddRange(RooftopUnitParts(b, zb, fp.x0, 0, fp.w, b.D));
+        solid.AddRange(RooftopUnitParts(b, zb, fp.X0, 0, fp.Span, b.D));
     }
 
     return solid;

@@ -303,6 +303,15 @@ public static partial class Generators
         }
     }
 
+    // The smokestack's footprint: its style ("square" or "round") and its centre.
+    private sealed class Sp
+    {
+        public string style = "";
+        public Vector2 c;
+        // The outline of half-size h around the centre.
+        public List<Vector2> Ring(double h) => [.. Outline((x, y) => InFootprint(style, x, y, h, h, 0), 32, 2 * h).Select(p => c + P2(p.X, p.Y))];
+    }
+
     // Free-standing smokestack as its own printed piece, beside the wall chosen in the dropdown.
     private static List<Tm> FactoryStackParts(BuildSpec b)
     {

@@ -140,7 +140,7 @@ namespace lorveTra
         /// </summary>
         private static GenField Num(string key, string label, double v, double min, double max = 5000) => new(key, label, GenKind.Number, v, min, max);
         private static GenField Int(string key, string label, double v, double min, double max) => new(key, label, GenKind.Integer, v, min, max);
-        private static GenField Check(string key, string label, bool v) => new(key, label, GenKind.Check, v ? 1 : 0, 0, 1);
+        private static GenField Check(string key, string label, bool v = false) => new(key, label, GenKind.Check, v ? 1 : 0, 0, 1);
         /// <summary>
         /// A Choice value is the selected option's index, bounded by 0 and the last option index.
         /// </summary>
@@ -198,6 +198,49 @@ namespace lorveTra
                 pts[i] = (lo * cx, lo * cy);
             }
             return pts;
+        }
+
+        // Whether (x, y) lies inside the named footprint of half sizes a and b, centred on the
+        // origin; rc is the rounded square's corner radius. Every footprint is star-shaped, so
+        // Outline can trace it.
+        private static bool InFootprint(string shape, double x, double y, double a, double b, double rc)
+        {
+            double u = Math.Abs(x), w = Math.Abs(y), ex = u - (a - rc), ey = w - (b - rc);
+            return shape switch
+            {
+                "round" or "oval" => (u / a) * (u / a) + (w / b) * (w / b) <= 1,
+                "roundedSquare" => u <= a && w <= b && (ex <= 0 || ey <= 0 || ex * ex + ey * ey <= rc * rc),
+                "square" => u <= a && w <= b,
+                // A regular octagon when a equals b: its diagonal sides cut the corners at 45°.
+                "octagon" => u <= a && w <= b && u / a + w / b <= Math.Sqrt(2),
+                // Five points, the first straight up, with the inner corners at half the radius.
+                "star" => PointInPolygon([.. Enumerable.Range(0, 10).Select(i => (
+                    (i % 2 == 0 ? 1 : 0.5) * Math.Cos(Math.PI / 2 + i * Math.PI / 5),
+                    (i % 2 == 0 ? 1 : 0.5) * Math.Sin(Math.PI / 2 + i * Math.PI / 5)))], x / a, y / b),
+                _ => throw new InvalidOperationException($"Unknown footprint shape: {shape}"),
+            };
+        }
+
+        // The landscape's footprint, random bumps and triangle list, shared by the steps of
+        // Landscape.
+        private sealed class LandscapeShape
+        {
+            public string shape = "";
+            public double a, b, rc;
+            public int Segs, n;
+            public Random rnd = new();
+            public (double Phase, double Amp, double Cx, double Cy)[] bumps = [];
+            public List<int> tris = [];
+            public bool Inside(double x, double y) => InFootprint(shape, x, y, a, b, rc);
+            // A bump centred in the unit square with a random phase and amplitude.
+            public (double Phase, double Amp, double Cx, double Cy) Bump(int _) =>
+                (rnd.NextDouble() * 2 * Math.PI, rnd.NextDouble(), (rnd.NextDouble() - 0.5) * 2, (rnd.NextDouble() - 0.5) * 2);
+            // The height field at a point in half-size units: the bumps' ripples summed.
+            public double Field(double x, double y) =>
+                bumps.Sum(k => k.Amp * Math.Cos(Math.Sqrt((x - k.Cx) * (x - k.Cx) + (y - k.Cy) * (y - k.Cy)) * 3 + k.Phase));
+            // The vertex of ring k at outline point i; ring 0 is the centre.
+            public int At(int k, int i) => k == 0 ? 0 : 1 + (k - 1) * Segs + i % Segs;
+            public void AddTri(int i0, int i1, int i2) { tris.Add(i0); tris.Add(i1); tris.Add(i2); }
         }
 
         // Collapse near-duplicate vertices and recompute normals from the welded mesh. The geometry
@@ -352,7 +395,7 @@ namespace lorveTra
             return m.Status() == Error.NoError && m.NumTri() > 0 ? m : null;
         }
 
-        private static Tm UnionParts(IEnumerable<Tm> parts, bool trimBelowZero, double tolerance = 2e-2)
+        private static Tm UnionParts(IEnumerable<Tm> parts, bool trimBelowZero = false, double tolerance = 2e-2)
         {
             var src = parts.ToList();
             var imported = new Manifold[src.Count];
@@ -592,19 +635,19 @@ namespace lorveTra
                 case "tapered":
                     return new[] { (0.0, 0.0), (t, H) };
                 case "curved":
-                    return Se(16, u => (t * u * u, t * u * H));
+                    return se(16, u => (t * u * u, t * u * H));
                 case "hourglass":
                     // R equals t at u = 0 and u = 1 and narrows to 0.5·t at u = 0.5.
-                    return Se(16, u => (t * (0.5 + (u - 0.5) * (u - 0.5) * 2), t * u * H));
+                    return se(16, u => (t * (0.5 + (u - 0.5) * (u - 0.5) * 2), t * u * H));
                 case "vase":
                     // The inverse of hourglass: 0.5·t at both ends and t at u = 0.5.
-                    return Se(16, u => (t * (0.5 + u * (1 - u) * 2), t * u * H));
+                    return se(16, u => (t * (0.5 + u * (1 - u) * 2), t * u * H));
                 case "cove":
                     double cove = H * 0.15, bead = H * BarnFrameW;
                     var p = new List<( double R, double Z)> { (t, 0), (t, cove) };
                     // Skip(1) drops the first generated point; at u = 0 the lambda gives (t,
                     // cove), which is already in the list.
-                    p.AddRange(Se(8, u => (t * (1 - Math.Sin(u * Math.PI / 2)), cove + (H - bead - cove) * Math.Sin(u * Math.PI / 2)))
+                    p.AddRange(se(8, u => (t * (1 - Math.Sin(u * Math.PI / 2)), cove + (H - bead - cove) * Math.Sin(u * Math.PI / 2)))
                         .Skip(1));
                     p.Add((t * 0.6, H - cove));
                     p.Add((t, H - cove));
@@ -612,7 +655,7 @@ namespace lorveTra
                     return p.ToArray();
                 case "doubleBulge":
                     // R runs from 0.6·t at the ends to t at u = 0.5.
-                    return Se(32, u => (t * (0.6 + 0.4 * Math.Sin(u * Math.PI)), t * u * H));
+                    return se(32, u => (t * (0.6 + 0.4 * Math.Sin(u * Math.PI)), t * u * H));
                 default:
                     // Any style name not matched above throws, so a new style needs a case here.
                     throw new InvalidOperationException($"Unknown pedestal style: {style}");

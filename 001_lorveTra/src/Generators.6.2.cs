@@ -1,5 +1,5 @@
 /*
- * Defines a wall-opening record and a mutable triangle-list builder. Callers add vertices with
+ * Defines a mutable triangle-list builder. Callers add vertices with
  * Add, join the returned indices with Tri, then optionally paint, transform and Fix the winding
  * before ToEdit hands plain arrays on. FromEdit and Append bring meshes back in and merge them.
  * When Col is set, it must hold one entry per vertex in P.
@@ -12,9 +12,6 @@ namespace lorveTra;
 
 public static partial class Generators
 {
-    /// <summary>An opening in a wall: its frame, shape, horizontal span U0..U1 and vertical span Z0..Z1.</summary>
-    private sealed record WallHole(WallFrame F, string Shape, double U0, double U1, double Z0, double Z1, bool Door = false, bool Ribbon = false, bool TwoLeaf = false);
-
     // ---------------- edit-mesh pipeline helpers ----------------
 
     /// <summary>Triangle-list EditMesh builder: Add returns the index, Tri takes ready indices</summary>

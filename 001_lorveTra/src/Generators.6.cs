@@ -15,8 +15,8 @@ namespace lorveTra;
 public static partial class Generators
 {
     /// <summary>
-    /// Sweeps a profile into a solid: each profile entry (scale, z) becomes one ring from Ellipse,
-    /// scaled by the entry's first item and placed at its z.
+    /// Sweeps a profile into a solid: each profile entry (inset, z) becomes one ring from Ellipse,
+    /// inset by the entry's first item and placed at its z.
     /// </summary>
     static EditMesh Pedestal(GenValues v)
     {
@@ -41,7 +41,7 @@ public static partial class Generators
         foreach (var ring in profile)
         {
             double sx = ring.Item1, z = ring.Item2;
-            foreach (var xy in Ellipse(rA * sx, rB * sx, rR * sx, 1e-6)) { double x = xy.Item1, y = xy.Item2; P.Add(new((float)x, (float)y, (float)z)); }
+            foreach (var xy in Ellipse(rA - sx, rB - sx, rR - sx, 1e-6)) { double x = xy.Item1, y = xy.Item2; P.Add(new((float)x, (float)y, (float)z)); }
         }
         P.Add(new(0, 0, (float)profile[0].Item2));
         P.Add(new(0, 0, (float)profile[profile.Length - 1].Item2));
@@ -64,6 +64,11 @@ public static partial class Generators
             }
         }
         return Finish(P, I, 30);
+
+        // One ring of MR points around the footprint; the sizes are kept above eps so the
+        // bisection in Outline always has a shape to find.
+        (double X, double Y)[] Ellipse(double a, double b, double r, double eps) =>
+            Outline((x, y) => InFootprint(shape, x, y, Math.Max(a, eps), Math.Max(b, eps), Math.Max(r, eps)), MR, 2 * Math.Max(Math.Max(a, b), eps));
     }
 
     /// <summary>

@@ -156,10 +156,10 @@ public static partial class Generators
             Int("garagePaneRows", "Full glass door: rows of panes", 4, 1, 8),
             Int("garagePanes", "Full glass door: panes per row", 4, 1, 8)
         },
-        body: BuildingBody,
+        build: BuildingBody,
         validate: ValidateBuilding,
-        roof: BuildingRoof,
-        preset: BuildingPreset);
+        buildRoof: BuildingRoof,
+        presets: BuildingPreset);
 
     /// <summary>
     /// Runs when a field changes, but only acts for the "type" key; any other key, or an unknown
@@ -275,7 +275,7 @@ public static partial class Generators
         {
             object v = f.Kind switch
             {
-                GenKind.Choice => f.Options[(int)f.Value].Key,
+                GenKind.Choice => f.Options[(int)f.Value].Value,
                 GenKind.Check => f.Value != 0,
                 _ => f.Value
             };

@@ -440,7 +440,7 @@ public static partial class Generators
             {
                 // The peak is 15 % of the face length, capped at 3·K.
                 double apex = Math.Min(0.15 * len, 3 * s);
-                l.Add(Prism(lay.Entrance.F, new() {
+                l.Add(Prism(lay.Entrance.F, new List<Vector2> {
                     P2(0, bot), P2(len, bot), P2(len, top), P2(len / 2, top + apex), P2(0, top) }, 0, D));
                 break;
             }

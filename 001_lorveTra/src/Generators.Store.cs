@@ -496,4 +496,18 @@ public static partial class Generators
         // Faces come back in outline order, starting from the front-left corner.
         return faces;
     }
+
+    // One outward-facing wall of the footprint: its place in the face list, frame, length, outward
+    // normal and side name
+    private sealed record StoreFace(int Index, WallFrame F, double Length, Vector2 Out, string Side);
+
+    // The openings StoreLayoutOf places, and the first problem it met
+    private sealed class StoreLayout
+    {
+        public List<StoreFace> Faces = [];
+        public StoreFace? Entrance;
+        public WallHole? Service;
+        public string? Problem;
+        public readonly List<WallHole> Doors = [], Windows = [], Garage = [], GarageOpen = [];
+    }
 }

@@ -13,6 +13,8 @@ using System.Windows.Media;
 
 namespace lorveTra;
 
+public enum TextAlign { Left, Center, Right }
+
 /// <summary>Parameters for building a text shape, bundled so the dialog
 /// passes one value instead of seven.</summary>
 public sealed record TextOptions(string Text, string Font, bool Bold, bool Italic,

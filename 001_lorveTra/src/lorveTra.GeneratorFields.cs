@@ -1,5 +1,7 @@
 namespace lorveTra;
 
+public enum GenKind { Number, Integer, Check, Choice }
+
 /// <summary>A single parameter of a primitive generator, presented in the panel.</summary>
 public sealed class GenField
 {
@@ -45,6 +47,16 @@ public sealed class GenValues
      public int I(string key) => (int) Math.Round(_n[key]);
      public bool B(string key) => _n[key] != 0;
      public string S(string key) => _s[key];
+
+     /// <summary>A copy of these values with <paramref name="values"/> set over them, adding keys not yet present.</summary>
+     public GenValues With(IReadOnlyDictionary<string, double> values)
+     {
+          var r = new GenValues([]);
+          foreach(var (k, n) in _n) r._n[k] = n;
+          foreach(var (k, s) in _s) r._s[k] = s;
+          foreach(var (k, n) in values) r._n[k] = n;
+          return r;
+     }
 }
 
 /// <summary>Metadata for one primitive generator: its fields and how to build and validate it.</summary>

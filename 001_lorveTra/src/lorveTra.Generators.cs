@@ -2,6 +2,8 @@ using System.Threading.Tasks;
 
 namespace lorveTra;
 
+public enum BoolOp { Union, Subtract, Intersect, Difference = Subtract }
+
 /// <summary>Volumetric set operations between solids, backed by Manifold.
 /// Inputs are meshes with their world matrices; results become plain editable meshes again.</summary>
 public static class MeshBoolean
@@ -151,6 +153,6 @@ public static class MeshBoolean
           }
           var idx = new int[m.TriVerts.Count];
           for(int i = 0; i < idx.Length; i++) idx[i] = (int) m.TriVerts[i];
-          return idx.Length == 0 ? null : Generators.Finish(pos, idx, ShadingCrease, cols, planarize: true);
+          return idx.Length == 0 ? null : Generators.Finish(pos, idx, ShadingCrease, cols, exactWeld: true);
      }
 }
