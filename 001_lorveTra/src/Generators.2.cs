@@ -243,9 +243,9 @@ public static partial class Generators {
     // every window and door opening on every facade; ribbon makes each storey one sill-to-head strip
     // per wall, split by the door and the garage
     private static List<WallHole> WallHoles(BuildSpec b) {
-        // The front always qualifies; the other walls only with backWin and not on a standalone
+        // The front always qualifies; the other walls only with winBack and not on a standalone
         // garage. Each wall is then gated again by its own window option.
-        var faces = WallFaces(b).Where(f => f.Front || (b.On("backWin") && !b.Standalone)).ToList();
+        var faces = WallFaces(b).Where(f => f.Front || (b.On("winBack") && !b.Standalone)).ToList();
         var holes = new List<WallHole>();
         string ws = b.S("window"), shape = ws == "arched" ? "arch" : ws == "round" ? "circle" : "rect";
         // A round window's height equals its width, matching the circle outline.

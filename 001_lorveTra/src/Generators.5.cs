@@ -585,8 +585,8 @@ namespace lorveTra
                 z[i] = tapered ? frame + (height - frame) * dc * Smooth((1 - k) / 0.4) : height * (DoorFrameW + 0.9 * dc);
             }
             for (int i = 0; i < b.n; i++) pts.Add(new Vector3((float)px[i], (float)py[i], (float)z[i]));
-            // A second copy at z = 0 occupies indices n to 2n − 1; only its rim points are used,
-            // by the outer wall.
+            // A second copy at z = 0 occupies indices n to 2n − 1; only its centre and rim points
+            // are used, by the base and the outer wall.
             for (int i = 0; i < b.n; i++) pts.Add(new Vector3((float)px[i], (float)py[i], 0f));
 
             b.tris = new List<int>();
@@ -604,6 +604,8 @@ namespace lorveTra
                 int p0 = b.At(sampleRings, i), p1 = b.At(sampleRings, i + 1);
                 // Each rim segment joins its top pair to its copies at z = 0 with two triangles.
                 b.tris.AddRange(new[] { p1, p0, b.n + p0, p1, b.n + p0, b.n + p1 });
+                // The base fans the rim copies to the centre copy, wound to face down.
+                b.AddTri(b.n, b.n + p1, b.n + p0);
             }
             
             // At a 50° crease, the steep drop into the wall keeps separate vertices while gentle
@@ -635,13 +637,13 @@ namespace lorveTra
                 case "tapered":
                     return new[] { (0.0, 0.0), (t, H) };
                 case "curved":
-                    return se(16, u => (t * u * u, t * u * H));
+                    return se(16, u => (t * u * u, u * H));
                 case "hourglass":
                     // R equals t at u = 0 and u = 1 and narrows to 0.5·t at u = 0.5.
-                    return se(16, u => (t * (0.5 + (u - 0.5) * (u - 0.5) * 2), t * u * H));
+                    return se(16, u => (t * (0.5 + (u - 0.5) * (u - 0.5) * 2), u * H));
                 case "vase":
                     // The inverse of hourglass: 0.5·t at both ends and t at u = 0.5.
-                    return se(16, u => (t * (0.5 + u * (1 - u) * 2), t * u * H));
+                    return se(16, u => (t * (0.5 + u * (1 - u) * 2), u * H));
                 case "cove":
                     double cove = H * 0.15, bead = H * BarnFrameW;
                     var p = new List<( double R, double Z)> { (t, 0), (t, cove) };
@@ -655,7 +657,7 @@ namespace lorveTra
                     return p.ToArray();
                 case "doubleBulge":
                     // R runs from 0.6·t at the ends to t at u = 0.5.
-                    return se(32, u => (t * (0.6 + 0.4 * Math.Sin(u * Math.PI)), t * u * H));
+                    return se(32, u => (t * (0.6 + 0.4 * Math.Sin(u * Math.PI)), u * H));
                 default:
                     // Any style name not matched above throws, so a new style needs a case here.
                     throw new InvalidOperationException($"Unknown pedestal style: {style}");
