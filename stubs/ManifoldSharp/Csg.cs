@@ -1,0 +1,556 @@
+// Stand-in for the ManifoldSharp library (no registry serves it): our own code, written from
+// the program's calls.
+namespace ManifoldSharp;
+
+internal readonly record struct D3(double X, double Y, double Z)
+{
+    public static D3 operator +(D3 a, D3 b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
+    public static D3 operator -(D3 a, D3 b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
+    public static D3 operator *(D3 a, double s) => new(a.X * s, a.Y * s, a.Z * s);
+    public double Dot(D3 b) => X * b.X + Y * b.Y + Z * b.Z;
+    public D3 Cross(D3 b) => new(Y * b.Z - Z * b.Y, Z * b.X - X * b.Z, X * b.Y - Y * b.X);
+    public double Length => Math.Sqrt(Dot(this));
+    public D3 Unit => Length > 0 ? this * (1 / Length) : this;
+    public double this[int i] => i == 0 ? X : i == 1 ? Y : Z;
+}
+
+/// <summary>The points p with N·p = W; N is a unit vector or zero.</summary>
+internal readonly record struct Plane(D3 N, double W)
+{
+    public double Dist(D3 p) => N.Dot(p) - W;
+    public static Plane Of(D3 a, D3 b, D3 c) { var n = (b - a).Cross(c - a).Unit; return new(n, n.Dot(a)); }
+}
+
+internal readonly record struct Box(D3 Lo, D3 Hi)
+{
+    public static Box Of(IReadOnlyList<D3> pts)
+    {
+        if (pts.Count == 0) return new(new(0, 0, 0), new(-1, -1, -1));
+        double[] lo = { double.MaxValue, double.MaxValue, double.MaxValue }, hi = { double.MinValue, double.MinValue, double.MinValue };
+        foreach (var p in pts)
+            for (int k = 0; k < 3; k++) { lo[k] = Math.Min(lo[k], p[k]); hi[k] = Math.Max(hi[k], p[k]); }
+        return new(new(lo[0], lo[1], lo[2]), new(hi[0], hi[1], hi[2]));
+    }
+    public bool Overlaps(Box o, double eps) =>
+        Lo.X <= o.Hi.X + eps && o.Lo.X <= Hi.X + eps && Lo.Y <= o.Hi.Y + eps && o.Lo.Y <= Hi.Y + eps && Lo.Z <= o.Hi.Z + eps && o.Lo.Z <= Hi.Z + eps;
+    /// <summary>The largest coordinate in size: the tolerance of a boolean grows with it.</summary>
+    public double Scale => Math.Max(Math.Max(Math.Max(Math.Abs(Lo.X), Math.Abs(Lo.Y)), Math.Max(Math.Abs(Lo.Z), Math.Abs(Hi.X))), Math.Max(Math.Abs(Hi.Y), Math.Abs(Hi.Z)));
+}
+
+/// <summary>The booleans: every triangle of one solid that meets the other is cut by the planes
+/// of the triangles it meets (and, where they lie in one plane, by their edges), each piece is
+/// kept or dropped by where it lies (inside, outside, or on a face of the other solid facing the
+/// same or the other way), and the kept pieces are welded, freed of T-junctions and triangulated
+/// again. Triangles away from the other solid pass through untouched. No static state, no
+/// recursion: safe from several threads at once.</summary>
+internal static class Csg
+{
+    enum Where : byte { Out, In, Same, Opposite }
+
+    /// <summary>A polygon to output: ids into the point pool, and the triangle of Src whose
+    /// properties it takes. Loose polygons are new or lie near the other solid: they are welded
+    /// and checked for T-junctions.</summary>
+    internal readonly record struct Poly(int[] V, Manifold Src, int Tri, bool Flip, bool Loose);
+
+    internal static double Eps(Manifold a, Manifold b) =>
+        Math.Max(Math.Max(a.Tol, b.Tol), 1e-6 * Math.Max(1, Math.Max(a.Bounds.Scale, b.Bounds.Scale)));
+
+    internal static Manifold Boolean(Manifold a, Manifold b, OpType op)
+    {
+        if (a.Status() != Error.NoError) return a;
+        if (b.Status() != Error.NoError) return b;
+        double eps = Eps(a, b);
+        if (a.IsEmpty() || b.IsEmpty() || !a.Bounds.Overlaps(b.Bounds, eps))
+            return op == OpType.Add ? Compose(new[] { a, b }) : op == OpType.Subtract ? a : Manifold.Empty();
+        var pool = new List<D3>(a.NumVert + b.NumVert);
+        var sa = new Side(a, pool, b.Bounds, eps);
+        var sb = new Side(b, pool, a.Bounds, eps);
+        Pairs(sa, sb, eps);
+        var polys = new List<Poly>();
+        Collect(sa, sb, true, op, pool, polys, eps);
+        Collect(sb, sa, false, op, pool, polys, eps);
+        var (p, t, c) = Assemble(pool, polys, Math.Max(a.NP, b.NP), eps, a.NumVert, a.NumVert + b.NumVert);
+        return Finish(p, t, Math.Max(a.NP, b.NP), c, Math.Max(a.Tol, b.Tol));
+    }
+
+    /// <summary>Solids side by side in one mesh, with no boolean between them.</summary>
+    internal static Manifold Compose(IReadOnlyList<Manifold> parts)
+    {
+        var live = parts.Where(m => !m.IsEmpty()).ToList();
+        if (live.Count == 1) return live[0];
+        int np = parts.Max(m => m.NP), nc = np - 3;
+        var p = new List<double>(); var t = new List<int>(); var c = nc > 0 ? new List<double>() : null;
+        foreach (var m in live)
+        {
+            int at = p.Count / 3;
+            p.AddRange(m.P);
+            t.AddRange(m.T.Select(v => v + at));
+            if (c != null)
+                for (int k = 0; k < m.T.Length; k++)
+                    for (int j = 0; j < nc; j++) c.Add(j < m.NP - 3 ? m.C![k * (m.NP - 3) + j] : 0);
+        }
+        return new Manifold(p.ToArray(), t.ToArray(), np, c?.ToArray(), parts.Max(m => m.Tol));
+    }
+
+    /// <summary>One operand of a boolean: its triangles near the other operand, with the planes
+    /// that cut them and the other's triangles that lie in their plane.</summary>
+    sealed class Side
+    {
+        public readonly Manifold M;
+        public readonly int Base;
+        public readonly List<int> Near = new();
+        public readonly bool[] IsNear;
+        public readonly Plane[] Pl;
+        public readonly Box[] Bx;
+        public readonly List<Plane>?[] Cuts;
+        public readonly List<int>?[] Copl;
+
+        public Side(Manifold m, List<D3> pool, Box other, double eps)
+        {
+            M = m; Base = pool.Count;
+            for (int v = 0; v < m.NumVert; v++) pool.Add(m.V(v));
+            int n = m.NumTri();
+            IsNear = new bool[n]; Pl = new Plane[n]; Bx = new Box[n]; Cuts = new List<Plane>?[n]; Copl = new List<int>?[n];
+            for (int t = 0; t < n; t++)
+            {
+                var (a, b, c) = Corner(t);
+                Bx[t] = Box.Of(new[] { a, b, c });
+                if (!Bx[t].Overlaps(other, eps)) continue;
+                IsNear[t] = true; Near.Add(t); Pl[t] = Plane.Of(a, b, c);
+            }
+        }
+
+        public (D3, D3, D3) Corner(int t) => (M.V(M.T[3 * t]), M.V(M.T[3 * t + 1]), M.V(M.T[3 * t + 2]));
+        public int[] Ids(int t) => new[] { Base + M.T[3 * t], Base + M.T[3 * t + 1], Base + M.T[3 * t + 2] };
+
+        /// <summary>The planes through the triangle's edges, upright on it, facing its inside.</summary>
+        public Plane[] EdgePlanes(int t)
+        {
+            var (a, b, c) = Corner(t);
+            var n = Pl[t].N;
+            Plane Side(D3 p, D3 q) { var m = n.Cross(q - p).Unit; return new(m, m.Dot(p)); }
+            return new[] { Side(a, b), Side(b, c), Side(c, a) };
+        }
+
+        public bool Inside(int t, D3 q) => EdgePlanes(t).All(e => e.Dist(q) >= 0);
+    }
+
+    /// <summary>Finds the pairs of near triangles that meet (sweeping along x), and records for
+    /// each the planes it must be cut by.</summary>
+    static void Pairs(Side sa, Side sb, double eps)
+    {
+        var ev = sa.Near.Select(t => (X: sa.Bx[t].Lo.X, A: true, T: t))
+            .Concat(sb.Near.Select(t => (X: sb.Bx[t].Lo.X, A: false, T: t))).OrderBy(e => e.X).ToList();
+        var live = new[] { new List<int>(), new List<int>() };
+        foreach (var (x, isA, t) in ev)
+        {
+            var (me, other) = isA ? (sa, sb) : (sb, sa);
+            var list = live[isA ? 1 : 0];
+            list.RemoveAll(u => other.Bx[u].Hi.X < x - eps);
+            foreach (int u in list)
+                if (me.Bx[t].Overlaps(other.Bx[u], eps))
+                {
+                    if (isA) Meet(sa, t, sb, u, eps); else Meet(sa, u, sb, t, eps);
+                }
+            live[isA ? 0 : 1].Add(t);
+        }
+    }
+
+    static void Meet(Side sa, int ta, Side sb, int tb, double eps)
+    {
+        Plane pa = sa.Pl[ta], pb = sb.Pl[tb];
+        if (pa.N.Length == 0 || pb.N.Length == 0) return;
+        var (a0, a1, a2) = sa.Corner(ta);
+        var (b0, b1, b2) = sb.Corner(tb);
+        D3[] va = { a0, a1, a2 }, vb = { b0, b1, b2 };
+        double[] da = va.Select(pb.Dist).ToArray(), db = vb.Select(pa.Dist).ToArray();
+        int posA = da.Count(d => d > eps), negA = da.Count(d => d < -eps);
+        int posB = db.Count(d => d > eps), negB = db.Count(d => d < -eps);
+        if (posA == 3 || negA == 3 || posB == 3 || negB == 3) return;
+        if (posA + negA == 0 || posB + negB == 0)
+        {
+            if (!Overlap2D(va, vb, pa.N, eps)) return;
+            (sa.Copl[ta] ??= new()).Add(tb);
+            (sb.Copl[tb] ??= new()).Add(ta);
+            (sa.Cuts[ta] ??= new()).AddRange(sb.EdgePlanes(tb));
+            (sb.Cuts[tb] ??= new()).AddRange(sa.EdgePlanes(ta));
+            return;
+        }
+        // Where the planes meet: the stretches of that line in each triangle must overlap.
+        var dir = pa.N.Cross(pb.N);
+        if (dir.Length > 1e-12)
+        {
+            dir = dir.Unit;
+            var (la, ha) = Stretch(va, da, dir, eps);
+            var (lb, hb) = Stretch(vb, db, dir, eps);
+            if (Math.Min(ha, hb) - Math.Max(la, lb) < -eps) return;
+        }
+        (sa.Cuts[ta] ??= new()).Add(pb);
+        (sb.Cuts[tb] ??= new()).Add(pa);
+    }
+
+    static (double, double) Stretch(D3[] v, double[] d, D3 dir, double eps)
+    {
+        double lo = double.MaxValue, hi = double.MinValue;
+        void Take(D3 p) { double s = dir.Dot(p); lo = Math.Min(lo, s); hi = Math.Max(hi, s); }
+        for (int i = 0; i < 3; i++)
+        {
+            int j = (i + 1) % 3;
+            if (Math.Abs(d[i]) <= eps) Take(v[i]);
+            if ((d[i] > eps && d[j] < -eps) || (d[i] < -eps && d[j] > eps)) Take(v[i] + (v[j] - v[i]) * (d[i] / (d[i] - d[j])));
+        }
+        return (lo, hi);
+    }
+
+    /// <summary>Whether two triangles in one plane share more than an edge or a point.</summary>
+    static bool Overlap2D(D3[] a, D3[] b, D3 n, double eps)
+    {
+        foreach (var tri in new[] { a, b })
+            for (int i = 0; i < 3; i++)
+            {
+                var axis = n.Cross(tri[(i + 1) % 3] - tri[i]).Unit;
+                double la = a.Min(axis.Dot), ha = a.Max(axis.Dot), lb = b.Min(axis.Dot), hb = b.Max(axis.Dot);
+                if (ha <= lb + eps || hb <= la + eps) return false;
+            }
+        return true;
+    }
+
+    /// <summary>Cuts triangle t by its planes. A cut point on an edge is made once for both
+    /// pieces that share that edge, so the pieces meet without T-junctions.</summary>
+    static List<int[]> Split(Side s, int t, List<D3> pool, double eps)
+    {
+        var frags = new List<int[]> { s.Ids(t) };
+        var made = new Dictionary<(int, int, int), int>();
+        var cuts = s.Cuts[t]!;
+        for (int k = 0; k < cuts.Count; k++)
+        {
+            var pl = cuts[k];
+            var next = new List<int[]>(frags.Count + 2);
+            foreach (var poly in frags)
+            {
+                int n = poly.Length;
+                var d = new double[n]; var sg = new int[n];
+                for (int i = 0; i < n; i++) { d[i] = pl.Dist(pool[poly[i]]); sg[i] = d[i] > eps ? 1 : d[i] < -eps ? -1 : 0; }
+                if (!sg.Contains(1) || !sg.Contains(-1)) { next.Add(poly); continue; }
+                var front = new List<int>(n + 1); var back = new List<int>(n + 1);
+                for (int i = 0; i < n; i++)
+                {
+                    int j = (i + 1) % n;
+                    if (sg[i] >= 0) front.Add(poly[i]);
+                    if (sg[i] <= 0) back.Add(poly[i]);
+                    if (sg[i] * sg[j] >= 0) continue;
+                    int u = poly[i], v = poly[j]; double du = d[i], dv = d[j];
+                    if (u > v) { (u, v) = (v, u); (du, dv) = (dv, du); }
+                    if (!made.TryGetValue((u, v, k), out int x))
+                    {
+                        made[(u, v, k)] = x = pool.Count;
+                        pool.Add(pool[u] + (pool[v] - pool[u]) * (du / (du - dv)));
+                    }
+                    front.Add(x); back.Add(x);
+                }
+                next.Add(front.ToArray()); next.Add(back.ToArray());
+            }
+            frags = next;
+        }
+        return frags;
+    }
+
+    static void Collect(Side s, Side o, bool isA, OpType op, List<D3> pool, List<Poly> polys, double eps)
+    {
+        bool flip = !isA && op == OpType.Subtract;
+        bool keepFar = isA ? op != OpType.Intersect : op == OpType.Add;
+        Caster? cast = null;
+        for (int t = 0; t < s.M.NumTri(); t++)
+        {
+            if (!s.IsNear[t]) { if (keepFar) polys.Add(new Poly(s.Ids(t), s.M, t, flip, false)); continue; }
+            var frags = s.Cuts[t] == null ? new List<int[]> { s.Ids(t) } : Split(s, t, pool, eps);
+            foreach (var f in frags)
+            {
+                var q = new D3(0, 0, 0);
+                foreach (int v in f) q += pool[v];
+                q *= 1.0 / f.Length;
+                var where = Where.Out;
+                var face = s.Copl[t]?.FirstOrDefault(u => o.Inside(u, q), -1) ?? -1;
+                if (face >= 0) where = s.Pl[t].N.Dot(o.Pl[face].N) > 0 ? Where.Same : Where.Opposite;
+                else if ((cast ??= new Caster(o.M)).Winding(q) > 0) where = Where.In;
+                bool keep = op switch
+                {
+                    OpType.Add => where == Where.Out || (isA && where == Where.Same),
+                    OpType.Intersect => where == Where.In || (isA && where == Where.Same),
+                    _ => isA ? where is Where.Out or Where.Opposite : where == Where.In,
+                };
+                if (keep) polys.Add(new Poly(f, s.M, t, flip, true));
+            }
+        }
+    }
+
+    /// <summary>Winding numbers of a closed mesh, counted along a ray in a direction that no
+    /// axis-aligned or regular shape lines up with. Each edge is measured from its lower vertex
+    /// id, so a ray through a shared edge counts in exactly one of its two triangles.</summary>
+    internal sealed class Caster
+    {
+        static readonly D3 Dir = new D3(0.5309, 0.3719, 0.7613).Unit;
+        static readonly D3 U = new D3(0.2207, -0.9178, 0.2944).Cross(Dir).Unit;
+        static readonly D3 W = Dir.Cross(U);
+        readonly Manifold m;
+        readonly double[] pu, pv, pd, bx;
+
+        public Caster(Manifold mesh)
+        {
+            m = mesh;
+            int n = m.NumVert, nt = m.NumTri();
+            pu = new double[n]; pv = new double[n]; pd = new double[n]; bx = new double[4 * nt];
+            for (int i = 0; i < n; i++) { var p = m.V(i); pu[i] = U.Dot(p); pv[i] = W.Dot(p); pd[i] = Dir.Dot(p); }
+            for (int t = 0; t < nt; t++)
+            {
+                int a = m.T[3 * t], b = m.T[3 * t + 1], c = m.T[3 * t + 2];
+                bx[4 * t] = Math.Min(pu[a], Math.Min(pu[b], pu[c])); bx[4 * t + 1] = Math.Max(pu[a], Math.Max(pu[b], pu[c]));
+                bx[4 * t + 2] = Math.Min(pv[a], Math.Min(pv[b], pv[c])); bx[4 * t + 3] = Math.Max(pv[a], Math.Max(pv[b], pv[c]));
+            }
+        }
+
+        (double, int) Edge(int i, int j, double qu, double qv)
+        {
+            bool turn = i > j;
+            if (turn) (i, j) = (j, i);
+            double o = (pu[j] - pu[i]) * (qv - pv[i]) - (pv[j] - pv[i]) * (qu - pu[i]);
+            int s = o >= 0 ? 1 : -1;
+            return turn ? (-o, -s) : (o, s);
+        }
+
+        public int Winding(D3 q)
+        {
+            double qu = U.Dot(q), qv = W.Dot(q), qd = Dir.Dot(q);
+            int w = 0;
+            for (int t = 0; t < m.NumTri(); t++)
+            {
+                if (qu < bx[4 * t] || qu > bx[4 * t + 1] || qv < bx[4 * t + 2] || qv > bx[4 * t + 3]) continue;
+                int a = m.T[3 * t], b = m.T[3 * t + 1], c = m.T[3 * t + 2];
+                var (e0, s0) = Edge(b, c, qu, qv);
+                var (e1, s1) = Edge(c, a, qu, qv);
+                var (e2, s2) = Edge(a, b, qu, qv);
+                if (s0 != s1 || s1 != s2) continue;
+                double sum = e0 + e1 + e2;
+                if (sum == 0) continue;
+                if ((e0 * pd[a] + e1 * pd[b] + e2 * pd[c]) / sum > qd) w += s0;
+            }
+            return w;
+        }
+    }
+
+    /// <summary>Welds the polygons' points (ids below lockA never merge with one another, ids
+    /// below lockB merge only into those below lockA, the rest into any), puts every point that
+    /// lies on a polygon's edge into that edge, and triangulates. Returns positions, triangles
+    /// and the extra properties of each corner, taken from the source triangle.</summary>
+    internal static (List<D3> P, List<int> T, List<double>? C) Assemble(List<D3> pool, List<Poly> polys, int np, double eps, int lockA, int lockB)
+    {
+        var rep = new int[pool.Count];
+        for (int i = 0; i < rep.Length; i++) rep[i] = i;
+        var loose = new bool[pool.Count];
+        foreach (var p in polys) if (p.Loose) foreach (int v in p.V) loose[v] = true;
+        double h = 2 * eps;
+        (long, long, long) Cell(D3 p) => ((long)Math.Floor(p.X / h), (long)Math.Floor(p.Y / h), (long)Math.Floor(p.Z / h));
+        var grid = new Dictionary<(long, long, long), List<int>>();
+        for (int i = 0; i < pool.Count; i++)
+        {
+            if (!loose[i]) continue;
+            int limit = i < lockA ? 0 : i < lockB ? lockA : int.MaxValue;
+            var (cx, cy, cz) = Cell(pool[i]);
+            for (int dx = -1; dx <= 1 && rep[i] == i; dx++)
+                for (int dy = -1; dy <= 1 && rep[i] == i; dy++)
+                    for (int dz = -1; dz <= 1 && rep[i] == i; dz++)
+                        if (grid.TryGetValue((cx + dx, cy + dy, cz + dz), out var l))
+                            foreach (int r in l)
+                                if (r < limit && (pool[r] - pool[i]).Length <= eps) { rep[i] = r; break; }
+            if (rep[i] == i) { var k = Cell(pool[i]); if (!grid.TryGetValue(k, out var l)) grid[k] = l = new(); l.Add(i); }
+        }
+
+        var rings = new List<List<int>>(polys.Count);
+        foreach (var p in polys)
+        {
+            var r = new List<int>(p.V.Length);
+            foreach (int v in p.Flip ? p.V.Reverse() : p.V)
+                if (r.Count == 0 || r[^1] != rep[v]) r.Add(rep[v]);
+            while (r.Count > 1 && r[0] == r[^1]) r.RemoveAt(r.Count - 1);
+            rings.Add(r);
+        }
+
+        // Points that may lie on another polygon's edge, sorted along each axis.
+        var isPt = new bool[pool.Count];
+        for (int i = 0; i < polys.Count; i++) if (polys[i].Loose && rings[i].Count >= 3) foreach (int v in rings[i]) isPt[v] = true;
+        var pts = Enumerable.Range(0, pool.Count).Where(i => isPt[i]).ToArray();
+        var byAxis = new int[3][]; var keys = new double[3][];
+        for (int k = 0; k < 3; k++)
+        {
+            byAxis[k] = pts.OrderBy(i => pool[i][k]).ToArray();
+            keys[k] = byAxis[k].Select(i => pool[i][k]).ToArray();
+        }
+
+        var outP = new List<D3>(); var outT = new List<int>(); var outC = np > 3 ? new List<double>() : null;
+        var id = new Dictionary<int, int>();
+        var found = new List<(double, int)>();
+        for (int pi = 0; pi < polys.Count; pi++)
+        {
+            var r = rings[pi];
+            if (r.Count < 3) continue;
+            var ring = new List<int>(r.Count);
+            for (int i = 0; i < r.Count; i++)
+            {
+                int u = r[i], v = r[(i + 1) % r.Count];
+                ring.Add(u);
+                if (!isPt[u] || !isPt[v]) continue;
+                D3 a = pool[u], e = pool[v] - a;
+                double len2 = e.Dot(e), len = Math.Sqrt(len2);
+                int k = Math.Abs(e.X) <= Math.Abs(e.Y) && Math.Abs(e.X) <= Math.Abs(e.Z) ? 0 : Math.Abs(e.Y) <= Math.Abs(e.Z) ? 1 : 2;
+                double lo = Math.Min(a[k], pool[v][k]) - eps, hi = Math.Max(a[k], pool[v][k]) + eps;
+                found.Clear();
+                for (int j = Lower(keys[k], lo); j < keys[k].Length && keys[k][j] <= hi; j++)
+                {
+                    int w = byAxis[k][j];
+                    if (r.Contains(w)) continue;
+                    double s = (pool[w] - a).Dot(e) / len2;
+                    if (s * len <= eps || (1 - s) * len <= eps) continue;
+                    if ((a + e * s - pool[w]).Length <= eps) found.Add((s, w));
+                }
+                found.Sort();
+                foreach (var (_, w) in found) ring.Add(w);
+            }
+            var src = polys[pi].Src; int st = polys[pi].Tri;
+            foreach (var (x, y, z) in EarClip(ring, pool))
+                foreach (int v in new[] { x, y, z })
+                {
+                    if (!id.TryGetValue(v, out int o)) { id[v] = o = outP.Count; outP.Add(pool[v]); }
+                    outT.Add(o);
+                    if (outC != null) outC.AddRange(Props(src, st, pool[v], np));
+                }
+        }
+        return (outP, outT, outC);
+    }
+
+    static int Lower(double[] a, double x)
+    {
+        int lo = 0, hi = a.Length;
+        while (lo < hi) { int mid = (lo + hi) / 2; if (a[mid] < x) lo = mid + 1; else hi = mid; }
+        return lo;
+    }
+
+    /// <summary>The extra properties at point p of triangle t, interpolated from its corners
+    /// (zero for properties the source does not carry).</summary>
+    static double[] Props(Manifold m, int t, D3 p, int np)
+    {
+        var r = new double[np - 3];
+        int nc = m.NP - 3;
+        if (nc <= 0) return r;
+        D3 a = m.V(m.T[3 * t]), b = m.V(m.T[3 * t + 1]), c = m.V(m.T[3 * t + 2]);
+        var n = (b - a).Cross(c - a);
+        double nn = n.Dot(n);
+        double[] w = nn > 0
+            ? new[] { n.Dot((b - p).Cross(c - p)) / nn, n.Dot((c - p).Cross(a - p)) / nn, n.Dot((a - p).Cross(b - p)) / nn }
+            : new double[] { 1, 0, 0 };
+        for (int j = 0; j < Math.Min(nc, np - 3); j++)
+            for (int k = 0; k < 3; k++) r[j] += w[k] * m.C![(3 * t + k) * nc + j];
+        return r;
+    }
+
+    /// <summary>Triangulates a flat polygon by cutting ears: an ear must turn the polygon's way
+    /// and hold no other of its points, so points lying on an edge stay vertices of it.</summary>
+    static List<(int, int, int)> EarClip(List<int> ring, List<D3> pool)
+    {
+        var res = new List<(int, int, int)>();
+        if (ring.Count == 3) { res.Add((ring[0], ring[1], ring[2])); return res; }
+        var n = new D3(0, 0, 0);
+        for (int i = 0; i < ring.Count; i++) n += pool[ring[i]].Cross(pool[ring[(i + 1) % ring.Count]]);
+        if (n.Length == 0) return res;
+        n = n.Unit;
+        var v = new List<int>(ring);
+        while (v.Count > 3)
+        {
+            int ear = -1;
+            for (int i = 0; i < v.Count && ear < 0; i++)
+            {
+                D3 p = pool[v[(i + v.Count - 1) % v.Count]], c = pool[v[i]], q = pool[v[(i + 1) % v.Count]];
+                double turn = n.Dot((c - p).Cross(q - p));
+                if (!(turn > 1e-12 * (c - p).Length * (q - p).Length)) continue;
+                bool free = true;
+                for (int j = 0; j < v.Count && free; j++)
+                {
+                    if (Math.Abs(j - i) <= 1 || Math.Abs(j - i) == v.Count - 1) continue;
+                    var x = pool[v[j]];
+                    free = !(n.Dot((c - p).Cross(x - p)) >= 0 && n.Dot((q - c).Cross(x - c)) >= 0 && n.Dot((p - q).Cross(x - q)) >= 0);
+                }
+                if (free) ear = i;
+            }
+            if (ear < 0) return res;
+            res.Add((v[(ear + v.Count - 1) % v.Count], v[ear], v[(ear + 1) % v.Count]));
+            v.RemoveAt(ear);
+        }
+        D3 a = pool[v[0]], b = pool[v[1]], d = pool[v[2]];
+        if (n.Dot((b - a).Cross(d - a)) > 0) res.Add((v[0], v[1], v[2]));
+        return res;
+    }
+
+    /// <summary>Builds the solid from assembled triangles: NotManifold when it is not closed.</summary>
+    internal static Manifold Finish(List<D3> p, List<int> t, int np, List<double>? c, double tol)
+    {
+        var tri = t.ToArray();
+        if (!Manifoldize(p, tri, out var origin)) return Manifold.Fail(Error.NotManifold);
+        var pos = new double[3 * origin.Count];
+        for (int i = 0; i < origin.Count; i++) { var q = p[origin[i]]; pos[3 * i] = q.X; pos[3 * i + 1] = q.Y; pos[3 * i + 2] = q.Z; }
+        return new Manifold(pos, tri, np, c?.ToArray(), tol);
+    }
+
+    /// <summary>Pairs each half-edge with one running the other way (where more than two
+    /// triangles meet at an edge, the two that bound the same wedge of solid), then gives each
+    /// fan of triangles around a vertex its own copy of the vertex, so every edge ends up with
+    /// exactly two triangles. Renumbers tri in place; origin tells each new vertex's old one.
+    /// False when some half-edge has no partner: the surface is open.</summary>
+    internal static bool Manifoldize(List<D3> p, int[] tri, out List<int> origin)
+    {
+        origin = new List<int>();
+        int nh = tri.Length;
+        static int Next(int h) => h - h % 3 + (h % 3 + 1) % 3;
+        static int Prev(int h) => h - h % 3 + (h % 3 + 2) % 3;
+        var edges = new Dictionary<(int, int), List<int>>();
+        for (int h = 0; h < nh; h++)
+        {
+            int u = tri[h], v = tri[Next(h)];
+            if (u == v) return false;
+            var key = (Math.Min(u, v), Math.Max(u, v));
+            if (!edges.TryGetValue(key, out var l)) edges[key] = l = new List<int>(2);
+            l.Add(h);
+        }
+        var mate = new int[nh];
+        foreach (var ((a, b), l) in edges)
+        {
+            int fwd = l.Count(h => tri[h] == a);
+            if (2 * fwd != l.Count) return false;
+            if (l.Count == 2) { mate[l[0]] = l[1]; mate[l[1]] = l[0]; continue; }
+            // Round the edge a→b by the right hand: a triangle running a→b has solid on its
+            // clockwise side, so it pairs with the triangle just before it.
+            var e = (p[b] - p[a]).Unit;
+            var r1 = (Math.Abs(e.X) < 0.6 ? new D3(1, 0, 0) : new D3(0, 1, 0)).Cross(e).Unit;
+            var r2 = e.Cross(r1);
+            var order = l.OrderBy(h => { var d = p[tri[Prev(h)]] - p[a]; return Math.Atan2(d.Dot(r2), d.Dot(r1)); }).ToList();
+            for (int i = 0; i < order.Count; i++)
+            {
+                int h = order[i], g = order[(i + order.Count - 1) % order.Count];
+                if (tri[h] != a) continue;
+                if (tri[g] == a) return false;
+                mate[h] = g; mate[g] = h;
+            }
+        }
+        var parent = new int[nh];
+        for (int h = 0; h < nh; h++) parent[h] = h;
+        int Find(int x) { while (parent[x] != x) x = parent[x] = parent[parent[x]]; return x; }
+        for (int h = 0; h < nh; h++) parent[Find(h)] = Find(mate[Prev(h)]);
+        var copy = new Dictionary<int, int>();
+        var src = (int[])tri.Clone();
+        for (int h = 0; h < nh; h++)
+        {
+            int root = Find(h);
+            if (!copy.TryGetValue(root, out int v)) { copy[root] = v = origin.Count; origin.Add(src[h]); }
+            tri[h] = v;
+        }
+        return true;
+    }
+}
