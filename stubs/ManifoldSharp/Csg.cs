@@ -12,6 +12,7 @@ internal readonly record struct D3(double X, double Y, double Z)
     public double Length => Math.Sqrt(Dot(this));
     public D3 Unit => Length > 0 ? this * (1 / Length) : this;
     public double this[int i] => i == 0 ? X : i == 1 ? Y : Z;
+    public override string ToString() => $"({X}, {Y}, {Z})";
 }
 
 /// <summary>The points p with N·p = W; N is a unit vector or zero.</summary>
@@ -338,8 +339,9 @@ internal static class Csg
         }
     }
 
-    /// <summary>Welds the polygons' points (ids below lockA never merge with one another, ids
-    /// below lockB merge only into those below lockA, the rest into any), puts every point that
+    /// <summary>Welds the polygons' points (ids below lockA merge with one another only where
+    /// they coincide, as the copies of a vertex where solids touch do; ids below lockB merge
+    /// into those below lockA; the rest into any), puts every point that
     /// lies on a polygon's edge into that edge, and triangulates. Returns positions, triangles
     /// and the extra properties of each corner, taken from the source triangle.</summary>
     internal static (List<D3> P, List<int> T, List<double>? C) Assemble(List<D3> pool, List<Poly> polys, int np, double eps, int lockA, int lockB)
@@ -361,7 +363,10 @@ internal static class Csg
                     for (int dz = -1; dz <= 1 && rep[i] == i; dz++)
                         if (grid.TryGetValue((cx + dx, cy + dy, cz + dz), out var l))
                             foreach (int r in l)
-                                if (r < limit && (pool[r] - pool[i]).Length <= eps) { rep[i] = r; break; }
+                            {
+                                double d = (pool[r] - pool[i]).Length;
+                                if ((r < limit && d <= eps) || d == 0) { rep[i] = r; break; }
+                            }
             if (rep[i] == i) { var k = Cell(pool[i]); if (!grid.TryGetValue(k, out var l)) grid[k] = l = new(); l.Add(i); }
         }
 
@@ -407,7 +412,7 @@ internal static class Csg
                 for (int j = Lower(keys[k], lo); j < keys[k].Length && keys[k][j] <= hi; j++)
                 {
                     int w = byAxis[k][j];
-                    if (r.Contains(w)) continue;
+                    if (w == u || w == v) continue;
                     double s = (pool[w] - a).Dot(e) / len2;
                     if (s * len <= eps || (1 - s) * len <= eps) continue;
                     if ((a + e * s - pool[w]).Length <= eps) found.Add((s, w));
@@ -416,7 +421,10 @@ internal static class Csg
                 foreach (var (_, w) in found) ring.Add(w);
             }
             var src = polys[pi].Src; int st = polys[pi].Tri;
-            foreach (var (x, y, z) in EarClip(ring, pool))
+            if (Environment.GetEnvironmentVariable("MSPOINT") is { } mp) { var c3 = mp.Split(',').Select(double.Parse).ToArray(); var P0 = new D3(c3[0], c3[1], c3[2]);
+                if (ring.Any(x => (pool[x] - P0).Length < 1e-3)) Console.WriteLine($"POLY loose={polys[pi].Loose} flip={polys[pi].Flip} tri={st} src={(src.NumVert)} ring: " + string.Join(" ", ring.Select(x => $"{x}{pool[x]}")) + "\n   tris: " + string.Join(" ", EarClip(ring, pool, eps).Select(q => $"[{q.Item1} {q.Item2} {q.Item3}]"))); }
+            foreach (var loop in Loops(ring))
+            foreach (var (x, y, z) in EarClip(loop, pool, eps))
                 foreach (int v in new[] { x, y, z })
                 {
                     if (!id.TryGetValue(v, out int o)) { id[v] = o = outP.Count; outP.Add(pool[v]); }
@@ -452,40 +460,66 @@ internal static class Csg
         return r;
     }
 
-    /// <summary>Triangulates a flat polygon by cutting ears: an ear must turn the polygon's way
-    /// and hold no other of its points, so points lying on an edge stay vertices of it.</summary>
-    static List<(int, int, int)> EarClip(List<int> ring, List<D3> pool)
+    /// <summary>A ring that passes a point twice (a sliver whose point lies on two of its edges)
+    /// split there into simple loops.</summary>
+    static IEnumerable<List<int>> Loops(List<int> ring)
+    {
+        var cur = new List<int>(ring.Count);
+        foreach (int v in ring)
+        {
+            int at = cur.IndexOf(v);
+            if (at < 0) { cur.Add(v); continue; }
+            if (cur.Count - at >= 3) yield return cur.GetRange(at, cur.Count - at);
+            cur.RemoveRange(at + 1, cur.Count - at - 1);
+        }
+        if (cur.Count >= 3) yield return cur;
+    }
+
+    /// <summary>Triangulates a flat polygon by cutting ears. An ear must stand more than eps
+    /// off its base and hold no other point of the polygon within eps, so points lying on an
+    /// edge stay vertices of it and no sliver is made while a better ear is left. A polygon
+    /// folded flat onto itself (a sliver whose points were put into its own edges) gives none.</summary>
+    static List<(int, int, int)> EarClip(List<int> ring, List<D3> pool, double eps)
     {
         var res = new List<(int, int, int)>();
-        if (ring.Count == 3) { res.Add((ring[0], ring[1], ring[2])); return res; }
         var n = new D3(0, 0, 0);
-        for (int i = 0; i < ring.Count; i++) n += pool[ring[i]].Cross(pool[ring[(i + 1) % ring.Count]]);
-        if (n.Length == 0) return res;
+        double perimeter = 0;
+        for (int i = 0; i < ring.Count; i++)
+        {
+            D3 a = pool[ring[i]], b = pool[ring[(i + 1) % ring.Count]];
+            n += a.Cross(b); perimeter += (b - a).Length;
+        }
+        if (n.Length <= 1e-12 * perimeter * perimeter) return res;
         n = n.Unit;
         var v = new List<int>(ring);
-        while (v.Count > 3)
+        int Ear(double tol)
         {
-            int ear = -1;
-            for (int i = 0; i < v.Count && ear < 0; i++)
+            for (int i = 0; i < v.Count; i++)
             {
-                D3 p = pool[v[(i + v.Count - 1) % v.Count]], c = pool[v[i]], q = pool[v[(i + 1) % v.Count]];
-                double turn = n.Dot((c - p).Cross(q - p));
-                if (!(turn > 1e-12 * (c - p).Length * (q - p).Length)) continue;
+                int ip = (i + v.Count - 1) % v.Count, iq = (i + 1) % v.Count;
+                D3 p = pool[v[ip]], c = pool[v[i]], q = pool[v[iq]];
+                double baseLen = (q - p).Length;
+                if (!(n.Dot((c - p).Cross(q - p)) > Math.Max(tol, 1e-12 * (c - p).Length) * baseLen)) continue;
                 bool free = true;
                 for (int j = 0; j < v.Count && free; j++)
                 {
-                    if (Math.Abs(j - i) <= 1 || Math.Abs(j - i) == v.Count - 1) continue;
+                    if (j == ip || j == i || j == iq || v[j] == v[ip] || v[j] == v[i] || v[j] == v[iq]) continue;
                     var x = pool[v[j]];
-                    free = !(n.Dot((c - p).Cross(x - p)) >= 0 && n.Dot((q - c).Cross(x - c)) >= 0 && n.Dot((p - q).Cross(x - q)) >= 0);
+                    free = !(n.Dot((c - p).Cross(x - p)) >= -tol * (c - p).Length && n.Dot((q - c).Cross(x - c)) >= -tol * (q - c).Length
+                        && n.Dot((p - q).Cross(x - q)) >= -tol * baseLen);
                 }
-                if (free) ear = i;
+                if (free) return i;
             }
-            if (ear < 0) return res;
+            return -1;
+        }
+        while (v.Count >= 3)
+        {
+            int ear = Ear(eps);
+            if (ear < 0) ear = Ear(0);
+            if (ear < 0) break;
             res.Add((v[(ear + v.Count - 1) % v.Count], v[ear], v[(ear + 1) % v.Count]));
             v.RemoveAt(ear);
         }
-        D3 a = pool[v[0]], b = pool[v[1]], d = pool[v[2]];
-        if (n.Dot((b - a).Cross(d - a)) > 0) res.Add((v[0], v[1], v[2]));
         return res;
     }
 
@@ -523,7 +557,7 @@ internal static class Csg
         foreach (var ((a, b), l) in edges)
         {
             int fwd = l.Count(h => tri[h] == a);
-            if (2 * fwd != l.Count) return false;
+            if (2 * fwd != l.Count) { if (Environment.GetEnvironmentVariable("MSDEBUG") != null) Console.WriteLine($"DBG open edge {p[a]} {p[b]} n={l.Count} fwd={fwd} tris " + string.Join(" | ", l.Select(h => $"{p[tri[h - h % 3]]} {p[tri[h - h % 3 + 1]]} {p[tri[h - h % 3 + 2]]}"))); return false; }
             if (l.Count == 2) { mate[l[0]] = l[1]; mate[l[1]] = l[0]; continue; }
             // Round the edge a→b by the right hand: a triangle running a→b has solid on its
             // clockwise side, so it pairs with the triangle just before it.
