@@ -317,7 +317,7 @@ public sealed class GlHost : HwndHost {
     /// handed to the GL thread, since that is the only thread that owns the context.</summary>
     public void SetTableMaterial(TableMaterial material, string? imagePath = null)
     {
-        // Solid leaves pixels null, so the upload deletes any table texture and the table falls
+        // Plain leaves pixels null, so the upload deletes any table texture and the table falls
         // back to a flat TableColor fill.
         byte[]? pixels = null;
         int w = 0, h = 0;
@@ -333,7 +333,7 @@ public sealed class GlHost : HwndHost {
             w = h = 1024;
             pixels = TableTextures.OakTop(oak, iw, ih, w);
         }
-        else if (material != TableMaterial.Solid)
+        else if (material != TableMaterial.Plain)
         {
             w = h = 512;
             pixels = TableTextures.Generate(material, w);
@@ -372,7 +372,7 @@ public sealed class GlHost : HwndHost {
     /// mirrored so its seams match.</summary>
     private unsafe void UploadTableTexture(GL gl)
     {
-        // The flag is cleared and the old texture deleted even when no new pixels wait, so a Solid
+        // The flag is cleared and the old texture deleted even when no new pixels wait, so a Plain
         // material leaves _tableTex at 0.
         _textureDirty = false;
         if (_tableTex != 0) gl.DeleteTexture(_tableTex);
@@ -663,7 +663,7 @@ public sealed class GlHost : HwndHost {
         gl.BindBuffer(BufferTargetARB.ArrayBuffer, _ovVbo);
         // A pending material is uploaded here, the only place that does so.
         if (_textureDirty) UploadTableTexture(gl);
-        // Without a texture (Solid) the table is drawn flat in TableColor with the same stage
+        // Without a texture (Plain) the table is drawn flat in TableColor with the same stage
         // lighting.
         if (_tableTex != 0)
             DrawTexturedTable(gl, vp, floor, center, right, s * 0.5f, pool);

@@ -115,7 +115,7 @@ public partial class MainWindow : Window
         try { _gl.SetTableMaterial(TableMaterial.Oak, null); _tableTextureIndex = 3; }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
             or NotSupportedException or InvalidOperationException or ArgumentException)
-        { _gl.SetTableMaterial(TableMaterial.Solid, null); _tableTextureIndex = 0; }
+        { _gl.SetTableMaterial(TableMaterial.Plain, null); _tableTextureIndex = 0; }
         // The index is set before SelectionChanged is attached, so the initial choice does not run
         // TableTexture_Changed.
         tableTexture.SelectedIndex = _tableTextureIndex;

@@ -2,9 +2,9 @@ using System;
 
 namespace lorveTra;
 
-/// <summary>Presentation table tops, in the order of the table combo. Solid is the flat
+/// <summary>Presentation table tops, in the order of the table combo. Plain is the flat
 /// TableColor fill; Image is a picture chosen by the user.</summary>
-public enum TableMaterial { Solid, Concrete, Marble, Oak, Image }
+public enum TableMaterial { Plain, Concrete, Marble, Oak, Image }
 
 /// <summary>Table-top textures as BGRA pixels, four bytes per pixel with rows packed (the
 /// layout of GlHost.LoadImagePixels). The generated ones are near white so the table tint

@@ -5,7 +5,7 @@ using lorveTra;
 namespace lorveTra.Tests;
 
 // Every test that sets the licence state belongs to this one collection, so none runs beside another.
-[Collection("licence")]
+[Collection("Licence")]
 public class LicenseTests
 {
     /// The state a true first run leaves (LicenseManager.Initialize cannot run here), then moved by the test.
