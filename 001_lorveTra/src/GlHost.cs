@@ -765,7 +765,7 @@ public sealed class GlHost : HwndHost {
             gl.ReadPixels(0, 0, (uint)width, (uint)height, PixelFormat.Bgra, PixelType.UnsignedByte, p);
         var flipped = new byte[pixels.Length];
         for (int row = 0; row < height; row++)
-            Buffer.BlockCopy(pixels, row * stride, flipped, (height - 1 - row) * stride, stride);
+            System.Buffer.BlockCopy(pixels, row * stride, flipped, (height - 1 - row) * stride, stride);
         // Bgr32 ignores the fourth byte, so the saved image is opaque whatever alpha the blending
         // left behind.
         var bitmap = System.Windows.Media.Imaging.BitmapSource.Create(width, height, 96, 96, System.Windows.Media.PixelFormats.Bgr32, null, flipped, stride);
