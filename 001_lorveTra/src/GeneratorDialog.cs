@@ -1,0 +1,84 @@
+namespace lorveTra;
+
+using System;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+
+// A generator's fields in a dialog of their own: OK (named by the caller) closes it only when every
+// field reads and the generator's own check passes. The values are then the generator's new
+// starting values and are handed back as Values.
+public sealed class GeneratorDialog : Window
+{
+    // Until OK, the values the fields started from.
+    public GenValues Values { get; private set; }
+
+    public GeneratorDialog(GenDef def, Window owner, string okText)
+    {
+        Owner = owner;
+        WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        Title = def.Title;
+        SourceInitialized += (_, _) => TitleBar.Apply(this, true);
+        SizeToContent = SizeToContent.WidthAndHeight;
+        ResizeMode = ResizeMode.NoResize;
+        ShowInTaskbar = false;
+        Background = (System.Windows.Media.Brush)Application.Current.Resources["PanelBrush"];
+        Foreground = (System.Windows.Media.Brush)Application.Current.Resources["TextBrush"];
+        Values = new GenValues(def.Fields);
+
+        var inputs = new GenInputs(def);
+        var error = new TextBlock
+        {
+            Foreground = Brushes.IndianRed, TextWrapping = TextWrapping.Wrap,
+            Margin = new Thickness(0, 10, 0, 0), Visibility = Visibility.Collapsed
+        };
+        void ShowError(string message)
+        {
+            error.Text = message;
+            error.Visibility = Visibility.Visible;
+        }
+
+        var ok = new Button { Content = okText, IsDefault = true, MinWidth = 84 };
+        ok.Click += (_, _) =>
+        {
+            if (!inputs.TryRead(out var values, out var message, out var box))
+            {
+                ShowError(message!);
+                box?.Focus();
+                box?.SelectAll();
+                return;
+            }
+            var genValues = new GenValues(def.Fields, values);
+            if (def.Validate(genValues) is { } invalid)
+            {
+                ShowError(invalid);
+                return;
+            }
+            // The next dialog for this generator opens with these values; the seed keeps its own.
+            foreach (var f in def.Fields) if (f.Key != "seed") f.Value = values[f.Key];
+            Values = genValues;
+            DialogResult = true;
+        };
+        var cancel = new Button { Content = "Cancel", IsCancel = true, MinWidth = 84, Margin = new Thickness(8, 0, 0, 0) };
+        var row = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            HorizontalAlignment = HorizontalAlignment.Right,
+            Margin = new Thickness(0, 16, 0, 0)
+        };
+        row.Children.Add(ok);
+        row.Children.Add(cancel);
+
+        var panel = new StackPanel { Margin = new Thickness(20, 18, 20, 16), MinWidth = 320 };
+        // Long generators scroll rather than outgrow the screen.
+        panel.Children.Add(new ScrollViewer
+        {
+            Content = inputs.Grid, MaxHeight = 560, VerticalScrollBarVisibility = ScrollBarVisibility.Auto
+        });
+        panel.Children.Add(error);
+        panel.Children.Add(row);
+        Content = panel;
+        Loaded += (_, _) => { inputs.FirstTextBox?.Focus(); inputs.FirstTextBox?.SelectAll(); };
+    }
+}
