@@ -550,7 +550,11 @@ public partial class MainWindow
                 group.AddChild(m);
                 memberXforms[members.IndexOf(m)].Apply(m);
             }
-            for (int i = 0; i < meshes.Count; i++) meshes[i].Color = unifyColor ? groupColor : oldColors[i];
+            for (int i = 0; i < meshes.Count; i++)
+            {
+                meshes[i].PreGroupColor = oldColors[i];
+                meshes[i].Color = unifyColor ? groupColor : oldColors[i];
+            }
             foreach (var (node, _, after) in cuts)
                 if (after != null) node.Mesh = after;
             window._scene.Selected = group;
