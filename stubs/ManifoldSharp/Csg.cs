@@ -71,7 +71,7 @@ internal static class Csg
         Collect(sa, sb, true, op, pool, polys, eps);
         Collect(sb, sa, false, op, pool, polys, eps);
         var (p, t, c) = Assemble(pool, polys, Math.Max(a.NP, b.NP), eps, a.NumVert, a.NumVert + b.NumVert);
-        return Finish(p, t, Math.Max(a.NP, b.NP), c, Math.Max(a.Tol, b.Tol));
+        return Finish(p, t, Math.Max(a.NP, b.NP), c, Math.Max(a.Tol, b.Tol), eps);
     }
 
     /// <summary>Solids side by side in one mesh, with no boolean between them.</summary>
@@ -391,14 +391,14 @@ internal static class Csg
             keys[k] = byAxis[k].Select(i => pool[i][k]).ToArray();
         }
 
-        var outP = new List<D3>(); var outT = new List<int>(); var outC = np > 3 ? new List<double>() : null;
-        var id = new Dictionary<int, int>();
+        // Each polygon with the points lying on its edges put in.
+        var full = new List<List<int>>(polys.Count);
         var found = new List<(double, int)>();
-        for (int pi = 0; pi < polys.Count; pi++)
+        foreach (var r in rings)
         {
-            var r = rings[pi];
-            if (r.Count < 3) continue;
             var ring = new List<int>(r.Count);
+            full.Add(ring);
+            if (r.Count < 3) continue;
             for (int i = 0; i < r.Count; i++)
             {
                 int u = r[i], v = r[(i + 1) % r.Count];
@@ -420,19 +420,98 @@ internal static class Csg
                 found.Sort();
                 foreach (var (_, w) in found) ring.Add(w);
             }
-            var src = polys[pi].Src; int st = polys[pi].Tri;
-            if (Environment.GetEnvironmentVariable("MSPOINT") is { } mp) { var c3 = mp.Split(',').Select(double.Parse).ToArray(); var P0 = new D3(c3[0], c3[1], c3[2]);
-                if (ring.Any(x => (pool[x] - P0).Length < 1e-3)) Console.WriteLine($"POLY loose={polys[pi].Loose} flip={polys[pi].Flip} tri={st} src={(src.NumVert)} ring: " + string.Join(" ", ring.Select(x => $"{x}{pool[x]}")) + "\n   tris: " + string.Join(" ", EarClip(ring, pool, eps).Select(q => $"[{q.Item1} {q.Item2} {q.Item3}]"))); }
-            foreach (var loop in Loops(ring))
-            foreach (var (x, y, z) in EarClip(loop, pool, eps))
-                foreach (int v in new[] { x, y, z })
+        }
+
+        // The kept pieces of one source triangle joined again, where that leaves no hole.
+        var faces = new List<(List<int> Ring, int Poly)>();
+        foreach (var g in Enumerable.Range(0, polys.Count).Where(i => full[i].Count >= 3).GroupBy(i => polys[i].Loose ? (polys[i].Src, polys[i].Tri) : (null, i)))
+        {
+            var loops = g.Count() > 1 ? OpenLoops(g.SelectMany(i => Edges(full[i])), pool, true) : null;
+            if (loops != null) faces.AddRange(loops.Select(l => (l, g.First())));
+            else faces.AddRange(g.Select(i => (full[i], i)));
+        }
+
+        // Points that a straight run of edges only passes through are dropped.
+        var nb = new Dictionary<int, (int A, int B, int N)>();
+        foreach (var (ring, _) in faces)
+            for (int i = 0; i < ring.Count; i++)
+            {
+                int v = ring[i];
+                foreach (int w in new[] { ring[(i + ring.Count - 1) % ring.Count], ring[(i + 1) % ring.Count] })
                 {
-                    if (!id.TryGetValue(v, out int o)) { id[v] = o = outP.Count; outP.Add(pool[v]); }
-                    outT.Add(o);
-                    if (outC != null) outC.AddRange(Props(src, st, pool[v], np));
+                    var (x, y, n) = nb.GetValueOrDefault(v, (-1, -1, 0));
+                    if (w != x && w != y) nb[v] = n == 0 ? (w, -1, 1) : n == 1 ? (x, w, 2) : (x, y, 3);
                 }
+            }
+        bool Through(int v)
+        {
+            if (!nb.TryGetValue(v, out var q) || q.N != 2) return false;
+            D3 a = pool[q.A], e = pool[q.B] - a;
+            double s = (pool[v] - a).Dot(e) / e.Dot(e);
+            return s > 0 && s < 1 && (a + e * s - pool[v]).Length <= eps;
+        }
+        var drop = nb.Keys.Where(Through).ToHashSet();
+
+        var outP = new List<D3>(); var outT = new List<int>(); var outC = np > 3 ? new List<double>() : null;
+        var id = new Dictionary<int, int>();
+        foreach (var (r, pi) in faces)
+        {
+            var ring = drop.Count == 0 ? r : r.Where(v => !drop.Contains(v)).ToList();
+            var src = polys[pi].Src; int st = polys[pi].Tri;
+            foreach (var loop in Loops(ring))
+                foreach (var (x, y, z) in EarClip(loop, pool, eps))
+                    foreach (int v in new[] { x, y, z })
+                    {
+                        if (!id.TryGetValue(v, out int o)) { id[v] = o = outP.Count; outP.Add(pool[v]); }
+                        outT.Add(o);
+                        if (outC != null) outC.AddRange(Props(src, st, pool[v], np));
+                    }
         }
         return (outP, outT, outC);
+    }
+
+    static IEnumerable<(int, int)> Edges(List<int> ring) => ring.Select((v, i) => (v, ring[(i + 1) % ring.Count]));
+
+    /// <summary>The half-edges that no half-edge running the other way cancels, walked into
+    /// loops. Null when they do not close, or (with outward) when a loop winds against the
+    /// whole: the outline of a hole.</summary>
+    static List<List<int>>? OpenLoops(IEnumerable<(int, int)> halfEdges, List<D3> pool, bool outward)
+    {
+        var count = new Dictionary<(int, int), int>();
+        var whole = new D3(0, 0, 0);
+        foreach (var (u, v) in halfEdges)
+        {
+            whole += pool[u].Cross(pool[v]);
+            if (count.GetValueOrDefault((v, u)) > 0) count[(v, u)]--;
+            else count[(u, v)] = count.GetValueOrDefault((u, v)) + 1;
+        }
+        var open = new Dictionary<int, List<int>>();
+        foreach (var ((u, v), k) in count)
+            for (int i = 0; i < k; i++)
+            {
+                if (!open.TryGetValue(u, out var l)) open[u] = l = new();
+                l.Add(v);
+            }
+        var loops = new List<List<int>>();
+        while (open.Count > 0)
+        {
+            int start = open.Keys.First(), cur = start;
+            var loop = new List<int>();
+            do
+            {
+                if (!open.TryGetValue(cur, out var l) || loop.Count > count.Count) return null;
+                loop.Add(cur);
+                int next = l[^1];
+                l.RemoveAt(l.Count - 1);
+                if (l.Count == 0) open.Remove(cur);
+                cur = next;
+            } while (cur != start);
+            var n = new D3(0, 0, 0);
+            foreach (var (u, v) in Edges(loop)) n += pool[u].Cross(pool[v]);
+            if (outward && !(n.Dot(whole) > 0)) return null;
+            loops.Add(loop);
+        }
+        return loops;
     }
 
     static int Lower(double[] a, double x)
@@ -475,21 +554,16 @@ internal static class Csg
         if (cur.Count >= 3) yield return cur;
     }
 
-    /// <summary>Triangulates a flat polygon by cutting ears. An ear must stand more than eps
+    /// <summary>Triangulates a flat polygon by cutting ears. An ear should stand more than eps
     /// off its base and hold no other point of the polygon within eps, so points lying on an
-    /// edge stay vertices of it and no sliver is made while a better ear is left. A polygon
-    /// folded flat onto itself (a sliver whose points were put into its own edges) gives none.</summary>
+    /// edge stay vertices of it and no sliver is made while a better ear is left. What no ear
+    /// can be cut from (a polygon flat within rounding) is fanned: its edges are shared with
+    /// its neighbours, so it must still be covered.</summary>
     static List<(int, int, int)> EarClip(List<int> ring, List<D3> pool, double eps)
     {
         var res = new List<(int, int, int)>();
         var n = new D3(0, 0, 0);
-        double perimeter = 0;
-        for (int i = 0; i < ring.Count; i++)
-        {
-            D3 a = pool[ring[i]], b = pool[ring[(i + 1) % ring.Count]];
-            n += a.Cross(b); perimeter += (b - a).Length;
-        }
-        if (n.Length <= 1e-12 * perimeter * perimeter) return res;
+        for (int i = 0; i < ring.Count; i++) n += pool[ring[i]].Cross(pool[ring[(i + 1) % ring.Count]]);
         n = n.Unit;
         var v = new List<int>(ring);
         int Ear(double tol)
@@ -503,7 +577,7 @@ internal static class Csg
                 bool free = true;
                 for (int j = 0; j < v.Count && free; j++)
                 {
-                    if (j == ip || j == i || j == iq || v[j] == v[ip] || v[j] == v[i] || v[j] == v[iq]) continue;
+                    if (j == ip || j == i || j == iq) continue;
                     var x = pool[v[j]];
                     free = !(n.Dot((c - p).Cross(x - p)) >= -tol * (c - p).Length && n.Dot((q - c).Cross(x - c)) >= -tol * (q - c).Length
                         && n.Dot((p - q).Cross(x - q)) >= -tol * baseLen);
@@ -512,7 +586,7 @@ internal static class Csg
             }
             return -1;
         }
-        while (v.Count >= 3)
+        while (v.Count > 3 && n.Length > 0)
         {
             int ear = Ear(eps);
             if (ear < 0) ear = Ear(0);
@@ -520,17 +594,74 @@ internal static class Csg
             res.Add((v[(ear + v.Count - 1) % v.Count], v[ear], v[(ear + 1) % v.Count]));
             v.RemoveAt(ear);
         }
+        for (int i = 1; i + 1 < v.Count; i++) res.Add((v[0], v[i], v[i + 1]));
         return res;
     }
 
     /// <summary>Builds the solid from assembled triangles: NotManifold when it is not closed.</summary>
-    internal static Manifold Finish(List<D3> p, List<int> t, int np, List<double>? c, double tol)
+    internal static Manifold Finish(List<D3> p, List<int> t, int np, List<double>? c, double tol, double eps)
     {
+        if (!Seal(p, t, np, c, eps)) return Manifold.Fail(Error.NotManifold);
+        Cancel(t, c, np - 3);
         var tri = t.ToArray();
         if (!Manifoldize(p, tri, out var origin)) return Manifold.Fail(Error.NotManifold);
         var pos = new double[3 * origin.Count];
         for (int i = 0; i < origin.Count; i++) { var q = p[origin[i]]; pos[3 * i] = q.X; pos[3 * i + 1] = q.Y; pos[3 * i + 2] = q.Z; }
         return new Manifold(pos, tri, np, c?.ToArray(), tol);
+    }
+
+    /// <summary>Drops pairs of triangles on the same three vertices wound opposite ways: a sheet
+    /// of no volume, such as a crack's filling laid over a stray triangle.</summary>
+    internal static void Cancel(List<int> t, List<double>? c, int nc)
+    {
+        var keep = new bool[t.Count / 3];
+        var seen = new Dictionary<(int, int, int), List<int>>();
+        for (int i = 0; i < keep.Length; i++)
+        {
+            int a = t[3 * i], b = t[3 * i + 1], d = t[3 * i + 2];
+            var key = a < b && a < d ? (a, b, d) : b < d ? (b, d, a) : (d, a, b);
+            if (seen.TryGetValue((key.Item1, key.Item3, key.Item2), out var back) && back.Count > 0) { keep[back[^1]] = false; back.RemoveAt(back.Count - 1); continue; }
+            if (!seen.TryGetValue(key, out var same)) seen[key] = same = new();
+            same.Add(i); keep[i] = true;
+        }
+        int o = 0;
+        for (int i = 0; i < keep.Length; i++)
+        {
+            if (!keep[i]) continue;
+            for (int k = 0; k < 3; k++) t[3 * o + k] = t[3 * i + k];
+            if (c != null) for (int j = 0; j < 3 * nc; j++) c[3 * o * nc + j] = c[3 * i * nc + j];
+            o++;
+        }
+        t.RemoveRange(3 * o, t.Count - 3 * o);
+        c?.RemoveRange(3 * o * nc, c.Count - 3 * o * nc);
+    }
+
+    /// <summary>Closes the cracks that rounding leaves where faces meet at a grazing angle:
+    /// each loop of half-edges without a partner is filled with triangles, if it is thin (its
+    /// area at most eps times its perimeter). False when a loop is not thin or does not close.</summary>
+    static bool Seal(List<D3> p, List<int> t, int np, List<double>? c, double eps)
+    {
+        var loops = OpenLoops(Enumerable.Range(0, t.Count).Select(h => (t[h], t[h - h % 3 + (h % 3 + 1) % 3])), p, false);
+        if (loops == null) { if (Environment.GetEnvironmentVariable("MSDEBUG") != null) Console.WriteLine("DBG open loops stuck"); return false; }
+        int nc = np - 3;
+        var props = new Dictionary<int, int>();
+        for (int h = 0; h < t.Count; h++) props.TryAdd(t[h], h);
+        foreach (var loop in loops)
+        {
+            loop.Reverse();
+            var n = new D3(0, 0, 0);
+            double perimeter = 0;
+            foreach (var (u, v) in Edges(loop)) { n += p[u].Cross(p[v]); perimeter += (p[v] - p[u]).Length; }
+            if (n.Length / 2 > eps * perimeter) return false;
+            foreach (var sub in Loops(loop))
+                foreach (var (x, y, z) in EarClip(sub, p, eps))
+                    foreach (int v in new[] { x, y, z })
+                    {
+                        t.Add(v);
+                        if (c != null) for (int j = 0; j < nc; j++) c.Add(c[props[v] * nc + j]);
+                    }
+        }
+        return true;
     }
 
     /// <summary>Pairs each half-edge with one running the other way (where more than two
@@ -565,11 +696,13 @@ internal static class Csg
             var r1 = (Math.Abs(e.X) < 0.6 ? new D3(1, 0, 0) : new D3(0, 1, 0)).Cross(e).Unit;
             var r2 = e.Cross(r1);
             var order = l.OrderBy(h => { var d = p[tri[Prev(h)]] - p[a]; return Math.Atan2(d.Dot(r2), d.Dot(r1)); }).ToList();
+            bool alternate = Enumerable.Range(0, order.Count).All(i => (tri[order[i]] == a) != (tri[order[(i + 1) % order.Count]] == a));
+            // Where rounding muddles the order (a needle edge), the partners are taken as listed.
+            if (!alternate) order = l.Where(h => tri[h] == b).Zip(l.Where(h => tri[h] == a), (g, h) => new[] { g, h }).SelectMany(x => x).ToList();
             for (int i = 0; i < order.Count; i++)
             {
                 int h = order[i], g = order[(i + order.Count - 1) % order.Count];
                 if (tri[h] != a) continue;
-                if (tri[g] == a) return false;
                 mate[h] = g; mate[g] = h;
             }
         }

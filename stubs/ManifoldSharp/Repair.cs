@@ -92,7 +92,7 @@ internal static class Repair
             int[] k = flip[i] ? new[] { 0, 2, 1 } : new[] { 0, 1, 2 };
             foreach (int j in k) { tt.Add(t[3 * i + j]); cc?.AddRange(c!.GetRange((3 * i + j) * nc, nc)); }
         }
-        var m = Csg.Finish(p, tt, raw.NP, cc, raw.Tol);
+        var m = Csg.Finish(p, tt, raw.NP, cc, raw.Tol, eps);
         if (m.Status() != Error.NoError || m.IsEmpty()) return m;
 
         // Shells: outward, or inward where one lies inside an odd number of others. Overlapping
