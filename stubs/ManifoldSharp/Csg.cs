@@ -46,6 +46,7 @@ internal readonly record struct Box(D3 Lo, D3 Hi)
 /// recursion: safe from several threads at once.</summary>
 internal static class Csg
 {
+    public static double[] T = new double[8];
     enum Where : byte { Out, In, Same, Opposite }
 
     /// <summary>A polygon to output: ids into the point pool, and the triangle of Src whose
@@ -63,15 +64,22 @@ internal static class Csg
         double eps = Eps(a, b);
         if (a.IsEmpty() || b.IsEmpty() || !a.Bounds.Overlaps(b.Bounds, eps))
             return op == OpType.Add ? Compose(new[] { a, b }) : op == OpType.Subtract ? a : Manifold.Empty();
+        var sw = System.Diagnostics.Stopwatch.StartNew();
         var pool = new List<D3>(a.NumVert + b.NumVert);
         var sa = new Side(a, pool, b.Bounds, eps);
         var sb = new Side(b, pool, a.Bounds, eps);
+        T[0] += sw.Elapsed.TotalMilliseconds; sw.Restart();
         Pairs(sa, sb, eps);
+        T[1] += sw.Elapsed.TotalMilliseconds; sw.Restart();
         var polys = new List<Poly>();
         Collect(sa, sb, true, op, pool, polys, eps);
         Collect(sb, sa, false, op, pool, polys, eps);
+        T[2] += sw.Elapsed.TotalMilliseconds; sw.Restart();
         var (p, t, c) = Assemble(pool, polys, Math.Max(a.NP, b.NP), eps, a.NumVert, a.NumVert + b.NumVert);
-        return Finish(p, t, Math.Max(a.NP, b.NP), c, Math.Max(a.Tol, b.Tol), eps);
+        T[3] += sw.Elapsed.TotalMilliseconds; sw.Restart();
+        var res = Finish(p, t, Math.Max(a.NP, b.NP), c, Math.Max(a.Tol, b.Tol), eps);
+        T[4] += sw.Elapsed.TotalMilliseconds; sw.Restart();
+        return res;
     }
 
     /// <summary>Solids side by side in one mesh, with no boolean between them.</summary>
@@ -422,18 +430,21 @@ internal static class Csg
             }
         }
 
-        // The kept pieces of one source triangle joined again, where that leaves no hole.
-        var faces = new List<(List<int> Ring, int Poly)>();
-        foreach (var g in Enumerable.Range(0, polys.Count).Where(i => full[i].Count >= 3).GroupBy(i => polys[i].Loose ? (polys[i].Src, polys[i].Tri) : (null, i)))
+        // The kept pieces that lie in one plane of one solid, with the same properties all over,
+        // are joined again into outlines with their holes bridged in; where that fails, or the
+        // properties vary, they stay as they are.
+        var faces = new List<(List<int> Ring, int Poly, bool Bridged)>();
+        foreach (var g in Enumerable.Range(0, polys.Count).Where(i => full[i].Count >= 3).GroupBy(i => FaceKey(polys[i], i, eps)))
         {
-            var loops = g.Count() > 1 ? OpenLoops(g.SelectMany(i => Edges(full[i])), pool, true) : null;
-            if (loops != null) faces.AddRange(loops.Select(l => (l, g.First())));
-            else faces.AddRange(g.Select(i => (full[i], i)));
+            var members = g.ToList();
+            var joined = members.Count > 1 ? Join(members.SelectMany(i => Edges(full[i])), pool) : null;
+            if (joined != null) faces.AddRange(joined.Select(l => (l, members[0], true)));
+            else faces.AddRange(members.Select(i => (full[i], i, false)));
         }
 
         // Points that a straight run of edges only passes through are dropped.
         var nb = new Dictionary<int, (int A, int B, int N)>();
-        foreach (var (ring, _) in faces)
+        foreach (var (ring, _, _) in faces)
             for (int i = 0; i < ring.Count; i++)
             {
                 int v = ring[i];
@@ -454,11 +465,12 @@ internal static class Csg
 
         var outP = new List<D3>(); var outT = new List<int>(); var outC = np > 3 ? new List<double>() : null;
         var id = new Dictionary<int, int>();
-        foreach (var (r, pi) in faces)
+        foreach (var (r, pi, bridged) in faces)
         {
             var ring = drop.Count == 0 ? r : r.Where(v => !drop.Contains(v)).ToList();
             var src = polys[pi].Src; int st = polys[pi].Tri;
-            foreach (var loop in Loops(ring))
+            if (bridged && Environment.GetEnvironmentVariable("MSDEBUG") != null) Console.WriteLine("BRIDGED " + string.Join(" ", ring.Select(x => $"{x}{pool[x]}")) + "\n  -> " + string.Join(" ", EarClip(ring, pool, eps)));
+            foreach (var loop in bridged ? new[] { ring } : Loops(ring))
                 foreach (var (x, y, z) in EarClip(loop, pool, eps))
                     foreach (int v in new[] { x, y, z })
                     {
@@ -468,6 +480,104 @@ internal static class Csg
                     }
         }
         return (outP, outT, outC);
+    }
+
+    /// <summary>What groups pieces to join: the solid, the plane and the properties (when the
+    /// same at all three corners of the source triangle). Other polygons stay alone.</summary>
+    static (Manifold?, long, long, long, long, string) FaceKey(Poly p, int i, double eps)
+    {
+        if (!p.Loose) return (null, i, 0, 0, 0, "");
+        var m = p.Src; int t = p.Tri, nc = m.NP - 3;
+        var pl = Plane.Of(m.V(m.T[3 * t]), m.V(m.T[3 * t + 1]), m.V(m.T[3 * t + 2]));
+        string props = "";
+        if (nc > 0)
+        {
+            var c = m.C!.AsSpan(3 * t * nc, 3 * nc);
+            props = c[..nc].SequenceEqual(c.Slice(nc, nc)) && c[..nc].SequenceEqual(c.Slice(2 * nc, nc)) ? string.Join(",", c[..nc].ToArray()) : "t" + t;
+        }
+        return (m, (long)Math.Round(pl.N.X * 1e6), (long)Math.Round(pl.N.Y * 1e6), (long)Math.Round(pl.N.Z * 1e6), (long)Math.Round(pl.W / eps), props);
+    }
+
+    /// <summary>Pieces of one plane joined: their outlines, each hole bridged into the outline
+    /// around it. Null where the outlines do not close or a hole finds no way out.</summary>
+    static List<List<int>>? Join(IEnumerable<(int, int)> halfEdges, List<D3> pool)
+    {
+        var loops = OpenLoops(halfEdges, pool, false);
+        if (loops == null) return null;
+        var area = loops.Select(l => Edges(l).Aggregate(new D3(0, 0, 0), (n, e) => n + pool[e.Item1].Cross(pool[e.Item2]))).ToList();
+        var n = area.Aggregate(new D3(0, 0, 0), (x, y) => x + y).Unit;
+        if (n.Length == 0) return null;
+        int k = Math.Abs(n.X) >= Math.Abs(n.Y) && Math.Abs(n.X) >= Math.Abs(n.Z) ? 0 : Math.Abs(n.Y) >= Math.Abs(n.Z) ? 1 : 2;
+        (double U, double V) Flat(int v) { var q = pool[v]; return k == 0 ? (q.Y, q.Z) : k == 1 ? (q.Z, q.X) : (q.X, q.Y); }
+        var outer = new List<List<int>>(); var holes = new List<List<int>>();
+        for (int i = 0; i < loops.Count; i++)
+        {
+            double s = area[i].Dot(n);
+            if (s == 0) return null;
+            (s > 0 ? outer : holes).Add(loops[i]);
+        }
+        if (holes.Count == 0) return outer;
+        bool Inside((double U, double V) q, List<int> ring)
+        {
+            bool inside = false;
+            foreach (var (a, b) in Edges(ring))
+            {
+                var (pa, pb) = (Flat(a), Flat(b));
+                if ((pa.V > q.V) != (pb.V > q.V) && q.U < pa.U + (q.V - pa.V) * (pb.U - pa.U) / (pb.V - pa.V)) inside = !inside;
+            }
+            return inside;
+        }
+        var mine = outer.Select(_ => new List<List<int>>()).ToList();
+        foreach (var h in holes)
+        {
+            var q = Flat(h[0]);
+            int best = -1;
+            for (int i = 0; i < outer.Count; i++)
+                if (Inside(q, outer[i]) && (best < 0 || Math.Abs(area[loops.IndexOf(outer[i])].Dot(n)) < Math.Abs(area[loops.IndexOf(outer[best])].Dot(n)))) best = i;
+            if (best < 0) return null;
+            mine[best].Add(h);
+        }
+        bool Cross((double U, double V) a, (double U, double V) b, (double U, double V) c, (double U, double V) d)
+        {
+            double O((double U, double V) p, (double U, double V) q, (double U, double V) r) => (q.U - p.U) * (r.V - p.V) - (q.V - p.V) * (r.U - p.U);
+            return O(a, b, c) * O(a, b, d) < 0 && O(c, d, a) * O(c, d, b) < 0;
+        }
+        for (int i = 0; i < outer.Count; i++)
+        {
+            var ring = outer[i];
+            var left = mine[i].OrderByDescending(h => h.Max(v => Flat(v).U)).ToList();
+            while (left.Count > 0)
+            {
+                var h = left[0]; left.RemoveAt(0);
+                int hi = h.IndexOf(h.MaxBy(v => Flat(v).U));
+                var hp = Flat(h[hi]);
+                int at = -1;
+                foreach (int ci in Enumerable.Range(0, ring.Count).OrderBy(c => Math.Pow(Flat(ring[c]).U - hp.U, 2) + Math.Pow(Flat(ring[c]).V - hp.V, 2)))
+                {
+                    var cp = Flat(ring[ci]);
+                    var mid = ((cp.U + hp.U) / 2, (cp.V + hp.V) / 2);
+                    bool Blocked(List<int> r) => Edges(r).Any(e => e.Item1 != ring[ci] && e.Item2 != ring[ci] && e.Item1 != h[hi] && e.Item2 != h[hi]
+                        && Cross(hp, cp, Flat(e.Item1), Flat(e.Item2)));
+                    bool Through(List<int> r) => r.Any(w =>
+                    {
+                        if (w == ring[ci] || w == h[hi]) return false;
+                        var wp = Flat(w);
+                        double du = cp.U - hp.U, dv = cp.V - hp.V, l2 = du * du + dv * dv, t = ((wp.U - hp.U) * du + (wp.V - hp.V) * dv) / l2;
+                        return t > 0 && t < 1 && Math.Pow((wp.U - hp.U) * dv - (wp.V - hp.V) * du, 2) <= 1e-18 * l2 * l2;
+                    });
+                    if (Blocked(ring) || Blocked(h) || left.Any(Blocked) || Through(ring) || Through(h) || left.Any(Through)
+                        || !Inside(mid, ring) || Inside(mid, h) || left.Any(r => Inside(mid, r))) continue;
+                    at = ci; break;
+                }
+                if (at < 0) return null;
+                var spliced = ring.Take(at + 1).ToList();
+                for (int j = 0; j <= h.Count; j++) spliced.Add(h[(hi + j) % h.Count]);
+                spliced.AddRange(ring.Skip(at));
+                ring = spliced;
+            }
+            outer[i] = ring;
+        }
+        return outer;
     }
 
     static IEnumerable<(int, int)> Edges(List<int> ring) => ring.Select((v, i) => (v, ring[(i + 1) % ring.Count]));
@@ -577,7 +687,7 @@ internal static class Csg
                 bool free = true;
                 for (int j = 0; j < v.Count && free; j++)
                 {
-                    if (j == ip || j == i || j == iq) continue;
+                    if (j == ip || j == i || j == iq || v[j] == v[ip] || v[j] == v[i] || v[j] == v[iq]) continue;
                     var x = pool[v[j]];
                     free = !(n.Dot((c - p).Cross(x - p)) >= -tol * (c - p).Length && n.Dot((q - c).Cross(x - c)) >= -tol * (q - c).Length
                         && n.Dot((p - q).Cross(x - q)) >= -tol * baseLen);
