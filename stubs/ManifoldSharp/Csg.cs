@@ -437,6 +437,8 @@ internal static class Csg
         foreach (var g in Enumerable.Range(0, polys.Count).Where(i => full[i].Count >= 3).GroupBy(i => FaceKey(polys[i], i, eps)))
         {
             var members = g.ToList();
+            if (Environment.GetEnvironmentVariable("MSPOINT") is { } mp2) { var c3 = mp2.Split(',').Select(double.Parse).ToArray(); var P0 = new D3(c3[0], c3[1], c3[2]);
+                if (members.Any(i => full[i].Any(x => (pool[x] - P0).Length < 1e-3))) foreach (int i in members) Console.WriteLine($"MEMBER key={g.Key} tri={polys[i].Tri} ring " + string.Join(" ", full[i].Select(x => $"{x}{pool[x]}"))); }
             var joined = members.Count > 1 ? Join(members.SelectMany(i => Edges(full[i])), pool) : null;
             if (joined != null) faces.AddRange(joined.Select(l => (l, members[0], true)));
             else faces.AddRange(members.Select(i => (full[i], i, false)));
@@ -469,6 +471,8 @@ internal static class Csg
         {
             var ring = drop.Count == 0 ? r : r.Where(v => !drop.Contains(v)).ToList();
             var src = polys[pi].Src; int st = polys[pi].Tri;
+            if (Environment.GetEnvironmentVariable("MSPOINT") is { } mp) { var c3 = mp.Split(',').Select(double.Parse).ToArray(); var P0 = new D3(c3[0], c3[1], c3[2]);
+                if (r.Any(x => (pool[x] - P0).Length < 1e-3)) Console.WriteLine($"FACE loose={polys[pi].Loose} bridged={bridged} flip={polys[pi].Flip} tri={st} src={src.NumVert} ring: " + string.Join(" ", r.Select(x => $"{x}{pool[x]}{(drop.Contains(x) ? "D" : "")}")) + "\n   tris: " + string.Join(" ", EarClip(ring, pool, eps))); }
             if (bridged && Environment.GetEnvironmentVariable("MSDEBUG") != null) Console.WriteLine("BRIDGED " + string.Join(" ", ring.Select(x => $"{x}{pool[x]}")) + "\n  -> " + string.Join(" ", EarClip(ring, pool, eps)));
             foreach (var loop in bridged ? new[] { ring } : Loops(ring))
                 foreach (var (x, y, z) in EarClip(loop, pool, eps))
@@ -502,7 +506,7 @@ internal static class Csg
     /// around it. Null where the outlines do not close or a hole finds no way out.</summary>
     static List<List<int>>? Join(IEnumerable<(int, int)> halfEdges, List<D3> pool)
     {
-        var loops = OpenLoops(halfEdges, pool, false);
+        var loops = OpenLoops(halfEdges, pool, false)?.SelectMany(Loops).ToList();
         if (loops == null) return null;
         var area = loops.Select(l => Edges(l).Aggregate(new D3(0, 0, 0), (n, e) => n + pool[e.Item1].Cross(pool[e.Item2]))).ToList();
         var n = area.Aggregate(new D3(0, 0, 0), (x, y) => x + y).Unit;
@@ -570,9 +574,12 @@ internal static class Csg
                     at = ci; break;
                 }
                 if (at < 0) return null;
+                // In at ring[at], round the hole from h[hi] back to it, and out again; a hole that
+                // touches the outline at that very point needs no way in.
+                bool touch = ring[at] == h[hi];
                 var spliced = ring.Take(at + 1).ToList();
-                for (int j = 0; j <= h.Count; j++) spliced.Add(h[(hi + j) % h.Count]);
-                spliced.AddRange(ring.Skip(at));
+                for (int j = touch ? 1 : 0; j <= h.Count; j++) spliced.Add(h[(hi + j) % h.Count]);
+                spliced.AddRange(ring.Skip(touch ? at + 1 : at));
                 ring = spliced;
             }
             outer[i] = ring;
@@ -762,7 +769,7 @@ internal static class Csg
             var n = new D3(0, 0, 0);
             double perimeter = 0;
             foreach (var (u, v) in Edges(loop)) { n += p[u].Cross(p[v]); perimeter += (p[v] - p[u]).Length; }
-            if (n.Length / 2 > eps * perimeter) return false;
+            if (n.Length / 2 > eps * perimeter) { if (Environment.GetEnvironmentVariable("MSDEBUG") != null) Console.WriteLine($"DBG seal loop {loop.Count} area {n.Length / 2} perim {perimeter} pts " + string.Join(" ", loop.Take(12).Select(x => p[x]))); return false; }
             foreach (var sub in Loops(loop))
                 foreach (var (x, y, z) in EarClip(sub, p, eps))
                     foreach (int v in new[] { x, y, z })
@@ -789,7 +796,7 @@ internal static class Csg
         for (int h = 0; h < nh; h++)
         {
             int u = tri[h], v = tri[Next(h)];
-            if (u == v) return false;
+            if (u == v) { if (Environment.GetEnvironmentVariable("MSDEBUG") != null) Console.WriteLine($"DBG repeated vertex in triangle {p[tri[h - h % 3]]} {p[tri[h - h % 3 + 1]]} {p[tri[h - h % 3 + 2]]}"); return false; }
             var key = (Math.Min(u, v), Math.Max(u, v));
             if (!edges.TryGetValue(key, out var l)) edges[key] = l = new List<int>(2);
             l.Add(h);
