@@ -506,8 +506,10 @@ internal static class Csg
     /// around it. Null where the outlines do not close or a hole finds no way out.</summary>
     static List<List<int>>? Join(IEnumerable<(int, int)> halfEdges, List<D3> pool)
     {
-        var loops = OpenLoops(halfEdges, pool, false)?.SelectMany(Loops).ToList();
+        var raw = OpenLoops(halfEdges, pool, false, true);
+        var loops = raw?.SelectMany(Loops).ToList();
         if (loops == null) return null;
+        if (Environment.GetEnvironmentVariable("MSPOINT") != null && loops.Any(l => l.Contains(1007))) { foreach (var l in raw!) Console.WriteLine("RAW " + string.Join(" ", l)); foreach (var l in loops) Console.WriteLine("LOOP " + string.Join(" ", l)); }
         var area = loops.Select(l => Edges(l).Aggregate(new D3(0, 0, 0), (n, e) => n + pool[e.Item1].Cross(pool[e.Item2]))).ToList();
         var n = area.Aggregate(new D3(0, 0, 0), (x, y) => x + y).Unit;
         if (n.Length == 0) return null;
@@ -555,8 +557,9 @@ internal static class Csg
                 var h = left[0]; left.RemoveAt(0);
                 int hi = h.IndexOf(h.MaxBy(v => Flat(v).U));
                 var hp = Flat(h[hi]);
-                int at = -1;
-                foreach (int ci in Enumerable.Range(0, ring.Count).OrderBy(c => Math.Pow(Flat(ring[c]).U - hp.U, 2) + Math.Pow(Flat(ring[c]).V - hp.V, 2)))
+                int at = -1, shared = h.FindIndex(ring.Contains);
+                if (shared >= 0) { hi = shared; at = ring.IndexOf(h[hi]); }
+                else foreach (int ci in Enumerable.Range(0, ring.Count).OrderBy(c => Math.Pow(Flat(ring[c]).U - hp.U, 2) + Math.Pow(Flat(ring[c]).V - hp.V, 2)))
                 {
                     var cp = Flat(ring[ci]);
                     var mid = ((cp.U + hp.U) / 2, (cp.V + hp.V) / 2);
@@ -592,7 +595,7 @@ internal static class Csg
     /// <summary>The half-edges that no half-edge running the other way cancels, walked into
     /// loops. Null when they do not close, or (with outward) when a loop winds against the
     /// whole: the outline of a hole.</summary>
-    static List<List<int>>? OpenLoops(IEnumerable<(int, int)> halfEdges, List<D3> pool, bool outward)
+    static List<List<int>>? OpenLoops(IEnumerable<(int, int)> halfEdges, List<D3> pool, bool outward, bool trace = false)
     {
         var count = new Dictionary<(int, int), int>();
         var whole = new D3(0, 0, 0);
@@ -612,16 +615,29 @@ internal static class Csg
         var loops = new List<List<int>>();
         while (open.Count > 0)
         {
-            int start = open.Keys.First(), cur = start;
+            int start = open.Keys.First(), cur = start, prev = -1;
             var loop = new List<int>();
             do
             {
                 if (!open.TryGetValue(cur, out var l) || loop.Count > count.Count) return null;
                 loop.Add(cur);
-                int next = l[^1];
-                l.RemoveAt(l.Count - 1);
+                // Tracing a face of the plane: of several ways on, the one that keeps the region
+                // on the left, turning as far counter-clockwise from the way back as there is.
+                int at = l.Count - 1;
+                if (trace && prev >= 0 && l.Count > 1)
+                {
+                    D3 back = pool[prev] - pool[cur];
+                    at = Enumerable.Range(0, l.Count).MaxBy(i =>
+                    {
+                        D3 way = pool[l[i]] - pool[cur];
+                        double turn = Math.Atan2(whole.Unit.Dot(back.Cross(way)), back.Dot(way));
+                        return turn <= 0 ? turn + 2 * Math.PI : turn;
+                    });
+                }
+                int next = l[at];
+                l.RemoveAt(at);
                 if (l.Count == 0) open.Remove(cur);
-                cur = next;
+                prev = cur; cur = next;
             } while (cur != start);
             var n = new D3(0, 0, 0);
             foreach (var (u, v) in Edges(loop)) n += pool[u].Cross(pool[v]);
