@@ -95,8 +95,8 @@ internal static class Repair
         var m = Csg.Finish(p, tt, raw.NP, cc, raw.Tol, eps);
         if (m.Status() != Error.NoError || m.IsEmpty()) return m;
 
-        // Shells: outward, or inward where one lies inside an odd number of others. Overlapping
-        // outward shells are then united.
+        // Shells: outward, or inward where one lies wholly inside an odd number of others.
+        // Overlapping outward shells are then united.
         var shells = Shells(m);
         if (shells.Count == 1) return m.Volume() < 0 ? Flip(m) : m;
         var casters = shells.Select(s => new Csg.Caster(s)).ToList();
@@ -104,8 +104,8 @@ internal static class Repair
         for (int i = 0; i < shells.Count; i++)
         {
             var s = shells[i];
-            var q = (s.V(s.T[0]) + s.V(s.T[1]) + s.V(s.T[2])) * (1.0 / 3);
-            int depth = Enumerable.Range(0, shells.Count).Count(j => j != i && casters[j].Winding(q) % 2 != 0);
+            var probe = Enumerable.Range(0, 8).Select(k => s.V(k * s.NumVert / 8)).Distinct().ToList();
+            int depth = Enumerable.Range(0, shells.Count).Count(j => j != i && probe.All(q => casters[j].Winding(q) % 2 != 0));
             bool inward = depth % 2 == 1;
             anyInward |= inward;
             if (s.Volume() < 0 != inward) shells[i] = Flip(s);
