@@ -24,12 +24,12 @@ internal readonly record struct Plane(D3 N, double W)
 
 internal readonly record struct Box(D3 Lo, D3 Hi)
 {
-    public static Box Of(IReadOnlyList<D3> pts)
+    /// <summary>The bounds of points given as x, y, z after one another.</summary>
+    public static Box Of(ReadOnlySpan<double> xyz)
     {
-        if (pts.Count == 0) return new(new(0, 0, 0), new(-1, -1, -1));
+        if (xyz.Length == 0) return new(new(0, 0, 0), new(-1, -1, -1));
         double[] lo = { double.MaxValue, double.MaxValue, double.MaxValue }, hi = { double.MinValue, double.MinValue, double.MinValue };
-        foreach (var p in pts)
-            for (int k = 0; k < 3; k++) { lo[k] = Math.Min(lo[k], p[k]); hi[k] = Math.Max(hi[k], p[k]); }
+        for (int i = 0; i < xyz.Length; i++) { lo[i % 3] = Math.Min(lo[i % 3], xyz[i]); hi[i % 3] = Math.Max(hi[i % 3], xyz[i]); }
         return new(new(lo[0], lo[1], lo[2]), new(hi[0], hi[1], hi[2]));
     }
     public bool Overlaps(Box o, double eps) =>
@@ -46,12 +46,12 @@ internal readonly record struct Box(D3 Lo, D3 Hi)
 /// recursion: safe from several threads at once.</summary>
 internal static class Csg
 {
-    public static double[] T = new double[8];
+    public static double[] T = new double[12];
     enum Where : byte { Out, In, Same, Opposite }
 
     /// <summary>A polygon to output: ids into the point pool, and the triangle of Src whose
-    /// properties it takes. Loose polygons are new or lie near the other solid: they are welded
-    /// and checked for T-junctions.</summary>
+    /// properties it takes. Loose polygons are pieces of a cut triangle: they are welded, checked
+    /// for T-junctions and joined again where they can be.</summary>
     internal readonly record struct Poly(int[] V, Manifold Src, int Tri, bool Flip, bool Loose);
 
     internal static double Eps(Manifold a, Manifold b) =>
@@ -123,7 +123,7 @@ internal static class Csg
             for (int t = 0; t < n; t++)
             {
                 var (a, b, c) = Corner(t);
-                Bx[t] = Box.Of(new[] { a, b, c });
+                Bx[t] = Box.Of(new[] { a.X, a.Y, a.Z, b.X, b.Y, b.Z, c.X, c.Y, c.Z });
                 if (!Bx[t].Overlaps(other, eps)) continue;
                 IsNear[t] = true; Near.Add(t); Pl[t] = Plane.Of(a, b, c);
             }
@@ -288,7 +288,7 @@ internal static class Csg
                     OpType.Intersect => where == Where.In || (isA && where == Where.Same),
                     _ => isA ? where is Where.Out or Where.Opposite : where == Where.In,
                 };
-                if (keep) polys.Add(new Poly(f, s.M, t, flip, true));
+                if (keep) polys.Add(new Poly(f, s.M, t, flip, s.Cuts[t] != null));
             }
         }
     }
@@ -354,6 +354,7 @@ internal static class Csg
     /// and the extra properties of each corner, taken from the source triangle.</summary>
     internal static (List<D3> P, List<int> T, List<double>? C) Assemble(List<D3> pool, List<Poly> polys, int np, double eps, int lockA, int lockB)
     {
+        var swA = System.Diagnostics.Stopwatch.StartNew();
         var rep = new int[pool.Count];
         for (int i = 0; i < rep.Length; i++) rep[i] = i;
         var loose = new bool[pool.Count];
@@ -365,11 +366,12 @@ internal static class Csg
         {
             if (!loose[i]) continue;
             int limit = i < lockA ? 0 : i < lockB ? lockA : int.MaxValue;
-            var (cx, cy, cz) = Cell(pool[i]);
-            for (int dx = -1; dx <= 1 && rep[i] == i; dx++)
-                for (int dy = -1; dy <= 1 && rep[i] == i; dy++)
-                    for (int dz = -1; dz <= 1 && rep[i] == i; dz++)
-                        if (grid.TryGetValue((cx + dx, cy + dy, cz + dz), out var l))
+            var (lx, ly, lz) = Cell(pool[i] - new D3(eps, eps, eps));
+            var (hx, hy, hz) = Cell(pool[i] + new D3(eps, eps, eps));
+            for (long cx = lx; cx <= hx && rep[i] == i; cx++)
+                for (long cy = ly; cy <= hy && rep[i] == i; cy++)
+                    for (long cz = lz; cz <= hz && rep[i] == i; cz++)
+                        if (grid.TryGetValue((cx, cy, cz), out var l))
                             foreach (int r in l)
                             {
                                 double d = (pool[r] - pool[i]).Length;
@@ -378,6 +380,7 @@ internal static class Csg
             if (rep[i] == i) { var k = Cell(pool[i]); if (!grid.TryGetValue(k, out var l)) grid[k] = l = new(); l.Add(i); }
         }
 
+        T[8] += swA.Elapsed.TotalMilliseconds; T[10] += pool.Count; T[11] += loose.Count(x => x);
         var rings = new List<List<int>>(polys.Count);
         foreach (var p in polys)
         {
@@ -388,6 +391,7 @@ internal static class Csg
             rings.Add(r);
         }
 
+        T[9] += swA.Elapsed.TotalMilliseconds;
         // Points that may lie on another polygon's edge, sorted along each axis.
         var isPt = new bool[pool.Count];
         for (int i = 0; i < polys.Count; i++) if (polys[i].Loose && rings[i].Count >= 3) foreach (int v in rings[i]) isPt[v] = true;
@@ -399,14 +403,15 @@ internal static class Csg
             keys[k] = byAxis[k].Select(i => pool[i][k]).ToArray();
         }
 
+        T[5] += swA.Elapsed.TotalMilliseconds; swA.Restart();
         // Each polygon with the points lying on its edges put in.
         var full = new List<List<int>>(polys.Count);
         var found = new List<(double, int)>();
         foreach (var r in rings)
         {
+            if (r.Count < 3 || !r.Any(v => isPt[v])) { full.Add(r); continue; }
             var ring = new List<int>(r.Count);
             full.Add(ring);
-            if (r.Count < 3) continue;
             for (int i = 0; i < r.Count; i++)
             {
                 int u = r[i], v = r[(i + 1) % r.Count];
@@ -433,8 +438,9 @@ internal static class Csg
         // The kept pieces that lie in one plane of one solid, with the same properties all over,
         // are joined again into outlines with their holes bridged in; where that fails, or the
         // properties vary, they stay as they are.
-        var faces = new List<(List<int> Ring, int Poly, bool Bridged)>();
-        foreach (var g in Enumerable.Range(0, polys.Count).Where(i => full[i].Count >= 3).GroupBy(i => FaceKey(polys[i], i, eps)))
+        var faces = new List<(List<int> Ring, int Poly, bool Bridged)>(polys.Count);
+        for (int i = 0; i < polys.Count; i++) if (!polys[i].Loose && full[i].Count >= 3) faces.Add((full[i], i, false));
+        foreach (var g in Enumerable.Range(0, polys.Count).Where(i => polys[i].Loose && full[i].Count >= 3).GroupBy(i => FaceKey(polys[i], eps)))
         {
             var members = g.ToList();
             if (Environment.GetEnvironmentVariable("MSPOINT") is { } mp2) { var c3 = mp2.Split(',').Select(double.Parse).ToArray(); var P0 = new D3(c3[0], c3[1], c3[2]);
@@ -444,42 +450,48 @@ internal static class Csg
             else faces.AddRange(members.Select(i => (full[i], i, false)));
         }
 
+        T[6] += swA.Elapsed.TotalMilliseconds; swA.Restart();
         // Points that a straight run of edges only passes through are dropped.
-        var nb = new Dictionary<int, (int A, int B, int N)>();
+        var nb = new (int A, int B, int N)[pool.Count];
         foreach (var (ring, _, _) in faces)
             for (int i = 0; i < ring.Count; i++)
             {
                 int v = ring[i];
-                foreach (int w in new[] { ring[(i + ring.Count - 1) % ring.Count], ring[(i + 1) % ring.Count] })
+                for (int side = 0; side < 2; side++)
                 {
-                    var (x, y, n) = nb.GetValueOrDefault(v, (-1, -1, 0));
-                    if (w != x && w != y) nb[v] = n == 0 ? (w, -1, 1) : n == 1 ? (x, w, 2) : (x, y, 3);
+                    int w = ring[(i + (side == 0 ? ring.Count - 1 : 1)) % ring.Count];
+                    var (x, y, n) = nb[v];
+                    if (w != x && w != y || n == 0) nb[v] = n == 0 ? (w, -1, 1) : n == 1 ? (x, w, 2) : (x, y, 3);
                 }
             }
         bool Through(int v)
         {
-            if (!nb.TryGetValue(v, out var q) || q.N != 2) return false;
+            var q = nb[v];
+            if (q.N != 2) return false;
             D3 a = pool[q.A], e = pool[q.B] - a;
             double s = (pool[v] - a).Dot(e) / e.Dot(e);
             return s > 0 && s < 1 && (a + e * s - pool[v]).Length <= eps;
         }
-        var drop = nb.Keys.Where(Through).ToHashSet();
+        var drop = Enumerable.Range(0, pool.Count).Where(Through).ToHashSet();
 
+        T[7] += swA.Elapsed.TotalMilliseconds; swA.Restart();
         var outP = new List<D3>(); var outT = new List<int>(); var outC = np > 3 ? new List<double>() : null;
-        var id = new Dictionary<int, int>();
+        var id = new int[pool.Count];
+        Array.Fill(id, -1);
         foreach (var (r, pi, bridged) in faces)
         {
-            var ring = drop.Count == 0 ? r : r.Where(v => !drop.Contains(v)).ToList();
+            var ring = drop.Count == 0 || !r.Any(drop.Contains) ? r : r.Where(v => !drop.Contains(v)).ToList();
             var src = polys[pi].Src; int st = polys[pi].Tri;
             if (Environment.GetEnvironmentVariable("MSPOINT") is { } mp) { var c3 = mp.Split(',').Select(double.Parse).ToArray(); var P0 = new D3(c3[0], c3[1], c3[2]);
                 if (r.Any(x => (pool[x] - P0).Length < 1e-3)) Console.WriteLine($"FACE loose={polys[pi].Loose} bridged={bridged} flip={polys[pi].Flip} tri={st} src={src.NumVert} ring: " + string.Join(" ", r.Select(x => $"{x}{pool[x]}{(drop.Contains(x) ? "D" : "")}")) + "\n   tris: " + string.Join(" ", EarClip(ring, pool, eps))); }
             if (bridged && Environment.GetEnvironmentVariable("MSDEBUG") != null) Console.WriteLine("BRIDGED " + string.Join(" ", ring.Select(x => $"{x}{pool[x]}")) + "\n  -> " + string.Join(" ", EarClip(ring, pool, eps)));
-            foreach (var loop in bridged ? new[] { ring } : Loops(ring))
-                foreach (var (x, y, z) in EarClip(loop, pool, eps))
+            var tris = ring.Count == 3 ? new List<(int, int, int)> { (ring[0], ring[1], ring[2]) }
+                : (bridged ? new[] { ring } : Loops(ring)).SelectMany(loop => EarClip(loop, pool, eps));
+            foreach (var (x, y, z) in tris)
                     foreach (int v in new[] { x, y, z })
                     {
-                        if (!id.TryGetValue(v, out int o)) { id[v] = o = outP.Count; outP.Add(pool[v]); }
-                        outT.Add(o);
+                        if (id[v] < 0) { id[v] = outP.Count; outP.Add(pool[v]); }
+                        outT.Add(id[v]);
                         if (outC != null) outC.AddRange(Props(src, st, pool[v], np));
                     }
         }
@@ -487,10 +499,9 @@ internal static class Csg
     }
 
     /// <summary>What groups pieces to join: the solid, the plane and the properties (when the
-    /// same at all three corners of the source triangle). Other polygons stay alone.</summary>
-    static (Manifold?, long, long, long, long, string) FaceKey(Poly p, int i, double eps)
+    /// same at all three corners of the source triangle).</summary>
+    static (Manifold, long, long, long, long, string) FaceKey(Poly p, double eps)
     {
-        if (!p.Loose) return (null, i, 0, 0, 0, "");
         var m = p.Src; int t = p.Tri, nc = m.NP - 3;
         var pl = Plane.Of(m.V(m.T[3 * t]), m.V(m.T[3 * t + 1]), m.V(m.T[3 * t + 2]));
         string props = "";
@@ -557,9 +568,7 @@ internal static class Csg
                 var h = left[0]; left.RemoveAt(0);
                 int hi = h.IndexOf(h.MaxBy(v => Flat(v).U));
                 var hp = Flat(h[hi]);
-                int at = -1, shared = h.FindIndex(ring.Contains);
-                if (shared >= 0) { hi = shared; at = ring.IndexOf(h[hi]); }
-                else foreach (int ci in Enumerable.Range(0, ring.Count).OrderBy(c => Math.Pow(Flat(ring[c]).U - hp.U, 2) + Math.Pow(Flat(ring[c]).V - hp.V, 2)))
+                bool Visible(int ci)
                 {
                     var cp = Flat(ring[ci]);
                     var mid = ((cp.U + hp.U) / 2, (cp.V + hp.V) / 2);
@@ -572,10 +581,47 @@ internal static class Csg
                         double du = cp.U - hp.U, dv = cp.V - hp.V, l2 = du * du + dv * dv, t = ((wp.U - hp.U) * du + (wp.V - hp.V) * dv) / l2;
                         return t > 0 && t < 1 && Math.Pow((wp.U - hp.U) * dv - (wp.V - hp.V) * du, 2) <= 1e-18 * l2 * l2;
                     });
-                    if (Blocked(ring) || Blocked(h) || left.Any(Blocked) || Through(ring) || Through(h) || left.Any(Through)
-                        || !Inside(mid, ring) || Inside(mid, h) || left.Any(r => Inside(mid, r))) continue;
-                    at = ci; break;
+                    return !(Blocked(ring) || Blocked(h) || left.Any(Blocked) || Through(ring) || Through(h) || left.Any(Through)
+                        || !Inside(mid, ring) || Inside(mid, h) || left.Any(r => Inside(mid, r)));
                 }
+                int at = -1, shared = h.FindIndex(ring.Contains);
+                if (shared >= 0) { hi = shared; at = ring.IndexOf(h[hi]); }
+                else
+                {
+                    // The ring's edge met first by a ray from the hole's rightmost point to the
+                    // right; of its ends and the ring's points in the triangle that the ray, the
+                    // edge and the hole point span, the one nearest the ray's direction.
+                    double best = double.MaxValue;
+                    int e0 = -1;
+                    for (int j = 0; j < ring.Count; j++)
+                    {
+                        var (pa, pb) = (Flat(ring[j]), Flat(ring[(j + 1) % ring.Count]));
+                        if ((pa.V > hp.V) == (pb.V > hp.V)) continue;
+                        double x = pa.U + (hp.V - pa.V) * (pb.U - pa.U) / (pb.V - pa.V);
+                        if (x >= hp.U && x < best) { best = x; e0 = j; }
+                    }
+                    if (e0 >= 0)
+                    {
+                        int m = Flat(ring[e0]).U >= Flat(ring[(e0 + 1) % ring.Count]).U ? e0 : (e0 + 1) % ring.Count;
+                        var mp = Flat(ring[m]);
+                        double Side((double U, double V) a, (double U, double V) b, (double U, double V) q) => (b.U - a.U) * (q.V - a.V) - (b.V - a.V) * (q.U - a.U);
+                        (double, double) ip = (best, hp.V);
+                        double angle = double.MaxValue;
+                        for (int j = 0; j < ring.Count; j++)
+                        {
+                            var q = Flat(ring[j]);
+                            double s1 = Side(hp, ip, q), s2 = Side(ip, mp, q), s3 = Side(mp, hp, q);
+                            bool inside = (s1 >= 0 && s2 >= 0 && s3 >= 0) || (s1 <= 0 && s2 <= 0 && s3 <= 0);
+                            if (!inside || q.U < hp.U || (q.U == hp.U && q.V == hp.V)) continue;
+                            double a = Math.Abs(q.V - hp.V) / Math.Max(q.U - hp.U, 1e-300);
+                            if (a < angle || (a == angle && q.U < Flat(ring[m]).U)) { angle = a; m = j; }
+                        }
+                        at = m;
+                    }
+                }
+                if (at >= 0 && shared < 0 && !Visible(at)) at = -1;
+                if (at < 0) at = Enumerable.Range(0, ring.Count).OrderBy(c => Math.Pow(Flat(ring[c]).U - hp.U, 2) + Math.Pow(Flat(ring[c]).V - hp.V, 2))
+                    .Where(Visible).DefaultIfEmpty(-1).First();
                 if (at < 0) return null;
                 // In at ring[at], round the hole from h[hi] back to it, and out again; a hole that
                 // touches the outline at that very point needs no way in.
@@ -734,10 +780,15 @@ internal static class Csg
     /// <summary>Builds the solid from assembled triangles: NotManifold when it is not closed.</summary>
     internal static Manifold Finish(List<D3> p, List<int> t, int np, List<double>? c, double tol, double eps)
     {
-        if (!Seal(p, t, np, c, eps)) return Manifold.Fail(Error.NotManifold);
-        Cancel(t, c, np - 3);
+        int before = t.Count; Cancel(t, c, np - 3); if (t.Count != before) T[0] += 1000000;
         var tri = t.ToArray();
-        if (!Manifoldize(p, tri, out var origin)) return Manifold.Fail(Error.NotManifold);
+        if (!Manifoldize(p, tri, out var origin))
+        {
+            if (!Seal(p, t, np, c, eps)) return Manifold.Fail(Error.NotManifold);
+            Cancel(t, c, np - 3);
+            tri = t.ToArray();
+            if (!Manifoldize(p, tri, out origin)) return Manifold.Fail(Error.NotManifold);
+        }
         var pos = new double[3 * origin.Count];
         for (int i = 0; i < origin.Count; i++) { var q = p[origin[i]]; pos[3 * i] = q.X; pos[3 * i + 1] = q.Y; pos[3 * i + 2] = q.Z; }
         return new Manifold(pos, tri, np, c?.ToArray(), tol);
@@ -808,26 +859,30 @@ internal static class Csg
         int nh = tri.Length;
         static int Next(int h) => h - h % 3 + (h % 3 + 1) % 3;
         static int Prev(int h) => h - h % 3 + (h % 3 + 2) % 3;
-        var edges = new Dictionary<(int, int), List<int>>();
+        var key = new long[nh];
+        var byKey = new int[nh];
         for (int h = 0; h < nh; h++)
         {
             int u = tri[h], v = tri[Next(h)];
-            if (u == v) { if (Environment.GetEnvironmentVariable("MSDEBUG") != null) Console.WriteLine($"DBG repeated vertex in triangle {p[tri[h - h % 3]]} {p[tri[h - h % 3 + 1]]} {p[tri[h - h % 3 + 2]]}"); return false; }
-            var key = (Math.Min(u, v), Math.Max(u, v));
-            if (!edges.TryGetValue(key, out var l)) edges[key] = l = new List<int>(2);
-            l.Add(h);
+            if (u == v) return false;
+            key[h] = ((long)Math.Min(u, v) << 32) | (uint)Math.Max(u, v);
+            byKey[h] = h;
         }
+        Array.Sort((long[])key.Clone(), byKey);
         var mate = new int[nh];
-        foreach (var ((a, b), l) in edges)
+        for (int s = 0, e; s < nh; s = e)
         {
+            for (e = s + 1; e < nh && key[byKey[e]] == key[byKey[s]]; e++) { }
+            int a = (int)(key[byKey[s]] >> 32), b = (int)(key[byKey[s]] & 0xffffffff);
+            var l = new ArraySegment<int>(byKey, s, e - s);
             int fwd = l.Count(h => tri[h] == a);
-            if (2 * fwd != l.Count) { if (Environment.GetEnvironmentVariable("MSDEBUG") != null) Console.WriteLine($"DBG open edge {p[a]} {p[b]} n={l.Count} fwd={fwd} tris " + string.Join(" | ", l.Select(h => $"{p[tri[h - h % 3]]} {p[tri[h - h % 3 + 1]]} {p[tri[h - h % 3 + 2]]}"))); return false; }
+            if (2 * fwd != l.Count) return false;
             if (l.Count == 2) { mate[l[0]] = l[1]; mate[l[1]] = l[0]; continue; }
             // Round the edge a→b by the right hand: a triangle running a→b has solid on its
             // clockwise side, so it pairs with the triangle just before it.
-            var e = (p[b] - p[a]).Unit;
-            var r1 = (Math.Abs(e.X) < 0.6 ? new D3(1, 0, 0) : new D3(0, 1, 0)).Cross(e).Unit;
-            var r2 = e.Cross(r1);
+            var ax = (p[b] - p[a]).Unit;
+            var r1 = (Math.Abs(ax.X) < 0.6 ? new D3(1, 0, 0) : new D3(0, 1, 0)).Cross(ax).Unit;
+            var r2 = ax.Cross(r1);
             var order = l.OrderBy(h => { var d = p[tri[Prev(h)]] - p[a]; return Math.Atan2(d.Dot(r2), d.Dot(r1)); }).ToList();
             bool alternate = Enumerable.Range(0, order.Count).All(i => (tri[order[i]] == a) != (tri[order[(i + 1) % order.Count]] == a));
             // Where rounding muddles the order (a needle edge), the partners are taken as listed.

@@ -20,7 +20,7 @@ public sealed class Manifold
     internal Manifold(double[] p, int[] t, int np = 3, double[]? c = null, double tol = 0, Error status = Error.NoError)
     {
         P = p; T = t; NP = np; C = np > 3 ? c ?? new double[t.Length * (np - 3)] : null; Tol = tol; this.status = status;
-        Bounds = Box.Of(Enumerable.Range(0, p.Length / 3).Select(V).ToList());
+        Bounds = Box.Of(p);
     }
 
     internal int NumVert => P.Length / 3;
