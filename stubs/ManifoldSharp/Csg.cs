@@ -46,7 +46,6 @@ internal readonly record struct Box(D3 Lo, D3 Hi)
 /// recursion: safe from several threads at once.</summary>
 internal static class Csg
 {
-    public static double[] T = new double[12];
     enum Where : byte { Out, In, Same, Opposite }
 
     /// <summary>A polygon to output: ids into the point pool, and the triangle of Src whose
@@ -64,22 +63,15 @@ internal static class Csg
         double eps = Eps(a, b);
         if (a.IsEmpty() || b.IsEmpty() || !a.Bounds.Overlaps(b.Bounds, eps))
             return op == OpType.Add ? Compose(new[] { a, b }) : op == OpType.Subtract ? a : Manifold.Empty();
-        var sw = System.Diagnostics.Stopwatch.StartNew();
         var pool = new List<D3>(a.NumVert + b.NumVert);
         var sa = new Side(a, pool, b.Bounds, eps);
         var sb = new Side(b, pool, a.Bounds, eps);
-        T[0] += sw.Elapsed.TotalMilliseconds; sw.Restart();
         Pairs(sa, sb, eps);
-        T[1] += sw.Elapsed.TotalMilliseconds; sw.Restart();
         var polys = new List<Poly>();
         Collect(sa, sb, true, op, pool, polys, eps);
         Collect(sb, sa, false, op, pool, polys, eps);
-        T[2] += sw.Elapsed.TotalMilliseconds; sw.Restart();
         var (p, t, c) = Assemble(pool, polys, Math.Max(a.NP, b.NP), eps, a.NumVert, a.NumVert + b.NumVert);
-        T[3] += sw.Elapsed.TotalMilliseconds; sw.Restart();
-        var res = Finish(p, t, Math.Max(a.NP, b.NP), c, Math.Max(a.Tol, b.Tol), eps);
-        T[4] += sw.Elapsed.TotalMilliseconds; sw.Restart();
-        return res;
+        return Finish(p, t, Math.Max(a.NP, b.NP), c, Math.Max(a.Tol, b.Tol), eps);
     }
 
     /// <summary>Solids side by side in one mesh, with no boolean between them.</summary>
@@ -354,7 +346,6 @@ internal static class Csg
     /// and the extra properties of each corner, taken from the source triangle.</summary>
     internal static (List<D3> P, List<int> T, List<double>? C) Assemble(List<D3> pool, List<Poly> polys, int np, double eps, int lockA, int lockB)
     {
-        var swA = System.Diagnostics.Stopwatch.StartNew();
         var rep = new int[pool.Count];
         for (int i = 0; i < rep.Length; i++) rep[i] = i;
         var loose = new bool[pool.Count];
@@ -380,7 +371,6 @@ internal static class Csg
             if (rep[i] == i) { var k = Cell(pool[i]); if (!grid.TryGetValue(k, out var l)) grid[k] = l = new(); l.Add(i); }
         }
 
-        T[8] += swA.Elapsed.TotalMilliseconds; T[10] += pool.Count; T[11] += loose.Count(x => x);
         var rings = new List<List<int>>(polys.Count);
         foreach (var p in polys)
         {
@@ -391,7 +381,6 @@ internal static class Csg
             rings.Add(r);
         }
 
-        T[9] += swA.Elapsed.TotalMilliseconds;
         // Points that may lie on another polygon's edge, sorted along each axis.
         var isPt = new bool[pool.Count];
         for (int i = 0; i < polys.Count; i++) if (polys[i].Loose && rings[i].Count >= 3) foreach (int v in rings[i]) isPt[v] = true;
@@ -403,7 +392,6 @@ internal static class Csg
             keys[k] = byAxis[k].Select(i => pool[i][k]).ToArray();
         }
 
-        T[5] += swA.Elapsed.TotalMilliseconds; swA.Restart();
         // Each polygon with the points lying on its edges put in.
         var full = new List<List<int>>(polys.Count);
         var found = new List<(double, int)>();
@@ -443,14 +431,11 @@ internal static class Csg
         foreach (var g in Enumerable.Range(0, polys.Count).Where(i => polys[i].Loose && full[i].Count >= 3).GroupBy(i => FaceKey(polys[i], eps)))
         {
             var members = g.ToList();
-            if (Environment.GetEnvironmentVariable("MSPOINT") is { } mp2) { var c3 = mp2.Split(',').Select(double.Parse).ToArray(); var P0 = new D3(c3[0], c3[1], c3[2]);
-                if (members.Any(i => full[i].Any(x => (pool[x] - P0).Length < 1e-3))) foreach (int i in members) Console.WriteLine($"MEMBER key={g.Key} tri={polys[i].Tri} ring " + string.Join(" ", full[i].Select(x => $"{x}{pool[x]}"))); }
             var joined = members.Count > 1 ? Join(members.SelectMany(i => Edges(full[i])), pool) : null;
             if (joined != null) faces.AddRange(joined.Select(l => (l, members[0], true)));
             else faces.AddRange(members.Select(i => (full[i], i, false)));
         }
 
-        T[6] += swA.Elapsed.TotalMilliseconds; swA.Restart();
         // Points that a straight run of edges only passes through are dropped.
         var nb = new (int A, int B, int N)[pool.Count];
         foreach (var (ring, _, _) in faces)
@@ -474,7 +459,6 @@ internal static class Csg
         }
         var drop = Enumerable.Range(0, pool.Count).Where(Through).ToHashSet();
 
-        T[7] += swA.Elapsed.TotalMilliseconds; swA.Restart();
         var outP = new List<D3>(); var outT = new List<int>(); var outC = np > 3 ? new List<double>() : null;
         var id = new int[pool.Count];
         Array.Fill(id, -1);
@@ -482,9 +466,6 @@ internal static class Csg
         {
             var ring = drop.Count == 0 || !r.Any(drop.Contains) ? r : r.Where(v => !drop.Contains(v)).ToList();
             var src = polys[pi].Src; int st = polys[pi].Tri;
-            if (Environment.GetEnvironmentVariable("MSPOINT") is { } mp) { var c3 = mp.Split(',').Select(double.Parse).ToArray(); var P0 = new D3(c3[0], c3[1], c3[2]);
-                if (r.Any(x => (pool[x] - P0).Length < 1e-3)) Console.WriteLine($"FACE loose={polys[pi].Loose} bridged={bridged} flip={polys[pi].Flip} tri={st} src={src.NumVert} ring: " + string.Join(" ", r.Select(x => $"{x}{pool[x]}{(drop.Contains(x) ? "D" : "")}")) + "\n   tris: " + string.Join(" ", EarClip(ring, pool, eps))); }
-            if (bridged && Environment.GetEnvironmentVariable("MSDEBUG") != null) Console.WriteLine("BRIDGED " + string.Join(" ", ring.Select(x => $"{x}{pool[x]}")) + "\n  -> " + string.Join(" ", EarClip(ring, pool, eps)));
             var tris = ring.Count == 3 ? new List<(int, int, int)> { (ring[0], ring[1], ring[2]) }
                 : (bridged ? new[] { ring } : Loops(ring)).SelectMany(loop => EarClip(loop, pool, eps));
             foreach (var (x, y, z) in tris)
@@ -517,10 +498,8 @@ internal static class Csg
     /// around it. Null where the outlines do not close or a hole finds no way out.</summary>
     static List<List<int>>? Join(IEnumerable<(int, int)> halfEdges, List<D3> pool)
     {
-        var raw = OpenLoops(halfEdges, pool, false, true);
-        var loops = raw?.SelectMany(Loops).ToList();
+        var loops = OpenLoops(halfEdges, pool, false, true)?.SelectMany(Loops).ToList();
         if (loops == null) return null;
-        if (Environment.GetEnvironmentVariable("MSPOINT") != null && loops.Any(l => l.Contains(1007))) { foreach (var l in raw!) Console.WriteLine("RAW " + string.Join(" ", l)); foreach (var l in loops) Console.WriteLine("LOOP " + string.Join(" ", l)); }
         var area = loops.Select(l => Edges(l).Aggregate(new D3(0, 0, 0), (n, e) => n + pool[e.Item1].Cross(pool[e.Item2]))).ToList();
         var n = area.Aggregate(new D3(0, 0, 0), (x, y) => x + y).Unit;
         if (n.Length == 0) return null;
@@ -780,7 +759,6 @@ internal static class Csg
     /// <summary>Builds the solid from assembled triangles: NotManifold when it is not closed.</summary>
     internal static Manifold Finish(List<D3> p, List<int> t, int np, List<double>? c, double tol, double eps)
     {
-        int before = t.Count; Cancel(t, c, np - 3); if (t.Count != before) T[0] += 1000000;
         var tri = t.ToArray();
         if (!Manifoldize(p, tri, out var origin))
         {
@@ -826,7 +804,7 @@ internal static class Csg
     static bool Seal(List<D3> p, List<int> t, int np, List<double>? c, double eps)
     {
         var loops = OpenLoops(Enumerable.Range(0, t.Count).Select(h => (t[h], t[h - h % 3 + (h % 3 + 1) % 3])), p, false);
-        if (loops == null) { if (Environment.GetEnvironmentVariable("MSDEBUG") != null) Console.WriteLine("DBG open loops stuck"); return false; }
+        if (loops == null) return false;
         int nc = np - 3;
         var props = new Dictionary<int, int>();
         for (int h = 0; h < t.Count; h++) props.TryAdd(t[h], h);
@@ -836,7 +814,7 @@ internal static class Csg
             var n = new D3(0, 0, 0);
             double perimeter = 0;
             foreach (var (u, v) in Edges(loop)) { n += p[u].Cross(p[v]); perimeter += (p[v] - p[u]).Length; }
-            if (n.Length / 2 > eps * perimeter) { if (Environment.GetEnvironmentVariable("MSDEBUG") != null) Console.WriteLine($"DBG seal loop {loop.Count} area {n.Length / 2} perim {perimeter} pts " + string.Join(" ", loop.Take(12).Select(x => p[x]))); return false; }
+            if (n.Length / 2 > eps * perimeter) return false;
             foreach (var sub in Loops(loop))
                 foreach (var (x, y, z) in EarClip(sub, p, eps))
                     foreach (int v in new[] { x, y, z })

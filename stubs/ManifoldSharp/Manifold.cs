@@ -227,9 +227,13 @@ public sealed class Manifold
             var q = o + u * ((i & 1) == 0 ? -r : r) + w * ((i & 2) == 0 ? -r : r) + n * ((i & 4) == 0 ? 0 : 2 * r);
             corner.AddRange(new[] { q.X, q.Y, q.Z });
         }
-        // u, w, n make a right-handed frame, so these are the box's faces wound outward.
+        // u, w, n make a right-handed frame, so these are the box's faces wound outward. The
+        // cut face wears the solid's average properties (its colour).
         int[] faces = { 0, 2, 3, 0, 3, 1, 4, 5, 7, 4, 7, 6, 0, 1, 5, 0, 5, 4, 2, 6, 7, 2, 7, 3, 0, 4, 6, 0, 6, 2, 1, 3, 7, 1, 7, 5 };
-        return Csg.Boolean(this, new Manifold(corner.ToArray(), faces), OpType.Intersect);
+        int nc = NP - 3;
+        var mean = Enumerable.Range(0, Math.Max(0, nc)).Select(j => Enumerable.Range(0, T.Length).Average(k => C![k * nc + j])).ToArray();
+        var cap = Enumerable.Range(0, faces.Length * nc).Select(k => mean[k % nc]).ToArray();
+        return Csg.Boolean(this, new Manifold(corner.ToArray(), faces, NP, cap), OpType.Intersect);
     }
 
     public Error Status() => status;
