@@ -115,7 +115,8 @@ internal static class Csg
             for (int t = 0; t < n; t++)
             {
                 var (a, b, c) = Corner(t);
-                Bx[t] = Box.Of(new[] { a.X, a.Y, a.Z, b.X, b.Y, b.Z, c.X, c.Y, c.Z });
+                Bx[t] = new Box(new D3(Math.Min(a.X, Math.Min(b.X, c.X)), Math.Min(a.Y, Math.Min(b.Y, c.Y)), Math.Min(a.Z, Math.Min(b.Z, c.Z))),
+                    new D3(Math.Max(a.X, Math.Max(b.X, c.X)), Math.Max(a.Y, Math.Max(b.Y, c.Y)), Math.Max(a.Z, Math.Max(b.Z, c.Z))));
                 if (!Bx[t].Overlaps(other, eps)) continue;
                 IsNear[t] = true; Near.Add(t); Pl[t] = Plane.Of(a, b, c);
             }
@@ -261,6 +262,21 @@ internal static class Csg
         bool flip = !isA && op == OpType.Subtract;
         bool keepFar = isA ? op != OpType.Intersect : op == OpType.Add;
         Caster? cast = null;
+        // Uncut triangles that share an edge lie on the same side of the other solid (its
+        // surface would have cut one of them to pass between), so one count serves a piece.
+        var piece = new int[s.M.NumTri()];
+        for (int t = 0; t < piece.Length; t++) piece[t] = t;
+        int Find(int x) { while (piece[x] != x) x = piece[x] = piece[piece[x]]; return x; }
+        var edge = new Dictionary<(int, int), int>();
+        foreach (int t in s.Near)
+            if (s.Cuts[t] == null)
+                for (int k = 0; k < 3; k++)
+                {
+                    int u = s.M.T[3 * t + k], v = s.M.T[3 * t + (k + 1) % 3];
+                    var key = (Math.Min(u, v), Math.Max(u, v));
+                    if (edge.TryGetValue(key, out int other)) piece[Find(t)] = Find(other); else edge[key] = t;
+                }
+        var inside = new Dictionary<int, bool>();
         for (int t = 0; t < s.M.NumTri(); t++)
         {
             if (!s.IsNear[t]) { if (keepFar) polys.Add(new Poly(s.Ids(t), s.M, t, flip, false)); continue; }
@@ -273,6 +289,12 @@ internal static class Csg
                 var where = Where.Out;
                 var face = s.Copl[t]?.FirstOrDefault(u => o.Inside(u, q), -1) ?? -1;
                 if (face >= 0) where = s.Pl[t].N.Dot(o.Pl[face].N) > 0 ? Where.Same : Where.Opposite;
+                else if (s.Cuts[t] == null)
+                {
+                    int r = Find(t);
+                    if (!inside.TryGetValue(r, out bool isIn)) inside[r] = isIn = (cast ??= new Caster(o.M)).Winding(q) > 0;
+                    if (isIn) where = Where.In;
+                }
                 else if ((cast ??= new Caster(o.M)).Winding(q) > 0) where = Where.In;
                 bool keep = op switch
                 {
@@ -375,8 +397,11 @@ internal static class Csg
         foreach (var p in polys)
         {
             var r = new List<int>(p.V.Length);
-            foreach (int v in p.Flip ? p.V.Reverse() : p.V)
-                if (r.Count == 0 || r[^1] != rep[v]) r.Add(rep[v]);
+            for (int k = 0; k < p.V.Length; k++)
+            {
+                int v = rep[p.V[p.Flip ? p.V.Length - 1 - k : k]];
+                if (r.Count == 0 || r[^1] != v) r.Add(v);
+            }
             while (r.Count > 1 && r[0] == r[^1]) r.RemoveAt(r.Count - 1);
             rings.Add(r);
         }
@@ -466,15 +491,15 @@ internal static class Csg
         {
             var ring = drop.Count == 0 || !r.Any(drop.Contains) ? r : r.Where(v => !drop.Contains(v)).ToList();
             var src = polys[pi].Src; int st = polys[pi].Tri;
-            var tris = ring.Count == 3 ? new List<(int, int, int)> { (ring[0], ring[1], ring[2]) }
-                : (bridged ? new[] { ring } : Loops(ring)).SelectMany(loop => EarClip(loop, pool, eps));
-            foreach (var (x, y, z) in tris)
-                    foreach (int v in new[] { x, y, z })
-                    {
-                        if (id[v] < 0) { id[v] = outP.Count; outP.Add(pool[v]); }
-                        outT.Add(id[v]);
-                        if (outC != null) outC.AddRange(Props(src, st, pool[v], np));
-                    }
+            void Corner(int v)
+            {
+                if (id[v] < 0) { id[v] = outP.Count; outP.Add(pool[v]); }
+                outT.Add(id[v]);
+                if (outC != null) outC.AddRange(Props(src, st, pool[v], np));
+            }
+            if (ring.Count == 3) { Corner(ring[0]); Corner(ring[1]); Corner(ring[2]); continue; }
+            foreach (var loop in bridged ? new[] { ring } : Loops(ring))
+                foreach (var (x, y, z) in EarClip(loop, pool, eps)) { Corner(x); Corner(y); Corner(z); }
         }
         return (outP, outT, outC);
     }
@@ -852,10 +877,15 @@ internal static class Csg
         {
             for (e = s + 1; e < nh && key[byKey[e]] == key[byKey[s]]; e++) { }
             int a = (int)(key[byKey[s]] >> 32), b = (int)(key[byKey[s]] & 0xffffffff);
+            if (e - s == 2)
+            {
+                int h0 = byKey[s], h1 = byKey[s + 1];
+                if ((tri[h0] == a) == (tri[h1] == a)) return false;
+                mate[h0] = h1; mate[h1] = h0;
+                continue;
+            }
             var l = new ArraySegment<int>(byKey, s, e - s);
-            int fwd = l.Count(h => tri[h] == a);
-            if (2 * fwd != l.Count) return false;
-            if (l.Count == 2) { mate[l[0]] = l[1]; mate[l[1]] = l[0]; continue; }
+            if (2 * l.Count(h => tri[h] == a) != l.Count) return false;
             // Round the edge a→b by the right hand: a triangle running a→b has solid on its
             // clockwise side, so it pairs with the triangle just before it.
             var ax = (p[b] - p[a]).Unit;
@@ -876,13 +906,14 @@ internal static class Csg
         for (int h = 0; h < nh; h++) parent[h] = h;
         int Find(int x) { while (parent[x] != x) x = parent[x] = parent[parent[x]]; return x; }
         for (int h = 0; h < nh; h++) parent[Find(h)] = Find(mate[Prev(h)]);
-        var copy = new Dictionary<int, int>();
+        var copy = new int[nh];
+        Array.Fill(copy, -1);
         var src = (int[])tri.Clone();
         for (int h = 0; h < nh; h++)
         {
             int root = Find(h);
-            if (!copy.TryGetValue(root, out int v)) { copy[root] = v = origin.Count; origin.Add(src[h]); }
-            tri[h] = v;
+            if (copy[root] < 0) { copy[root] = origin.Count; origin.Add(src[h]); }
+            tri[h] = copy[root];
         }
         return true;
     }
