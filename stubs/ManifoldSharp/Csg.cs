@@ -392,7 +392,6 @@ internal static class Csg
                             }
             if (rep[i] == i) { var k = Cell(pool[i]); if (!grid.TryGetValue(k, out var l)) grid[k] = l = new(); l.Add(i); }
         }
-
         var rings = new List<List<int>>(polys.Count);
         foreach (var p in polys)
         {
@@ -406,17 +405,12 @@ internal static class Csg
             rings.Add(r);
         }
 
-        // Points that may lie on another polygon's edge, sorted along each axis.
+        // Points that may lie on another polygon's edge, in a grid.
         var isPt = new bool[pool.Count];
         for (int i = 0; i < polys.Count; i++) if (polys[i].Loose && rings[i].Count >= 3) foreach (int v in rings[i]) isPt[v] = true;
-        var pts = Enumerable.Range(0, pool.Count).Where(i => isPt[i]).ToArray();
-        var byAxis = new int[3][]; var keys = new double[3][];
-        for (int k = 0; k < 3; k++)
-        {
-            byAxis[k] = pts.OrderBy(i => pool[i][k]).ToArray();
-            keys[k] = byAxis[k].Select(i => pool[i][k]).ToArray();
-        }
-
+        var onEdges = new Grid(Enumerable.Range(0, pool.Count).Where(i => isPt[i]).ToList(), pool, eps);
+        var stamp = new int[pool.Count];
+        int edgeNo = 0;
         // Each polygon with the points lying on its edges put in.
         var full = new List<List<int>>(polys.Count);
         var found = new List<(double, int)>();
@@ -432,13 +426,12 @@ internal static class Csg
                 if (!isPt[u] || !isPt[v]) continue;
                 D3 a = pool[u], e = pool[v] - a;
                 double len2 = e.Dot(e), len = Math.Sqrt(len2);
-                int k = Math.Abs(e.X) <= Math.Abs(e.Y) && Math.Abs(e.X) <= Math.Abs(e.Z) ? 0 : Math.Abs(e.Y) <= Math.Abs(e.Z) ? 1 : 2;
-                double lo = Math.Min(a[k], pool[v][k]) - eps, hi = Math.Max(a[k], pool[v][k]) + eps;
                 found.Clear();
-                for (int j = Lower(keys[k], lo); j < keys[k].Length && keys[k][j] <= hi; j++)
+                edgeNo++;
+                foreach (int w in onEdges.Along(a, pool[v]))
                 {
-                    int w = byAxis[k][j];
-                    if (w == u || w == v) continue;
+                    if (w == u || w == v || stamp[w] == edgeNo) continue;
+                    stamp[w] = edgeNo;
                     double s = (pool[w] - a).Dot(e) / len2;
                     if (s * len <= eps || (1 - s) * len <= eps) continue;
                     if ((a + e * s - pool[w]).Length <= eps) found.Add((s, w));
@@ -447,7 +440,6 @@ internal static class Csg
                 foreach (var (_, w) in found) ring.Add(w);
             }
         }
-
         // The kept pieces that lie in one plane of one solid, with the same properties all over,
         // are joined again into outlines with their holes bridged in; where that fails, or the
         // properties vary, they stay as they are.
@@ -460,7 +452,6 @@ internal static class Csg
             if (joined != null) faces.AddRange(joined.Select(l => (l, members[0], true)));
             else faces.AddRange(members.Select(i => (full[i], i, false)));
         }
-
         // Points that a straight run of edges only passes through are dropped.
         var nb = new (int A, int B, int N)[pool.Count];
         foreach (var (ring, _, _) in faces)
@@ -483,7 +474,6 @@ internal static class Csg
             return s > 0 && s < 1 && (a + e * s - pool[v]).Length <= eps;
         }
         var drop = Enumerable.Range(0, pool.Count).Where(Through).ToHashSet();
-
         var outP = new List<D3>(); var outT = new List<int>(); var outC = np > 3 ? new List<double>() : null;
         var id = new int[pool.Count];
         Array.Fill(id, -1);
@@ -663,9 +653,12 @@ internal static class Csg
                 l.Add(v);
             }
         var loops = new List<List<int>>();
+        var starts = open.Keys.ToList();
+        int nextStart = 0;
         while (open.Count > 0)
         {
-            int start = open.Keys.First(), cur = start, prev = -1;
+            while (!open.ContainsKey(starts[nextStart])) nextStart++;
+            int start = starts[nextStart], cur = start, prev = -1;
             var loop = new List<int>();
             do
             {
@@ -697,11 +690,60 @@ internal static class Csg
         return loops;
     }
 
-    static int Lower(double[] a, double x)
+    /// <summary>Points hashed in cubes, each under every cube that the box of half-side eps
+    /// round it reaches; walking the cubes that a segment passes through then meets every
+    /// point within eps of the segment.</summary>
+    sealed class Grid
     {
-        int lo = 0, hi = a.Length;
-        while (lo < hi) { int mid = (lo + hi) / 2; if (a[mid] < x) lo = mid + 1; else hi = mid; }
-        return lo;
+        readonly double cell;
+        readonly List<D3> pool;
+        readonly Dictionary<(long, long, long), List<int>> cubes = new();
+
+        public Grid(List<int> ids, List<D3> pool, double eps)
+        {
+            this.pool = pool;
+            var box = Box.Of(ids.SelectMany(i => new[] { pool[i].X, pool[i].Y, pool[i].Z }).ToArray());
+            var size = box.Hi - box.Lo;
+            cell = Math.Max(Math.Max(size.X, Math.Max(size.Y, size.Z)) / Math.Max(1, Math.Cbrt(ids.Count)), 8 * eps);
+            foreach (int i in ids)
+            {
+                var (lo, hi) = (At(pool[i] - new D3(eps, eps, eps)), At(pool[i] + new D3(eps, eps, eps)));
+                for (long x = lo.Item1; x <= hi.Item1; x++)
+                    for (long y = lo.Item2; y <= hi.Item2; y++)
+                        for (long z = lo.Item3; z <= hi.Item3; z++)
+                        {
+                            if (!cubes.TryGetValue((x, y, z), out var l)) cubes[(x, y, z)] = l = new List<int>(2);
+                            l.Add(i);
+                        }
+            }
+        }
+
+        (long, long, long) At(D3 p) => ((long)Math.Floor(p.X / cell), (long)Math.Floor(p.Y / cell), (long)Math.Floor(p.Z / cell));
+
+        /// <summary>The points in the cubes from a to b, stepping into whichever cube the
+        /// segment enters next.</summary>
+        public IEnumerable<int> Along(D3 a, D3 b)
+        {
+            var c = At(a); var end = At(b);
+            long[] at = { c.Item1, c.Item2, c.Item3 }, stop = { end.Item1, end.Item2, end.Item3 };
+            var d = b - a;
+            var step = new int[3]; var next = new double[3]; var delta = new double[3];
+            for (int k = 0; k < 3; k++)
+            {
+                step[k] = Math.Sign(d[k]);
+                next[k] = step[k] == 0 ? double.MaxValue : ((at[k] + (step[k] > 0 ? 1 : 0)) * cell - a[k]) / d[k];
+                delta[k] = step[k] == 0 ? double.MaxValue : cell / Math.Abs(d[k]);
+            }
+            long left = Math.Abs(stop[0] - at[0]) + Math.Abs(stop[1] - at[1]) + Math.Abs(stop[2] - at[2]) + 3;
+            while (true)
+            {
+                if (cubes.TryGetValue((at[0], at[1], at[2]), out var l)) foreach (int i in l) yield return i;
+                if ((at[0] == stop[0] && at[1] == stop[1] && at[2] == stop[2]) || --left < 0) yield break;
+                int k = next[0] <= next[1] && next[0] <= next[2] ? 0 : next[1] <= next[2] ? 1 : 2;
+                if (next[k] > 1) yield break;
+                at[k] += step[k]; next[k] += delta[k];
+            }
+        }
     }
 
     /// <summary>The extra properties at point p of triangle t, interpolated from its corners
@@ -727,12 +769,13 @@ internal static class Csg
     static IEnumerable<List<int>> Loops(List<int> ring)
     {
         var cur = new List<int>(ring.Count);
+        var at = new Dictionary<int, int>(ring.Count);
         foreach (int v in ring)
         {
-            int at = cur.IndexOf(v);
-            if (at < 0) { cur.Add(v); continue; }
-            if (cur.Count - at >= 3) yield return cur.GetRange(at, cur.Count - at);
-            cur.RemoveRange(at + 1, cur.Count - at - 1);
+            if (!at.TryGetValue(v, out int i)) { at[v] = cur.Count; cur.Add(v); continue; }
+            if (cur.Count - i >= 3) yield return cur.GetRange(i, cur.Count - i);
+            for (int j = i + 1; j < cur.Count; j++) at.Remove(cur[j]);
+            cur.RemoveRange(i + 1, cur.Count - i - 1);
         }
         if (cur.Count >= 3) yield return cur;
     }
