@@ -363,10 +363,11 @@ internal static class Csg
 
     /// <summary>Welds the polygons' points (ids below lockA merge with one another only where
     /// they coincide, as the copies of a vertex where solids touch do; ids below lockB merge
-    /// into those below lockA; the rest into any), puts every point that
-    /// lies on a polygon's edge into that edge, and triangulates. Returns positions, triangles
-    /// and the extra properties of each corner, taken from the source triangle.</summary>
-    internal static (List<D3> P, List<int> T, List<double>? C) Assemble(List<D3> pool, List<Poly> polys, int np, double eps, int lockA, int lockB)
+    /// into those below lockA; the rest into any), puts every point that lies on a polygon's
+    /// edge into that edge, joins the pieces of a plane again (with join) and triangulates.
+    /// Returns positions, triangles and the extra properties of each corner, taken from the
+    /// source triangle.</summary>
+    internal static (List<D3> P, List<int> T, List<double>? C) Assemble(List<D3> pool, List<Poly> polys, int np, double eps, int lockA, int lockB, bool join = true)
     {
         var rep = new int[pool.Count];
         for (int i = 0; i < rep.Length; i++) rep[i] = i;
@@ -444,8 +445,8 @@ internal static class Csg
         // are joined again into outlines with their holes bridged in; where that fails, or the
         // properties vary, they stay as they are.
         var faces = new List<(List<int> Ring, int Poly, bool Bridged)>(polys.Count);
-        for (int i = 0; i < polys.Count; i++) if (!polys[i].Loose && full[i].Count >= 3) faces.Add((full[i], i, false));
-        foreach (var g in Enumerable.Range(0, polys.Count).Where(i => polys[i].Loose && full[i].Count >= 3).GroupBy(i => FaceKey(polys[i], eps)))
+        for (int i = 0; i < polys.Count; i++) if ((!join || !polys[i].Loose) && full[i].Count >= 3) faces.Add((full[i], i, false));
+        foreach (var g in Enumerable.Range(0, polys.Count).Where(i => join && polys[i].Loose && full[i].Count >= 3).GroupBy(i => FaceKey(polys[i], eps)))
         {
             var members = g.ToList();
             var joined = members.Count > 1 ? Join(members.SelectMany(i => Edges(full[i])), pool) : null;

@@ -26,7 +26,7 @@ internal static class Repair
         var pool = Enumerable.Range(0, raw.NumVert).Select(raw.V).ToList();
         var polys = Enumerable.Range(0, raw.NumTri())
             .Select(t => new Csg.Poly(new[] { raw.T[3 * t], raw.T[3 * t + 1], raw.T[3 * t + 2] }, raw, t, false, true)).ToList();
-        var (p, t, c) = Csg.Assemble(pool, polys, raw.NP, eps, 0, 0);
+        var (p, t, c) = Csg.Assemble(pool, polys, raw.NP, eps, 0, 0, join: false);
         int n = t.Count / 3, nc = raw.NP - 3;
 
         // Copies of a triangle the same way round are kept once; copies opposite ways cancel.
