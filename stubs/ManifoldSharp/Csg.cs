@@ -361,9 +361,10 @@ internal static class Csg
         }
     }
 
-    /// <summary>Welds the polygons' points (ids below lockA merge with one another only where
-    /// they coincide, as the copies of a vertex where solids touch do; ids below lockB merge
-    /// into those below lockA; the rest into any), puts every point that lies on a polygon's
+    /// <summary>Welds the polygons' points within 4 eps, where the cuts of two solids meeting at
+    /// a grazing angle land apart (ids below lockA merge with one another only where they
+    /// coincide, as the copies of a vertex where solids touch do; ids below lockB merge into
+    /// those below lockA; the rest into any), puts every point that lies on a polygon's
     /// edge into that edge, joins the pieces of a plane again (with join) and triangulates.
     /// Returns positions, triangles and the extra properties of each corner, taken from the
     /// source triangle.</summary>
@@ -373,15 +374,15 @@ internal static class Csg
         for (int i = 0; i < rep.Length; i++) rep[i] = i;
         var loose = new bool[pool.Count];
         foreach (var p in polys) if (p.Loose) foreach (int v in p.V) loose[v] = true;
-        double h = 2 * eps;
+        double weld = 4 * eps, h = 2 * weld;
         (long, long, long) Cell(D3 p) => ((long)Math.Floor(p.X / h), (long)Math.Floor(p.Y / h), (long)Math.Floor(p.Z / h));
         var grid = new Dictionary<(long, long, long), List<int>>();
         for (int i = 0; i < pool.Count; i++)
         {
             if (!loose[i]) continue;
             int limit = i < lockA ? 0 : i < lockB ? lockA : int.MaxValue;
-            var (lx, ly, lz) = Cell(pool[i] - new D3(eps, eps, eps));
-            var (hx, hy, hz) = Cell(pool[i] + new D3(eps, eps, eps));
+            var (lx, ly, lz) = Cell(pool[i] - new D3(weld, weld, weld));
+            var (hx, hy, hz) = Cell(pool[i] + new D3(weld, weld, weld));
             for (long cx = lx; cx <= hx && rep[i] == i; cx++)
                 for (long cy = ly; cy <= hy && rep[i] == i; cy++)
                     for (long cz = lz; cz <= hz && rep[i] == i; cz++)
@@ -389,7 +390,7 @@ internal static class Csg
                             foreach (int r in l)
                             {
                                 double d = (pool[r] - pool[i]).Length;
-                                if ((r < limit && d <= eps) || d == 0) { rep[i] = r; break; }
+                                if ((r < limit && d <= weld) || d == 0) { rep[i] = r; break; }
                             }
             if (rep[i] == i) { var k = Cell(pool[i]); if (!grid.TryGetValue(k, out var l)) grid[k] = l = new(); l.Add(i); }
         }
@@ -867,9 +868,10 @@ internal static class Csg
         c?.RemoveRange(3 * o * nc, c.Count - 3 * o * nc);
     }
 
-    /// <summary>Closes the cracks that rounding leaves where faces meet at a grazing angle:
-    /// each loop of half-edges without a partner is filled with triangles, if it is thin (its
-    /// area at most eps times its perimeter). False when a loop is not thin or does not close.</summary>
+    /// <summary>Closes the cracks that rounding leaves where faces meet at a grazing angle (a
+    /// point judged on a plane within eps moves a cut by eps over the sine of the angle): each
+    /// loop of half-edges without a partner is filled with triangles, if it is thin (its area at
+    /// most 100 eps times its perimeter). False when a loop is not thin or does not close.</summary>
     static bool Seal(List<D3> p, List<int> t, int np, List<double>? c, double eps)
     {
         var loops = OpenLoops(Enumerable.Range(0, t.Count).Select(h => (t[h], t[h - h % 3 + (h % 3 + 1) % 3])), p, false);
@@ -883,7 +885,7 @@ internal static class Csg
             var n = new D3(0, 0, 0);
             double perimeter = 0;
             foreach (var (u, v) in Edges(loop)) { n += p[u].Cross(p[v]); perimeter += (p[v] - p[u]).Length; }
-            if (n.Length / 2 > eps * perimeter) return false;
+            if (n.Length / 2 > 100 * eps * perimeter) return false;
             foreach (var sub in Loops(loop))
                 foreach (var (x, y, z) in EarClip(sub, p, eps))
                     foreach (int v in new[] { x, y, z })
