@@ -24,12 +24,12 @@ internal readonly record struct Plane(D3 N, double W)
 
 internal readonly record struct Box(D3 Lo, D3 Hi)
 {
-    public static Box Of(IReadOnlyList<D3> pts)
+    /// <summary>The bounds of points given as x, y, z after one another.</summary>
+    public static Box Of(ReadOnlySpan<double> xyz)
     {
-        if (pts.Count == 0) return new(new(0, 0, 0), new(-1, -1, -1));
+        if (xyz.Length == 0) return new(new(0, 0, 0), new(-1, -1, -1));
         double[] lo = { double.MaxValue, double.MaxValue, double.MaxValue }, hi = { double.MinValue, double.MinValue, double.MinValue };
-        foreach (var p in pts)
-            for (int k = 0; k < 3; k++) { lo[k] = Math.Min(lo[k], p[k]); hi[k] = Math.Max(hi[k], p[k]); }
+        for (int i = 0; i < xyz.Length; i++) { lo[i % 3] = Math.Min(lo[i % 3], xyz[i]); hi[i % 3] = Math.Max(hi[i % 3], xyz[i]); }
         return new(new(lo[0], lo[1], lo[2]), new(hi[0], hi[1], hi[2]));
     }
     public bool Overlaps(Box o, double eps) =>
@@ -49,8 +49,8 @@ internal static class Csg
     enum Where : byte { Out, In, Same, Opposite }
 
     /// <summary>A polygon to output: ids into the point pool, and the triangle of Src whose
-    /// properties it takes. Loose polygons are new or lie near the other solid: they are welded
-    /// and checked for T-junctions.</summary>
+    /// properties it takes. Loose polygons are pieces of a cut triangle: they are welded, checked
+    /// for T-junctions and joined again where they can be.</summary>
     internal readonly record struct Poly(int[] V, Manifold Src, int Tri, bool Flip, bool Loose);
 
     internal static double Eps(Manifold a, Manifold b) =>
@@ -71,7 +71,7 @@ internal static class Csg
         Collect(sa, sb, true, op, pool, polys, eps);
         Collect(sb, sa, false, op, pool, polys, eps);
         var (p, t, c) = Assemble(pool, polys, Math.Max(a.NP, b.NP), eps, a.NumVert, a.NumVert + b.NumVert);
-        return Finish(p, t, Math.Max(a.NP, b.NP), c, Math.Max(a.Tol, b.Tol));
+        return Finish(p, t, Math.Max(a.NP, b.NP), c, Math.Max(a.Tol, b.Tol), eps);
     }
 
     /// <summary>Solids side by side in one mesh, with no boolean between them.</summary>
@@ -115,7 +115,8 @@ internal static class Csg
             for (int t = 0; t < n; t++)
             {
                 var (a, b, c) = Corner(t);
-                Bx[t] = Box.Of(new[] { a, b, c });
+                Bx[t] = new Box(new D3(Math.Min(a.X, Math.Min(b.X, c.X)), Math.Min(a.Y, Math.Min(b.Y, c.Y)), Math.Min(a.Z, Math.Min(b.Z, c.Z))),
+                    new D3(Math.Max(a.X, Math.Max(b.X, c.X)), Math.Max(a.Y, Math.Max(b.Y, c.Y)), Math.Max(a.Z, Math.Max(b.Z, c.Z))));
                 if (!Bx[t].Overlaps(other, eps)) continue;
                 IsNear[t] = true; Near.Add(t); Pl[t] = Plane.Of(a, b, c);
             }
@@ -261,6 +262,21 @@ internal static class Csg
         bool flip = !isA && op == OpType.Subtract;
         bool keepFar = isA ? op != OpType.Intersect : op == OpType.Add;
         Caster? cast = null;
+        // Uncut triangles that share an edge lie on the same side of the other solid (its
+        // surface would have cut one of them to pass between), so one count serves a piece.
+        var piece = new int[s.M.NumTri()];
+        for (int t = 0; t < piece.Length; t++) piece[t] = t;
+        int Find(int x) { while (piece[x] != x) x = piece[x] = piece[piece[x]]; return x; }
+        var edge = new Dictionary<(int, int), int>();
+        foreach (int t in s.Near)
+            if (s.Cuts[t] == null)
+                for (int k = 0; k < 3; k++)
+                {
+                    int u = s.M.T[3 * t + k], v = s.M.T[3 * t + (k + 1) % 3];
+                    var key = (Math.Min(u, v), Math.Max(u, v));
+                    if (edge.TryGetValue(key, out int other)) piece[Find(t)] = Find(other); else edge[key] = t;
+                }
+        var inside = new Dictionary<int, bool>();
         for (int t = 0; t < s.M.NumTri(); t++)
         {
             if (!s.IsNear[t]) { if (keepFar) polys.Add(new Poly(s.Ids(t), s.M, t, flip, false)); continue; }
@@ -273,6 +289,12 @@ internal static class Csg
                 var where = Where.Out;
                 var face = s.Copl[t]?.FirstOrDefault(u => o.Inside(u, q), -1) ?? -1;
                 if (face >= 0) where = s.Pl[t].N.Dot(o.Pl[face].N) > 0 ? Where.Same : Where.Opposite;
+                else if (s.Cuts[t] == null)
+                {
+                    int r = Find(t);
+                    if (!inside.TryGetValue(r, out bool isIn)) inside[r] = isIn = (cast ??= new Caster(o.M)).Winding(q) > 0;
+                    if (isIn) where = Where.In;
+                }
                 else if ((cast ??= new Caster(o.M)).Winding(q) > 0) where = Where.In;
                 bool keep = op switch
                 {
@@ -280,7 +302,7 @@ internal static class Csg
                     OpType.Intersect => where == Where.In || (isA && where == Where.Same),
                     _ => isA ? where is Where.Out or Where.Opposite : where == Where.In,
                 };
-                if (keep) polys.Add(new Poly(f, s.M, t, flip, true));
+                if (keep) polys.Add(new Poly(f, s.M, t, flip, s.Cuts[t] != null));
             }
         }
     }
@@ -339,66 +361,66 @@ internal static class Csg
         }
     }
 
-    /// <summary>Welds the polygons' points (ids below lockA merge with one another only where
-    /// they coincide, as the copies of a vertex where solids touch do; ids below lockB merge
-    /// into those below lockA; the rest into any), puts every point that
-    /// lies on a polygon's edge into that edge, and triangulates. Returns positions, triangles
-    /// and the extra properties of each corner, taken from the source triangle.</summary>
-    internal static (List<D3> P, List<int> T, List<double>? C) Assemble(List<D3> pool, List<Poly> polys, int np, double eps, int lockA, int lockB)
+    /// <summary>Welds the polygons' points within 4 eps, where the cuts of two solids meeting at
+    /// a grazing angle land apart (ids below lockA merge with one another only where they
+    /// coincide, as the copies of a vertex where solids touch do; ids below lockB merge into
+    /// those below lockA; the rest into any), puts every point that lies on a polygon's
+    /// edge into that edge, joins the pieces of a plane again (with join) and triangulates.
+    /// Returns positions, triangles and the extra properties of each corner, taken from the
+    /// source triangle.</summary>
+    internal static (List<D3> P, List<int> T, List<double>? C) Assemble(List<D3> pool, List<Poly> polys, int np, double eps, int lockA, int lockB, bool join = true)
     {
         var rep = new int[pool.Count];
         for (int i = 0; i < rep.Length; i++) rep[i] = i;
         var loose = new bool[pool.Count];
         foreach (var p in polys) if (p.Loose) foreach (int v in p.V) loose[v] = true;
-        double h = 2 * eps;
+        double weld = 4 * eps, h = 2 * weld;
         (long, long, long) Cell(D3 p) => ((long)Math.Floor(p.X / h), (long)Math.Floor(p.Y / h), (long)Math.Floor(p.Z / h));
         var grid = new Dictionary<(long, long, long), List<int>>();
         for (int i = 0; i < pool.Count; i++)
         {
             if (!loose[i]) continue;
             int limit = i < lockA ? 0 : i < lockB ? lockA : int.MaxValue;
-            var (cx, cy, cz) = Cell(pool[i]);
-            for (int dx = -1; dx <= 1 && rep[i] == i; dx++)
-                for (int dy = -1; dy <= 1 && rep[i] == i; dy++)
-                    for (int dz = -1; dz <= 1 && rep[i] == i; dz++)
-                        if (grid.TryGetValue((cx + dx, cy + dy, cz + dz), out var l))
+            var (lx, ly, lz) = Cell(pool[i] - new D3(weld, weld, weld));
+            var (hx, hy, hz) = Cell(pool[i] + new D3(weld, weld, weld));
+            for (long cx = lx; cx <= hx && rep[i] == i; cx++)
+                for (long cy = ly; cy <= hy && rep[i] == i; cy++)
+                    for (long cz = lz; cz <= hz && rep[i] == i; cz++)
+                        if (grid.TryGetValue((cx, cy, cz), out var l))
                             foreach (int r in l)
                             {
                                 double d = (pool[r] - pool[i]).Length;
-                                if ((r < limit && d <= eps) || d == 0) { rep[i] = r; break; }
+                                if ((r < limit && d <= weld) || d == 0) { rep[i] = r; break; }
                             }
             if (rep[i] == i) { var k = Cell(pool[i]); if (!grid.TryGetValue(k, out var l)) grid[k] = l = new(); l.Add(i); }
         }
-
         var rings = new List<List<int>>(polys.Count);
         foreach (var p in polys)
         {
             var r = new List<int>(p.V.Length);
-            foreach (int v in p.Flip ? p.V.Reverse() : p.V)
-                if (r.Count == 0 || r[^1] != rep[v]) r.Add(rep[v]);
+            for (int k = 0; k < p.V.Length; k++)
+            {
+                int v = rep[p.V[p.Flip ? p.V.Length - 1 - k : k]];
+                if (r.Count == 0 || r[^1] != v) r.Add(v);
+            }
             while (r.Count > 1 && r[0] == r[^1]) r.RemoveAt(r.Count - 1);
             rings.Add(r);
         }
 
-        // Points that may lie on another polygon's edge, sorted along each axis.
+        // Points that may lie on another polygon's edge, in a grid.
         var isPt = new bool[pool.Count];
         for (int i = 0; i < polys.Count; i++) if (polys[i].Loose && rings[i].Count >= 3) foreach (int v in rings[i]) isPt[v] = true;
-        var pts = Enumerable.Range(0, pool.Count).Where(i => isPt[i]).ToArray();
-        var byAxis = new int[3][]; var keys = new double[3][];
-        for (int k = 0; k < 3; k++)
-        {
-            byAxis[k] = pts.OrderBy(i => pool[i][k]).ToArray();
-            keys[k] = byAxis[k].Select(i => pool[i][k]).ToArray();
-        }
-
-        var outP = new List<D3>(); var outT = new List<int>(); var outC = np > 3 ? new List<double>() : null;
-        var id = new Dictionary<int, int>();
+        var onEdges = new Grid(Enumerable.Range(0, pool.Count).Where(i => isPt[i]).ToList(), pool, eps);
+        var stamp = new int[pool.Count];
+        int edgeNo = 0;
+        // Each polygon with the points lying on its edges put in.
+        var full = new List<List<int>>(polys.Count);
         var found = new List<(double, int)>();
-        for (int pi = 0; pi < polys.Count; pi++)
+        foreach (var r in rings)
         {
-            var r = rings[pi];
-            if (r.Count < 3) continue;
+            if (r.Count < 3 || !r.Any(v => isPt[v])) { full.Add(r); continue; }
             var ring = new List<int>(r.Count);
+            full.Add(ring);
             for (int i = 0; i < r.Count; i++)
             {
                 int u = r[i], v = r[(i + 1) % r.Count];
@@ -406,13 +428,12 @@ internal static class Csg
                 if (!isPt[u] || !isPt[v]) continue;
                 D3 a = pool[u], e = pool[v] - a;
                 double len2 = e.Dot(e), len = Math.Sqrt(len2);
-                int k = Math.Abs(e.X) <= Math.Abs(e.Y) && Math.Abs(e.X) <= Math.Abs(e.Z) ? 0 : Math.Abs(e.Y) <= Math.Abs(e.Z) ? 1 : 2;
-                double lo = Math.Min(a[k], pool[v][k]) - eps, hi = Math.Max(a[k], pool[v][k]) + eps;
                 found.Clear();
-                for (int j = Lower(keys[k], lo); j < keys[k].Length && keys[k][j] <= hi; j++)
+                edgeNo++;
+                foreach (int w in onEdges.Along(a, pool[v]))
                 {
-                    int w = byAxis[k][j];
-                    if (w == u || w == v) continue;
+                    if (w == u || w == v || stamp[w] == edgeNo) continue;
+                    stamp[w] = edgeNo;
                     double s = (pool[w] - a).Dot(e) / len2;
                     if (s * len <= eps || (1 - s) * len <= eps) continue;
                     if ((a + e * s - pool[w]).Length <= eps) found.Add((s, w));
@@ -420,26 +441,311 @@ internal static class Csg
                 found.Sort();
                 foreach (var (_, w) in found) ring.Add(w);
             }
-            var src = polys[pi].Src; int st = polys[pi].Tri;
-            if (Environment.GetEnvironmentVariable("MSPOINT") is { } mp) { var c3 = mp.Split(',').Select(double.Parse).ToArray(); var P0 = new D3(c3[0], c3[1], c3[2]);
-                if (ring.Any(x => (pool[x] - P0).Length < 1e-3)) Console.WriteLine($"POLY loose={polys[pi].Loose} flip={polys[pi].Flip} tri={st} src={(src.NumVert)} ring: " + string.Join(" ", ring.Select(x => $"{x}{pool[x]}")) + "\n   tris: " + string.Join(" ", EarClip(ring, pool, eps).Select(q => $"[{q.Item1} {q.Item2} {q.Item3}]"))); }
-            foreach (var loop in Loops(ring))
-            foreach (var (x, y, z) in EarClip(loop, pool, eps))
-                foreach (int v in new[] { x, y, z })
+        }
+        // The kept pieces that lie in one plane of one solid, with the same properties all over,
+        // are joined again into outlines with their holes bridged in; where that fails, or the
+        // properties vary, they stay as they are.
+        var faces = new List<(List<int> Ring, int Poly, bool Bridged)>(polys.Count);
+        for (int i = 0; i < polys.Count; i++) if ((!join || !polys[i].Loose) && full[i].Count >= 3) faces.Add((full[i], i, false));
+        foreach (var g in Enumerable.Range(0, polys.Count).Where(i => join && polys[i].Loose && full[i].Count >= 3).GroupBy(i => FaceKey(polys[i], eps)))
+        {
+            var members = g.ToList();
+            var joined = members.Count > 1 ? Join(members.SelectMany(i => Edges(full[i])), pool) : null;
+            if (joined != null) faces.AddRange(joined.Select(l => (l, members[0], true)));
+            else faces.AddRange(members.Select(i => (full[i], i, false)));
+        }
+        // Points that a straight run of edges only passes through are dropped.
+        var nb = new (int A, int B, int N)[pool.Count];
+        foreach (var (ring, _, _) in faces)
+            for (int i = 0; i < ring.Count; i++)
+            {
+                int v = ring[i];
+                for (int side = 0; side < 2; side++)
                 {
-                    if (!id.TryGetValue(v, out int o)) { id[v] = o = outP.Count; outP.Add(pool[v]); }
-                    outT.Add(o);
-                    if (outC != null) outC.AddRange(Props(src, st, pool[v], np));
+                    int w = ring[(i + (side == 0 ? ring.Count - 1 : 1)) % ring.Count];
+                    var (x, y, n) = nb[v];
+                    if (w != x && w != y || n == 0) nb[v] = n == 0 ? (w, -1, 1) : n == 1 ? (x, w, 2) : (x, y, 3);
                 }
+            }
+        bool Through(int v)
+        {
+            var q = nb[v];
+            if (q.N != 2) return false;
+            D3 a = pool[q.A], e = pool[q.B] - a;
+            double s = (pool[v] - a).Dot(e) / e.Dot(e);
+            return s > 0 && s < 1 && (a + e * s - pool[v]).Length <= eps;
+        }
+        var drop = Enumerable.Range(0, pool.Count).Where(Through).ToHashSet();
+        var outP = new List<D3>(); var outT = new List<int>(); var outC = np > 3 ? new List<double>() : null;
+        var id = new int[pool.Count];
+        Array.Fill(id, -1);
+        foreach (var (r, pi, bridged) in faces)
+        {
+            var ring = drop.Count == 0 || !r.Any(drop.Contains) ? r : r.Where(v => !drop.Contains(v)).ToList();
+            var src = polys[pi].Src; int st = polys[pi].Tri;
+            void Corner(int v)
+            {
+                if (id[v] < 0) { id[v] = outP.Count; outP.Add(pool[v]); }
+                outT.Add(id[v]);
+                if (outC != null) outC.AddRange(Props(src, st, pool[v], np));
+            }
+            if (ring.Count == 3) { Corner(ring[0]); Corner(ring[1]); Corner(ring[2]); continue; }
+            foreach (var loop in bridged ? new[] { ring } : Loops(ring))
+                foreach (var (x, y, z) in EarClip(loop, pool, eps)) { Corner(x); Corner(y); Corner(z); }
         }
         return (outP, outT, outC);
     }
 
-    static int Lower(double[] a, double x)
+    /// <summary>What groups pieces to join: the solid, the plane and the properties (when the
+    /// same at all three corners of the source triangle).</summary>
+    static (Manifold, long, long, long, long, string) FaceKey(Poly p, double eps)
     {
-        int lo = 0, hi = a.Length;
-        while (lo < hi) { int mid = (lo + hi) / 2; if (a[mid] < x) lo = mid + 1; else hi = mid; }
-        return lo;
+        var m = p.Src; int t = p.Tri, nc = m.NP - 3;
+        var pl = Plane.Of(m.V(m.T[3 * t]), m.V(m.T[3 * t + 1]), m.V(m.T[3 * t + 2]));
+        string props = "";
+        if (nc > 0)
+        {
+            var c = m.C!.AsSpan(3 * t * nc, 3 * nc);
+            props = c[..nc].SequenceEqual(c.Slice(nc, nc)) && c[..nc].SequenceEqual(c.Slice(2 * nc, nc)) ? string.Join(",", c[..nc].ToArray()) : "t" + t;
+        }
+        return (m, (long)Math.Round(pl.N.X * 1e6), (long)Math.Round(pl.N.Y * 1e6), (long)Math.Round(pl.N.Z * 1e6), (long)Math.Round(pl.W / eps), props);
+    }
+
+    /// <summary>Pieces of one plane joined: their outlines, each hole bridged into the outline
+    /// around it. Null where the outlines do not close or a hole finds no way out.</summary>
+    static List<List<int>>? Join(IEnumerable<(int, int)> halfEdges, List<D3> pool)
+    {
+        var loops = OpenLoops(halfEdges, pool, false, true)?.SelectMany(Loops).ToList();
+        if (loops == null) return null;
+        var area = loops.Select(l => Edges(l).Aggregate(new D3(0, 0, 0), (n, e) => n + pool[e.Item1].Cross(pool[e.Item2]))).ToList();
+        var n = area.Aggregate(new D3(0, 0, 0), (x, y) => x + y).Unit;
+        if (n.Length == 0) return null;
+        int k = Math.Abs(n.X) >= Math.Abs(n.Y) && Math.Abs(n.X) >= Math.Abs(n.Z) ? 0 : Math.Abs(n.Y) >= Math.Abs(n.Z) ? 1 : 2;
+        (double U, double V) Flat(int v) { var q = pool[v]; return k == 0 ? (q.Y, q.Z) : k == 1 ? (q.Z, q.X) : (q.X, q.Y); }
+        var outer = new List<List<int>>(); var holes = new List<List<int>>();
+        for (int i = 0; i < loops.Count; i++)
+        {
+            double s = area[i].Dot(n);
+            if (s == 0) return null;
+            (s > 0 ? outer : holes).Add(loops[i]);
+        }
+        if (holes.Count == 0) return outer;
+        bool Inside((double U, double V) q, List<int> ring)
+        {
+            bool inside = false;
+            foreach (var (a, b) in Edges(ring))
+            {
+                var (pa, pb) = (Flat(a), Flat(b));
+                if ((pa.V > q.V) != (pb.V > q.V) && q.U < pa.U + (q.V - pa.V) * (pb.U - pa.U) / (pb.V - pa.V)) inside = !inside;
+            }
+            return inside;
+        }
+        var mine = outer.Select(_ => new List<List<int>>()).ToList();
+        foreach (var h in holes)
+        {
+            var q = Flat(h[0]);
+            int best = -1;
+            for (int i = 0; i < outer.Count; i++)
+                if (Inside(q, outer[i]) && (best < 0 || Math.Abs(area[loops.IndexOf(outer[i])].Dot(n)) < Math.Abs(area[loops.IndexOf(outer[best])].Dot(n)))) best = i;
+            if (best < 0) return null;
+            mine[best].Add(h);
+        }
+        bool Cross((double U, double V) a, (double U, double V) b, (double U, double V) c, (double U, double V) d)
+        {
+            double O((double U, double V) p, (double U, double V) q, (double U, double V) r) => (q.U - p.U) * (r.V - p.V) - (q.V - p.V) * (r.U - p.U);
+            return O(a, b, c) * O(a, b, d) < 0 && O(c, d, a) * O(c, d, b) < 0;
+        }
+        for (int i = 0; i < outer.Count; i++)
+        {
+            var ring = outer[i];
+            var left = mine[i].OrderByDescending(h => h.Max(v => Flat(v).U)).ToList();
+            while (left.Count > 0)
+            {
+                var h = left[0]; left.RemoveAt(0);
+                int hi = h.IndexOf(h.MaxBy(v => Flat(v).U));
+                var hp = Flat(h[hi]);
+                bool Visible(int ci)
+                {
+                    var cp = Flat(ring[ci]);
+                    var mid = ((cp.U + hp.U) / 2, (cp.V + hp.V) / 2);
+                    bool Blocked(List<int> r) => Edges(r).Any(e => e.Item1 != ring[ci] && e.Item2 != ring[ci] && e.Item1 != h[hi] && e.Item2 != h[hi]
+                        && Cross(hp, cp, Flat(e.Item1), Flat(e.Item2)));
+                    bool Through(List<int> r) => r.Any(w =>
+                    {
+                        if (w == ring[ci] || w == h[hi]) return false;
+                        var wp = Flat(w);
+                        double du = cp.U - hp.U, dv = cp.V - hp.V, l2 = du * du + dv * dv, t = ((wp.U - hp.U) * du + (wp.V - hp.V) * dv) / l2;
+                        return t > 0 && t < 1 && Math.Pow((wp.U - hp.U) * dv - (wp.V - hp.V) * du, 2) <= 1e-18 * l2 * l2;
+                    });
+                    return !(Blocked(ring) || Blocked(h) || left.Any(Blocked) || Through(ring) || Through(h) || left.Any(Through)
+                        || !Inside(mid, ring) || Inside(mid, h) || left.Any(r => Inside(mid, r)));
+                }
+                int at = -1, shared = h.FindIndex(ring.Contains);
+                if (shared >= 0) { hi = shared; at = ring.IndexOf(h[hi]); }
+                else
+                {
+                    // The ring's edge met first by a ray from the hole's rightmost point to the
+                    // right; of its ends and the ring's points in the triangle that the ray, the
+                    // edge and the hole point span, the one nearest the ray's direction.
+                    double best = double.MaxValue;
+                    int e0 = -1;
+                    for (int j = 0; j < ring.Count; j++)
+                    {
+                        var (pa, pb) = (Flat(ring[j]), Flat(ring[(j + 1) % ring.Count]));
+                        if ((pa.V > hp.V) == (pb.V > hp.V)) continue;
+                        double x = pa.U + (hp.V - pa.V) * (pb.U - pa.U) / (pb.V - pa.V);
+                        if (x >= hp.U && x < best) { best = x; e0 = j; }
+                    }
+                    if (e0 >= 0)
+                    {
+                        int m = Flat(ring[e0]).U >= Flat(ring[(e0 + 1) % ring.Count]).U ? e0 : (e0 + 1) % ring.Count;
+                        var mp = Flat(ring[m]);
+                        double Side((double U, double V) a, (double U, double V) b, (double U, double V) q) => (b.U - a.U) * (q.V - a.V) - (b.V - a.V) * (q.U - a.U);
+                        (double, double) ip = (best, hp.V);
+                        double angle = double.MaxValue;
+                        for (int j = 0; j < ring.Count; j++)
+                        {
+                            var q = Flat(ring[j]);
+                            double s1 = Side(hp, ip, q), s2 = Side(ip, mp, q), s3 = Side(mp, hp, q);
+                            bool inside = (s1 >= 0 && s2 >= 0 && s3 >= 0) || (s1 <= 0 && s2 <= 0 && s3 <= 0);
+                            if (!inside || q.U < hp.U || (q.U == hp.U && q.V == hp.V)) continue;
+                            double a = Math.Abs(q.V - hp.V) / Math.Max(q.U - hp.U, 1e-300);
+                            if (a < angle || (a == angle && q.U < Flat(ring[m]).U)) { angle = a; m = j; }
+                        }
+                        at = m;
+                    }
+                }
+                if (at >= 0 && shared < 0 && !Visible(at)) at = -1;
+                if (at < 0) at = Enumerable.Range(0, ring.Count).OrderBy(c => Math.Pow(Flat(ring[c]).U - hp.U, 2) + Math.Pow(Flat(ring[c]).V - hp.V, 2))
+                    .Where(Visible).DefaultIfEmpty(-1).First();
+                if (at < 0) return null;
+                // In at ring[at], round the hole from h[hi] back to it, and out again; a hole that
+                // touches the outline at that very point needs no way in.
+                bool touch = ring[at] == h[hi];
+                var spliced = ring.Take(at + 1).ToList();
+                for (int j = touch ? 1 : 0; j <= h.Count; j++) spliced.Add(h[(hi + j) % h.Count]);
+                spliced.AddRange(ring.Skip(touch ? at + 1 : at));
+                ring = spliced;
+            }
+            outer[i] = ring;
+        }
+        return outer;
+    }
+
+    static IEnumerable<(int, int)> Edges(List<int> ring) => ring.Select((v, i) => (v, ring[(i + 1) % ring.Count]));
+
+    /// <summary>The half-edges that no half-edge running the other way cancels, walked into
+    /// loops. Null when they do not close, or (with outward) when a loop winds against the
+    /// whole: the outline of a hole.</summary>
+    static List<List<int>>? OpenLoops(IEnumerable<(int, int)> halfEdges, List<D3> pool, bool outward, bool trace = false)
+    {
+        var count = new Dictionary<(int, int), int>();
+        var whole = new D3(0, 0, 0);
+        foreach (var (u, v) in halfEdges)
+        {
+            whole += pool[u].Cross(pool[v]);
+            if (count.GetValueOrDefault((v, u)) > 0) count[(v, u)]--;
+            else count[(u, v)] = count.GetValueOrDefault((u, v)) + 1;
+        }
+        var open = new Dictionary<int, List<int>>();
+        foreach (var ((u, v), k) in count)
+            for (int i = 0; i < k; i++)
+            {
+                if (!open.TryGetValue(u, out var l)) open[u] = l = new();
+                l.Add(v);
+            }
+        var loops = new List<List<int>>();
+        var starts = open.Keys.ToList();
+        int nextStart = 0;
+        while (open.Count > 0)
+        {
+            while (!open.ContainsKey(starts[nextStart])) nextStart++;
+            int start = starts[nextStart], cur = start, prev = -1;
+            var loop = new List<int>();
+            do
+            {
+                if (!open.TryGetValue(cur, out var l) || loop.Count > count.Count) return null;
+                loop.Add(cur);
+                // Tracing a face of the plane: of several ways on, the one that keeps the region
+                // on the left, turning as far counter-clockwise from the way back as there is.
+                int at = l.Count - 1;
+                if (trace && prev >= 0 && l.Count > 1)
+                {
+                    D3 back = pool[prev] - pool[cur];
+                    at = Enumerable.Range(0, l.Count).MaxBy(i =>
+                    {
+                        D3 way = pool[l[i]] - pool[cur];
+                        double turn = Math.Atan2(whole.Unit.Dot(back.Cross(way)), back.Dot(way));
+                        return turn <= 0 ? turn + 2 * Math.PI : turn;
+                    });
+                }
+                int next = l[at];
+                l.RemoveAt(at);
+                if (l.Count == 0) open.Remove(cur);
+                prev = cur; cur = next;
+            } while (cur != start);
+            var n = new D3(0, 0, 0);
+            foreach (var (u, v) in Edges(loop)) n += pool[u].Cross(pool[v]);
+            if (outward && !(n.Dot(whole) > 0)) return null;
+            loops.Add(loop);
+        }
+        return loops;
+    }
+
+    /// <summary>Points hashed in cubes, each under every cube that the box of half-side eps
+    /// round it reaches; walking the cubes that a segment passes through then meets every
+    /// point within eps of the segment.</summary>
+    sealed class Grid
+    {
+        readonly double cell;
+        readonly List<D3> pool;
+        readonly Dictionary<(long, long, long), List<int>> cubes = new();
+
+        public Grid(List<int> ids, List<D3> pool, double eps)
+        {
+            this.pool = pool;
+            var box = Box.Of(ids.SelectMany(i => new[] { pool[i].X, pool[i].Y, pool[i].Z }).ToArray());
+            var size = box.Hi - box.Lo;
+            cell = Math.Max(Math.Max(size.X, Math.Max(size.Y, size.Z)) / Math.Max(1, Math.Cbrt(ids.Count)), 8 * eps);
+            foreach (int i in ids)
+            {
+                var (lo, hi) = (At(pool[i] - new D3(eps, eps, eps)), At(pool[i] + new D3(eps, eps, eps)));
+                for (long x = lo.Item1; x <= hi.Item1; x++)
+                    for (long y = lo.Item2; y <= hi.Item2; y++)
+                        for (long z = lo.Item3; z <= hi.Item3; z++)
+                        {
+                            if (!cubes.TryGetValue((x, y, z), out var l)) cubes[(x, y, z)] = l = new List<int>(2);
+                            l.Add(i);
+                        }
+            }
+        }
+
+        (long, long, long) At(D3 p) => ((long)Math.Floor(p.X / cell), (long)Math.Floor(p.Y / cell), (long)Math.Floor(p.Z / cell));
+
+        /// <summary>The points in the cubes from a to b, stepping into whichever cube the
+        /// segment enters next.</summary>
+        public IEnumerable<int> Along(D3 a, D3 b)
+        {
+            var c = At(a); var end = At(b);
+            long[] at = { c.Item1, c.Item2, c.Item3 }, stop = { end.Item1, end.Item2, end.Item3 };
+            var d = b - a;
+            var step = new int[3]; var next = new double[3]; var delta = new double[3];
+            for (int k = 0; k < 3; k++)
+            {
+                step[k] = Math.Sign(d[k]);
+                next[k] = step[k] == 0 ? double.MaxValue : ((at[k] + (step[k] > 0 ? 1 : 0)) * cell - a[k]) / d[k];
+                delta[k] = step[k] == 0 ? double.MaxValue : cell / Math.Abs(d[k]);
+            }
+            long left = Math.Abs(stop[0] - at[0]) + Math.Abs(stop[1] - at[1]) + Math.Abs(stop[2] - at[2]) + 3;
+            while (true)
+            {
+                if (cubes.TryGetValue((at[0], at[1], at[2]), out var l)) foreach (int i in l) yield return i;
+                if ((at[0] == stop[0] && at[1] == stop[1] && at[2] == stop[2]) || --left < 0) yield break;
+                int k = next[0] <= next[1] && next[0] <= next[2] ? 0 : next[1] <= next[2] ? 1 : 2;
+                if (next[k] > 1) yield break;
+                at[k] += step[k]; next[k] += delta[k];
+            }
+        }
     }
 
     /// <summary>The extra properties at point p of triangle t, interpolated from its corners
@@ -465,31 +771,27 @@ internal static class Csg
     static IEnumerable<List<int>> Loops(List<int> ring)
     {
         var cur = new List<int>(ring.Count);
+        var at = new Dictionary<int, int>(ring.Count);
         foreach (int v in ring)
         {
-            int at = cur.IndexOf(v);
-            if (at < 0) { cur.Add(v); continue; }
-            if (cur.Count - at >= 3) yield return cur.GetRange(at, cur.Count - at);
-            cur.RemoveRange(at + 1, cur.Count - at - 1);
+            if (!at.TryGetValue(v, out int i)) { at[v] = cur.Count; cur.Add(v); continue; }
+            if (cur.Count - i >= 3) yield return cur.GetRange(i, cur.Count - i);
+            for (int j = i + 1; j < cur.Count; j++) at.Remove(cur[j]);
+            cur.RemoveRange(i + 1, cur.Count - i - 1);
         }
         if (cur.Count >= 3) yield return cur;
     }
 
-    /// <summary>Triangulates a flat polygon by cutting ears. An ear must stand more than eps
+    /// <summary>Triangulates a flat polygon by cutting ears. An ear should stand more than eps
     /// off its base and hold no other point of the polygon within eps, so points lying on an
-    /// edge stay vertices of it and no sliver is made while a better ear is left. A polygon
-    /// folded flat onto itself (a sliver whose points were put into its own edges) gives none.</summary>
+    /// edge stay vertices of it and no sliver is made while a better ear is left. What no ear
+    /// can be cut from (a polygon flat within rounding) is fanned: its edges are shared with
+    /// its neighbours, so it must still be covered.</summary>
     static List<(int, int, int)> EarClip(List<int> ring, List<D3> pool, double eps)
     {
         var res = new List<(int, int, int)>();
         var n = new D3(0, 0, 0);
-        double perimeter = 0;
-        for (int i = 0; i < ring.Count; i++)
-        {
-            D3 a = pool[ring[i]], b = pool[ring[(i + 1) % ring.Count]];
-            n += a.Cross(b); perimeter += (b - a).Length;
-        }
-        if (n.Length <= 1e-12 * perimeter * perimeter) return res;
+        for (int i = 0; i < ring.Count; i++) n += pool[ring[i]].Cross(pool[ring[(i + 1) % ring.Count]]);
         n = n.Unit;
         var v = new List<int>(ring);
         int Ear(double tol)
@@ -512,7 +814,7 @@ internal static class Csg
             }
             return -1;
         }
-        while (v.Count >= 3)
+        while (v.Count > 3 && n.Length > 0)
         {
             int ear = Ear(eps);
             if (ear < 0) ear = Ear(0);
@@ -520,17 +822,79 @@ internal static class Csg
             res.Add((v[(ear + v.Count - 1) % v.Count], v[ear], v[(ear + 1) % v.Count]));
             v.RemoveAt(ear);
         }
+        for (int i = 1; i + 1 < v.Count; i++) res.Add((v[0], v[i], v[i + 1]));
         return res;
     }
 
     /// <summary>Builds the solid from assembled triangles: NotManifold when it is not closed.</summary>
-    internal static Manifold Finish(List<D3> p, List<int> t, int np, List<double>? c, double tol)
+    internal static Manifold Finish(List<D3> p, List<int> t, int np, List<double>? c, double tol, double eps)
     {
         var tri = t.ToArray();
-        if (!Manifoldize(p, tri, out var origin)) return Manifold.Fail(Error.NotManifold);
+        if (!Manifoldize(p, tri, out var origin))
+        {
+            if (!Seal(p, t, np, c, eps)) return Manifold.Fail(Error.NotManifold);
+            Cancel(t, c, np - 3);
+            tri = t.ToArray();
+            if (!Manifoldize(p, tri, out origin)) return Manifold.Fail(Error.NotManifold);
+        }
         var pos = new double[3 * origin.Count];
         for (int i = 0; i < origin.Count; i++) { var q = p[origin[i]]; pos[3 * i] = q.X; pos[3 * i + 1] = q.Y; pos[3 * i + 2] = q.Z; }
         return new Manifold(pos, tri, np, c?.ToArray(), tol);
+    }
+
+    /// <summary>Drops pairs of triangles on the same three vertices wound opposite ways: a sheet
+    /// of no volume, such as a crack's filling laid over a stray triangle.</summary>
+    internal static void Cancel(List<int> t, List<double>? c, int nc)
+    {
+        var keep = new bool[t.Count / 3];
+        var seen = new Dictionary<(int, int, int), List<int>>();
+        for (int i = 0; i < keep.Length; i++)
+        {
+            int a = t[3 * i], b = t[3 * i + 1], d = t[3 * i + 2];
+            var key = a < b && a < d ? (a, b, d) : b < d ? (b, d, a) : (d, a, b);
+            if (seen.TryGetValue((key.Item1, key.Item3, key.Item2), out var back) && back.Count > 0) { keep[back[^1]] = false; back.RemoveAt(back.Count - 1); continue; }
+            if (!seen.TryGetValue(key, out var same)) seen[key] = same = new();
+            same.Add(i); keep[i] = true;
+        }
+        int o = 0;
+        for (int i = 0; i < keep.Length; i++)
+        {
+            if (!keep[i]) continue;
+            for (int k = 0; k < 3; k++) t[3 * o + k] = t[3 * i + k];
+            if (c != null) for (int j = 0; j < 3 * nc; j++) c[3 * o * nc + j] = c[3 * i * nc + j];
+            o++;
+        }
+        t.RemoveRange(3 * o, t.Count - 3 * o);
+        c?.RemoveRange(3 * o * nc, c.Count - 3 * o * nc);
+    }
+
+    /// <summary>Closes the cracks that rounding leaves where faces meet at a grazing angle (a
+    /// point judged on a plane within eps moves a cut by eps over the sine of the angle): each
+    /// loop of half-edges without a partner is filled with triangles, if it is thin (its area at
+    /// most 100 eps times its perimeter). False when a loop is not thin or does not close.</summary>
+    static bool Seal(List<D3> p, List<int> t, int np, List<double>? c, double eps)
+    {
+        var loops = OpenLoops(Enumerable.Range(0, t.Count).Select(h => (t[h], t[h - h % 3 + (h % 3 + 1) % 3])), p, false);
+        if (loops == null) return false;
+        int nc = np - 3;
+        var props = new Dictionary<int, int>();
+        for (int h = 0; h < t.Count; h++) props.TryAdd(t[h], h);
+        foreach (var loop in loops)
+        {
+            loop.Reverse();
+            var n = new D3(0, 0, 0);
+            double perimeter = 0;
+            foreach (var (u, v) in Edges(loop)) { n += p[u].Cross(p[v]); perimeter += (p[v] - p[u]).Length; }
+            if (n.Length / 2 > 100 * eps * perimeter) return false;
+            foreach (var sub in Loops(loop))
+                foreach (var (x, y, z) in EarClip(sub, p, eps))
+                    foreach (int v in new[] { x, y, z })
+                    {
+                        t.Add(v);
+                        if (c != null) for (int j = 0; j < nc; j++) c.Add(c[props[v] * nc + j]);
+                    }
+        }
+        return true;
     }
 
     /// <summary>Pairs each half-edge with one running the other way (where more than two
@@ -544,32 +908,43 @@ internal static class Csg
         int nh = tri.Length;
         static int Next(int h) => h - h % 3 + (h % 3 + 1) % 3;
         static int Prev(int h) => h - h % 3 + (h % 3 + 2) % 3;
-        var edges = new Dictionary<(int, int), List<int>>();
+        var key = new long[nh];
+        var byKey = new int[nh];
         for (int h = 0; h < nh; h++)
         {
             int u = tri[h], v = tri[Next(h)];
             if (u == v) return false;
-            var key = (Math.Min(u, v), Math.Max(u, v));
-            if (!edges.TryGetValue(key, out var l)) edges[key] = l = new List<int>(2);
-            l.Add(h);
+            key[h] = ((long)Math.Min(u, v) << 32) | (uint)Math.Max(u, v);
+            byKey[h] = h;
         }
+        Array.Sort((long[])key.Clone(), byKey);
         var mate = new int[nh];
-        foreach (var ((a, b), l) in edges)
+        for (int s = 0, e; s < nh; s = e)
         {
-            int fwd = l.Count(h => tri[h] == a);
-            if (2 * fwd != l.Count) { if (Environment.GetEnvironmentVariable("MSDEBUG") != null) Console.WriteLine($"DBG open edge {p[a]} {p[b]} n={l.Count} fwd={fwd} tris " + string.Join(" | ", l.Select(h => $"{p[tri[h - h % 3]]} {p[tri[h - h % 3 + 1]]} {p[tri[h - h % 3 + 2]]}"))); return false; }
-            if (l.Count == 2) { mate[l[0]] = l[1]; mate[l[1]] = l[0]; continue; }
+            for (e = s + 1; e < nh && key[byKey[e]] == key[byKey[s]]; e++) { }
+            int a = (int)(key[byKey[s]] >> 32), b = (int)(key[byKey[s]] & 0xffffffff);
+            if (e - s == 2)
+            {
+                int h0 = byKey[s], h1 = byKey[s + 1];
+                if ((tri[h0] == a) == (tri[h1] == a)) return false;
+                mate[h0] = h1; mate[h1] = h0;
+                continue;
+            }
+            var l = new ArraySegment<int>(byKey, s, e - s);
+            if (2 * l.Count(h => tri[h] == a) != l.Count) return false;
             // Round the edge a→b by the right hand: a triangle running a→b has solid on its
             // clockwise side, so it pairs with the triangle just before it.
-            var e = (p[b] - p[a]).Unit;
-            var r1 = (Math.Abs(e.X) < 0.6 ? new D3(1, 0, 0) : new D3(0, 1, 0)).Cross(e).Unit;
-            var r2 = e.Cross(r1);
+            var ax = (p[b] - p[a]).Unit;
+            var r1 = (Math.Abs(ax.X) < 0.6 ? new D3(1, 0, 0) : new D3(0, 1, 0)).Cross(ax).Unit;
+            var r2 = ax.Cross(r1);
             var order = l.OrderBy(h => { var d = p[tri[Prev(h)]] - p[a]; return Math.Atan2(d.Dot(r2), d.Dot(r1)); }).ToList();
+            bool alternate = Enumerable.Range(0, order.Count).All(i => (tri[order[i]] == a) != (tri[order[(i + 1) % order.Count]] == a));
+            // Where rounding muddles the order (a needle edge), the partners are taken as listed.
+            if (!alternate) order = l.Where(h => tri[h] == b).Zip(l.Where(h => tri[h] == a), (g, h) => new[] { g, h }).SelectMany(x => x).ToList();
             for (int i = 0; i < order.Count; i++)
             {
                 int h = order[i], g = order[(i + order.Count - 1) % order.Count];
                 if (tri[h] != a) continue;
-                if (tri[g] == a) return false;
                 mate[h] = g; mate[g] = h;
             }
         }
@@ -577,13 +952,14 @@ internal static class Csg
         for (int h = 0; h < nh; h++) parent[h] = h;
         int Find(int x) { while (parent[x] != x) x = parent[x] = parent[parent[x]]; return x; }
         for (int h = 0; h < nh; h++) parent[Find(h)] = Find(mate[Prev(h)]);
-        var copy = new Dictionary<int, int>();
+        var copy = new int[nh];
+        Array.Fill(copy, -1);
         var src = (int[])tri.Clone();
         for (int h = 0; h < nh; h++)
         {
             int root = Find(h);
-            if (!copy.TryGetValue(root, out int v)) { copy[root] = v = origin.Count; origin.Add(src[h]); }
-            tri[h] = v;
+            if (copy[root] < 0) { copy[root] = origin.Count; origin.Add(src[h]); }
+            tri[h] = copy[root];
         }
         return true;
     }

@@ -26,7 +26,7 @@ internal static class Repair
         var pool = Enumerable.Range(0, raw.NumVert).Select(raw.V).ToList();
         var polys = Enumerable.Range(0, raw.NumTri())
             .Select(t => new Csg.Poly(new[] { raw.T[3 * t], raw.T[3 * t + 1], raw.T[3 * t + 2] }, raw, t, false, true)).ToList();
-        var (p, t, c) = Csg.Assemble(pool, polys, raw.NP, eps, 0, 0);
+        var (p, t, c) = Csg.Assemble(pool, polys, raw.NP, eps, 0, 0, join: false);
         int n = t.Count / 3, nc = raw.NP - 3;
 
         // Copies of a triangle the same way round are kept once; copies opposite ways cancel.
@@ -92,11 +92,11 @@ internal static class Repair
             int[] k = flip[i] ? new[] { 0, 2, 1 } : new[] { 0, 1, 2 };
             foreach (int j in k) { tt.Add(t[3 * i + j]); cc?.AddRange(c!.GetRange((3 * i + j) * nc, nc)); }
         }
-        var m = Csg.Finish(p, tt, raw.NP, cc, raw.Tol);
+        var m = Csg.Finish(p, tt, raw.NP, cc, raw.Tol, eps);
         if (m.Status() != Error.NoError || m.IsEmpty()) return m;
 
-        // Shells: outward, or inward where one lies inside an odd number of others. Overlapping
-        // outward shells are then united.
+        // Shells: outward, or inward where one lies wholly inside an odd number of others.
+        // Overlapping outward shells are then united.
         var shells = Shells(m);
         if (shells.Count == 1) return m.Volume() < 0 ? Flip(m) : m;
         var casters = shells.Select(s => new Csg.Caster(s)).ToList();
@@ -104,8 +104,8 @@ internal static class Repair
         for (int i = 0; i < shells.Count; i++)
         {
             var s = shells[i];
-            var q = (s.V(s.T[0]) + s.V(s.T[1]) + s.V(s.T[2])) * (1.0 / 3);
-            int depth = Enumerable.Range(0, shells.Count).Count(j => j != i && casters[j].Winding(q) % 2 != 0);
+            var probe = Enumerable.Range(0, 8).Select(k => s.V(k * s.NumVert / 8)).Distinct().ToList();
+            int depth = Enumerable.Range(0, shells.Count).Count(j => j != i && probe.All(q => casters[j].Winding(q) % 2 != 0));
             bool inward = depth % 2 == 1;
             anyInward |= inward;
             if (s.Volume() < 0 != inward) shells[i] = Flip(s);
