@@ -46,6 +46,7 @@ internal readonly record struct Box(D3 Lo, D3 Hi)
 /// recursion: safe from several threads at once.</summary>
 internal static class Csg
 {
+    public static double[] T = new double[8];
     enum Where : byte { Out, In, Same, Opposite }
 
     /// <summary>A polygon to output: ids into the point pool, and the triangle of Src whose
@@ -63,15 +64,22 @@ internal static class Csg
         double eps = Eps(a, b);
         if (a.IsEmpty() || b.IsEmpty() || !a.Bounds.Overlaps(b.Bounds, eps))
             return op == OpType.Add ? Compose(new[] { a, b }) : op == OpType.Subtract ? a : Manifold.Empty();
+        var sw = System.Diagnostics.Stopwatch.StartNew();
         var pool = new List<D3>(a.NumVert + b.NumVert);
         var sa = new Side(a, pool, b.Bounds, eps);
         var sb = new Side(b, pool, a.Bounds, eps);
+        T[0] += sw.Elapsed.TotalMilliseconds; sw.Restart();
         Pairs(sa, sb, eps);
+        T[1] += sw.Elapsed.TotalMilliseconds; sw.Restart();
         var polys = new List<Poly>();
         Collect(sa, sb, true, op, pool, polys, eps);
         Collect(sb, sa, false, op, pool, polys, eps);
+        T[2] += sw.Elapsed.TotalMilliseconds; sw.Restart();
         var (p, t, c) = Assemble(pool, polys, Math.Max(a.NP, b.NP), eps, a.NumVert, a.NumVert + b.NumVert);
-        return Finish(p, t, Math.Max(a.NP, b.NP), c, Math.Max(a.Tol, b.Tol));
+        T[3] += sw.Elapsed.TotalMilliseconds; sw.Restart();
+        var res = Finish(p, t, Math.Max(a.NP, b.NP), c, Math.Max(a.Tol, b.Tol), eps);
+        T[4] += sw.Elapsed.TotalMilliseconds; sw.Restart();
+        return res;
     }
 
     /// <summary>Solids side by side in one mesh, with no boolean between them.</summary>
@@ -391,14 +399,14 @@ internal static class Csg
             keys[k] = byAxis[k].Select(i => pool[i][k]).ToArray();
         }
 
-        var outP = new List<D3>(); var outT = new List<int>(); var outC = np > 3 ? new List<double>() : null;
-        var id = new Dictionary<int, int>();
+        // Each polygon with the points lying on its edges put in.
+        var full = new List<List<int>>(polys.Count);
         var found = new List<(double, int)>();
-        for (int pi = 0; pi < polys.Count; pi++)
+        foreach (var r in rings)
         {
-            var r = rings[pi];
-            if (r.Count < 3) continue;
             var ring = new List<int>(r.Count);
+            full.Add(ring);
+            if (r.Count < 3) continue;
             for (int i = 0; i < r.Count; i++)
             {
                 int u = r[i], v = r[(i + 1) % r.Count];
@@ -420,19 +428,207 @@ internal static class Csg
                 found.Sort();
                 foreach (var (_, w) in found) ring.Add(w);
             }
+        }
+
+        // The kept pieces that lie in one plane of one solid, with the same properties all over,
+        // are joined again into outlines with their holes bridged in; where that fails, or the
+        // properties vary, they stay as they are.
+        var faces = new List<(List<int> Ring, int Poly, bool Bridged)>();
+        foreach (var g in Enumerable.Range(0, polys.Count).Where(i => full[i].Count >= 3).GroupBy(i => FaceKey(polys[i], i, eps)))
+        {
+            var members = g.ToList();
+            if (Environment.GetEnvironmentVariable("MSPOINT") is { } mp2) { var c3 = mp2.Split(',').Select(double.Parse).ToArray(); var P0 = new D3(c3[0], c3[1], c3[2]);
+                if (members.Any(i => full[i].Any(x => (pool[x] - P0).Length < 1e-3))) foreach (int i in members) Console.WriteLine($"MEMBER key={g.Key} tri={polys[i].Tri} ring " + string.Join(" ", full[i].Select(x => $"{x}{pool[x]}"))); }
+            var joined = members.Count > 1 ? Join(members.SelectMany(i => Edges(full[i])), pool) : null;
+            if (joined != null) faces.AddRange(joined.Select(l => (l, members[0], true)));
+            else faces.AddRange(members.Select(i => (full[i], i, false)));
+        }
+
+        // Points that a straight run of edges only passes through are dropped.
+        var nb = new Dictionary<int, (int A, int B, int N)>();
+        foreach (var (ring, _, _) in faces)
+            for (int i = 0; i < ring.Count; i++)
+            {
+                int v = ring[i];
+                foreach (int w in new[] { ring[(i + ring.Count - 1) % ring.Count], ring[(i + 1) % ring.Count] })
+                {
+                    var (x, y, n) = nb.GetValueOrDefault(v, (-1, -1, 0));
+                    if (w != x && w != y) nb[v] = n == 0 ? (w, -1, 1) : n == 1 ? (x, w, 2) : (x, y, 3);
+                }
+            }
+        bool Through(int v)
+        {
+            if (!nb.TryGetValue(v, out var q) || q.N != 2) return false;
+            D3 a = pool[q.A], e = pool[q.B] - a;
+            double s = (pool[v] - a).Dot(e) / e.Dot(e);
+            return s > 0 && s < 1 && (a + e * s - pool[v]).Length <= eps;
+        }
+        var drop = nb.Keys.Where(Through).ToHashSet();
+
+        var outP = new List<D3>(); var outT = new List<int>(); var outC = np > 3 ? new List<double>() : null;
+        var id = new Dictionary<int, int>();
+        foreach (var (r, pi, bridged) in faces)
+        {
+            var ring = drop.Count == 0 ? r : r.Where(v => !drop.Contains(v)).ToList();
             var src = polys[pi].Src; int st = polys[pi].Tri;
             if (Environment.GetEnvironmentVariable("MSPOINT") is { } mp) { var c3 = mp.Split(',').Select(double.Parse).ToArray(); var P0 = new D3(c3[0], c3[1], c3[2]);
-                if (ring.Any(x => (pool[x] - P0).Length < 1e-3)) Console.WriteLine($"POLY loose={polys[pi].Loose} flip={polys[pi].Flip} tri={st} src={(src.NumVert)} ring: " + string.Join(" ", ring.Select(x => $"{x}{pool[x]}")) + "\n   tris: " + string.Join(" ", EarClip(ring, pool, eps).Select(q => $"[{q.Item1} {q.Item2} {q.Item3}]"))); }
-            foreach (var loop in Loops(ring))
-            foreach (var (x, y, z) in EarClip(loop, pool, eps))
-                foreach (int v in new[] { x, y, z })
-                {
-                    if (!id.TryGetValue(v, out int o)) { id[v] = o = outP.Count; outP.Add(pool[v]); }
-                    outT.Add(o);
-                    if (outC != null) outC.AddRange(Props(src, st, pool[v], np));
-                }
+                if (r.Any(x => (pool[x] - P0).Length < 1e-3)) Console.WriteLine($"FACE loose={polys[pi].Loose} bridged={bridged} flip={polys[pi].Flip} tri={st} src={src.NumVert} ring: " + string.Join(" ", r.Select(x => $"{x}{pool[x]}{(drop.Contains(x) ? "D" : "")}")) + "\n   tris: " + string.Join(" ", EarClip(ring, pool, eps))); }
+            if (bridged && Environment.GetEnvironmentVariable("MSDEBUG") != null) Console.WriteLine("BRIDGED " + string.Join(" ", ring.Select(x => $"{x}{pool[x]}")) + "\n  -> " + string.Join(" ", EarClip(ring, pool, eps)));
+            foreach (var loop in bridged ? new[] { ring } : Loops(ring))
+                foreach (var (x, y, z) in EarClip(loop, pool, eps))
+                    foreach (int v in new[] { x, y, z })
+                    {
+                        if (!id.TryGetValue(v, out int o)) { id[v] = o = outP.Count; outP.Add(pool[v]); }
+                        outT.Add(o);
+                        if (outC != null) outC.AddRange(Props(src, st, pool[v], np));
+                    }
         }
         return (outP, outT, outC);
+    }
+
+    /// <summary>What groups pieces to join: the solid, the plane and the properties (when the
+    /// same at all three corners of the source triangle). Other polygons stay alone.</summary>
+    static (Manifold?, long, long, long, long, string) FaceKey(Poly p, int i, double eps)
+    {
+        if (!p.Loose) return (null, i, 0, 0, 0, "");
+        var m = p.Src; int t = p.Tri, nc = m.NP - 3;
+        var pl = Plane.Of(m.V(m.T[3 * t]), m.V(m.T[3 * t + 1]), m.V(m.T[3 * t + 2]));
+        string props = "";
+        if (nc > 0)
+        {
+            var c = m.C!.AsSpan(3 * t * nc, 3 * nc);
+            props = c[..nc].SequenceEqual(c.Slice(nc, nc)) && c[..nc].SequenceEqual(c.Slice(2 * nc, nc)) ? string.Join(",", c[..nc].ToArray()) : "t" + t;
+        }
+        return (m, (long)Math.Round(pl.N.X * 1e6), (long)Math.Round(pl.N.Y * 1e6), (long)Math.Round(pl.N.Z * 1e6), (long)Math.Round(pl.W / eps), props);
+    }
+
+    /// <summary>Pieces of one plane joined: their outlines, each hole bridged into the outline
+    /// around it. Null where the outlines do not close or a hole finds no way out.</summary>
+    static List<List<int>>? Join(IEnumerable<(int, int)> halfEdges, List<D3> pool)
+    {
+        var loops = OpenLoops(halfEdges, pool, false)?.SelectMany(Loops).ToList();
+        if (loops == null) return null;
+        var area = loops.Select(l => Edges(l).Aggregate(new D3(0, 0, 0), (n, e) => n + pool[e.Item1].Cross(pool[e.Item2]))).ToList();
+        var n = area.Aggregate(new D3(0, 0, 0), (x, y) => x + y).Unit;
+        if (n.Length == 0) return null;
+        int k = Math.Abs(n.X) >= Math.Abs(n.Y) && Math.Abs(n.X) >= Math.Abs(n.Z) ? 0 : Math.Abs(n.Y) >= Math.Abs(n.Z) ? 1 : 2;
+        (double U, double V) Flat(int v) { var q = pool[v]; return k == 0 ? (q.Y, q.Z) : k == 1 ? (q.Z, q.X) : (q.X, q.Y); }
+        var outer = new List<List<int>>(); var holes = new List<List<int>>();
+        for (int i = 0; i < loops.Count; i++)
+        {
+            double s = area[i].Dot(n);
+            if (s == 0) return null;
+            (s > 0 ? outer : holes).Add(loops[i]);
+        }
+        if (holes.Count == 0) return outer;
+        bool Inside((double U, double V) q, List<int> ring)
+        {
+            bool inside = false;
+            foreach (var (a, b) in Edges(ring))
+            {
+                var (pa, pb) = (Flat(a), Flat(b));
+                if ((pa.V > q.V) != (pb.V > q.V) && q.U < pa.U + (q.V - pa.V) * (pb.U - pa.U) / (pb.V - pa.V)) inside = !inside;
+            }
+            return inside;
+        }
+        var mine = outer.Select(_ => new List<List<int>>()).ToList();
+        foreach (var h in holes)
+        {
+            var q = Flat(h[0]);
+            int best = -1;
+            for (int i = 0; i < outer.Count; i++)
+                if (Inside(q, outer[i]) && (best < 0 || Math.Abs(area[loops.IndexOf(outer[i])].Dot(n)) < Math.Abs(area[loops.IndexOf(outer[best])].Dot(n)))) best = i;
+            if (best < 0) return null;
+            mine[best].Add(h);
+        }
+        bool Cross((double U, double V) a, (double U, double V) b, (double U, double V) c, (double U, double V) d)
+        {
+            double O((double U, double V) p, (double U, double V) q, (double U, double V) r) => (q.U - p.U) * (r.V - p.V) - (q.V - p.V) * (r.U - p.U);
+            return O(a, b, c) * O(a, b, d) < 0 && O(c, d, a) * O(c, d, b) < 0;
+        }
+        for (int i = 0; i < outer.Count; i++)
+        {
+            var ring = outer[i];
+            var left = mine[i].OrderByDescending(h => h.Max(v => Flat(v).U)).ToList();
+            while (left.Count > 0)
+            {
+                var h = left[0]; left.RemoveAt(0);
+                int hi = h.IndexOf(h.MaxBy(v => Flat(v).U));
+                var hp = Flat(h[hi]);
+                int at = -1;
+                foreach (int ci in Enumerable.Range(0, ring.Count).OrderBy(c => Math.Pow(Flat(ring[c]).U - hp.U, 2) + Math.Pow(Flat(ring[c]).V - hp.V, 2)))
+                {
+                    var cp = Flat(ring[ci]);
+                    var mid = ((cp.U + hp.U) / 2, (cp.V + hp.V) / 2);
+                    bool Blocked(List<int> r) => Edges(r).Any(e => e.Item1 != ring[ci] && e.Item2 != ring[ci] && e.Item1 != h[hi] && e.Item2 != h[hi]
+                        && Cross(hp, cp, Flat(e.Item1), Flat(e.Item2)));
+                    bool Through(List<int> r) => r.Any(w =>
+                    {
+                        if (w == ring[ci] || w == h[hi]) return false;
+                        var wp = Flat(w);
+                        double du = cp.U - hp.U, dv = cp.V - hp.V, l2 = du * du + dv * dv, t = ((wp.U - hp.U) * du + (wp.V - hp.V) * dv) / l2;
+                        return t > 0 && t < 1 && Math.Pow((wp.U - hp.U) * dv - (wp.V - hp.V) * du, 2) <= 1e-18 * l2 * l2;
+                    });
+                    if (Blocked(ring) || Blocked(h) || left.Any(Blocked) || Through(ring) || Through(h) || left.Any(Through)
+                        || !Inside(mid, ring) || Inside(mid, h) || left.Any(r => Inside(mid, r))) continue;
+                    at = ci; break;
+                }
+                if (at < 0) return null;
+                // In at ring[at], round the hole from h[hi] back to it, and out again; a hole that
+                // touches the outline at that very point needs no way in.
+                bool touch = ring[at] == h[hi];
+                var spliced = ring.Take(at + 1).ToList();
+                for (int j = touch ? 1 : 0; j <= h.Count; j++) spliced.Add(h[(hi + j) % h.Count]);
+                spliced.AddRange(ring.Skip(touch ? at + 1 : at));
+                ring = spliced;
+            }
+            outer[i] = ring;
+        }
+        return outer;
+    }
+
+    static IEnumerable<(int, int)> Edges(List<int> ring) => ring.Select((v, i) => (v, ring[(i + 1) % ring.Count]));
+
+    /// <summary>The half-edges that no half-edge running the other way cancels, walked into
+    /// loops. Null when they do not close, or (with outward) when a loop winds against the
+    /// whole: the outline of a hole.</summary>
+    static List<List<int>>? OpenLoops(IEnumerable<(int, int)> halfEdges, List<D3> pool, bool outward)
+    {
+        var count = new Dictionary<(int, int), int>();
+        var whole = new D3(0, 0, 0);
+        foreach (var (u, v) in halfEdges)
+        {
+            whole += pool[u].Cross(pool[v]);
+            if (count.GetValueOrDefault((v, u)) > 0) count[(v, u)]--;
+            else count[(u, v)] = count.GetValueOrDefault((u, v)) + 1;
+        }
+        var open = new Dictionary<int, List<int>>();
+        foreach (var ((u, v), k) in count)
+            for (int i = 0; i < k; i++)
+            {
+                if (!open.TryGetValue(u, out var l)) open[u] = l = new();
+                l.Add(v);
+            }
+        var loops = new List<List<int>>();
+        while (open.Count > 0)
+        {
+            int start = open.Keys.First(), cur = start;
+            var loop = new List<int>();
+            do
+            {
+                if (!open.TryGetValue(cur, out var l) || loop.Count > count.Count) return null;
+                loop.Add(cur);
+                int next = l[^1];
+                l.RemoveAt(l.Count - 1);
+                if (l.Count == 0) open.Remove(cur);
+                cur = next;
+            } while (cur != start);
+            var n = new D3(0, 0, 0);
+            foreach (var (u, v) in Edges(loop)) n += pool[u].Cross(pool[v]);
+            if (outward && !(n.Dot(whole) > 0)) return null;
+            loops.Add(loop);
+        }
+        return loops;
     }
 
     static int Lower(double[] a, double x)
@@ -475,21 +671,16 @@ internal static class Csg
         if (cur.Count >= 3) yield return cur;
     }
 
-    /// <summary>Triangulates a flat polygon by cutting ears. An ear must stand more than eps
+    /// <summary>Triangulates a flat polygon by cutting ears. An ear should stand more than eps
     /// off its base and hold no other point of the polygon within eps, so points lying on an
-    /// edge stay vertices of it and no sliver is made while a better ear is left. A polygon
-    /// folded flat onto itself (a sliver whose points were put into its own edges) gives none.</summary>
+    /// edge stay vertices of it and no sliver is made while a better ear is left. What no ear
+    /// can be cut from (a polygon flat within rounding) is fanned: its edges are shared with
+    /// its neighbours, so it must still be covered.</summary>
     static List<(int, int, int)> EarClip(List<int> ring, List<D3> pool, double eps)
     {
         var res = new List<(int, int, int)>();
         var n = new D3(0, 0, 0);
-        double perimeter = 0;
-        for (int i = 0; i < ring.Count; i++)
-        {
-            D3 a = pool[ring[i]], b = pool[ring[(i + 1) % ring.Count]];
-            n += a.Cross(b); perimeter += (b - a).Length;
-        }
-        if (n.Length <= 1e-12 * perimeter * perimeter) return res;
+        for (int i = 0; i < ring.Count; i++) n += pool[ring[i]].Cross(pool[ring[(i + 1) % ring.Count]]);
         n = n.Unit;
         var v = new List<int>(ring);
         int Ear(double tol)
@@ -512,7 +703,7 @@ internal static class Csg
             }
             return -1;
         }
-        while (v.Count >= 3)
+        while (v.Count > 3 && n.Length > 0)
         {
             int ear = Ear(eps);
             if (ear < 0) ear = Ear(0);
@@ -520,17 +711,74 @@ internal static class Csg
             res.Add((v[(ear + v.Count - 1) % v.Count], v[ear], v[(ear + 1) % v.Count]));
             v.RemoveAt(ear);
         }
+        for (int i = 1; i + 1 < v.Count; i++) res.Add((v[0], v[i], v[i + 1]));
         return res;
     }
 
     /// <summary>Builds the solid from assembled triangles: NotManifold when it is not closed.</summary>
-    internal static Manifold Finish(List<D3> p, List<int> t, int np, List<double>? c, double tol)
+    internal static Manifold Finish(List<D3> p, List<int> t, int np, List<double>? c, double tol, double eps)
     {
+        if (!Seal(p, t, np, c, eps)) return Manifold.Fail(Error.NotManifold);
+        Cancel(t, c, np - 3);
         var tri = t.ToArray();
         if (!Manifoldize(p, tri, out var origin)) return Manifold.Fail(Error.NotManifold);
         var pos = new double[3 * origin.Count];
         for (int i = 0; i < origin.Count; i++) { var q = p[origin[i]]; pos[3 * i] = q.X; pos[3 * i + 1] = q.Y; pos[3 * i + 2] = q.Z; }
         return new Manifold(pos, tri, np, c?.ToArray(), tol);
+    }
+
+    /// <summary>Drops pairs of triangles on the same three vertices wound opposite ways: a sheet
+    /// of no volume, such as a crack's filling laid over a stray triangle.</summary>
+    internal static void Cancel(List<int> t, List<double>? c, int nc)
+    {
+        var keep = new bool[t.Count / 3];
+        var seen = new Dictionary<(int, int, int), List<int>>();
+        for (int i = 0; i < keep.Length; i++)
+        {
+            int a = t[3 * i], b = t[3 * i + 1], d = t[3 * i + 2];
+            var key = a < b && a < d ? (a, b, d) : b < d ? (b, d, a) : (d, a, b);
+            if (seen.TryGetValue((key.Item1, key.Item3, key.Item2), out var back) && back.Count > 0) { keep[back[^1]] = false; back.RemoveAt(back.Count - 1); continue; }
+            if (!seen.TryGetValue(key, out var same)) seen[key] = same = new();
+            same.Add(i); keep[i] = true;
+        }
+        int o = 0;
+        for (int i = 0; i < keep.Length; i++)
+        {
+            if (!keep[i]) continue;
+            for (int k = 0; k < 3; k++) t[3 * o + k] = t[3 * i + k];
+            if (c != null) for (int j = 0; j < 3 * nc; j++) c[3 * o * nc + j] = c[3 * i * nc + j];
+            o++;
+        }
+        t.RemoveRange(3 * o, t.Count - 3 * o);
+        c?.RemoveRange(3 * o * nc, c.Count - 3 * o * nc);
+    }
+
+    /// <summary>Closes the cracks that rounding leaves where faces meet at a grazing angle:
+    /// each loop of half-edges without a partner is filled with triangles, if it is thin (its
+    /// area at most eps times its perimeter). False when a loop is not thin or does not close.</summary>
+    static bool Seal(List<D3> p, List<int> t, int np, List<double>? c, double eps)
+    {
+        var loops = OpenLoops(Enumerable.Range(0, t.Count).Select(h => (t[h], t[h - h % 3 + (h % 3 + 1) % 3])), p, false);
+        if (loops == null) { if (Environment.GetEnvironmentVariable("MSDEBUG") != null) Console.WriteLine("DBG open loops stuck"); return false; }
+        int nc = np - 3;
+        var props = new Dictionary<int, int>();
+        for (int h = 0; h < t.Count; h++) props.TryAdd(t[h], h);
+        foreach (var loop in loops)
+        {
+            loop.Reverse();
+            var n = new D3(0, 0, 0);
+            double perimeter = 0;
+            foreach (var (u, v) in Edges(loop)) { n += p[u].Cross(p[v]); perimeter += (p[v] - p[u]).Length; }
+            if (n.Length / 2 > eps * perimeter) { if (Environment.GetEnvironmentVariable("MSDEBUG") != null) Console.WriteLine($"DBG seal loop {loop.Count} area {n.Length / 2} perim {perimeter} pts " + string.Join(" ", loop.Take(12).Select(x => p[x]))); return false; }
+            foreach (var sub in Loops(loop))
+                foreach (var (x, y, z) in EarClip(sub, p, eps))
+                    foreach (int v in new[] { x, y, z })
+                    {
+                        t.Add(v);
+                        if (c != null) for (int j = 0; j < nc; j++) c.Add(c[props[v] * nc + j]);
+                    }
+        }
+        return true;
     }
 
     /// <summary>Pairs each half-edge with one running the other way (where more than two
@@ -548,7 +796,7 @@ internal static class Csg
         for (int h = 0; h < nh; h++)
         {
             int u = tri[h], v = tri[Next(h)];
-            if (u == v) return false;
+            if (u == v) { if (Environment.GetEnvironmentVariable("MSDEBUG") != null) Console.WriteLine($"DBG repeated vertex in triangle {p[tri[h - h % 3]]} {p[tri[h - h % 3 + 1]]} {p[tri[h - h % 3 + 2]]}"); return false; }
             var key = (Math.Min(u, v), Math.Max(u, v));
             if (!edges.TryGetValue(key, out var l)) edges[key] = l = new List<int>(2);
             l.Add(h);
@@ -565,11 +813,13 @@ internal static class Csg
             var r1 = (Math.Abs(e.X) < 0.6 ? new D3(1, 0, 0) : new D3(0, 1, 0)).Cross(e).Unit;
             var r2 = e.Cross(r1);
             var order = l.OrderBy(h => { var d = p[tri[Prev(h)]] - p[a]; return Math.Atan2(d.Dot(r2), d.Dot(r1)); }).ToList();
+            bool alternate = Enumerable.Range(0, order.Count).All(i => (tri[order[i]] == a) != (tri[order[(i + 1) % order.Count]] == a));
+            // Where rounding muddles the order (a needle edge), the partners are taken as listed.
+            if (!alternate) order = l.Where(h => tri[h] == b).Zip(l.Where(h => tri[h] == a), (g, h) => new[] { g, h }).SelectMany(x => x).ToList();
             for (int i = 0; i < order.Count; i++)
             {
                 int h = order[i], g = order[(i + order.Count - 1) % order.Count];
                 if (tri[h] != a) continue;
-                if (tri[g] == a) return false;
                 mate[h] = g; mate[g] = h;
             }
         }
