@@ -24,12 +24,12 @@ internal readonly record struct Plane(D3 N, double W)
 
 internal readonly record struct Box(D3 Lo, D3 Hi)
 {
-    public static Box Of(IReadOnlyList<D3> pts)
+    /// <summary>The bounds of points given as x, y, z after one another.</summary>
+    public static Box Of(ReadOnlySpan<double> xyz)
     {
-        if (pts.Count == 0) return new(new(0, 0, 0), new(-1, -1, -1));
+        if (xyz.Length == 0) return new(new(0, 0, 0), new(-1, -1, -1));
         double[] lo = { double.MaxValue, double.MaxValue, double.MaxValue }, hi = { double.MinValue, double.MinValue, double.MinValue };
-        foreach (var p in pts)
-            for (int k = 0; k < 3; k++) { lo[k] = Math.Min(lo[k], p[k]); hi[k] = Math.Max(hi[k], p[k]); }
+        for (int i = 0; i < xyz.Length; i++) { lo[i % 3] = Math.Min(lo[i % 3], xyz[i]); hi[i % 3] = Math.Max(hi[i % 3], xyz[i]); }
         return new(new(lo[0], lo[1], lo[2]), new(hi[0], hi[1], hi[2]));
     }
     public bool Overlaps(Box o, double eps) =>
@@ -46,12 +46,11 @@ internal readonly record struct Box(D3 Lo, D3 Hi)
 /// recursion: safe from several threads at once.</summary>
 internal static class Csg
 {
-    public static double[] T = new double[8];
     enum Where : byte { Out, In, Same, Opposite }
 
     /// <summary>A polygon to output: ids into the point pool, and the triangle of Src whose
-    /// properties it takes. Loose polygons are new or lie near the other solid: they are welded
-    /// and checked for T-junctions.</summary>
+    /// properties it takes. Loose polygons are pieces of a cut triangle: they are welded, checked
+    /// for T-junctions and joined again where they can be.</summary>
     internal readonly record struct Poly(int[] V, Manifold Src, int Tri, bool Flip, bool Loose);
 
     internal static double Eps(Manifold a, Manifold b) =>
@@ -64,22 +63,15 @@ internal static class Csg
         double eps = Eps(a, b);
         if (a.IsEmpty() || b.IsEmpty() || !a.Bounds.Overlaps(b.Bounds, eps))
             return op == OpType.Add ? Compose(new[] { a, b }) : op == OpType.Subtract ? a : Manifold.Empty();
-        var sw = System.Diagnostics.Stopwatch.StartNew();
         var pool = new List<D3>(a.NumVert + b.NumVert);
         var sa = new Side(a, pool, b.Bounds, eps);
         var sb = new Side(b, pool, a.Bounds, eps);
-        T[0] += sw.Elapsed.TotalMilliseconds; sw.Restart();
         Pairs(sa, sb, eps);
-        T[1] += sw.Elapsed.TotalMilliseconds; sw.Restart();
         var polys = new List<Poly>();
         Collect(sa, sb, true, op, pool, polys, eps);
         Collect(sb, sa, false, op, pool, polys, eps);
-        T[2] += sw.Elapsed.TotalMilliseconds; sw.Restart();
         var (p, t, c) = Assemble(pool, polys, Math.Max(a.NP, b.NP), eps, a.NumVert, a.NumVert + b.NumVert);
-        T[3] += sw.Elapsed.TotalMilliseconds; sw.Restart();
-        var res = Finish(p, t, Math.Max(a.NP, b.NP), c, Math.Max(a.Tol, b.Tol), eps);
-        T[4] += sw.Elapsed.TotalMilliseconds; sw.Restart();
-        return res;
+        return Finish(p, t, Math.Max(a.NP, b.NP), c, Math.Max(a.Tol, b.Tol), eps);
     }
 
     /// <summary>Solids side by side in one mesh, with no boolean between them.</summary>
@@ -123,7 +115,8 @@ internal static class Csg
             for (int t = 0; t < n; t++)
             {
                 var (a, b, c) = Corner(t);
-                Bx[t] = Box.Of(new[] { a, b, c });
+                Bx[t] = new Box(new D3(Math.Min(a.X, Math.Min(b.X, c.X)), Math.Min(a.Y, Math.Min(b.Y, c.Y)), Math.Min(a.Z, Math.Min(b.Z, c.Z))),
+                    new D3(Math.Max(a.X, Math.Max(b.X, c.X)), Math.Max(a.Y, Math.Max(b.Y, c.Y)), Math.Max(a.Z, Math.Max(b.Z, c.Z))));
                 if (!Bx[t].Overlaps(other, eps)) continue;
                 IsNear[t] = true; Near.Add(t); Pl[t] = Plane.Of(a, b, c);
             }
@@ -269,6 +262,21 @@ internal static class Csg
         bool flip = !isA && op == OpType.Subtract;
         bool keepFar = isA ? op != OpType.Intersect : op == OpType.Add;
         Caster? cast = null;
+        // Uncut triangles that share an edge lie on the same side of the other solid (its
+        // surface would have cut one of them to pass between), so one count serves a piece.
+        var piece = new int[s.M.NumTri()];
+        for (int t = 0; t < piece.Length; t++) piece[t] = t;
+        int Find(int x) { while (piece[x] != x) x = piece[x] = piece[piece[x]]; return x; }
+        var edge = new Dictionary<(int, int), int>();
+        foreach (int t in s.Near)
+            if (s.Cuts[t] == null)
+                for (int k = 0; k < 3; k++)
+                {
+                    int u = s.M.T[3 * t + k], v = s.M.T[3 * t + (k + 1) % 3];
+                    var key = (Math.Min(u, v), Math.Max(u, v));
+                    if (edge.TryGetValue(key, out int other)) piece[Find(t)] = Find(other); else edge[key] = t;
+                }
+        var inside = new Dictionary<int, bool>();
         for (int t = 0; t < s.M.NumTri(); t++)
         {
             if (!s.IsNear[t]) { if (keepFar) polys.Add(new Poly(s.Ids(t), s.M, t, flip, false)); continue; }
@@ -281,6 +289,12 @@ internal static class Csg
                 var where = Where.Out;
                 var face = s.Copl[t]?.FirstOrDefault(u => o.Inside(u, q), -1) ?? -1;
                 if (face >= 0) where = s.Pl[t].N.Dot(o.Pl[face].N) > 0 ? Where.Same : Where.Opposite;
+                else if (s.Cuts[t] == null)
+                {
+                    int r = Find(t);
+                    if (!inside.TryGetValue(r, out bool isIn)) inside[r] = isIn = (cast ??= new Caster(o.M)).Winding(q) > 0;
+                    if (isIn) where = Where.In;
+                }
                 else if ((cast ??= new Caster(o.M)).Winding(q) > 0) where = Where.In;
                 bool keep = op switch
                 {
@@ -288,7 +302,7 @@ internal static class Csg
                     OpType.Intersect => where == Where.In || (isA && where == Where.Same),
                     _ => isA ? where is Where.Out or Where.Opposite : where == Where.In,
                 };
-                if (keep) polys.Add(new Poly(f, s.M, t, flip, true));
+                if (keep) polys.Add(new Poly(f, s.M, t, flip, s.Cuts[t] != null));
             }
         }
     }
@@ -365,11 +379,12 @@ internal static class Csg
         {
             if (!loose[i]) continue;
             int limit = i < lockA ? 0 : i < lockB ? lockA : int.MaxValue;
-            var (cx, cy, cz) = Cell(pool[i]);
-            for (int dx = -1; dx <= 1 && rep[i] == i; dx++)
-                for (int dy = -1; dy <= 1 && rep[i] == i; dy++)
-                    for (int dz = -1; dz <= 1 && rep[i] == i; dz++)
-                        if (grid.TryGetValue((cx + dx, cy + dy, cz + dz), out var l))
+            var (lx, ly, lz) = Cell(pool[i] - new D3(eps, eps, eps));
+            var (hx, hy, hz) = Cell(pool[i] + new D3(eps, eps, eps));
+            for (long cx = lx; cx <= hx && rep[i] == i; cx++)
+                for (long cy = ly; cy <= hy && rep[i] == i; cy++)
+                    for (long cz = lz; cz <= hz && rep[i] == i; cz++)
+                        if (grid.TryGetValue((cx, cy, cz), out var l))
                             foreach (int r in l)
                             {
                                 double d = (pool[r] - pool[i]).Length;
@@ -382,8 +397,11 @@ internal static class Csg
         foreach (var p in polys)
         {
             var r = new List<int>(p.V.Length);
-            foreach (int v in p.Flip ? p.V.Reverse() : p.V)
-                if (r.Count == 0 || r[^1] != rep[v]) r.Add(rep[v]);
+            for (int k = 0; k < p.V.Length; k++)
+            {
+                int v = rep[p.V[p.Flip ? p.V.Length - 1 - k : k]];
+                if (r.Count == 0 || r[^1] != v) r.Add(v);
+            }
             while (r.Count > 1 && r[0] == r[^1]) r.RemoveAt(r.Count - 1);
             rings.Add(r);
         }
@@ -404,9 +422,9 @@ internal static class Csg
         var found = new List<(double, int)>();
         foreach (var r in rings)
         {
+            if (r.Count < 3 || !r.Any(v => isPt[v])) { full.Add(r); continue; }
             var ring = new List<int>(r.Count);
             full.Add(ring);
-            if (r.Count < 3) continue;
             for (int i = 0; i < r.Count; i++)
             {
                 int u = r[i], v = r[(i + 1) % r.Count];
@@ -433,64 +451,63 @@ internal static class Csg
         // The kept pieces that lie in one plane of one solid, with the same properties all over,
         // are joined again into outlines with their holes bridged in; where that fails, or the
         // properties vary, they stay as they are.
-        var faces = new List<(List<int> Ring, int Poly, bool Bridged)>();
-        foreach (var g in Enumerable.Range(0, polys.Count).Where(i => full[i].Count >= 3).GroupBy(i => FaceKey(polys[i], i, eps)))
+        var faces = new List<(List<int> Ring, int Poly, bool Bridged)>(polys.Count);
+        for (int i = 0; i < polys.Count; i++) if (!polys[i].Loose && full[i].Count >= 3) faces.Add((full[i], i, false));
+        foreach (var g in Enumerable.Range(0, polys.Count).Where(i => polys[i].Loose && full[i].Count >= 3).GroupBy(i => FaceKey(polys[i], eps)))
         {
             var members = g.ToList();
-            if (Environment.GetEnvironmentVariable("MSPOINT") is { } mp2) { var c3 = mp2.Split(',').Select(double.Parse).ToArray(); var P0 = new D3(c3[0], c3[1], c3[2]);
-                if (members.Any(i => full[i].Any(x => (pool[x] - P0).Length < 1e-3))) foreach (int i in members) Console.WriteLine($"MEMBER key={g.Key} tri={polys[i].Tri} ring " + string.Join(" ", full[i].Select(x => $"{x}{pool[x]}"))); }
             var joined = members.Count > 1 ? Join(members.SelectMany(i => Edges(full[i])), pool) : null;
             if (joined != null) faces.AddRange(joined.Select(l => (l, members[0], true)));
             else faces.AddRange(members.Select(i => (full[i], i, false)));
         }
 
         // Points that a straight run of edges only passes through are dropped.
-        var nb = new Dictionary<int, (int A, int B, int N)>();
+        var nb = new (int A, int B, int N)[pool.Count];
         foreach (var (ring, _, _) in faces)
             for (int i = 0; i < ring.Count; i++)
             {
                 int v = ring[i];
-                foreach (int w in new[] { ring[(i + ring.Count - 1) % ring.Count], ring[(i + 1) % ring.Count] })
+                for (int side = 0; side < 2; side++)
                 {
-                    var (x, y, n) = nb.GetValueOrDefault(v, (-1, -1, 0));
-                    if (w != x && w != y) nb[v] = n == 0 ? (w, -1, 1) : n == 1 ? (x, w, 2) : (x, y, 3);
+                    int w = ring[(i + (side == 0 ? ring.Count - 1 : 1)) % ring.Count];
+                    var (x, y, n) = nb[v];
+                    if (w != x && w != y || n == 0) nb[v] = n == 0 ? (w, -1, 1) : n == 1 ? (x, w, 2) : (x, y, 3);
                 }
             }
         bool Through(int v)
         {
-            if (!nb.TryGetValue(v, out var q) || q.N != 2) return false;
+            var q = nb[v];
+            if (q.N != 2) return false;
             D3 a = pool[q.A], e = pool[q.B] - a;
             double s = (pool[v] - a).Dot(e) / e.Dot(e);
             return s > 0 && s < 1 && (a + e * s - pool[v]).Length <= eps;
         }
-        var drop = nb.Keys.Where(Through).ToHashSet();
+        var drop = Enumerable.Range(0, pool.Count).Where(Through).ToHashSet();
 
         var outP = new List<D3>(); var outT = new List<int>(); var outC = np > 3 ? new List<double>() : null;
-        var id = new Dictionary<int, int>();
+        var id = new int[pool.Count];
+        Array.Fill(id, -1);
         foreach (var (r, pi, bridged) in faces)
         {
-            var ring = drop.Count == 0 ? r : r.Where(v => !drop.Contains(v)).ToList();
+            var ring = drop.Count == 0 || !r.Any(drop.Contains) ? r : r.Where(v => !drop.Contains(v)).ToList();
             var src = polys[pi].Src; int st = polys[pi].Tri;
-            if (Environment.GetEnvironmentVariable("MSPOINT") is { } mp) { var c3 = mp.Split(',').Select(double.Parse).ToArray(); var P0 = new D3(c3[0], c3[1], c3[2]);
-                if (r.Any(x => (pool[x] - P0).Length < 1e-3)) Console.WriteLine($"FACE loose={polys[pi].Loose} bridged={bridged} flip={polys[pi].Flip} tri={st} src={src.NumVert} ring: " + string.Join(" ", r.Select(x => $"{x}{pool[x]}{(drop.Contains(x) ? "D" : "")}")) + "\n   tris: " + string.Join(" ", EarClip(ring, pool, eps))); }
-            if (bridged && Environment.GetEnvironmentVariable("MSDEBUG") != null) Console.WriteLine("BRIDGED " + string.Join(" ", ring.Select(x => $"{x}{pool[x]}")) + "\n  -> " + string.Join(" ", EarClip(ring, pool, eps)));
+            void Corner(int v)
+            {
+                if (id[v] < 0) { id[v] = outP.Count; outP.Add(pool[v]); }
+                outT.Add(id[v]);
+                if (outC != null) outC.AddRange(Props(src, st, pool[v], np));
+            }
+            if (ring.Count == 3) { Corner(ring[0]); Corner(ring[1]); Corner(ring[2]); continue; }
             foreach (var loop in bridged ? new[] { ring } : Loops(ring))
-                foreach (var (x, y, z) in EarClip(loop, pool, eps))
-                    foreach (int v in new[] { x, y, z })
-                    {
-                        if (!id.TryGetValue(v, out int o)) { id[v] = o = outP.Count; outP.Add(pool[v]); }
-                        outT.Add(o);
-                        if (outC != null) outC.AddRange(Props(src, st, pool[v], np));
-                    }
+                foreach (var (x, y, z) in EarClip(loop, pool, eps)) { Corner(x); Corner(y); Corner(z); }
         }
         return (outP, outT, outC);
     }
 
     /// <summary>What groups pieces to join: the solid, the plane and the properties (when the
-    /// same at all three corners of the source triangle). Other polygons stay alone.</summary>
-    static (Manifold?, long, long, long, long, string) FaceKey(Poly p, int i, double eps)
+    /// same at all three corners of the source triangle).</summary>
+    static (Manifold, long, long, long, long, string) FaceKey(Poly p, double eps)
     {
-        if (!p.Loose) return (null, i, 0, 0, 0, "");
         var m = p.Src; int t = p.Tri, nc = m.NP - 3;
         var pl = Plane.Of(m.V(m.T[3 * t]), m.V(m.T[3 * t + 1]), m.V(m.T[3 * t + 2]));
         string props = "";
@@ -506,7 +523,7 @@ internal static class Csg
     /// around it. Null where the outlines do not close or a hole finds no way out.</summary>
     static List<List<int>>? Join(IEnumerable<(int, int)> halfEdges, List<D3> pool)
     {
-        var loops = OpenLoops(halfEdges, pool, false)?.SelectMany(Loops).ToList();
+        var loops = OpenLoops(halfEdges, pool, false, true)?.SelectMany(Loops).ToList();
         if (loops == null) return null;
         var area = loops.Select(l => Edges(l).Aggregate(new D3(0, 0, 0), (n, e) => n + pool[e.Item1].Cross(pool[e.Item2]))).ToList();
         var n = area.Aggregate(new D3(0, 0, 0), (x, y) => x + y).Unit;
@@ -555,8 +572,7 @@ internal static class Csg
                 var h = left[0]; left.RemoveAt(0);
                 int hi = h.IndexOf(h.MaxBy(v => Flat(v).U));
                 var hp = Flat(h[hi]);
-                int at = -1;
-                foreach (int ci in Enumerable.Range(0, ring.Count).OrderBy(c => Math.Pow(Flat(ring[c]).U - hp.U, 2) + Math.Pow(Flat(ring[c]).V - hp.V, 2)))
+                bool Visible(int ci)
                 {
                     var cp = Flat(ring[ci]);
                     var mid = ((cp.U + hp.U) / 2, (cp.V + hp.V) / 2);
@@ -569,10 +585,47 @@ internal static class Csg
                         double du = cp.U - hp.U, dv = cp.V - hp.V, l2 = du * du + dv * dv, t = ((wp.U - hp.U) * du + (wp.V - hp.V) * dv) / l2;
                         return t > 0 && t < 1 && Math.Pow((wp.U - hp.U) * dv - (wp.V - hp.V) * du, 2) <= 1e-18 * l2 * l2;
                     });
-                    if (Blocked(ring) || Blocked(h) || left.Any(Blocked) || Through(ring) || Through(h) || left.Any(Through)
-                        || !Inside(mid, ring) || Inside(mid, h) || left.Any(r => Inside(mid, r))) continue;
-                    at = ci; break;
+                    return !(Blocked(ring) || Blocked(h) || left.Any(Blocked) || Through(ring) || Through(h) || left.Any(Through)
+                        || !Inside(mid, ring) || Inside(mid, h) || left.Any(r => Inside(mid, r)));
                 }
+                int at = -1, shared = h.FindIndex(ring.Contains);
+                if (shared >= 0) { hi = shared; at = ring.IndexOf(h[hi]); }
+                else
+                {
+                    // The ring's edge met first by a ray from the hole's rightmost point to the
+                    // right; of its ends and the ring's points in the triangle that the ray, the
+                    // edge and the hole point span, the one nearest the ray's direction.
+                    double best = double.MaxValue;
+                    int e0 = -1;
+                    for (int j = 0; j < ring.Count; j++)
+                    {
+                        var (pa, pb) = (Flat(ring[j]), Flat(ring[(j + 1) % ring.Count]));
+                        if ((pa.V > hp.V) == (pb.V > hp.V)) continue;
+                        double x = pa.U + (hp.V - pa.V) * (pb.U - pa.U) / (pb.V - pa.V);
+                        if (x >= hp.U && x < best) { best = x; e0 = j; }
+                    }
+                    if (e0 >= 0)
+                    {
+                        int m = Flat(ring[e0]).U >= Flat(ring[(e0 + 1) % ring.Count]).U ? e0 : (e0 + 1) % ring.Count;
+                        var mp = Flat(ring[m]);
+                        double Side((double U, double V) a, (double U, double V) b, (double U, double V) q) => (b.U - a.U) * (q.V - a.V) - (b.V - a.V) * (q.U - a.U);
+                        (double, double) ip = (best, hp.V);
+                        double angle = double.MaxValue;
+                        for (int j = 0; j < ring.Count; j++)
+                        {
+                            var q = Flat(ring[j]);
+                            double s1 = Side(hp, ip, q), s2 = Side(ip, mp, q), s3 = Side(mp, hp, q);
+                            bool inside = (s1 >= 0 && s2 >= 0 && s3 >= 0) || (s1 <= 0 && s2 <= 0 && s3 <= 0);
+                            if (!inside || q.U < hp.U || (q.U == hp.U && q.V == hp.V)) continue;
+                            double a = Math.Abs(q.V - hp.V) / Math.Max(q.U - hp.U, 1e-300);
+                            if (a < angle || (a == angle && q.U < Flat(ring[m]).U)) { angle = a; m = j; }
+                        }
+                        at = m;
+                    }
+                }
+                if (at >= 0 && shared < 0 && !Visible(at)) at = -1;
+                if (at < 0) at = Enumerable.Range(0, ring.Count).OrderBy(c => Math.Pow(Flat(ring[c]).U - hp.U, 2) + Math.Pow(Flat(ring[c]).V - hp.V, 2))
+                    .Where(Visible).DefaultIfEmpty(-1).First();
                 if (at < 0) return null;
                 // In at ring[at], round the hole from h[hi] back to it, and out again; a hole that
                 // touches the outline at that very point needs no way in.
@@ -592,7 +645,7 @@ internal static class Csg
     /// <summary>The half-edges that no half-edge running the other way cancels, walked into
     /// loops. Null when they do not close, or (with outward) when a loop winds against the
     /// whole: the outline of a hole.</summary>
-    static List<List<int>>? OpenLoops(IEnumerable<(int, int)> halfEdges, List<D3> pool, bool outward)
+    static List<List<int>>? OpenLoops(IEnumerable<(int, int)> halfEdges, List<D3> pool, bool outward, bool trace = false)
     {
         var count = new Dictionary<(int, int), int>();
         var whole = new D3(0, 0, 0);
@@ -612,16 +665,29 @@ internal static class Csg
         var loops = new List<List<int>>();
         while (open.Count > 0)
         {
-            int start = open.Keys.First(), cur = start;
+            int start = open.Keys.First(), cur = start, prev = -1;
             var loop = new List<int>();
             do
             {
                 if (!open.TryGetValue(cur, out var l) || loop.Count > count.Count) return null;
                 loop.Add(cur);
-                int next = l[^1];
-                l.RemoveAt(l.Count - 1);
+                // Tracing a face of the plane: of several ways on, the one that keeps the region
+                // on the left, turning as far counter-clockwise from the way back as there is.
+                int at = l.Count - 1;
+                if (trace && prev >= 0 && l.Count > 1)
+                {
+                    D3 back = pool[prev] - pool[cur];
+                    at = Enumerable.Range(0, l.Count).MaxBy(i =>
+                    {
+                        D3 way = pool[l[i]] - pool[cur];
+                        double turn = Math.Atan2(whole.Unit.Dot(back.Cross(way)), back.Dot(way));
+                        return turn <= 0 ? turn + 2 * Math.PI : turn;
+                    });
+                }
+                int next = l[at];
+                l.RemoveAt(at);
                 if (l.Count == 0) open.Remove(cur);
-                cur = next;
+                prev = cur; cur = next;
             } while (cur != start);
             var n = new D3(0, 0, 0);
             foreach (var (u, v) in Edges(loop)) n += pool[u].Cross(pool[v]);
@@ -718,10 +784,14 @@ internal static class Csg
     /// <summary>Builds the solid from assembled triangles: NotManifold when it is not closed.</summary>
     internal static Manifold Finish(List<D3> p, List<int> t, int np, List<double>? c, double tol, double eps)
     {
-        if (!Seal(p, t, np, c, eps)) return Manifold.Fail(Error.NotManifold);
-        Cancel(t, c, np - 3);
         var tri = t.ToArray();
-        if (!Manifoldize(p, tri, out var origin)) return Manifold.Fail(Error.NotManifold);
+        if (!Manifoldize(p, tri, out var origin))
+        {
+            if (!Seal(p, t, np, c, eps)) return Manifold.Fail(Error.NotManifold);
+            Cancel(t, c, np - 3);
+            tri = t.ToArray();
+            if (!Manifoldize(p, tri, out origin)) return Manifold.Fail(Error.NotManifold);
+        }
         var pos = new double[3 * origin.Count];
         for (int i = 0; i < origin.Count; i++) { var q = p[origin[i]]; pos[3 * i] = q.X; pos[3 * i + 1] = q.Y; pos[3 * i + 2] = q.Z; }
         return new Manifold(pos, tri, np, c?.ToArray(), tol);
@@ -759,7 +829,7 @@ internal static class Csg
     static bool Seal(List<D3> p, List<int> t, int np, List<double>? c, double eps)
     {
         var loops = OpenLoops(Enumerable.Range(0, t.Count).Select(h => (t[h], t[h - h % 3 + (h % 3 + 1) % 3])), p, false);
-        if (loops == null) { if (Environment.GetEnvironmentVariable("MSDEBUG") != null) Console.WriteLine("DBG open loops stuck"); return false; }
+        if (loops == null) return false;
         int nc = np - 3;
         var props = new Dictionary<int, int>();
         for (int h = 0; h < t.Count; h++) props.TryAdd(t[h], h);
@@ -769,7 +839,7 @@ internal static class Csg
             var n = new D3(0, 0, 0);
             double perimeter = 0;
             foreach (var (u, v) in Edges(loop)) { n += p[u].Cross(p[v]); perimeter += (p[v] - p[u]).Length; }
-            if (n.Length / 2 > eps * perimeter) { if (Environment.GetEnvironmentVariable("MSDEBUG") != null) Console.WriteLine($"DBG seal loop {loop.Count} area {n.Length / 2} perim {perimeter} pts " + string.Join(" ", loop.Take(12).Select(x => p[x]))); return false; }
+            if (n.Length / 2 > eps * perimeter) return false;
             foreach (var sub in Loops(loop))
                 foreach (var (x, y, z) in EarClip(sub, p, eps))
                     foreach (int v in new[] { x, y, z })
@@ -792,26 +862,35 @@ internal static class Csg
         int nh = tri.Length;
         static int Next(int h) => h - h % 3 + (h % 3 + 1) % 3;
         static int Prev(int h) => h - h % 3 + (h % 3 + 2) % 3;
-        var edges = new Dictionary<(int, int), List<int>>();
+        var key = new long[nh];
+        var byKey = new int[nh];
         for (int h = 0; h < nh; h++)
         {
             int u = tri[h], v = tri[Next(h)];
-            if (u == v) { if (Environment.GetEnvironmentVariable("MSDEBUG") != null) Console.WriteLine($"DBG repeated vertex in triangle {p[tri[h - h % 3]]} {p[tri[h - h % 3 + 1]]} {p[tri[h - h % 3 + 2]]}"); return false; }
-            var key = (Math.Min(u, v), Math.Max(u, v));
-            if (!edges.TryGetValue(key, out var l)) edges[key] = l = new List<int>(2);
-            l.Add(h);
+            if (u == v) return false;
+            key[h] = ((long)Math.Min(u, v) << 32) | (uint)Math.Max(u, v);
+            byKey[h] = h;
         }
+        Array.Sort((long[])key.Clone(), byKey);
         var mate = new int[nh];
-        foreach (var ((a, b), l) in edges)
+        for (int s = 0, e; s < nh; s = e)
         {
-            int fwd = l.Count(h => tri[h] == a);
-            if (2 * fwd != l.Count) { if (Environment.GetEnvironmentVariable("MSDEBUG") != null) Console.WriteLine($"DBG open edge {p[a]} {p[b]} n={l.Count} fwd={fwd} tris " + string.Join(" | ", l.Select(h => $"{p[tri[h - h % 3]]} {p[tri[h - h % 3 + 1]]} {p[tri[h - h % 3 + 2]]}"))); return false; }
-            if (l.Count == 2) { mate[l[0]] = l[1]; mate[l[1]] = l[0]; continue; }
+            for (e = s + 1; e < nh && key[byKey[e]] == key[byKey[s]]; e++) { }
+            int a = (int)(key[byKey[s]] >> 32), b = (int)(key[byKey[s]] & 0xffffffff);
+            if (e - s == 2)
+            {
+                int h0 = byKey[s], h1 = byKey[s + 1];
+                if ((tri[h0] == a) == (tri[h1] == a)) return false;
+                mate[h0] = h1; mate[h1] = h0;
+                continue;
+            }
+            var l = new ArraySegment<int>(byKey, s, e - s);
+            if (2 * l.Count(h => tri[h] == a) != l.Count) return false;
             // Round the edge a→b by the right hand: a triangle running a→b has solid on its
             // clockwise side, so it pairs with the triangle just before it.
-            var e = (p[b] - p[a]).Unit;
-            var r1 = (Math.Abs(e.X) < 0.6 ? new D3(1, 0, 0) : new D3(0, 1, 0)).Cross(e).Unit;
-            var r2 = e.Cross(r1);
+            var ax = (p[b] - p[a]).Unit;
+            var r1 = (Math.Abs(ax.X) < 0.6 ? new D3(1, 0, 0) : new D3(0, 1, 0)).Cross(ax).Unit;
+            var r2 = ax.Cross(r1);
             var order = l.OrderBy(h => { var d = p[tri[Prev(h)]] - p[a]; return Math.Atan2(d.Dot(r2), d.Dot(r1)); }).ToList();
             bool alternate = Enumerable.Range(0, order.Count).All(i => (tri[order[i]] == a) != (tri[order[(i + 1) % order.Count]] == a));
             // Where rounding muddles the order (a needle edge), the partners are taken as listed.
@@ -827,13 +906,14 @@ internal static class Csg
         for (int h = 0; h < nh; h++) parent[h] = h;
         int Find(int x) { while (parent[x] != x) x = parent[x] = parent[parent[x]]; return x; }
         for (int h = 0; h < nh; h++) parent[Find(h)] = Find(mate[Prev(h)]);
-        var copy = new Dictionary<int, int>();
+        var copy = new int[nh];
+        Array.Fill(copy, -1);
         var src = (int[])tri.Clone();
         for (int h = 0; h < nh; h++)
         {
             int root = Find(h);
-            if (!copy.TryGetValue(root, out int v)) { copy[root] = v = origin.Count; origin.Add(src[h]); }
-            tri[h] = v;
+            if (copy[root] < 0) { copy[root] = origin.Count; origin.Add(src[h]); }
+            tri[h] = copy[root];
         }
         return true;
     }
