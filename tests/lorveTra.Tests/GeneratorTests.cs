@@ -1,0 +1,61 @@
+namespace lorveTra.Tests;
+
+public class GeneratorTests
+{
+    public static TheoryData<string> Ids => [.. Generators.All.Select(g => g.Id)];
+
+    static GenDef Def(string id) => Generators.All.Single(g => g.Id == id);
+
+    // The window's path: validate, then build the body and the roof from the same values.
+    [Theory]
+    [MemberData(nameof(Ids))]
+    public void DefaultsBuildClosedSolids(string id)
+    {
+        var def = Def(id);
+        var v = new GenValues(def.Fields);
+        Assert.Null(def.Validate(v));
+        var body = def.Build(v);
+        Assert.True(body.TriangleCount > 0 && body.IsClosed());
+        if (def.BuildRoof == null) return;
+        // Buildings keep their roof on the walls unless it is made detachable.
+        var roof = def.BuildRoof(new GenValues(def.Fields, new Dictionary<string, double> { ["detachRoof"] = 1 }));
+        Assert.True(roof.TriangleCount > 0 && roof.IsClosed());
+    }
+
+    [Fact]
+    public void PresetSetsTheTypesValues()
+    {
+        var p = Def("barn").Presets!("type", "gambrel");
+        Assert.Equal("gambrel", p["roof"]);
+        Assert.Equal(40.0, p["pitch"]);
+        Assert.Equal(true, p["cupola"]);
+        Assert.False(p.ContainsKey("scale"));
+        Assert.Null(Def("barn").Presets!("roof", "gambrel"));
+    }
+
+    // A preset value reaches the dialog only under a field's key and in that field's form.
+    [Fact]
+    public void PresetsNameRealFieldsInTheirForm()
+    {
+        foreach (var def in Generators.All.Where(d => d.Presets != null))
+            foreach (var (type, _) in def.Fields.Single(f => f.Key == "type").Options)
+                foreach (var (key, value) in def.Presets!("type", type))
+                {
+                    var f = def.Fields.Single(f => f.Key == key);
+                    Assert.True(f.Kind switch
+                    {
+                        GenKind.Choice => f.Options.Any(o => o.Value == value as string),
+                        GenKind.Check => value is bool,
+                        _ => value is double d && d >= f.Min && d <= f.Max,
+                    }, $"{def.Id} {type}: {key} = {value}");
+                }
+    }
+
+    [Fact]
+    public void ValidateRefusesWithItsMessage()
+    {
+        var def = Def("logwall");
+        var v = new GenValues(def.Fields, new Dictionary<string, double> { ["diameter"] = 40 });
+        Assert.Equal("Log diameter cannot be greater than the wall height.", def.Validate(v));
+    }
+}
