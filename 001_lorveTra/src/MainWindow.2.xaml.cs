@@ -334,7 +334,7 @@ public partial class MainWindow : Window
             // onto the undo stack.
             Redo();
             string name = jobs.Count == 1 ? jobs[0].Node.Name : $"{jobs.Count} bodies";
-            _undo.Push($"Paint {name} ({what})", Undo, Redo);
+            _undo.Push($"Paint {name} ({what})", Redo, Undo);
             Info("Paint done. Painted shapes are multicolor and locked. Clear Paint removes the paint.");
         }
         catch (Exception ex)
@@ -377,7 +377,7 @@ public partial class MainWindow : Window
             _modeler?.ViewSelectionChanged();
         }
         Apply(plain);
-        _undo.Push("Clear paint " + NamesOf(nodes), () => Apply(painted), () => Apply(plain));
+        _undo.Push("Clear paint " + NamesOf(nodes), () => Apply(plain), () => Apply(painted));
         Info("Paint cleared. Shapes return to their node color.");
     }
 
