@@ -16,15 +16,7 @@ public sealed class GeneratorDialog : Window
 
     public GeneratorDialog(GenDef def, Window owner, string okText)
     {
-        Owner = owner;
-        WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        Title = def.Title;
-        SourceInitialized += (_, _) => TitleBar.Apply(this, true);
-        SizeToContent = SizeToContent.WidthAndHeight;
-        ResizeMode = ResizeMode.NoResize;
-        ShowInTaskbar = false;
-        Background = (System.Windows.Media.Brush)Application.Current.Resources["PanelBrush"];
-        Foreground = (System.Windows.Media.Brush)Application.Current.Resources["TextBrush"];
+        MessageDialog.Dress(this, owner, def.Title);
         Values = new GenValues(def.Fields);
 
         var inputs = new GenInputs(def);
@@ -60,15 +52,7 @@ public sealed class GeneratorDialog : Window
             Values = genValues;
             DialogResult = true;
         };
-        var cancel = new Button { Content = "Cancel", IsCancel = true, MinWidth = 84, Margin = new Thickness(8, 0, 0, 0) };
-        var row = new StackPanel
-        {
-            Orientation = Orientation.Horizontal,
-            HorizontalAlignment = HorizontalAlignment.Right,
-            Margin = new Thickness(0, 16, 0, 0)
-        };
-        row.Children.Add(ok);
-        row.Children.Add(cancel);
+        var row = MessageDialog.OkCancel(ok);
 
         var panel = new StackPanel { Margin = new Thickness(20, 18, 20, 16), MinWidth = 320 };
         // Long generators scroll rather than outgrow the screen.

@@ -12,24 +12,11 @@ public sealed class MessageDialog : Window
 
     private MessageDialog(Window owner, string text, string title, string[] buttons)
     {
-        Owner = owner;
-        WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        Title = title;
-        SourceInitialized += (_, _) => TitleBar.Apply(this, true);
-        SizeToContent = SizeToContent.WidthAndHeight;
-        ResizeMode = ResizeMode.NoResize;
-        ShowInTaskbar = false;
-        Background = (System.Windows.Media.Brush)Application.Current.Resources["PanelBrush"];
-        Foreground = (System.Windows.Media.Brush)Application.Current.Resources["TextBrush"];
+        Dress(this, owner, title);
 
         var panel = new StackPanel { Margin = new Thickness(20, 18, 20, 16), MaxWidth = 460 };
         panel.Children.Add(new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap });
-        var row = new StackPanel
-        {
-            Orientation = Orientation.Horizontal,
-            HorizontalAlignment = HorizontalAlignment.Right,
-            Margin = new Thickness(0, 16, 0, 0)
-        };
+        var row = ButtonRow();
         for (int i = 0; i < buttons.Length; i++)
         {
             int index = i;
@@ -45,6 +32,38 @@ public sealed class MessageDialog : Window
         panel.Children.Add(row);
         Content = panel;
     }
+
+    // The look every dialog built in code shares: centred on its owner, with the dark title bar,
+    // sized to its content and in the theme's colours.
+    internal static void Dress(Window dialog, Window owner, string title)
+    {
+        dialog.Owner = owner;
+        dialog.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        dialog.Title = title;
+        dialog.SourceInitialized += (_, _) => TitleBar.Apply(dialog, true);
+        dialog.SizeToContent = SizeToContent.WidthAndHeight;
+        dialog.ResizeMode = ResizeMode.NoResize;
+        dialog.ShowInTaskbar = false;
+        dialog.Background = (System.Windows.Media.Brush)Application.Current.Resources["PanelBrush"];
+        dialog.Foreground = (System.Windows.Media.Brush)Application.Current.Resources["TextBrush"];
+    }
+
+    // A row of buttons at the bottom right of a dialog.
+    internal static StackPanel ButtonRow(params Button[] buttons)
+    {
+        var row = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            HorizontalAlignment = HorizontalAlignment.Right,
+            Margin = new Thickness(0, 16, 0, 0)
+        };
+        foreach (var button in buttons) row.Children.Add(button);
+        return row;
+    }
+
+    // The given OK button and a Cancel button that closes the dialog.
+    internal static StackPanel OkCancel(Button ok) =>
+        ButtonRow(ok, new Button { Content = "Cancel", IsCancel = true, MinWidth = 84, Margin = new Thickness(8, 0, 0, 0) });
 
     public static void Show(Window owner, string text, string title = "lorveTra") => Choose(owner, text, title, "OK");
 

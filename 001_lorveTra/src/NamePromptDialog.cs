@@ -11,15 +11,7 @@ public sealed class NamePromptDialog : Window
 
     private NamePromptDialog(Window owner, string title, string prompt, string initial)
     {
-        Owner = owner;
-        WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        Title = title;
-        SourceInitialized += (_, _) => TitleBar.Apply(this, true);
-        SizeToContent = SizeToContent.WidthAndHeight;
-        ResizeMode = ResizeMode.NoResize;
-        ShowInTaskbar = false;
-        Background = (System.Windows.Media.Brush)Application.Current.Resources["PanelBrush"];
-        Foreground = (System.Windows.Media.Brush)Application.Current.Resources["TextBrush"];
+        MessageDialog.Dress(this, owner, title);
 
         var panel = new StackPanel { Margin = new Thickness(20, 18, 20, 16), Width = 320 };
         panel.Children.Add(new TextBlock { Text = prompt, TextWrapping = TextWrapping.Wrap });
@@ -29,15 +21,7 @@ public sealed class NamePromptDialog : Window
         // A blank name is not offered back.
         _name.TextChanged += (_, _) => ok.IsEnabled = _name.Text.Trim().Length > 0;
         ok.Click += (_, _) => DialogResult = true;
-        var cancel = new Button { Content = "Cancel", IsCancel = true, MinWidth = 84, Margin = new Thickness(8, 0, 0, 0) };
-        var row = new StackPanel
-        {
-            Orientation = Orientation.Horizontal,
-            HorizontalAlignment = HorizontalAlignment.Right,
-            Margin = new Thickness(0, 16, 0, 0)
-        };
-        row.Children.Add(ok);
-        row.Children.Add(cancel);
+        var row = MessageDialog.OkCancel(ok);
         panel.Children.Add(row);
         Content = panel;
         Loaded += (_, _) => { _name.Focus(); _name.SelectAll(); };

@@ -14,15 +14,7 @@ public sealed class SettingsDialog : Window
 
     public SettingsDialog(Window owner, AppSettings settings)
     {
-        Owner = owner;
-        WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        Title = "Settings";
-        SourceInitialized += (_, _) => TitleBar.Apply(this, true);
-        SizeToContent = SizeToContent.WidthAndHeight;
-        ResizeMode = ResizeMode.NoResize;
-        ShowInTaskbar = false;
-        Background = (System.Windows.Media.Brush)Application.Current.Resources["PanelBrush"];
-        Foreground = (System.Windows.Media.Brush)Application.Current.Resources["TextBrush"];
+        MessageDialog.Dress(this, owner, "Settings");
 
         var dark = new CheckBox { Content = "Dark theme", IsChecked = settings.DarkTheme, Margin = new Thickness(0, 5, 0, 5) };
         var snap = new ComboBox { ItemsSource = AppSettings.SnapSteps, SelectedItem = settings.SnapStep, MinWidth = 100 };
@@ -71,15 +63,7 @@ public sealed class SettingsDialog : Window
             Result = settings;
             DialogResult = true;
         };
-        var cancel = new Button { Content = "Cancel", IsCancel = true, MinWidth = 84, Margin = new Thickness(8, 0, 0, 0) };
-        var row = new StackPanel
-        {
-            Orientation = Orientation.Horizontal,
-            HorizontalAlignment = HorizontalAlignment.Right,
-            Margin = new Thickness(0, 16, 0, 0)
-        };
-        row.Children.Add(ok);
-        row.Children.Add(cancel);
+        var row = MessageDialog.OkCancel(ok);
         panel.Children.Add(row);
         Content = panel;
     }

@@ -14,15 +14,7 @@ public sealed class TextDialog : Window
 
     private TextDialog(Window owner, TextOptions? current)
     {
-        Owner = owner;
-        WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        Title = current == null ? "Add Text" : "Edit Text";
-        SourceInitialized += (_, _) => TitleBar.Apply(this, true);
-        SizeToContent = SizeToContent.WidthAndHeight;
-        ResizeMode = ResizeMode.NoResize;
-        ShowInTaskbar = false;
-        Background = (System.Windows.Media.Brush)Application.Current.Resources["PanelBrush"];
-        Foreground = (System.Windows.Media.Brush)Application.Current.Resources["TextBrush"];
+        MessageDialog.Dress(this, owner, current == null ? "Add Text" : "Edit Text");
 
         // A new text starts in the system's own message font, left aligned, 10 mm high and 2 mm thick.
         var start = current ?? new TextOptions("", SystemFonts.MessageFontFamily.Source, false, false, TextAlign.Left, 10, 2);
@@ -72,15 +64,7 @@ public sealed class TextDialog : Window
                 italic.IsChecked == true, (TextAlign)align.SelectedItem, (float)Read(height), (float)Read(thickness));
             DialogResult = true;
         };
-        var cancel = new Button { Content = "Cancel", IsCancel = true, MinWidth = 84, Margin = new Thickness(8, 0, 0, 0) };
-        var row = new StackPanel
-        {
-            Orientation = Orientation.Horizontal,
-            HorizontalAlignment = HorizontalAlignment.Right,
-            Margin = new Thickness(0, 16, 0, 0)
-        };
-        row.Children.Add(ok);
-        row.Children.Add(cancel);
+        var row = MessageDialog.OkCancel(ok);
 
         var panel = new StackPanel { Margin = new Thickness(20, 18, 20, 16), Width = 360 };
         panel.Children.Add(new TextBlock { Text = "Text" });
