@@ -559,6 +559,21 @@ internal static class Csg
         {
             var ring = outer[i];
             var left = mine[i].OrderByDescending(h => h.Max(v => Flat(v).U)).ToList();
+            double turning = Math.Sign(Edges(ring).Sum(e => Flat(e.Item1).U * Flat(e.Item2).V - Flat(e.Item1).V * Flat(e.Item2).U));
+            // Whether the way from ring[ci] to q leaves into the region, between the edge out
+            // and the edge in: of the copies of a point the ring passes more than once (where
+            // holes were bridged in before), only one holds a given way.
+            bool Holds(int ci, (double U, double V) q)
+            {
+                var (v, a, b) = (Flat(ring[ci]), Flat(ring[(ci + 1) % ring.Count]), Flat(ring[(ci + ring.Count - 1) % ring.Count]));
+                double Turn((double U, double V) d)
+                {
+                    double x = a.U - v.U, y = a.V - v.V, du = d.U - v.U, dv = d.V - v.V;
+                    double t = Math.Atan2(turning * (x * dv - y * du), x * du + y * dv);
+                    return t <= 0 ? t + 2 * Math.PI : t;
+                }
+                return Turn(q) < Turn(b);
+            }
             while (left.Count > 0)
             {
                 var h = left[0]; left.RemoveAt(0);
@@ -577,11 +592,16 @@ internal static class Csg
                         double du = cp.U - hp.U, dv = cp.V - hp.V, l2 = du * du + dv * dv, t = ((wp.U - hp.U) * du + (wp.V - hp.V) * dv) / l2;
                         return t > 0 && t < 1 && Math.Pow((wp.U - hp.U) * dv - (wp.V - hp.V) * du, 2) <= 1e-18 * l2 * l2;
                     });
-                    return !(Blocked(ring) || Blocked(h) || left.Any(Blocked) || Through(ring) || Through(h) || left.Any(Through)
+                    return !(!Holds(ci, hp) || Blocked(ring) || Blocked(h) || left.Any(Blocked) || Through(ring) || Through(h) || left.Any(Through)
                         || !Inside(mid, ring) || Inside(mid, h) || left.Any(r => Inside(mid, r)));
                 }
                 int at = -1, shared = h.FindIndex(ring.Contains);
-                if (shared >= 0) { hi = shared; at = ring.IndexOf(h[hi]); }
+                if (shared >= 0)
+                {
+                    hi = shared;
+                    var way = Flat(h[(hi + 1) % h.Count]);
+                    at = Enumerable.Range(0, ring.Count).Where(c => ring[c] == h[hi]).OrderBy(c => Holds(c, way) ? 0 : 1).First();
+                }
                 else
                 {
                     // The ring's edge met first by a ray from the hole's rightmost point to the
