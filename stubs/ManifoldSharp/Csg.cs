@@ -34,8 +34,65 @@ internal readonly record struct Box(D3 Lo, D3 Hi)
     }
     public bool Overlaps(Box o, double eps) =>
         Lo.X <= o.Hi.X + eps && o.Lo.X <= Hi.X + eps && Lo.Y <= o.Hi.Y + eps && o.Lo.Y <= Hi.Y + eps && Lo.Z <= o.Hi.Z + eps && o.Lo.Z <= Hi.Z + eps;
+    public Box Join(Box o) => new(new(Math.Min(Lo.X, o.Lo.X), Math.Min(Lo.Y, o.Lo.Y), Math.Min(Lo.Z, o.Lo.Z)), new(Math.Max(Hi.X, o.Hi.X), Math.Max(Hi.Y, o.Hi.Y), Math.Max(Hi.Z, o.Hi.Z)));
     /// <summary>The largest coordinate in size: the tolerance of a boolean grows with it.</summary>
     public double Scale => Math.Max(Math.Max(Math.Max(Math.Abs(Lo.X), Math.Abs(Lo.Y)), Math.Max(Math.Abs(Lo.Z), Math.Abs(Hi.X))), Math.Max(Math.Abs(Hi.Y), Math.Abs(Hi.Z)));
+}
+
+/// <summary>Boxes of items in a tree of boxes, split at the middle item along the longest side,
+/// built and searched with a stack of its own (no recursion): finds the items whose boxes meet a
+/// given box.</summary>
+internal sealed class BoxTree
+{
+    readonly Box[] boxes;
+    readonly int[] items;
+    readonly List<(Box B, int Lo, int Hi, int Kid)> nodes = new();   // Kid < 0: a leaf of items[Lo..Hi)
+
+    public BoxTree(Box[] boxes, IEnumerable<int> ids)
+    {
+        this.boxes = boxes;
+        items = ids.ToArray();
+        if (items.Length == 0) return;
+        var key = new double[items.Length];
+        var todo = new Stack<(int Node, int Lo, int Hi)>();
+        nodes.Add(default);
+        todo.Push((0, 0, items.Length));
+        while (todo.Count > 0)
+        {
+            var (node, lo, hi) = todo.Pop();
+            Box b = boxes[items[lo]], mids = new(Mid(items[lo]), Mid(items[lo]));
+            for (int i = lo + 1; i < hi; i++) { b = b.Join(boxes[items[i]]); mids = mids.Join(new Box(Mid(items[i]), Mid(items[i]))); }
+            if (hi - lo <= 4) { nodes[node] = (b, lo, hi, -1); continue; }
+            var size = mids.Hi - mids.Lo;
+            int axis = size.X >= size.Y && size.X >= size.Z ? 0 : size.Y >= size.Z ? 1 : 2;
+            for (int i = lo; i < hi; i++) key[i] = Mid(items[i])[axis];
+            Array.Sort(key, items, lo, hi - lo);
+            int kid = nodes.Count;
+            nodes.Add(default); nodes.Add(default);
+            nodes[node] = (b, lo, hi, kid);
+            todo.Push((kid, lo, (lo + hi) / 2));
+            todo.Push((kid + 1, (lo + hi) / 2, hi));
+        }
+    }
+
+    D3 Mid(int i) => (boxes[i].Lo + boxes[i].Hi) * 0.5;
+
+    /// <summary>The items whose boxes come within eps of q, into hits (cleared first).</summary>
+    public void Find(Box q, double eps, List<int> hits)
+    {
+        hits.Clear();
+        if (nodes.Count == 0) return;
+        Span<int> todo = stackalloc int[128];   // halving at every level: far deeper than needed
+        int n = 0;
+        todo[n++] = 0;
+        while (n > 0)
+        {
+            var (b, lo, hi, kid) = nodes[todo[--n]];
+            if (!b.Overlaps(q, eps)) continue;
+            if (kid >= 0) { todo[n++] = kid; todo[n++] = kid + 1; continue; }
+            for (int i = lo; i < hi; i++) if (boxes[items[i]].Overlaps(q, eps)) hits.Add(items[i]);
+        }
+    }
 }
 
 /// <summary>The booleans: every triangle of one solid that meets the other is cut by the planes
@@ -52,6 +109,10 @@ internal static class Csg
     /// properties it takes. Loose polygons are pieces of a cut triangle: they are welded, checked
     /// for T-junctions and joined again where they can be.</summary>
     internal readonly record struct Poly(int[] V, Manifold Src, int Tri, bool Flip, bool Loose);
+
+    /// <summary>A plane to cut a triangle by, where its line (along Dir) runs from Lo to Hi: a
+    /// piece that the line crosses elsewhere is not cut. A zero Dir cuts all through.</summary>
+    internal readonly record struct Cut(Plane P, D3 Dir, double Lo, double Hi);
 
     internal static double Eps(Manifold a, Manifold b) =>
         Math.Max(Math.Max(a.Tol, b.Tol), 1e-6 * Math.Max(1, Math.Max(a.Bounds.Scale, b.Bounds.Scale)));
@@ -103,7 +164,7 @@ internal static class Csg
         public readonly bool[] IsNear;
         public readonly Plane[] Pl;
         public readonly Box[] Bx;
-        public readonly List<Plane>?[] Cuts;
+        public readonly List<Cut>?[] Cuts;
         public readonly List<int>?[] Copl;
 
         public Side(Manifold m, List<D3> pool, Box other, double eps)
@@ -111,7 +172,7 @@ internal static class Csg
             M = m; Base = pool.Count;
             for (int v = 0; v < m.NumVert; v++) pool.Add(m.V(v));
             int n = m.NumTri();
-            IsNear = new bool[n]; Pl = new Plane[n]; Bx = new Box[n]; Cuts = new List<Plane>?[n]; Copl = new List<int>?[n];
+            IsNear = new bool[n]; Pl = new Plane[n]; Bx = new Box[n]; Cuts = new List<Cut>?[n]; Copl = new List<int>?[n];
             for (int t = 0; t < n; t++)
             {
                 var (a, b, c) = Corner(t);
@@ -135,26 +196,30 @@ internal static class Csg
         }
 
         public bool Inside(int t, D3 q) => EdgePlanes(t).All(e => e.Dist(q) >= 0);
+
+        /// <summary>The triangle's edge planes, each to cut along its edge alone.</summary>
+        public IEnumerable<Cut> EdgeCuts(int t)
+        {
+            var (a, b, c) = Corner(t);
+            var corner = new[] { a, b, c };
+            return EdgePlanes(t).Select((e, i) =>
+            {
+                D3 p = corner[i], q = corner[(i + 1) % 3], dir = (q - p).Unit;
+                return new Cut(e, dir, dir.Dot(p), dir.Dot(q));
+            });
+        }
     }
 
-    /// <summary>Finds the pairs of near triangles that meet (sweeping along x), and records for
-    /// each the planes it must be cut by.</summary>
+    /// <summary>Finds the pairs of near triangles that meet, and records for each the planes it
+    /// must be cut by.</summary>
     static void Pairs(Side sa, Side sb, double eps)
     {
-        var ev = sa.Near.Select(t => (X: sa.Bx[t].Lo.X, A: true, T: t))
-            .Concat(sb.Near.Select(t => (X: sb.Bx[t].Lo.X, A: false, T: t))).OrderBy(e => e.X).ToList();
-        var live = new[] { new List<int>(), new List<int>() };
-        foreach (var (x, isA, t) in ev)
+        var tree = new BoxTree(sb.Bx, sb.Near);
+        var hits = new List<int>();
+        foreach (int t in sa.Near)
         {
-            var (me, other) = isA ? (sa, sb) : (sb, sa);
-            var list = live[isA ? 1 : 0];
-            list.RemoveAll(u => other.Bx[u].Hi.X < x - eps);
-            foreach (int u in list)
-                if (me.Bx[t].Overlaps(other.Bx[u], eps))
-                {
-                    if (isA) Meet(sa, t, sb, u, eps); else Meet(sa, u, sb, t, eps);
-                }
-            live[isA ? 0 : 1].Add(t);
+            tree.Find(sa.Bx[t], eps, hits);
+            foreach (int u in hits) Meet(sa, t, sb, u, eps);
         }
     }
 
@@ -174,21 +239,25 @@ internal static class Csg
             if (!Overlap2D(va, vb, pa.N, eps)) return;
             (sa.Copl[ta] ??= new()).Add(tb);
             (sb.Copl[tb] ??= new()).Add(ta);
-            (sa.Cuts[ta] ??= new()).AddRange(sb.EdgePlanes(tb));
-            (sb.Cuts[tb] ??= new()).AddRange(sa.EdgePlanes(ta));
+            (sa.Cuts[ta] ??= new()).AddRange(sb.EdgeCuts(tb));
+            (sb.Cuts[tb] ??= new()).AddRange(sa.EdgeCuts(ta));
             return;
         }
         // Where the planes meet: the stretches of that line in each triangle must overlap.
+        // Each is cut where the other's stretch lies, or all through where the planes are
+        // too near parallel to tell the line.
         var dir = pa.N.Cross(pb.N);
+        double la = double.MinValue, ha = double.MaxValue, lb = la, hb = ha;
         if (dir.Length > 1e-12)
         {
             dir = dir.Unit;
-            var (la, ha) = Stretch(va, da, dir, eps);
-            var (lb, hb) = Stretch(vb, db, dir, eps);
+            (la, ha) = Stretch(va, da, dir, eps);
+            (lb, hb) = Stretch(vb, db, dir, eps);
             if (Math.Min(ha, hb) - Math.Max(la, lb) < -eps) return;
         }
-        (sa.Cuts[ta] ??= new()).Add(pb);
-        (sb.Cuts[tb] ??= new()).Add(pa);
+        else dir = new D3(0, 0, 0);
+        (sa.Cuts[ta] ??= new()).Add(new Cut(pb, dir, lb, hb));
+        (sb.Cuts[tb] ??= new()).Add(new Cut(pa, dir, la, ha));
     }
 
     static (double, double) Stretch(D3[] v, double[] d, D3 dir, double eps)
@@ -217,8 +286,9 @@ internal static class Csg
         return true;
     }
 
-    /// <summary>Cuts triangle t by its planes. A cut point on an edge is made once for both
-    /// pieces that share that edge, so the pieces meet without T-junctions.</summary>
+    /// <summary>Cuts triangle t by its planes, each piece only where the cut's stretch crosses
+    /// it. A cut point on an edge is made once for both pieces that share that edge; a piece
+    /// left whole beside a cut one gets that point put into its edge when assembled.</summary>
     static List<int[]> Split(Side s, int t, List<D3> pool, double eps)
     {
         var frags = new List<int[]> { s.Ids(t) };
@@ -226,7 +296,7 @@ internal static class Csg
         var cuts = s.Cuts[t]!;
         for (int k = 0; k < cuts.Count; k++)
         {
-            var pl = cuts[k];
+            var (pl, dir, from, to) = cuts[k];
             var next = new List<int[]>(frags.Count + 2);
             foreach (var poly in frags)
             {
@@ -234,6 +304,20 @@ internal static class Csg
                 var d = new double[n]; var sg = new int[n];
                 for (int i = 0; i < n; i++) { d[i] = pl.Dist(pool[poly[i]]); sg[i] = d[i] > eps ? 1 : d[i] < -eps ? -1 : 0; }
                 if (!sg.Contains(1) || !sg.Contains(-1)) { next.Add(poly); continue; }
+                if (dir.Length > 0)
+                {
+                    // Where the line crosses the piece: apart from the stretch to cut along, the
+                    // piece stays whole.
+                    double lo = double.MaxValue, hi = double.MinValue;
+                    for (int i = 0; i < n; i++)
+                    {
+                        int j = (i + 1) % n;
+                        if (sg[i] != 0 && sg[i] * sg[j] >= 0) continue;
+                        var x = sg[i] == 0 ? pool[poly[i]] : pool[poly[i]] + (pool[poly[j]] - pool[poly[i]]) * (d[i] / (d[i] - d[j]));
+                        lo = Math.Min(lo, dir.Dot(x)); hi = Math.Max(hi, dir.Dot(x));
+                    }
+                    if (Math.Min(hi, to) - Math.Max(lo, from) < -eps) { next.Add(poly); continue; }
+                }
                 var front = new List<int>(n + 1); var back = new List<int>(n + 1);
                 for (int i = 0; i < n; i++)
                 {
@@ -316,20 +400,24 @@ internal static class Csg
         static readonly D3 U = new D3(0.2207, -0.9178, 0.2944).Cross(Dir).Unit;
         static readonly D3 W = Dir.Cross(U);
         readonly Manifold m;
-        readonly double[] pu, pv, pd, bx;
+        readonly double[] pu, pv, pd;
+        readonly BoxTree tree;
+        readonly List<int> hits = new();   // so one caster serves one thread at a time
 
         public Caster(Manifold mesh)
         {
             m = mesh;
             int n = m.NumVert, nt = m.NumTri();
-            pu = new double[n]; pv = new double[n]; pd = new double[n]; bx = new double[4 * nt];
+            pu = new double[n]; pv = new double[n]; pd = new double[n];
             for (int i = 0; i < n; i++) { var p = m.V(i); pu[i] = U.Dot(p); pv[i] = W.Dot(p); pd[i] = Dir.Dot(p); }
+            var bx = new Box[nt];
             for (int t = 0; t < nt; t++)
             {
                 int a = m.T[3 * t], b = m.T[3 * t + 1], c = m.T[3 * t + 2];
-                bx[4 * t] = Math.Min(pu[a], Math.Min(pu[b], pu[c])); bx[4 * t + 1] = Math.Max(pu[a], Math.Max(pu[b], pu[c]));
-                bx[4 * t + 2] = Math.Min(pv[a], Math.Min(pv[b], pv[c])); bx[4 * t + 3] = Math.Max(pv[a], Math.Max(pv[b], pv[c]));
+                bx[t] = new Box(new D3(Math.Min(pu[a], Math.Min(pu[b], pu[c])), Math.Min(pv[a], Math.Min(pv[b], pv[c])), 0),
+                    new D3(Math.Max(pu[a], Math.Max(pu[b], pu[c])), Math.Max(pv[a], Math.Max(pv[b], pv[c])), 0));
             }
+            tree = new BoxTree(bx, Enumerable.Range(0, nt));
         }
 
         (double, int) Edge(int i, int j, double qu, double qv)
@@ -345,9 +433,9 @@ internal static class Csg
         {
             double qu = U.Dot(q), qv = W.Dot(q), qd = Dir.Dot(q);
             int w = 0;
-            for (int t = 0; t < m.NumTri(); t++)
+            tree.Find(new Box(new D3(qu, qv, 0), new D3(qu, qv, 0)), 0, hits);
+            foreach (int t in hits)
             {
-                if (qu < bx[4 * t] || qu > bx[4 * t + 1] || qv < bx[4 * t + 2] || qv > bx[4 * t + 3]) continue;
                 int a = m.T[3 * t], b = m.T[3 * t + 1], c = m.T[3 * t + 2];
                 var (e0, s0) = Edge(b, c, qu, qv);
                 var (e1, s1) = Edge(c, a, qu, qv);
