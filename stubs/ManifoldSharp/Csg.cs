@@ -482,18 +482,7 @@ internal static class Csg
                             }
             if (rep[i] == i) { var k = Cell(pool[i]); if (!grid.TryGetValue(k, out var l)) grid[k] = l = new(); l.Add(i); }
         }
-        var rings = new List<List<int>>(polys.Count);
-        foreach (var p in polys)
-        {
-            var r = new List<int>(p.V.Length);
-            for (int k = 0; k < p.V.Length; k++)
-            {
-                int v = rep[p.V[p.Flip ? p.V.Length - 1 - k : k]];
-                if (r.Count == 0 || r[^1] != v) r.Add(v);
-            }
-            while (r.Count > 1 && r[0] == r[^1]) r.RemoveAt(r.Count - 1);
-            rings.Add(r);
-        }
+        var rings = polys.Select(p => Ring(Enumerable.Range(0, p.V.Length).Select(k => rep[p.V[p.Flip ? p.V.Length - 1 - k : k]]))).ToList();
 
         // Points that may lie on another polygon's edge, in a grid.
         var isPt = new bool[pool.Count];
@@ -569,7 +558,8 @@ internal static class Csg
         Array.Fill(id, -1);
         foreach (var (r, pi, bridged) in faces)
         {
-            var ring = drop.Count == 0 || !r.Any(drop.Contains) ? r : r.Where(v => !drop.Contains(v)).ToList();
+            var ring = drop.Count == 0 || !r.Any(drop.Contains) ? r : Ring(r.Where(v => !drop.Contains(v)));
+            if (ring.Count < 3) continue;
             var src = polys[pi].Src; int st = polys[pi].Tri;
             void Corner(int v)
             {
@@ -582,6 +572,16 @@ internal static class Csg
                 foreach (var (x, y, z) in EarClip(loop, pool, eps)) { Corner(x); Corner(y); Corner(z); }
         }
         return (outP, outT, outC);
+    }
+
+    /// <summary>The points in order, each run of one point taken once (a ring of fewer than
+    /// three points is a sliver that wraps nothing).</summary>
+    static List<int> Ring(IEnumerable<int> points)
+    {
+        var r = new List<int>();
+        foreach (int v in points) if (r.Count == 0 || r[^1] != v) r.Add(v);
+        while (r.Count > 1 && r[0] == r[^1]) r.RemoveAt(r.Count - 1);
+        return r;
     }
 
     /// <summary>What groups pieces to join: the solid, the plane and the properties (when the
