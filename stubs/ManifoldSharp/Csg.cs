@@ -66,7 +66,7 @@ internal sealed class BoxTree
             var size = mids.Hi - mids.Lo;
             int axis = size.X >= size.Y && size.X >= size.Z ? 0 : size.Y >= size.Z ? 1 : 2;
             for (int i = lo; i < hi; i++) key[i] = Mid(items[i])[axis];
-            Array.Sort(key, items, lo, hi - lo);
+            Select(key, lo, hi - 1, (lo + hi) / 2);
             int kid = nodes.Count;
             nodes.Add(default); nodes.Add(default);
             nodes[node] = (b, lo, hi, kid);
@@ -76,6 +76,27 @@ internal sealed class BoxTree
     }
 
     D3 Mid(int i) => (boxes[i].Lo + boxes[i].Hi) * 0.5;
+
+    /// <summary>Reorders items[lo..hi] (with their keys) so that the k-th lies in its sorted
+    /// place, with none larger before it and none smaller after it.</summary>
+    void Select(double[] key, int lo, int hi, int k)
+    {
+        while (lo < hi)
+        {
+            double pivot = key[(lo + hi) / 2];
+            int i = lo, j = hi;
+            while (i <= j)
+            {
+                while (key[i] < pivot) i++;
+                while (key[j] > pivot) j--;
+                if (i > j) break;
+                (key[i], key[j]) = (key[j], key[i]);
+                (items[i], items[j]) = (items[j], items[i]);
+                i++; j--;
+            }
+            if (k <= j) hi = j; else if (k >= i) lo = i; else return;
+        }
+    }
 
     /// <summary>The items whose boxes come within eps of q, into hits (cleared first).</summary>
     public void Find(Box q, double eps, List<int> hits)
@@ -229,11 +250,13 @@ internal static class Csg
         if (pa.N.Length == 0 || pb.N.Length == 0) return;
         var (a0, a1, a2) = sa.Corner(ta);
         var (b0, b1, b2) = sb.Corner(tb);
-        D3[] va = { a0, a1, a2 }, vb = { b0, b1, b2 };
-        double[] da = va.Select(pb.Dist).ToArray(), db = vb.Select(pa.Dist).ToArray();
-        int posA = da.Count(d => d > eps), negA = da.Count(d => d < -eps);
-        int posB = db.Count(d => d > eps), negB = db.Count(d => d < -eps);
+        double da0 = pb.Dist(a0), da1 = pb.Dist(a1), da2 = pb.Dist(a2), db0 = pa.Dist(b0), db1 = pa.Dist(b1), db2 = pa.Dist(b2);
+        static int Count(double x, double y, double z, double lim) => (x > lim ? 1 : 0) + (y > lim ? 1 : 0) + (z > lim ? 1 : 0);
+        int posA = Count(da0, da1, da2, eps), negA = Count(-da0, -da1, -da2, eps);
+        int posB = Count(db0, db1, db2, eps), negB = Count(-db0, -db1, -db2, eps);
         if (posA == 3 || negA == 3 || posB == 3 || negB == 3) return;
+        D3[] va = { a0, a1, a2 }, vb = { b0, b1, b2 };
+        double[] da = { da0, da1, da2 }, db = { db0, db1, db2 };
         if (posA + negA == 0 || posB + negB == 0)
         {
             if (!Overlap2D(va, vb, pa.N, eps)) return;
@@ -462,6 +485,9 @@ internal static class Csg
         for (int i = 0; i < rep.Length; i++) rep[i] = i;
         var loose = new bool[pool.Count];
         foreach (var p in polys) if (p.Loose) foreach (int v in p.V) loose[v] = true;
+        // Whole triangles that no piece touches pass as they are.
+        var whole = polys.Where(p => !p.Loose && !p.V.Any(v => loose[v])).ToList();
+        polys = polys.Where(p => p.Loose || p.V.Any(v => loose[v])).ToList();
         double weld = 4 * eps, h = 2 * weld;
         (long, long, long) Cell(D3 p) => ((long)Math.Floor(p.X / h), (long)Math.Floor(p.Y / h), (long)Math.Floor(p.Z / h));
         var grid = new Dictionary<(long, long, long), List<int>>();
@@ -487,7 +513,14 @@ internal static class Csg
         // Points that may lie on another polygon's edge, in a grid.
         var isPt = new bool[pool.Count];
         for (int i = 0; i < polys.Count; i++) if (polys[i].Loose && rings[i].Count >= 3) foreach (int v in rings[i]) isPt[v] = true;
-        var onEdges = new Grid(Enumerable.Range(0, pool.Count).Where(i => isPt[i]).ToList(), pool, eps);
+        // Cubes as large as the pieces' edges are long on average: the points crowd along the
+        // cuts, and a segment then passes few cubes of few points each.
+        double length = 0;
+        int edges = 0;
+        for (int i = 0; i < polys.Count; i++)
+            if (polys[i].Loose && rings[i].Count >= 3)
+                foreach (var (u, v) in Edges(rings[i])) { length += (pool[v] - pool[u]).Length; edges++; }
+        var onEdges = new Grid(Enumerable.Range(0, pool.Count).Where(i => isPt[i]).ToList(), pool, eps, length / Math.Max(1, edges));
         var stamp = new int[pool.Count];
         int edgeNo = 0;
         // Each polygon with the points lying on its edges put in.
@@ -547,25 +580,39 @@ internal static class Csg
         bool Through(int v)
         {
             var q = nb[v];
-            if (q.N != 2) return false;
+            if (q.N != 2 || !loose[v]) return false;
             D3 a = pool[q.A], e = pool[q.B] - a;
             double s = (pool[v] - a).Dot(e) / e.Dot(e);
             return s > 0 && s < 1 && (a + e * s - pool[v]).Length <= eps;
         }
         var drop = Enumerable.Range(0, pool.Count).Where(Through).ToHashSet();
-        var outP = new List<D3>(); var outT = new List<int>(); var outC = np > 3 ? new List<double>() : null;
+        var outP = new List<D3>(pool.Count); var outT = new List<int>(3 * (whole.Count + faces.Count)); var outC = np > 3 ? new List<double>(outT.Capacity * (np - 3)) : null;
         var id = new int[pool.Count];
         Array.Fill(id, -1);
+        void Add(int v)
+        {
+            if (id[v] < 0) { id[v] = outP.Count; outP.Add(pool[v]); }
+            outT.Add(id[v]);
+        }
+        // A whole triangle's corners keep their own properties.
+        foreach (var (v, src, st, flip, _) in whole)
+        {
+            int nc = src.NP - 3;
+            for (int k = 0; k < 3; k++)
+            {
+                Add(v[flip ? 2 - k : k]);
+                if (outC != null) for (int j = 0; j < np - 3; j++) outC.Add(j < nc ? src.C![((3 * st) + (flip ? 2 - k : k)) * nc + j] : 0);
+            }
+        }
         foreach (var (r, pi, bridged) in faces)
         {
             var ring = drop.Count == 0 || !r.Any(drop.Contains) ? r : Ring(r.Where(v => !drop.Contains(v)));
             if (ring.Count < 3) continue;
-            var src = polys[pi].Src; int st = polys[pi].Tri;
+            var (_, src, st, _, _) = polys[pi];
             void Corner(int v)
             {
-                if (id[v] < 0) { id[v] = outP.Count; outP.Add(pool[v]); }
-                outT.Add(id[v]);
-                if (outC != null) outC.AddRange(Props(src, st, pool[v], np));
+                Add(v);
+                if (outC != null) Props(src, st, pool[v], np, outC);
             }
             if (ring.Count == 3) { Corner(ring[0]); Corner(ring[1]); Corner(ring[2]); continue; }
             foreach (var loop in bridged ? new[] { ring } : Loops(ring))
@@ -800,21 +847,19 @@ internal static class Csg
         return loops;
     }
 
-    /// <summary>Points hashed in cubes, each under every cube that the box of half-side eps
-    /// round it reaches; walking the cubes that a segment passes through then meets every
-    /// point within eps of the segment.</summary>
+    /// <summary>Points hashed in cubes of a given size, each under every cube that the box of
+    /// half-side eps round it reaches; walking the cubes that a segment passes through then meets
+    /// every point within eps of the segment.</summary>
     sealed class Grid
     {
         readonly double cell;
         readonly List<D3> pool;
         readonly Dictionary<(long, long, long), List<int>> cubes = new();
 
-        public Grid(List<int> ids, List<D3> pool, double eps)
+        public Grid(List<int> ids, List<D3> pool, double eps, double size)
         {
             this.pool = pool;
-            var box = Box.Of(ids.SelectMany(i => new[] { pool[i].X, pool[i].Y, pool[i].Z }).ToArray());
-            var size = box.Hi - box.Lo;
-            cell = Math.Max(Math.Max(size.X, Math.Max(size.Y, size.Z)) / Math.Max(1, Math.Cbrt(ids.Count)), 8 * eps);
+            cell = Math.Max(size, 8 * eps);
             foreach (int i in ids)
             {
                 var (lo, hi) = (At(pool[i] - new D3(eps, eps, eps)), At(pool[i] + new D3(eps, eps, eps)));
@@ -857,21 +902,18 @@ internal static class Csg
     }
 
     /// <summary>The extra properties at point p of triangle t, interpolated from its corners
-    /// (zero for properties the source does not carry).</summary>
-    static double[] Props(Manifold m, int t, D3 p, int np)
+    /// (zero for properties the source does not carry), added to into.</summary>
+    static void Props(Manifold m, int t, D3 p, int np, List<double> into)
     {
-        var r = new double[np - 3];
-        int nc = m.NP - 3;
-        if (nc <= 0) return r;
+        int nc = m.NP - 3, at = into.Count;
+        for (int j = 3; j < np; j++) into.Add(0);
+        if (nc <= 0) return;
         D3 a = m.V(m.T[3 * t]), b = m.V(m.T[3 * t + 1]), c = m.V(m.T[3 * t + 2]);
         var n = (b - a).Cross(c - a);
         double nn = n.Dot(n);
-        double[] w = nn > 0
-            ? new[] { n.Dot((b - p).Cross(c - p)) / nn, n.Dot((c - p).Cross(a - p)) / nn, n.Dot((a - p).Cross(b - p)) / nn }
-            : new double[] { 1, 0, 0 };
+        var w = nn > 0 ? new D3(n.Dot((b - p).Cross(c - p)), n.Dot((c - p).Cross(a - p)), n.Dot((a - p).Cross(b - p))) * (1 / nn) : new D3(1, 0, 0);
         for (int j = 0; j < Math.Min(nc, np - 3); j++)
-            for (int k = 0; k < 3; k++) r[j] += w[k] * m.C![(3 * t + k) * nc + j];
-        return r;
+            for (int k = 0; k < 3; k++) into[at + j] += w[k] * m.C![(3 * t + k) * nc + j];
     }
 
     /// <summary>A ring that passes a point twice (a sliver whose point lies on two of its edges)
@@ -902,10 +944,14 @@ internal static class Csg
         for (int i = 0; i < ring.Count; i++) n += pool[ring[i]].Cross(pool[ring[(i + 1) % ring.Count]]);
         n = n.Unit;
         var v = new List<int>(ring);
+        int start = 0;
+        // The search goes on from where the last ear was cut, so a polygon takes no more than a
+        // few rounds of it.
         int Ear(double tol)
         {
-            for (int i = 0; i < v.Count; i++)
+            for (int step = 0; step < v.Count; step++)
             {
+                int i = (start + step) % v.Count;
                 int ip = (i + v.Count - 1) % v.Count, iq = (i + 1) % v.Count;
                 D3 p = pool[v[ip]], c = pool[v[i]], q = pool[v[iq]];
                 double baseLen = (q - p).Length;
@@ -929,6 +975,7 @@ internal static class Csg
             if (ear < 0) break;
             res.Add((v[(ear + v.Count - 1) % v.Count], v[ear], v[(ear + 1) % v.Count]));
             v.RemoveAt(ear);
+            start = Math.Max(0, ear - 1);
         }
         for (int i = 1; i + 1 < v.Count; i++) res.Add((v[0], v[i], v[i + 1]));
         return res;

@@ -164,7 +164,7 @@ public sealed class Manifold
 
     /// <summary>Unites (Add), subtracts the rest from the first (Subtract) or intersects the
     /// parts. Parts are united in groups whose bounds overlap, a group pairwise in a balanced
-    /// tree, and the groups then simply put side by side.</summary>
+    /// tree (the pairs of a level at once), and the groups then simply put side by side.</summary>
     public static Manifold BatchBoolean(IReadOnlyList<Manifold> parts, OpType op)
     {
         if (parts.Count == 0) return Empty();
@@ -189,8 +189,12 @@ public sealed class Manifold
         {
             var level = g.Select(i => order[i]).ToList();
             while (level.Count > 1)
-                level = Enumerable.Range(0, (level.Count + 1) / 2)
-                    .Select(i => 2 * i + 1 < level.Count ? Csg.Boolean(level[2 * i], level[2 * i + 1], OpType.Add) : level[2 * i]).ToList();
+            {
+                var pairs = level;
+                var next = new Manifold[(pairs.Count + 1) / 2];
+                Parallel.For(0, next.Length, i => next[i] = 2 * i + 1 < pairs.Count ? Csg.Boolean(pairs[2 * i], pairs[2 * i + 1], OpType.Add) : pairs[2 * i]);
+                level = next.ToList();
+            }
             if (level[0].status != Error.NoError) return level[0];
             united.Add(level[0]);
         }
