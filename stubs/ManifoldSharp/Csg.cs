@@ -387,7 +387,11 @@ internal static class Csg
         for (int t = 0; t < s.M.NumTri(); t++)
         {
             if (!s.IsNear[t]) { if (keepFar) polys.Add(new Poly(s.Ids(t), s.M, t, flip, false)); continue; }
-            var frags = s.Cuts[t] == null ? new List<int[]> { s.Ids(t) } : Split(s, t, pool, eps);
+            // Cut finely: a corner within the cut's tolerance of a plane counts as on it, which
+            // at a grazing angle leaves a wide strip on the wrong side that the other solid's
+            // pieces (ray cast exactly) do not mirror, so both cover it. A tenth of eps narrows
+            // that strip tenfold; the slivers cut instead are welded away.
+            var frags = s.Cuts[t] == null ? new List<int[]> { s.Ids(t) } : Split(s, t, pool, eps / 10);
             foreach (var f in frags)
             {
                 var q = new D3(0, 0, 0);
