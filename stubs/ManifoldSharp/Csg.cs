@@ -369,21 +369,19 @@ internal static class Csg
         bool flip = !isA && op == OpType.Subtract;
         bool keepFar = isA ? op != OpType.Intersect : op == OpType.Add;
         Caster? cast = null;
-        // Uncut triangles that share an edge lie on the same side of the other solid (its
-        // surface would have cut one of them to pass between), so one count serves a piece.
-        var piece = new int[s.M.NumTri()];
-        for (int t = 0; t < piece.Length; t++) piece[t] = t;
+        // Uncut triangles that share a corner lie on the same side of the other solid (a
+        // triangle that its surface touches, even at a corner, has a cut), so one count serves
+        // each piece of them joined at their corners.
+        var piece = new int[s.M.NumVert];
+        for (int v = 0; v < piece.Length; v++) piece[v] = v;
         int Find(int x) { while (piece[x] != x) x = piece[x] = piece[piece[x]]; return x; }
-        var edge = new Dictionary<(int, int), int>();
         foreach (int t in s.Near)
             if (s.Cuts[t] == null)
-                for (int k = 0; k < 3; k++)
-                {
-                    int u = s.M.T[3 * t + k], v = s.M.T[3 * t + (k + 1) % 3];
-                    var key = (Math.Min(u, v), Math.Max(u, v));
-                    if (edge.TryGetValue(key, out int other)) piece[Find(t)] = Find(other); else edge[key] = t;
-                }
-        var inside = new Dictionary<int, bool>();
+            {
+                piece[Find(s.M.T[3 * t])] = Find(s.M.T[3 * t + 1]);
+                piece[Find(s.M.T[3 * t + 1])] = Find(s.M.T[3 * t + 2]);
+            }
+        var inside = new sbyte[piece.Length];   // 0: not yet counted, 1: outside, 2: inside
         for (int t = 0; t < s.M.NumTri(); t++)
         {
             if (!s.IsNear[t]) { if (keepFar) polys.Add(new Poly(s.Ids(t), s.M, t, flip, false)); continue; }
@@ -402,9 +400,9 @@ internal static class Csg
                 if (face >= 0) where = s.Pl[t].N.Dot(o.Pl[face].N) > 0 ? Where.Same : Where.Opposite;
                 else if (s.Cuts[t] == null)
                 {
-                    int r = Find(t);
-                    if (!inside.TryGetValue(r, out bool isIn)) inside[r] = isIn = (cast ??= new Caster(o.M)).Winding(q) > 0;
-                    if (isIn) where = Where.In;
+                    int r = Find(s.M.T[3 * t]);
+                    if (inside[r] == 0) inside[r] = (sbyte)((cast ??= new Caster(o.M)).Winding(q) > 0 ? 2 : 1);
+                    if (inside[r] == 2) where = Where.In;
                 }
                 else if ((cast ??= new Caster(o.M)).Winding(q) > 0) where = Where.In;
                 bool keep = op switch
@@ -490,8 +488,10 @@ internal static class Csg
         var loose = new bool[pool.Count];
         foreach (var p in polys) if (p.Loose) foreach (int v in p.V) loose[v] = true;
         // Whole triangles that no piece touches pass as they are.
-        var whole = polys.Where(p => !p.Loose && !p.V.Any(v => loose[v])).ToList();
-        polys = polys.Where(p => p.Loose || p.V.Any(v => loose[v])).ToList();
+        var whole = new List<Poly>();
+        var rest = new List<Poly>();
+        foreach (var p in polys) (p.Loose || loose[p.V[0]] || loose[p.V[1]] || loose[p.V[2]] ? rest : whole).Add(p);
+        polys = rest;
         double weld = 4 * eps, h = 2 * weld;
         (long, long, long) Cell(D3 p) => ((long)Math.Floor(p.X / h), (long)Math.Floor(p.Y / h), (long)Math.Floor(p.Z / h));
         var grid = new Dictionary<(long, long, long), List<int>>();
@@ -512,7 +512,13 @@ internal static class Csg
                             }
             if (rep[i] == i) { var k = Cell(pool[i]); if (!grid.TryGetValue(k, out var l)) grid[k] = l = new(); l.Add(i); }
         }
-        var rings = polys.Select(p => Ring(Enumerable.Range(0, p.V.Length).Select(k => rep[p.V[p.Flip ? p.V.Length - 1 - k : k]]))).ToList();
+        var rings = new List<List<int>>(polys.Count);
+        foreach (var p in polys)
+        {
+            var r = new int[p.V.Length];
+            for (int k = 0; k < r.Length; k++) r[k] = rep[p.V[p.Flip ? r.Length - 1 - k : k]];
+            rings.Add(Ring(r));
+        }
 
         // Points that may lie on another polygon's edge, in a grid.
         var isPt = new bool[pool.Count];
@@ -561,7 +567,10 @@ internal static class Csg
         // properties vary, they stay as they are.
         var faces = new List<(List<int> Ring, int Poly, bool Bridged)>(polys.Count);
         for (int i = 0; i < polys.Count; i++) if ((!join || !polys[i].Loose) && full[i].Count >= 3) faces.Add((full[i], i, false));
-        foreach (var g in Enumerable.Range(0, polys.Count).Where(i => join && polys[i].Loose && full[i].Count >= 3).GroupBy(i => FaceKey(polys[i], eps)))
+        var keys = new Dictionary<(Manifold, int), (Manifold, long, long, long, long, string)>();
+        (Manifold, long, long, long, long, string) Key(Poly p) =>
+            keys.TryGetValue((p.Src, p.Tri), out var k) ? k : keys[(p.Src, p.Tri)] = FaceKey(p, eps);
+        foreach (var g in Enumerable.Range(0, polys.Count).Where(i => join && polys[i].Loose && full[i].Count >= 3).GroupBy(i => Key(polys[i])))
         {
             var members = g.ToList();
             var joined = members.Count > 1 ? Join(members.SelectMany(i => Edges(full[i])), pool) : null;
@@ -629,7 +638,7 @@ internal static class Csg
     /// three points is a sliver that wraps nothing).</summary>
     static List<int> Ring(IEnumerable<int> points)
     {
-        var r = new List<int>();
+        var r = new List<int>(points.TryGetNonEnumeratedCount(out int n) ? n : 4);
         foreach (int v in points) if (r.Count == 0 || r[^1] != v) r.Add(v);
         while (r.Count > 1 && r[0] == r[^1]) r.RemoveAt(r.Count - 1);
         return r;
