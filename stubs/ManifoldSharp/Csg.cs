@@ -949,7 +949,8 @@ internal static class Csg
     /// off its base and hold no other point of the polygon within eps, so points lying on an
     /// edge stay vertices of it and no sliver is made while a better ear is left. What no ear
     /// can be cut from (a polygon flat within rounding) is fanned: its edges are shared with
-    /// its neighbours, so it must still be covered.</summary>
+    /// its neighbours, so it must still be covered; a fan triangle on a point twice (where a
+    /// bridged ring passes it again) would only run an edge there and back, and is left out.</summary>
     static List<(int, int, int)> EarClip(List<int> ring, List<D3> pool, double eps)
     {
         var res = new List<(int, int, int)>();
@@ -990,7 +991,8 @@ internal static class Csg
             v.RemoveAt(ear);
             start = Math.Max(0, ear - 1);
         }
-        for (int i = 1; i + 1 < v.Count; i++) res.Add((v[0], v[i], v[i + 1]));
+        for (int i = 1; i + 1 < v.Count; i++)
+            if (v[0] != v[i] && v[i] != v[i + 1] && v[i + 1] != v[0]) res.Add((v[0], v[i], v[i + 1]));
         return res;
     }
 
