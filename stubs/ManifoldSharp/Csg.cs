@@ -34,8 +34,86 @@ internal readonly record struct Box(D3 Lo, D3 Hi)
     }
     public bool Overlaps(Box o, double eps) =>
         Lo.X <= o.Hi.X + eps && o.Lo.X <= Hi.X + eps && Lo.Y <= o.Hi.Y + eps && o.Lo.Y <= Hi.Y + eps && Lo.Z <= o.Hi.Z + eps && o.Lo.Z <= Hi.Z + eps;
+    public Box Join(Box o) => new(new(Math.Min(Lo.X, o.Lo.X), Math.Min(Lo.Y, o.Lo.Y), Math.Min(Lo.Z, o.Lo.Z)), new(Math.Max(Hi.X, o.Hi.X), Math.Max(Hi.Y, o.Hi.Y), Math.Max(Hi.Z, o.Hi.Z)));
     /// <summary>The largest coordinate in size: the tolerance of a boolean grows with it.</summary>
     public double Scale => Math.Max(Math.Max(Math.Max(Math.Abs(Lo.X), Math.Abs(Lo.Y)), Math.Max(Math.Abs(Lo.Z), Math.Abs(Hi.X))), Math.Max(Math.Abs(Hi.Y), Math.Abs(Hi.Z)));
+}
+
+/// <summary>Boxes of items in a tree of boxes, split at the middle item along the longest side,
+/// built and searched with a stack of its own (no recursion): finds the items whose boxes meet a
+/// given box.</summary>
+internal sealed class BoxTree
+{
+    readonly Box[] boxes;
+    readonly int[] items;
+    readonly List<(Box B, int Lo, int Hi, int Kid)> nodes = new();   // Kid < 0: a leaf of items[Lo..Hi)
+
+    public BoxTree(Box[] boxes, IEnumerable<int> ids)
+    {
+        this.boxes = boxes;
+        items = ids.ToArray();
+        if (items.Length == 0) return;
+        var key = new double[items.Length];
+        var todo = new Stack<(int Node, int Lo, int Hi)>();
+        nodes.Add(default);
+        todo.Push((0, 0, items.Length));
+        while (todo.Count > 0)
+        {
+            var (node, lo, hi) = todo.Pop();
+            Box b = boxes[items[lo]], mids = new(Mid(items[lo]), Mid(items[lo]));
+            for (int i = lo + 1; i < hi; i++) { b = b.Join(boxes[items[i]]); mids = mids.Join(new Box(Mid(items[i]), Mid(items[i]))); }
+            if (hi - lo <= 4) { nodes[node] = (b, lo, hi, -1); continue; }
+            var size = mids.Hi - mids.Lo;
+            int axis = size.X >= size.Y && size.X >= size.Z ? 0 : size.Y >= size.Z ? 1 : 2;
+            for (int i = lo; i < hi; i++) key[i] = Mid(items[i])[axis];
+            Select(key, lo, hi - 1, (lo + hi) / 2);
+            int kid = nodes.Count;
+            nodes.Add(default); nodes.Add(default);
+            nodes[node] = (b, lo, hi, kid);
+            todo.Push((kid, lo, (lo + hi) / 2));
+            todo.Push((kid + 1, (lo + hi) / 2, hi));
+        }
+    }
+
+    D3 Mid(int i) => (boxes[i].Lo + boxes[i].Hi) * 0.5;
+
+    /// <summary>Reorders items[lo..hi] (with their keys) so that the k-th lies in its sorted
+    /// place, with none larger before it and none smaller after it.</summary>
+    void Select(double[] key, int lo, int hi, int k)
+    {
+        while (lo < hi)
+        {
+            double pivot = key[(lo + hi) / 2];
+            int i = lo, j = hi;
+            while (i <= j)
+            {
+                while (key[i] < pivot) i++;
+                while (key[j] > pivot) j--;
+                if (i > j) break;
+                (key[i], key[j]) = (key[j], key[i]);
+                (items[i], items[j]) = (items[j], items[i]);
+                i++; j--;
+            }
+            if (k <= j) hi = j; else if (k >= i) lo = i; else return;
+        }
+    }
+
+    /// <summary>The items whose boxes come within eps of q, into hits (cleared first).</summary>
+    public void Find(Box q, double eps, List<int> hits)
+    {
+        hits.Clear();
+        if (nodes.Count == 0) return;
+        Span<int> todo = stackalloc int[128];   // halving at every level: far deeper than needed
+        int n = 0;
+        todo[n++] = 0;
+        while (n > 0)
+        {
+            var (b, lo, hi, kid) = nodes[todo[--n]];
+            if (!b.Overlaps(q, eps)) continue;
+            if (kid >= 0) { todo[n++] = kid; todo[n++] = kid + 1; continue; }
+            for (int i = lo; i < hi; i++) if (boxes[items[i]].Overlaps(q, eps)) hits.Add(items[i]);
+        }
+    }
 }
 
 /// <summary>The booleans: every triangle of one solid that meets the other is cut by the planes
@@ -52,6 +130,10 @@ internal static class Csg
     /// properties it takes. Loose polygons are pieces of a cut triangle: they are welded, checked
     /// for T-junctions and joined again where they can be.</summary>
     internal readonly record struct Poly(int[] V, Manifold Src, int Tri, bool Flip, bool Loose);
+
+    /// <summary>A plane to cut a triangle by, where its line (along Dir) runs from Lo to Hi: a
+    /// piece that the line crosses elsewhere is not cut. A zero Dir cuts all through.</summary>
+    internal readonly record struct Cut(Plane P, D3 Dir, double Lo, double Hi);
 
     internal static double Eps(Manifold a, Manifold b) =>
         Math.Max(Math.Max(a.Tol, b.Tol), 1e-6 * Math.Max(1, Math.Max(a.Bounds.Scale, b.Bounds.Scale)));
@@ -103,7 +185,7 @@ internal static class Csg
         public readonly bool[] IsNear;
         public readonly Plane[] Pl;
         public readonly Box[] Bx;
-        public readonly List<Plane>?[] Cuts;
+        public readonly List<Cut>?[] Cuts;
         public readonly List<int>?[] Copl;
 
         public Side(Manifold m, List<D3> pool, Box other, double eps)
@@ -111,7 +193,7 @@ internal static class Csg
             M = m; Base = pool.Count;
             for (int v = 0; v < m.NumVert; v++) pool.Add(m.V(v));
             int n = m.NumTri();
-            IsNear = new bool[n]; Pl = new Plane[n]; Bx = new Box[n]; Cuts = new List<Plane>?[n]; Copl = new List<int>?[n];
+            IsNear = new bool[n]; Pl = new Plane[n]; Bx = new Box[n]; Cuts = new List<Cut>?[n]; Copl = new List<int>?[n];
             for (int t = 0; t < n; t++)
             {
                 var (a, b, c) = Corner(t);
@@ -135,26 +217,30 @@ internal static class Csg
         }
 
         public bool Inside(int t, D3 q) => EdgePlanes(t).All(e => e.Dist(q) >= 0);
+
+        /// <summary>The triangle's edge planes, each to cut along its edge alone.</summary>
+        public IEnumerable<Cut> EdgeCuts(int t)
+        {
+            var (a, b, c) = Corner(t);
+            var corner = new[] { a, b, c };
+            return EdgePlanes(t).Select((e, i) =>
+            {
+                D3 p = corner[i], q = corner[(i + 1) % 3], dir = (q - p).Unit;
+                return new Cut(e, dir, dir.Dot(p), dir.Dot(q));
+            });
+        }
     }
 
-    /// <summary>Finds the pairs of near triangles that meet (sweeping along x), and records for
-    /// each the planes it must be cut by.</summary>
+    /// <summary>Finds the pairs of near triangles that meet, and records for each the planes it
+    /// must be cut by.</summary>
     static void Pairs(Side sa, Side sb, double eps)
     {
-        var ev = sa.Near.Select(t => (X: sa.Bx[t].Lo.X, A: true, T: t))
-            .Concat(sb.Near.Select(t => (X: sb.Bx[t].Lo.X, A: false, T: t))).OrderBy(e => e.X).ToList();
-        var live = new[] { new List<int>(), new List<int>() };
-        foreach (var (x, isA, t) in ev)
+        var tree = new BoxTree(sb.Bx, sb.Near);
+        var hits = new List<int>();
+        foreach (int t in sa.Near)
         {
-            var (me, other) = isA ? (sa, sb) : (sb, sa);
-            var list = live[isA ? 1 : 0];
-            list.RemoveAll(u => other.Bx[u].Hi.X < x - eps);
-            foreach (int u in list)
-                if (me.Bx[t].Overlaps(other.Bx[u], eps))
-                {
-                    if (isA) Meet(sa, t, sb, u, eps); else Meet(sa, u, sb, t, eps);
-                }
-            live[isA ? 0 : 1].Add(t);
+            tree.Find(sa.Bx[t], eps, hits);
+            foreach (int u in hits) Meet(sa, t, sb, u, eps);
         }
     }
 
@@ -164,31 +250,37 @@ internal static class Csg
         if (pa.N.Length == 0 || pb.N.Length == 0) return;
         var (a0, a1, a2) = sa.Corner(ta);
         var (b0, b1, b2) = sb.Corner(tb);
-        D3[] va = { a0, a1, a2 }, vb = { b0, b1, b2 };
-        double[] da = va.Select(pb.Dist).ToArray(), db = vb.Select(pa.Dist).ToArray();
-        int posA = da.Count(d => d > eps), negA = da.Count(d => d < -eps);
-        int posB = db.Count(d => d > eps), negB = db.Count(d => d < -eps);
+        double da0 = pb.Dist(a0), da1 = pb.Dist(a1), da2 = pb.Dist(a2), db0 = pa.Dist(b0), db1 = pa.Dist(b1), db2 = pa.Dist(b2);
+        static int Count(double x, double y, double z, double lim) => (x > lim ? 1 : 0) + (y > lim ? 1 : 0) + (z > lim ? 1 : 0);
+        int posA = Count(da0, da1, da2, eps), negA = Count(-da0, -da1, -da2, eps);
+        int posB = Count(db0, db1, db2, eps), negB = Count(-db0, -db1, -db2, eps);
         if (posA == 3 || negA == 3 || posB == 3 || negB == 3) return;
+        D3[] va = { a0, a1, a2 }, vb = { b0, b1, b2 };
+        double[] da = { da0, da1, da2 }, db = { db0, db1, db2 };
         if (posA + negA == 0 || posB + negB == 0)
         {
             if (!Overlap2D(va, vb, pa.N, eps)) return;
             (sa.Copl[ta] ??= new()).Add(tb);
             (sb.Copl[tb] ??= new()).Add(ta);
-            (sa.Cuts[ta] ??= new()).AddRange(sb.EdgePlanes(tb));
-            (sb.Cuts[tb] ??= new()).AddRange(sa.EdgePlanes(ta));
+            (sa.Cuts[ta] ??= new()).AddRange(sb.EdgeCuts(tb));
+            (sb.Cuts[tb] ??= new()).AddRange(sa.EdgeCuts(ta));
             return;
         }
         // Where the planes meet: the stretches of that line in each triangle must overlap.
+        // Each is cut where the other's stretch lies, or all through where the planes are
+        // too near parallel to tell the line.
         var dir = pa.N.Cross(pb.N);
+        double la = double.MinValue, ha = double.MaxValue, lb = la, hb = ha;
         if (dir.Length > 1e-12)
         {
             dir = dir.Unit;
-            var (la, ha) = Stretch(va, da, dir, eps);
-            var (lb, hb) = Stretch(vb, db, dir, eps);
+            (la, ha) = Stretch(va, da, dir, eps);
+            (lb, hb) = Stretch(vb, db, dir, eps);
             if (Math.Min(ha, hb) - Math.Max(la, lb) < -eps) return;
         }
-        (sa.Cuts[ta] ??= new()).Add(pb);
-        (sb.Cuts[tb] ??= new()).Add(pa);
+        else dir = new D3(0, 0, 0);
+        (sa.Cuts[ta] ??= new()).Add(new Cut(pb, dir, lb, hb));
+        (sb.Cuts[tb] ??= new()).Add(new Cut(pa, dir, la, ha));
     }
 
     static (double, double) Stretch(D3[] v, double[] d, D3 dir, double eps)
@@ -217,8 +309,9 @@ internal static class Csg
         return true;
     }
 
-    /// <summary>Cuts triangle t by its planes. A cut point on an edge is made once for both
-    /// pieces that share that edge, so the pieces meet without T-junctions.</summary>
+    /// <summary>Cuts triangle t by its planes, each piece only where the cut's stretch crosses
+    /// it. A cut point on an edge is made once for both pieces that share that edge; a piece
+    /// left whole beside a cut one gets that point put into its edge when assembled.</summary>
     static List<int[]> Split(Side s, int t, List<D3> pool, double eps)
     {
         var frags = new List<int[]> { s.Ids(t) };
@@ -226,7 +319,7 @@ internal static class Csg
         var cuts = s.Cuts[t]!;
         for (int k = 0; k < cuts.Count; k++)
         {
-            var pl = cuts[k];
+            var (pl, dir, from, to) = cuts[k];
             var next = new List<int[]>(frags.Count + 2);
             foreach (var poly in frags)
             {
@@ -234,6 +327,20 @@ internal static class Csg
                 var d = new double[n]; var sg = new int[n];
                 for (int i = 0; i < n; i++) { d[i] = pl.Dist(pool[poly[i]]); sg[i] = d[i] > eps ? 1 : d[i] < -eps ? -1 : 0; }
                 if (!sg.Contains(1) || !sg.Contains(-1)) { next.Add(poly); continue; }
+                if (dir.Length > 0)
+                {
+                    // Where the line crosses the piece: apart from the stretch to cut along, the
+                    // piece stays whole.
+                    double lo = double.MaxValue, hi = double.MinValue;
+                    for (int i = 0; i < n; i++)
+                    {
+                        int j = (i + 1) % n;
+                        if (sg[i] != 0 && sg[i] * sg[j] >= 0) continue;
+                        var x = sg[i] == 0 ? pool[poly[i]] : pool[poly[i]] + (pool[poly[j]] - pool[poly[i]]) * (d[i] / (d[i] - d[j]));
+                        lo = Math.Min(lo, dir.Dot(x)); hi = Math.Max(hi, dir.Dot(x));
+                    }
+                    if (Math.Min(hi, to) - Math.Max(lo, from) < -eps) { next.Add(poly); continue; }
+                }
                 var front = new List<int>(n + 1); var back = new List<int>(n + 1);
                 for (int i = 0; i < n; i++)
                 {
@@ -262,25 +369,27 @@ internal static class Csg
         bool flip = !isA && op == OpType.Subtract;
         bool keepFar = isA ? op != OpType.Intersect : op == OpType.Add;
         Caster? cast = null;
-        // Uncut triangles that share an edge lie on the same side of the other solid (its
-        // surface would have cut one of them to pass between), so one count serves a piece.
-        var piece = new int[s.M.NumTri()];
-        for (int t = 0; t < piece.Length; t++) piece[t] = t;
+        // Uncut triangles that share a corner lie on the same side of the other solid (a
+        // triangle that its surface touches, even at a corner, has a cut), so one count serves
+        // each piece of them joined at their corners.
+        var piece = new int[s.M.NumVert];
+        for (int v = 0; v < piece.Length; v++) piece[v] = v;
         int Find(int x) { while (piece[x] != x) x = piece[x] = piece[piece[x]]; return x; }
-        var edge = new Dictionary<(int, int), int>();
         foreach (int t in s.Near)
             if (s.Cuts[t] == null)
-                for (int k = 0; k < 3; k++)
-                {
-                    int u = s.M.T[3 * t + k], v = s.M.T[3 * t + (k + 1) % 3];
-                    var key = (Math.Min(u, v), Math.Max(u, v));
-                    if (edge.TryGetValue(key, out int other)) piece[Find(t)] = Find(other); else edge[key] = t;
-                }
-        var inside = new Dictionary<int, bool>();
+            {
+                piece[Find(s.M.T[3 * t])] = Find(s.M.T[3 * t + 1]);
+                piece[Find(s.M.T[3 * t + 1])] = Find(s.M.T[3 * t + 2]);
+            }
+        var inside = new sbyte[piece.Length];   // 0: not yet counted, 1: outside, 2: inside
         for (int t = 0; t < s.M.NumTri(); t++)
         {
             if (!s.IsNear[t]) { if (keepFar) polys.Add(new Poly(s.Ids(t), s.M, t, flip, false)); continue; }
-            var frags = s.Cuts[t] == null ? new List<int[]> { s.Ids(t) } : Split(s, t, pool, eps);
+            // Cut finely: a corner within the cut's tolerance of a plane counts as on it, which
+            // at a grazing angle leaves a wide strip on the wrong side that the other solid's
+            // pieces (ray cast exactly) do not mirror, so both cover it. A tenth of eps narrows
+            // that strip tenfold; the slivers cut instead are welded away.
+            var frags = s.Cuts[t] == null ? new List<int[]> { s.Ids(t) } : Split(s, t, pool, eps / 10);
             foreach (var f in frags)
             {
                 var q = new D3(0, 0, 0);
@@ -291,9 +400,9 @@ internal static class Csg
                 if (face >= 0) where = s.Pl[t].N.Dot(o.Pl[face].N) > 0 ? Where.Same : Where.Opposite;
                 else if (s.Cuts[t] == null)
                 {
-                    int r = Find(t);
-                    if (!inside.TryGetValue(r, out bool isIn)) inside[r] = isIn = (cast ??= new Caster(o.M)).Winding(q) > 0;
-                    if (isIn) where = Where.In;
+                    int r = Find(s.M.T[3 * t]);
+                    if (inside[r] == 0) inside[r] = (sbyte)((cast ??= new Caster(o.M)).Winding(q) > 0 ? 2 : 1);
+                    if (inside[r] == 2) where = Where.In;
                 }
                 else if ((cast ??= new Caster(o.M)).Winding(q) > 0) where = Where.In;
                 bool keep = op switch
@@ -316,20 +425,24 @@ internal static class Csg
         static readonly D3 U = new D3(0.2207, -0.9178, 0.2944).Cross(Dir).Unit;
         static readonly D3 W = Dir.Cross(U);
         readonly Manifold m;
-        readonly double[] pu, pv, pd, bx;
+        readonly double[] pu, pv, pd;
+        readonly BoxTree tree;
+        readonly List<int> hits = new();   // so one caster serves one thread at a time
 
         public Caster(Manifold mesh)
         {
             m = mesh;
             int n = m.NumVert, nt = m.NumTri();
-            pu = new double[n]; pv = new double[n]; pd = new double[n]; bx = new double[4 * nt];
+            pu = new double[n]; pv = new double[n]; pd = new double[n];
             for (int i = 0; i < n; i++) { var p = m.V(i); pu[i] = U.Dot(p); pv[i] = W.Dot(p); pd[i] = Dir.Dot(p); }
+            var bx = new Box[nt];
             for (int t = 0; t < nt; t++)
             {
                 int a = m.T[3 * t], b = m.T[3 * t + 1], c = m.T[3 * t + 2];
-                bx[4 * t] = Math.Min(pu[a], Math.Min(pu[b], pu[c])); bx[4 * t + 1] = Math.Max(pu[a], Math.Max(pu[b], pu[c]));
-                bx[4 * t + 2] = Math.Min(pv[a], Math.Min(pv[b], pv[c])); bx[4 * t + 3] = Math.Max(pv[a], Math.Max(pv[b], pv[c]));
+                bx[t] = new Box(new D3(Math.Min(pu[a], Math.Min(pu[b], pu[c])), Math.Min(pv[a], Math.Min(pv[b], pv[c])), 0),
+                    new D3(Math.Max(pu[a], Math.Max(pu[b], pu[c])), Math.Max(pv[a], Math.Max(pv[b], pv[c])), 0));
             }
+            tree = new BoxTree(bx, Enumerable.Range(0, nt));
         }
 
         (double, int) Edge(int i, int j, double qu, double qv)
@@ -345,9 +458,9 @@ internal static class Csg
         {
             double qu = U.Dot(q), qv = W.Dot(q), qd = Dir.Dot(q);
             int w = 0;
-            for (int t = 0; t < m.NumTri(); t++)
+            tree.Find(new Box(new D3(qu, qv, 0), new D3(qu, qv, 0)), 0, hits);
+            foreach (int t in hits)
             {
-                if (qu < bx[4 * t] || qu > bx[4 * t + 1] || qv < bx[4 * t + 2] || qv > bx[4 * t + 3]) continue;
                 int a = m.T[3 * t], b = m.T[3 * t + 1], c = m.T[3 * t + 2];
                 var (e0, s0) = Edge(b, c, qu, qv);
                 var (e1, s1) = Edge(c, a, qu, qv);
@@ -374,6 +487,11 @@ internal static class Csg
         for (int i = 0; i < rep.Length; i++) rep[i] = i;
         var loose = new bool[pool.Count];
         foreach (var p in polys) if (p.Loose) foreach (int v in p.V) loose[v] = true;
+        // Whole triangles that no piece touches pass as they are.
+        var whole = new List<Poly>();
+        var rest = new List<Poly>();
+        foreach (var p in polys) (p.Loose || loose[p.V[0]] || loose[p.V[1]] || loose[p.V[2]] ? rest : whole).Add(p);
+        polys = rest;
         double weld = 4 * eps, h = 2 * weld;
         (long, long, long) Cell(D3 p) => ((long)Math.Floor(p.X / h), (long)Math.Floor(p.Y / h), (long)Math.Floor(p.Z / h));
         var grid = new Dictionary<(long, long, long), List<int>>();
@@ -397,20 +515,22 @@ internal static class Csg
         var rings = new List<List<int>>(polys.Count);
         foreach (var p in polys)
         {
-            var r = new List<int>(p.V.Length);
-            for (int k = 0; k < p.V.Length; k++)
-            {
-                int v = rep[p.V[p.Flip ? p.V.Length - 1 - k : k]];
-                if (r.Count == 0 || r[^1] != v) r.Add(v);
-            }
-            while (r.Count > 1 && r[0] == r[^1]) r.RemoveAt(r.Count - 1);
-            rings.Add(r);
+            var r = new int[p.V.Length];
+            for (int k = 0; k < r.Length; k++) r[k] = rep[p.V[p.Flip ? r.Length - 1 - k : k]];
+            rings.Add(Ring(r));
         }
 
         // Points that may lie on another polygon's edge, in a grid.
         var isPt = new bool[pool.Count];
         for (int i = 0; i < polys.Count; i++) if (polys[i].Loose && rings[i].Count >= 3) foreach (int v in rings[i]) isPt[v] = true;
-        var onEdges = new Grid(Enumerable.Range(0, pool.Count).Where(i => isPt[i]).ToList(), pool, eps);
+        // Cubes as large as the pieces' edges are long on average: the points crowd along the
+        // cuts, and a segment then passes few cubes of few points each.
+        double length = 0;
+        int edges = 0;
+        for (int i = 0; i < polys.Count; i++)
+            if (polys[i].Loose && rings[i].Count >= 3)
+                foreach (var (u, v) in Edges(rings[i])) { length += (pool[v] - pool[u]).Length; edges++; }
+        var onEdges = new Grid(Enumerable.Range(0, pool.Count).Where(i => isPt[i]).ToList(), pool, eps, length / Math.Max(1, edges));
         var stamp = new int[pool.Count];
         int edgeNo = 0;
         // Each polygon with the points lying on its edges put in.
@@ -447,7 +567,10 @@ internal static class Csg
         // properties vary, they stay as they are.
         var faces = new List<(List<int> Ring, int Poly, bool Bridged)>(polys.Count);
         for (int i = 0; i < polys.Count; i++) if ((!join || !polys[i].Loose) && full[i].Count >= 3) faces.Add((full[i], i, false));
-        foreach (var g in Enumerable.Range(0, polys.Count).Where(i => join && polys[i].Loose && full[i].Count >= 3).GroupBy(i => FaceKey(polys[i], eps)))
+        var keys = new Dictionary<(Manifold, int), (Manifold, long, long, long, long, string)>();
+        (Manifold, long, long, long, long, string) Key(Poly p) =>
+            keys.TryGetValue((p.Src, p.Tri), out var k) ? k : keys[(p.Src, p.Tri)] = FaceKey(p, eps);
+        foreach (var g in Enumerable.Range(0, polys.Count).Where(i => join && polys[i].Loose && full[i].Count >= 3).GroupBy(i => Key(polys[i])))
         {
             var members = g.ToList();
             var joined = members.Count > 1 ? Join(members.SelectMany(i => Edges(full[i])), pool) : null;
@@ -470,30 +593,55 @@ internal static class Csg
         bool Through(int v)
         {
             var q = nb[v];
-            if (q.N != 2) return false;
+            if (q.N != 2 || !loose[v]) return false;
             D3 a = pool[q.A], e = pool[q.B] - a;
             double s = (pool[v] - a).Dot(e) / e.Dot(e);
             return s > 0 && s < 1 && (a + e * s - pool[v]).Length <= eps;
         }
         var drop = Enumerable.Range(0, pool.Count).Where(Through).ToHashSet();
-        var outP = new List<D3>(); var outT = new List<int>(); var outC = np > 3 ? new List<double>() : null;
+        var outP = new List<D3>(pool.Count); var outT = new List<int>(3 * (whole.Count + faces.Count)); var outC = np > 3 ? new List<double>(outT.Capacity * (np - 3)) : null;
         var id = new int[pool.Count];
         Array.Fill(id, -1);
+        void Add(int v)
+        {
+            if (id[v] < 0) { id[v] = outP.Count; outP.Add(pool[v]); }
+            outT.Add(id[v]);
+        }
+        // A whole triangle's corners keep their own properties.
+        foreach (var (v, src, st, flip, _) in whole)
+        {
+            int nc = src.NP - 3;
+            for (int k = 0; k < 3; k++)
+            {
+                Add(v[flip ? 2 - k : k]);
+                if (outC != null) for (int j = 0; j < np - 3; j++) outC.Add(j < nc ? src.C![((3 * st) + (flip ? 2 - k : k)) * nc + j] : 0);
+            }
+        }
         foreach (var (r, pi, bridged) in faces)
         {
-            var ring = drop.Count == 0 || !r.Any(drop.Contains) ? r : r.Where(v => !drop.Contains(v)).ToList();
-            var src = polys[pi].Src; int st = polys[pi].Tri;
+            var ring = drop.Count == 0 || !r.Any(drop.Contains) ? r : Ring(r.Where(v => !drop.Contains(v)));
+            if (ring.Count < 3) continue;
+            var (_, src, st, _, _) = polys[pi];
             void Corner(int v)
             {
-                if (id[v] < 0) { id[v] = outP.Count; outP.Add(pool[v]); }
-                outT.Add(id[v]);
-                if (outC != null) outC.AddRange(Props(src, st, pool[v], np));
+                Add(v);
+                if (outC != null) Props(src, st, pool[v], np, outC);
             }
             if (ring.Count == 3) { Corner(ring[0]); Corner(ring[1]); Corner(ring[2]); continue; }
             foreach (var loop in bridged ? new[] { ring } : Loops(ring))
                 foreach (var (x, y, z) in EarClip(loop, pool, eps)) { Corner(x); Corner(y); Corner(z); }
         }
         return (outP, outT, outC);
+    }
+
+    /// <summary>The points in order, each run of one point taken once (a ring of fewer than
+    /// three points is a sliver that wraps nothing).</summary>
+    static List<int> Ring(IEnumerable<int> points)
+    {
+        var r = new List<int>(points.TryGetNonEnumeratedCount(out int n) ? n : 4);
+        foreach (int v in points) if (r.Count == 0 || r[^1] != v) r.Add(v);
+        while (r.Count > 1 && r[0] == r[^1]) r.RemoveAt(r.Count - 1);
+        return r;
     }
 
     /// <summary>What groups pieces to join: the solid, the plane and the properties (when the
@@ -559,6 +707,21 @@ internal static class Csg
         {
             var ring = outer[i];
             var left = mine[i].OrderByDescending(h => h.Max(v => Flat(v).U)).ToList();
+            double turning = Math.Sign(Edges(ring).Sum(e => Flat(e.Item1).U * Flat(e.Item2).V - Flat(e.Item1).V * Flat(e.Item2).U));
+            // Whether the way from ring[ci] to q leaves into the region, between the edge out
+            // and the edge in: of the copies of a point the ring passes more than once (where
+            // holes were bridged in before), only one holds a given way.
+            bool Holds(int ci, (double U, double V) q)
+            {
+                var (v, a, b) = (Flat(ring[ci]), Flat(ring[(ci + 1) % ring.Count]), Flat(ring[(ci + ring.Count - 1) % ring.Count]));
+                double Turn((double U, double V) d)
+                {
+                    double x = a.U - v.U, y = a.V - v.V, du = d.U - v.U, dv = d.V - v.V;
+                    double t = Math.Atan2(turning * (x * dv - y * du), x * du + y * dv);
+                    return t <= 0 ? t + 2 * Math.PI : t;
+                }
+                return Turn(q) < Turn(b);
+            }
             while (left.Count > 0)
             {
                 var h = left[0]; left.RemoveAt(0);
@@ -577,11 +740,16 @@ internal static class Csg
                         double du = cp.U - hp.U, dv = cp.V - hp.V, l2 = du * du + dv * dv, t = ((wp.U - hp.U) * du + (wp.V - hp.V) * dv) / l2;
                         return t > 0 && t < 1 && Math.Pow((wp.U - hp.U) * dv - (wp.V - hp.V) * du, 2) <= 1e-18 * l2 * l2;
                     });
-                    return !(Blocked(ring) || Blocked(h) || left.Any(Blocked) || Through(ring) || Through(h) || left.Any(Through)
+                    return !(!Holds(ci, hp) || Blocked(ring) || Blocked(h) || left.Any(Blocked) || Through(ring) || Through(h) || left.Any(Through)
                         || !Inside(mid, ring) || Inside(mid, h) || left.Any(r => Inside(mid, r)));
                 }
                 int at = -1, shared = h.FindIndex(ring.Contains);
-                if (shared >= 0) { hi = shared; at = ring.IndexOf(h[hi]); }
+                if (shared >= 0)
+                {
+                    hi = shared;
+                    var way = Flat(h[(hi + 1) % h.Count]);
+                    at = Enumerable.Range(0, ring.Count).Where(c => ring[c] == h[hi]).OrderBy(c => Holds(c, way) ? 0 : 1).First();
+                }
                 else
                 {
                     // The ring's edge met first by a ray from the hole's rightmost point to the
@@ -692,21 +860,19 @@ internal static class Csg
         return loops;
     }
 
-    /// <summary>Points hashed in cubes, each under every cube that the box of half-side eps
-    /// round it reaches; walking the cubes that a segment passes through then meets every
-    /// point within eps of the segment.</summary>
+    /// <summary>Points hashed in cubes of a given size, each under every cube that the box of
+    /// half-side eps round it reaches; walking the cubes that a segment passes through then meets
+    /// every point within eps of the segment.</summary>
     sealed class Grid
     {
         readonly double cell;
         readonly List<D3> pool;
         readonly Dictionary<(long, long, long), List<int>> cubes = new();
 
-        public Grid(List<int> ids, List<D3> pool, double eps)
+        public Grid(List<int> ids, List<D3> pool, double eps, double size)
         {
             this.pool = pool;
-            var box = Box.Of(ids.SelectMany(i => new[] { pool[i].X, pool[i].Y, pool[i].Z }).ToArray());
-            var size = box.Hi - box.Lo;
-            cell = Math.Max(Math.Max(size.X, Math.Max(size.Y, size.Z)) / Math.Max(1, Math.Cbrt(ids.Count)), 8 * eps);
+            cell = Math.Max(size, 8 * eps);
             foreach (int i in ids)
             {
                 var (lo, hi) = (At(pool[i] - new D3(eps, eps, eps)), At(pool[i] + new D3(eps, eps, eps)));
@@ -749,21 +915,18 @@ internal static class Csg
     }
 
     /// <summary>The extra properties at point p of triangle t, interpolated from its corners
-    /// (zero for properties the source does not carry).</summary>
-    static double[] Props(Manifold m, int t, D3 p, int np)
+    /// (zero for properties the source does not carry), added to into.</summary>
+    static void Props(Manifold m, int t, D3 p, int np, List<double> into)
     {
-        var r = new double[np - 3];
-        int nc = m.NP - 3;
-        if (nc <= 0) return r;
+        int nc = m.NP - 3, at = into.Count;
+        for (int j = 3; j < np; j++) into.Add(0);
+        if (nc <= 0) return;
         D3 a = m.V(m.T[3 * t]), b = m.V(m.T[3 * t + 1]), c = m.V(m.T[3 * t + 2]);
         var n = (b - a).Cross(c - a);
         double nn = n.Dot(n);
-        double[] w = nn > 0
-            ? new[] { n.Dot((b - p).Cross(c - p)) / nn, n.Dot((c - p).Cross(a - p)) / nn, n.Dot((a - p).Cross(b - p)) / nn }
-            : new double[] { 1, 0, 0 };
+        var w = nn > 0 ? new D3(n.Dot((b - p).Cross(c - p)), n.Dot((c - p).Cross(a - p)), n.Dot((a - p).Cross(b - p))) * (1 / nn) : new D3(1, 0, 0);
         for (int j = 0; j < Math.Min(nc, np - 3); j++)
-            for (int k = 0; k < 3; k++) r[j] += w[k] * m.C![(3 * t + k) * nc + j];
-        return r;
+            for (int k = 0; k < 3; k++) into[at + j] += w[k] * m.C![(3 * t + k) * nc + j];
     }
 
     /// <summary>A ring that passes a point twice (a sliver whose point lies on two of its edges)
@@ -786,7 +949,8 @@ internal static class Csg
     /// off its base and hold no other point of the polygon within eps, so points lying on an
     /// edge stay vertices of it and no sliver is made while a better ear is left. What no ear
     /// can be cut from (a polygon flat within rounding) is fanned: its edges are shared with
-    /// its neighbours, so it must still be covered.</summary>
+    /// its neighbours, so it must still be covered; a fan triangle on a point twice (where a
+    /// bridged ring passes it again) would only run an edge there and back, and is left out.</summary>
     static List<(int, int, int)> EarClip(List<int> ring, List<D3> pool, double eps)
     {
         var res = new List<(int, int, int)>();
@@ -794,10 +958,14 @@ internal static class Csg
         for (int i = 0; i < ring.Count; i++) n += pool[ring[i]].Cross(pool[ring[(i + 1) % ring.Count]]);
         n = n.Unit;
         var v = new List<int>(ring);
+        int start = 0;
+        // The search goes on from where the last ear was cut, so a polygon takes no more than a
+        // few rounds of it.
         int Ear(double tol)
         {
-            for (int i = 0; i < v.Count; i++)
+            for (int step = 0; step < v.Count; step++)
             {
+                int i = (start + step) % v.Count;
                 int ip = (i + v.Count - 1) % v.Count, iq = (i + 1) % v.Count;
                 D3 p = pool[v[ip]], c = pool[v[i]], q = pool[v[iq]];
                 double baseLen = (q - p).Length;
@@ -821,8 +989,10 @@ internal static class Csg
             if (ear < 0) break;
             res.Add((v[(ear + v.Count - 1) % v.Count], v[ear], v[(ear + 1) % v.Count]));
             v.RemoveAt(ear);
+            start = Math.Max(0, ear - 1);
         }
-        for (int i = 1; i + 1 < v.Count; i++) res.Add((v[0], v[i], v[i + 1]));
+        for (int i = 1; i + 1 < v.Count; i++)
+            if (v[0] != v[i] && v[i] != v[i + 1] && v[i + 1] != v[0]) res.Add((v[0], v[i], v[i + 1]));
         return res;
     }
 
