@@ -304,7 +304,7 @@ namespace lorveTra
             Add(toolbar,
                 modes,
                 Btn("Duplicate", Duplicate_Click),
-                DupGapBox = new TextBox(),
+                DupGapBox = new TextBox { Text = "0" },
                 Btn("Copy", Copy_Click),
                 Btn("Paste", Paste_Click),
                 Btn("Delete", Delete_Click),
@@ -361,13 +361,13 @@ namespace lorveTra
             PaintBoxBtn.Checked += PaintBox_Changed;
             PaintBoxBtn.Unchecked += PaintBox_Changed;
             PaintTolPanel = new StackPanel { Visibility = Visibility.Collapsed };
-            Add(PaintTolPanel, PaintTolSlider = new Slider());
+            Add(PaintTolPanel, PaintTolSlider = new Slider { Minimum = 0.5, Maximum = 85, Value = 5 });
             PaintPanel = new StackPanel();
             Add(PaintPanel,
                 PaintColorChip = new Border(),
-                PaintSizeSlider = new Slider(),
-                PaintStrengthSlider = new Slider(),
-                PaintFeatherBox = new CheckBox { Content = "Feather" },
+                PaintSizeSlider = new Slider { Minimum = 0.1, Maximum = 50, Value = 4 },
+                PaintStrengthSlider = new Slider { Minimum = 0, Maximum = 1, Value = 1 },
+                PaintFeatherBox = new CheckBox { Content = "Feather", IsChecked = true },
                 Btn("Clear paint", ClearPaint_Click),
                 PaintFillBtn,
                 PaintBoxBtn,
@@ -381,14 +381,14 @@ namespace lorveTra
                 ToolBox.Items.Add(SculptEngine.Label(tool));
             ToolBox.SelectedIndex = 0;
             SizePanel = new StackPanel();
-            Add(SizePanel, SizeSlider = new Slider());
+            Add(SizePanel, SizeSlider = new Slider { Minimum = 0.1, Maximum = 50, Value = 4 });
             DepthPanel = new StackPanel();
-            Add(DepthPanel, DepthLabel = new TextBlock(), DepthSlider = new Slider());
+            Add(DepthPanel, DepthLabel = new TextBlock(), DepthSlider = new Slider { Minimum = 0.1, Maximum = 20, Value = 1 });
             StrengthPanel = new StackPanel();
-            Add(StrengthPanel, StrengthSlider = new Slider());
+            Add(StrengthPanel, StrengthSlider = new Slider { Minimum = 0, Maximum = 1, Value = 0.5 });
             FixPanel = new WrapPanel();
             Add(FixPanel,
-                DotSlider = new Slider(),
+                DotSlider = new Slider { Minimum = 0.1, Maximum = 20, Value = 2 },
                 Fix("Strong", "1"),
                 Fix("Medium", "0.5"),
                 Fix("Small", "0.25"),
@@ -454,9 +454,9 @@ namespace lorveTra
                 TexPickBtn = Toggle("Pick", TexPick_Click),
                 TexHint = new TextBlock(),
                 TexGrid = new WrapPanel(),
-                TexSizeSlider = new Slider(),
-                TexDepthSlider = new Slider(),
-                TexAngleSlider = new Slider(),
+                TexSizeSlider = new Slider { Minimum = 1, Maximum = 50, Value = 10 },
+                TexDepthSlider = new Slider { Minimum = 0.1, Maximum = 5, Value = 0.5 },
+                TexAngleSlider = new Slider { Minimum = 0, Maximum = 360, Value = 0 },
                 texRelief,
                 Btn("Apply", ApplyTexture_Click),
                 Btn("Done", TexDone_Click));
@@ -507,8 +507,9 @@ namespace lorveTra
             DockPanel.SetDock(status, Dock.Bottom);
             DockPanel.SetDock(left, Dock.Left);
             DockPanel.SetDock(palette, Dock.Left);
-            DockPanel.SetDock(right, Dock.Right);
-            Add(root, menu, toolbar, status, left, palette, right, view);
+            var rightScroll = new ScrollViewer { Content = right };
+            DockPanel.SetDock(rightScroll, Dock.Right);
+            Add(root, menu, toolbar, status, left, palette, rightScroll, view);
             Content = root;
         }
 
