@@ -324,7 +324,7 @@ public static class EdgeMods
     /// <summary>Chamfers or rounds one edge of the shape: at an outside corner material is cut
     /// away along the edge, at an inside corner it's added. <paramref name="scale"/> is the
     /// shape's stored scale: its geometry lives in unit space, so it's scaled up first and the
-    /// result scaled back.</summary>
+    /// result comes back at that full size, to be installed with a unit scale.</summary>
     public static EditMesh Apply(EditMesh mesh, Vector3 scale, SharpEdge edge, EdgeOp op, float size, int segments,
         IProgress<double>? progress = null)
     {
@@ -382,7 +382,7 @@ public static class EdgeMods
         if (result.Status() != Error.NoError || result.NumTri() == 0 || !(result.Volume() > before * 0.05))
             throw new InvalidOperationException("The size is too large for this edge. Try a smaller one.");
 
-        return ToMesh(result, scale, mirrored);
+        return ToMesh(result, Vector3.One, false);
     }
 
     /// <summary>Rebuilds a solid as an edit mesh back in unit space, with the winding flipped

@@ -22,6 +22,21 @@ public class EdgeModTests
         Assert.True(m.IsClosed());
     }
 
+    // A 20 mm box at scale (2,1,1) is 40 x 20 x 20; a 2 mm chamfer on an edge along x cuts
+    // 2 * 2 / 2 * 40. The result is at full size (the window installs it with a unit scale), and a
+    // mirroring scale still gives an outward winding.
+    [Theory]
+    [InlineData(2f)]
+    [InlineData(-2f)]
+    public void ScaledEdgeKeepsTheScale(float sx)
+    {
+        var box = EditMesh.CreateBox(1, 20);
+        var edge = EdgeMods.SharpEdges(box).First(e => MathF.Abs(e.B.X - e.A.X) > 1);
+        var m = EdgeMods.Apply(box, new Vector3(sx, 1, 1), edge, EdgeOp.Chamfer, 2, 1);
+        Assert.Equal(16000 - 80, BooleanTests.Volume(m), 10.0);
+        Assert.True(m.IsClosed());
+    }
+
     [Fact]
     public void InsideEdgeGainsMaterial()
     {
