@@ -270,10 +270,10 @@ namespace lorveTra
                 // displayed surface.
                 RescaleDots(node, oldScale, bake: true);
                 // Undo puts back the old mesh, scale and shape data; redo puts back the result
-                // with unit scale.
+                // with unit scale and, as the apply did, without the shape data.
                 _undo.Push(label + " " + node.Name,
                            () => { node.Mesh = oldMesh; node.Scale = oldScale; node.RestoreShapeData(oldId, oldParams); },
-                           () => { node.Mesh = result; node.Scale = Vector3.One; });
+                           () => { node.Mesh = result; node.Scale = Vector3.One; node.ResetForEdit(); });
                 Info(cut ? label + " done. Anything that went below the grid was cut off at it." : label + " done.");
             }
             catch (InvalidOperationException inv) when (inv.Message.StartsWith("No open hole"))
@@ -352,8 +352,10 @@ namespace lorveTra
                     // The box margin is 10 percent of the world-space bounds diagonal, but at
                     // least 1: a diagonal of 30 gives 3, and one of 5 gives 1.
                     float pad = MathF.Max(1f, (hi - lo).Length() * 0.1f);
-                    var slab = EditMesh.CreateBox(1, 1f); // unit box: scaled and moved into place
-                    var boxVerts = slab.Positions.Select(p => p * new Vector3(hi.X - lo.X + 2 * pad, hi.Y - lo.Y + 2 * pad, -floor) + new Vector3(lo.X - pad, lo.Y - pad, 0)).ToArray();
+                    // The unit box is centred on the origin: it is scaled and moved to span the
+                    // padded x/y bounds, from a pad below the lowest point up to the floor.
+                    var slab = EditMesh.CreateBox(1, 1f);
+                    var boxVerts = slab.Positions.Select(p => (p + new Vector3(0.5f)) * new Vector3(hi.X - lo.X + 2 * pad, hi.Y - lo.Y + 2 * pad, floor - lo.Z + pad) + (lo - new Vector3(pad))).ToArray();
                     // The subtraction runs in world space, so its positions are mapped back
                     // through the inverse below; vertex colors are carried along.
                     var cut = MeshBoolean.Boolean(new[] { (after, world), (new EditMesh(boxVerts, slab.Indices), Matrix4x4.Identity) }, BoolOp.Subtract);
