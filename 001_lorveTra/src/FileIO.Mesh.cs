@@ -35,13 +35,12 @@ public static partial class FileIO
 
         if (n.Mesh != null)
         {
-            if (n.ShapeId == null || ShapeLibrary.Get(n.ShapeId) == null)
+            // A mesh that is not (or no longer) its library shape is stored whole.
+            if (!SameAsShape(n))
             {
                 d.Positions = Pack(Flatten(n.Mesh.Positions));
                 d.Indices = Pack(n.Mesh.Indices);
             }
-            else if (!SameAsShape(n))
-                d.Positions = Pack(Flatten(n.Mesh.Positions));
             if (n.Mesh.VertexColors is Vector3[] cols)
                 d.Colors = Pack(Flatten(cols));
         }
@@ -73,12 +72,14 @@ public static partial class FileIO
         node.IsHole = d.IsHole;
         node.IsJoined = d.IsJoined;
 
-        if (node.ShapeId != null && ShapeLibrary.Get(node.ShapeId) is { } gen)
+        if (d.Indices == null && node.ShapeId != null && ShapeLibrary.Get(node.ShapeId) is { } gen)
         {
-            // Regenerate from the captured slider values; stored positions (written only
-            // when the mesh no longer matched the generator) replace the generated ones.
+            // Regenerate from the captured slider values, with any stored colours; positions
+            // stored without indices (older files) replace the generated ones.
             node.ShapeParams = gen.Fix(d.Params);
             node.Mesh = gen.Create(node.ShapeParams);
+            if (Colors(node.Mesh.VertexCount) is { } painted)
+                node.Mesh = new EditMesh(node.Mesh.Positions, node.Mesh.Indices, painted);
             if (d.Positions != null)
             {
                 float[] p = UnpackFloats(d.Positions);
@@ -96,23 +97,29 @@ public static partial class FileIO
             var pos = new Vector3[p.Length / 3];
             for (int i = 0; i < pos.Length; i++)
                 pos[i] = new Vector3(p[i * 3], p[i * 3 + 1], p[i * 3 + 2]);
-            Vector3[]? cols = null;
-            if (d.Colors != null)
-            {
-                float[] f = UnpackFloats(d.Colors);
-                if (f.Length == pos.Length * 3)
-                {
-                    cols = new Vector3[pos.Length];
-                    for (int i = 0; i < cols.Length; i++)
-                        cols[i] = new Vector3(f[i * 3], f[i * 3 + 1], f[i * 3 + 2]);
-                }
-            }
-            node.Mesh = new EditMesh(pos, UnpackInts(d.Indices), cols);
+            node.Mesh = new EditMesh(pos, UnpackInts(d.Indices), Colors(pos.Length));
         }
 
         foreach (NodeDto c in d.Children)
             node.AddChild(FromDto(c));
         return node;
+
+        // The stored colours, when there is one per vertex.
+        Vector3[]? Colors(int count)
+        {
+            Vector3[]? cols = null;
+            if (d.Colors != null)
+            {
+                float[] f = UnpackFloats(d.Colors);
+                if (f.Length == count * 3)
+                {
+                    cols = new Vector3[count];
+                    for (int i = 0; i < cols.Length; i++)
+                        cols[i] = new Vector3(f[i * 3], f[i * 3 + 1], f[i * 3 + 2]);
+                }
+            }
+            return cols;
+        }
     }
 
     /// <summary>True when the node's mesh still equals what its shape generator makes

@@ -171,8 +171,8 @@ public class FileIOTests : IDisposable
         for (int i = 0; i < a.Children.Count; i++) AssertSame(a.Children[i], b.Children[i]);
     }
 
-    // A library cylinder, one library box whose mesh was edited since, and a group of a hole
-    // and a painted part.
+    // A library cylinder, one library box whose mesh was edited since, a group of a hole and a
+    // painted part, and a library box with a side filled with paint (it keeps its id and params).
     static List<SceneNode> Design()
     {
         var cyl = new SceneNode { Name = "Cyl", ShapeId = "cylinder", ShapeParams = [5, 30, 12], Position = new(1, 2, 3),
@@ -185,7 +185,9 @@ public class FileIOTests : IDisposable
         group.AddChild(new SceneNode { Name = "Hole", IsHole = true, Mesh = EditMesh.CreateBox(1, 5), PreGroupColor = new(0, 0, 1) });
         group.AddChild(new SceneNode { Name = "Painted", Position = new(0, 9, 0),
             Mesh = new EditMesh(Cube.Positions, Cube.Indices, Cube.Positions.Select(p => p / 20 + new Vector3(0.5f)).ToArray()) });
-        return [cyl, box, group];
+        var filled = new SceneNode { Name = "Filled", ShapeId = "box", ShapeParams = [20, 20, 20, 1] };
+        filled.Mesh = SculptEngine.FillRegion(ShapeLibrary.Get("box").Create(filled.ShapeParams), 0, new(1, 0, 0), new(0.5f));
+        return [cyl, box, group, filled];
     }
 
     [Fact]
@@ -212,6 +214,6 @@ public class FileIOTests : IDisposable
         design.Add(fun);
         var back = FileIO.LoadNodes(FileIO.SaveNodes(design));
         for (int i = 0; i < back.Count; i++) AssertSame(design[i], back[i]);
-        Assert.Same(back[3].Children[0], back[3].GenRoof);
+        Assert.Same(back[^1].Children[0], back[^1].GenRoof);
     }
 }
