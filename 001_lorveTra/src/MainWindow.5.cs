@@ -544,6 +544,8 @@ public partial class MainWindow
             Rotation = src.Rotation,
             Scale = src.Scale,
             Color = src.Color,
+            PreGroupColor = src.PreGroupColor,
+            Alpha = src.Alpha,
             Visible = src.Visible,
             IsHole = src.IsHole,
             IsJoined = src.IsJoined,
