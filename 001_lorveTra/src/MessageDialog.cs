@@ -3,6 +3,7 @@ namespace lorveTra;
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Interop;
 
 // The program's message box: a text and a row of buttons, in the theme's colours and with the
 // dark title bar of the other dialogs.
@@ -37,7 +38,9 @@ public sealed class MessageDialog : Window
     // sized to its content and in the theme's colours.
     internal static void Dress(Window dialog, Window owner, string title)
     {
-        dialog.Owner = owner;
+        // Only a window that has been shown (it has a handle) can own a dialog; WPF throws
+        // otherwise, e.g. for a failure reported while the main window is still being built.
+        if (new WindowInteropHelper(owner).Handle != IntPtr.Zero) dialog.Owner = owner;
         dialog.WindowStartupLocation = WindowStartupLocation.CenterOwner;
         dialog.Title = title;
         dialog.SourceInitialized += (_, _) => TitleBar.Apply(dialog, true);
