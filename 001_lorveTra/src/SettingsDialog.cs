@@ -38,13 +38,8 @@ public sealed class SettingsDialog : Window
         back.IsEnabled = follow.IsChecked != true;
         follow.Click += (_, _) => back.IsEnabled = follow.IsChecked != true;
 
-        var table = new Grid();
-        table.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        table.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        ScaleDialog.AddRow(table, "Snap step (mm)", snap);
-        ScaleDialog.AddRow(table, "Grid size (mm)", grid);
-        ScaleDialog.AddRow(table, "Shape color", shape);
-        ScaleDialog.AddRow(table, "Viewport background", back);
+        var table = ScaleDialog.Table(("Snap step (mm)", snap), ("Grid size (mm)", grid),
+            ("Shape color", shape), ("Viewport background", back));
 
         var panel = new StackPanel { Margin = new Thickness(20, 18, 20, 16), MinWidth = 300 };
         panel.Children.Add(dark);

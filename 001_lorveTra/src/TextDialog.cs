@@ -38,14 +38,8 @@ public sealed class TextDialog : Window
         var styles = new StackPanel { Orientation = Orientation.Horizontal };
         styles.Children.Add(bold);
         styles.Children.Add(italic);
-        var table = new Grid();
-        table.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        table.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        ScaleDialog.AddRow(table, "Font", font);
-        ScaleDialog.AddRow(table, "Style", styles);
-        ScaleDialog.AddRow(table, "Alignment", align);
-        ScaleDialog.AddRow(table, "Letter height (mm)", height);
-        ScaleDialog.AddRow(table, "Thickness (mm)", thickness);
+        var table = ScaleDialog.Table(("Font", font), ("Style", styles), ("Alignment", align),
+            ("Letter height (mm)", height), ("Thickness (mm)", thickness));
 
         var ok = new Button { Content = "OK", IsDefault = true, MinWidth = 84 };
         ok.Click += (_, _) =>
