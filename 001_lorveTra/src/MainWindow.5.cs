@@ -415,9 +415,7 @@ public partial class MainWindow
         _undo.Push("Texture " + NamesOf(inputs.Select(i => i.Node)), () =>
         {
             foreach (var (node, mesh, shapeId, shapeParams, scale) in inputs)
-            {
-                node.Mesh = mesh; node.Scale = scale; node.RestoreShapeData(shapeId, shapeParams);
-            }
+                SetMesh(node, mesh, scale, shapeId, shapeParams, false);
         }, Bake);
         Info("Texture applied.");
     }
