@@ -4,7 +4,6 @@ using System;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media;
 
 // A generator's fields in a dialog of their own: OK (named by the caller) closes it only when every
 // field reads and the generator's own check passes. The values are then the generator's new
@@ -20,11 +19,7 @@ public sealed class GeneratorDialog : Window
         Values = new GenValues(def.Fields);
 
         var inputs = new GenInputs(def);
-        var error = new TextBlock
-        {
-            Foreground = Brushes.IndianRed, TextWrapping = TextWrapping.Wrap,
-            Margin = new Thickness(0, 10, 0, 0), Visibility = Visibility.Collapsed
-        };
+        var error = MessageDialog.ErrorLine();
         void ShowError(string message)
         {
             error.Text = message;

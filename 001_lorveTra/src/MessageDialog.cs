@@ -51,6 +51,13 @@ public sealed class MessageDialog : Window
         dialog.Foreground = (System.Windows.Media.Brush)Application.Current.Resources["TextBrush"];
     }
 
+    // A dialog's error line, hidden until there is an error to show.
+    internal static TextBlock ErrorLine() => new()
+    {
+        Foreground = System.Windows.Media.Brushes.IndianRed, TextWrapping = TextWrapping.Wrap,
+        Margin = new Thickness(0, 10, 0, 0), Visibility = Visibility.Collapsed
+    };
+
     // A row of buttons at the bottom right of a dialog.
     internal static StackPanel ButtonRow(params Button[] buttons)
     {

@@ -4,7 +4,6 @@ using System;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media;
 
 // Asks for everything a text shape is built from: the text, its font, bold and italic, the
 // alignment of its lines, the cap height and the thickness in millimetres.
@@ -29,11 +28,7 @@ public sealed class TextDialog : Window
         var align = new ComboBox { ItemsSource = Enum.GetValues<TextAlign>(), SelectedItem = start.Align, MinWidth = 100 };
         var height = Number(start.Height);
         var thickness = Number(start.Thickness);
-        var error = new TextBlock
-        {
-            Foreground = Brushes.IndianRed, TextWrapping = TextWrapping.Wrap,
-            Margin = new Thickness(0, 10, 0, 0), Visibility = Visibility.Collapsed
-        };
+        var error = MessageDialog.ErrorLine();
 
         var styles = new StackPanel { Orientation = Orientation.Horizontal };
         styles.Children.Add(bold);
