@@ -154,7 +154,8 @@ public static partial class Generators
             // partial doors.
             for (int i = 0; i < doors && M.Problem == null; i++)
             {
-                double mid2 = (i + frac) * gap;
+                double mid2 = Math.Min(Math.Max((i + frac) * gap, i * gap + openingW / 2 + .2 * K),
+                    (i + 1) * gap - openingW / 2 - .2 * K);
                 M.Doors.Add(new WallHole(front.F, "rect", mid2 - openingW / 2, mid2 + openingW / 2,
                     b.Found, b.Found + b.M("doorH"), true, false, dbl, false));
                 Reserve(front, mid2 - openingW / 2, mid2 + openingW / 2);
@@ -196,15 +197,22 @@ public static partial class Generators
                 // plus 0.7·K. With K=1 and a 3-long wall, 1.05 loses to 1.3, so the window spans
                 // 0.7 to 1.9.
                 double span = Math.Max(side.Length * 0.35, winW / 2 + .7 * K);
-                // The counter sits 1.0·K above the foundation and the hatch is 1.1·K tall;
-                // ValidateStore's fixed 2.1 check mirrors these two figures.
-                double floorTop = b.Found + 1.0 * K;
-                M.Service = new WallHole(side.F, "rect", span - winW / 2, span + winW / 2,
-                    floorTop, floorTop + 1.1 * K, false, false, false, false);
-                // The service window is also kept in Windows so it is cut, fitted and counted like
-                // any window; Service holds it separately for the counter shelf in StoreBody.
-                M.Windows.Add(M.Service);
-                Reserve(side, span - winW / 2, span + winW / 2);
+                if (reservedByFace[side.Index].Any(r => span + winW / 2 > r.U0 && span - winW / 2 < r.U1))
+                {
+                    M.Problem ??= "The service window would cut into the doors on its wall. Choose a different entrance wall or move the doors.";
+                }
+                else
+                {
+                    // The counter sits 1.0·K above the foundation and the hatch is 1.1·K tall;
+                    // ValidateStore's fixed 2.1 check mirrors these two figures.
+                    double floorTop = b.Found + 1.0 * K;
+                    M.Service = new WallHole(side.F, "rect", span - winW / 2, span + winW / 2,
+                        floorTop, floorTop + 1.1 * K, false, false, false, false);
+                    // The service window is also kept in Windows so it is cut, fitted and counted like
+                    // any window; Service holds it separately for the counter shelf in StoreBody.
+                    M.Windows.Add(M.Service);
+                    Reserve(side, span - winW / 2, span + winW / 2);
+                }
             }
         }
         int bays = b.V.I("garageBays");
