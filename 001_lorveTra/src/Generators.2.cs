@@ -296,7 +296,7 @@ public static partial class Generators {
                 }
             }
         }
-        foreach (var f in faces.Where(ff => ff.Front ? frontDoor : ff.Back && backDoor)) {
+        foreach (var f in WallFaces(b).Where(ff => ff.Front ? frontDoor : ff.Back && backDoor)) {
             // Only the front door can be doubled: two leaves with a post between them.
             bool dbl = f.Front && b.On("doubleDoor"); double wid = dbl ? 2 * dw + post : dw;
             // Doors are centred at W/2 on both the front and back walls, which are both W long,
