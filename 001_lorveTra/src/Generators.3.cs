@@ -451,13 +451,13 @@ private static List<Tm> WithDormers(BuildSpec b, double zb, List<Tm> roof)
             // + Peak. It is extruded from the set-back frame to DoorFrameW·K past the half-depth.
             var gpts = new List<Vector2>
             {
-                P2(u - dm.Dw / 2, base0 - DoorFrameW * K), P2(u + dm.Dw / 2, base0 - DoorFrameW * K),
-                P2(u + dm.Dw / 2, base1), P2(u, d0 + dm.Peak), P2(u - dm.Dw / 2, base1),
+                P2(u - dm.Ww / 2, base0 - DoorFrameW * K), P2(u + dm.Ww / 2, base0 - DoorFrameW * K),
+                P2(u + dm.Ww / 2, base1), P2(u, d0 + dm.Peak), P2(u - dm.Ww / 2, base1),
             };
             parts.Add(Prism(df, gpts, 0, b.D / 2 + DoorFrameW * K - run));
             double zlow = base0 + dm.Gap;
-            // Each window hole is ww wide and Wh tall, starting Gap above base0.
-            holes.Add(new WallHole(df, style, u - dm.Ww / 2, u + dm.Ww / 2, zlow, zlow + dm.Wh, false, false, false, true));
+            // Each window hole is dw wide and Wh tall, starting Gap above base0.
+            holes.Add(new WallHole(df, style, u - dm.Dw / 2, u + dm.Dw / 2, zlow, zlow + dm.Wh, false, false, false, true));
         }
     }
 
