@@ -284,6 +284,7 @@ public static partial class Generators
         for (int s = 0; s < segs; s++)
         {
             AddTri(0, Ring(1, s), Ring(1, s + 1));
+            AddTri(n, n + Ring(1, s + 1), n + Ring(1, s));
         }
 
         for (int layer = 1; layer < layers; layer++)
@@ -293,6 +294,8 @@ public static partial class Generators
                 int a = Ring(layer, s), b2 = Ring(layer, s + 1), c2 = Ring(layer + 1, s + 1), d = Ring(layer + 1, s);
                 AddTri(a, d, c2);
                 AddTri(a, c2, b2);
+                AddTri(n + a, n + c2, n + d);
+                AddTri(n + a, n + b2, n + c2);
             }
         }
 
@@ -307,7 +310,7 @@ public static partial class Generators
         bool Inside(double x, double y)
         {
             double du = Math.Abs(x / ra), dv = Math.Abs(y / rb);
-            if (shape == "ellipse")
+            if (shape == "ellipse" || round)
             {
                 return Math.Sqrt(du * du + dv * dv) <= 1;
             }
