@@ -428,10 +428,11 @@ public static partial class Generators
         }
 
         // The gable triangles above the eave belong to the roof prism, so the hay door openings
-        // are cut again through the roof solid. The cutters run from −b.K to the hole depth.
+        // are cut again through the roof solid. The cutters run from b.K past the overhang to the
+        // hole depth.
         var roofSolid = BarnRoofSolid(b, zb, out double ridge);
         var solidOpen = Carve(roofSolid,
-            hayDoors.Select(h => Prism(h.F, HoleRing(h, 0), -b.K, b.HoleDepth)).ToList(),
+            hayDoors.Select(h => Prism(h.F, HoleRing(h, 0), -b.K - b.M("overhang"), b.HoleDepth)).ToList(),
             "the hay loft doors");
         parts.Add(solidOpen);
 
