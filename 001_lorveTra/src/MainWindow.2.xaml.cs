@@ -290,7 +290,8 @@ public partial class MainWindow : Window
                 var outs = new List<EditMesh>(jobs.Count);
                 for (int i = 0; i < jobs.Count; i++)
                 {
-                    var p = new Progress<double>(f => progress.Report((i + f) / jobs.Count));
+                    int k = i;
+                    var p = new Progress<double>(f => progress.Report((k + f) / jobs.Count));
                     outs.Add(jobs[i].Paint(srcs[i], baseColors[i], p));
                 }
                 return outs;
@@ -360,16 +361,17 @@ public partial class MainWindow : Window
         // Rebuilding from cloned positions and indices drops the vertex colours. The plain meshes
         // share no arrays with the painted ones kept for undo.
         var plain = painted
-            .Select(m => new EditMesh((Vector3[])m.Positions.Clone(), (int[])m.Indices.Clone()))
+            .Select((m, i) => WithScaleApplied(new EditMesh((Vector3[])m.Positions.Clone(), (int[])m.Indices.Clone()), nodes[i].Scale))
             .ToList();
+        var olds = nodes.Select(n => (n.Scale, n.ShapeId, n.ShapeParams, n.Color)).ToList();
         void Apply(List<EditMesh> meshes)
         {
             for (int i = 0; i < nodes.Count; i++)
             {
                 var n = nodes[i];
                 if (SlotIndex(n) is int s) _quickJoin[s] = n.Mesh = meshes[i]; else n.Mesh = meshes[i];
-                // Both directions reset scale, shape id and params, and set the node colour to
-                // ColorFromHex(null).
+                // Apply resets scale, shape id and params, and sets the node colour to
+                // ColorFromHex(null); undo then restores the earlier values.
                 n.Scale = Vector3.One; n.ShapeId = CustomShapeId; n.ShapeParams = null; n.Color = ColorFromHex(null);
                 if (ReferenceEquals(n, _scene.Selected)) _editMesh = meshes[i];
             }
@@ -377,7 +379,14 @@ public partial class MainWindow : Window
             _modeler?.ViewSelectionChanged();
         }
         Apply(plain);
-        _undo.Push("Clear paint " + NamesOf(nodes), () => Apply(plain), () => Apply(painted));
+        _undo.Push("Clear paint " + NamesOf(nodes), () => Apply(plain), () =>
+        {
+            Apply(painted);
+            for (int i = 0; i < nodes.Count; i++)
+                (nodes[i].Scale, nodes[i].ShapeId, nodes[i].ShapeParams, nodes[i].Color) = olds[i];
+            _scene.Reconcile();
+            _modeler?.ViewSelectionChanged();
+        });
         Info("Paint cleared. Shapes return to their node color.");
     }
 
