@@ -87,7 +87,7 @@ public partial class MainWindow
             if (after == null) consumed.Add(node); // entirely inside a hole: nothing left
 
         List<SceneNode> kept = members.Where(m => !usedHoles.Contains(m) && !consumed.Contains(m)).ToList();
-        List<Slot> nestedGone = SlotsOf(cuts.Where(c => c.After != null).Select(c => c.Node));
+        List<Slot> nestedGone = SlotsOf(cuts.Where(c => c.After == null && !members.Contains(c.Node)).Select(c => c.Node));
         if (kept.Count == 0)
         {
             Info("Nothing is left after cutting the holes.");
@@ -106,7 +106,7 @@ public partial class MainWindow
             foreach (Slot s in taken) _scene.Remove(s.Node);
             foreach (Slot s in nestedGone) _scene.Remove(s.Node);
             _scene.Insert(group, parent, Math.Min(index, parent.Children.Count));
-            for (int k = 0; k < kept.Count; k++) group.AddChild(kept[k], memberXforms[k]);
+            for (int k = 0; k < kept.Count; k++) group.AddChild(kept[k], memberXforms[members.IndexOf(kept[k])]);
             if (unifyColor)
                 foreach (SceneNode m in meshes) m.Color = groupColor;
             else
@@ -122,10 +122,10 @@ public partial class MainWindow
             _scene.Remove(group);
             RestoreSlots(taken);
             RestoreSlots(nestedGone);
-            for (int k = 0; k < members.Count; k++)
+            for (int k = 0; k < meshes.Count; k++)
             {
-                members[k].PreGroupColor = null;
-                if (unifyColor) members[k].Color = oldColors[k];
+                meshes[k].PreGroupColor = null;
+                if (unifyColor) meshes[k].Color = oldColors[k];
             }
             foreach ((SceneNode node, EditMesh before, EditMesh? after) in cuts)
                 if (after != null)
@@ -385,7 +385,7 @@ public partial class MainWindow
         }
 
         // Snapshots taken now; the connectivity pass runs off the UI thread.
-        var snaps = sources.Select(src => (src.Name, src.Color, src.IsHole, src.WorldMatrix,
+        var snaps = sources.Select(src => (src.Name, src.Color, src.IsHole, src.LocalMatrix,
             Mesh: new EditMesh(src.Mesh.Positions.ToArray(), src.Mesh.Indices.ToArray(),
                 (Vector3[]?)src.Mesh.VertexColors?.Clone()))).ToList();
 
