@@ -117,7 +117,7 @@ public partial class MainWindow : Window
     // Themes the native window frame to match.
     private void ApplyTitleBarTheme()
     {
-        TitleBar.Apply(this, false);
+        TitleBar.Apply(this, _darkTheme);
     }
 
     private void LoadUserShapes()
