@@ -448,7 +448,7 @@ public partial class MainWindow
     }
 
     /// <summary>Applies the current theme to the title bar.</summary>
-    private void ApplyTitleBarTheme() => TitleBar.Apply(this, false);
+    private void ApplyTitleBarTheme() => TitleBar.Apply(this, _darkTheme);
 
     private void LoadUserShapes()
     {
