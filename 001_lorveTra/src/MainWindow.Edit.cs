@@ -174,7 +174,7 @@ public partial class MainWindow
                 var width = mode != gap
                     ? WidthAlong(roots, right) + MathF.Max(mode - WidthAlong(copies, right), 0)
                     : 0;
-                var steps = roots.Select(n => MathF.Max(n.Position.X, 0)).ToList();
+                var steps = roots.Select(n => WidthAlong(new[] { n }, right)).ToList();
                 if (snap > 0 || gap > 0)
                 {
                     for (var i = 0; i < roots.Count; i++)
