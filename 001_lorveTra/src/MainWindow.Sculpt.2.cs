@@ -215,7 +215,7 @@ namespace lorveTra
             EditMesh oldMesh = node.Mesh;
             Vector3 oldScale = node.Scale;
             string oldId = node.ShapeId;
-            float[] oldParams = node.ShapeParams;
+            float[] oldParams = node.ShapeParams?.ToArray();
             EditMesh src = WithScaleApplied(oldMesh, oldScale);
 
             Info("Sculpting: " + label + " in progress. This may take a moment.");
@@ -237,7 +237,7 @@ namespace lorveTra
                 UpdatePanels();
                 RefreshProps();
                 _undo.Push(label + " " + node.Name, () => ApplyResult(node, oldMesh, oldScale, oldId, oldParams),
-                    () => ApplyResult(node, result, oldScale, AppSettings.SculptedShapeId, node.ShapeParams));
+                    () => ApplyResult(node, result, Vector3.One, AppSettings.SculptedShapeId, node.ShapeParams));
                 Info(label + " done.");
             }
             catch (InvalidOperationException ex) when (ex.Message.StartsWith("No open hole"))
