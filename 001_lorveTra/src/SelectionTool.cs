@@ -493,7 +493,7 @@ public sealed class SelectionTool
             int fi2 = frame.Map[2];
             _anchorLocal = With(With(With(lc, fi0, _hx * frame.Sgn[0] > 0 ? Comp(frame.LocalMin, fi0) : Comp(frame.LocalMax, fi0)),
                 fi1, _hy * frame.Sgn[1] > 0 ? Comp(frame.LocalMin, fi1) : Comp(frame.LocalMax, fi1)),
-                fi2, -frame.Sgn[2] > 0 ? Comp(frame.LocalMin, fi2) : Comp(frame.LocalMax, fi2));
+                fi2, frame.Sgn[2] > 0 ? Comp(frame.LocalMin, fi2) : Comp(frame.LocalMax, fi2));
             _planeNormal = frame.Axis(2);
         }
         _anchorWorld = Vector3.Transform(_anchorLocal, node.WorldMatrix);
