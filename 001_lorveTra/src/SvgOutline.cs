@@ -147,6 +147,19 @@ public static class SvgOutline
             return double.Parse(tokens[i++], CultureInfo.InvariantCulture);
         }
 
+        // Arc flags are single digits and may be written run together with
+        // the numbers that follow them.
+        bool NextFlag()
+        {
+            if (i < tokens.Count && tokens[i].Length > 1 && tokens[i][0] is ('0' or '1'))
+            {
+                char f = tokens[i][0];
+                tokens[i] = tokens[i][1..];
+                return f == '1';
+            }
+            return Next() != 0;
+        }
+
         Vector2 NextPt(bool rel)
         {
             float x = (float)Next(), y = (float)Next();
@@ -235,7 +248,7 @@ public static class SvgOutline
                 case 'A':
                 {
                     double rx = Next(), ry = Next(), ang = Next();
-                    bool large = Next() != 0, sweep = Next() != 0;
+                    bool large = NextFlag(), sweep = NextFlag();
                     Vector2 end = NextPt(rel);
                     Arc(pos, rx, ry, ang, large, sweep, end, Add);
                     break;
