@@ -519,7 +519,6 @@ public static class Texturing
             float phi = MathF.Min(1f, MathF.Max(0f, (MathF.Abs(fn.Z) - 0.3f) / 0.3f));
             mix = phi * phi * (3f - 2f * phi);
             float s = mix * hy + (1f - mix) * hz;
-            if (engraved) s = 1f - s;
             positions[i] = o + n * (sign * s);
         }
         progress?.Report(0.95);
