@@ -241,12 +241,12 @@ public sealed class Gizmo
                     var step = MathF.PI / 12;      // 15 degrees
                     d = MathF.Round(d / step) * step;
                }
-               Node.Rotation = _startRot * System.Numerics.Quaternion.CreateFromAxisAngle(Axes[_axis], d);
+               Node.Rotation = System.Numerics.Quaternion.CreateFromAxisAngle(Axes[_axis], d) * _startRot;
                // Several selected rotate as one about the pivot, each object also turning in place.
                var rot = System.Numerics.Quaternion.CreateFromAxisAngle(Axes[_axis], d);
                foreach(var (e, s) in ExtraStarts)
                {
-                    e.Rotation = s.Rotation * rot;
+                    e.Rotation = rot * s.Rotation;
                     e.Position = _pivot + System.Numerics.Vector3.Transform(s.Position - _pivot, rot);
                }
                if(ExtraStarts.Count > 0)
