@@ -78,7 +78,7 @@ public static class Pairing
         }
         if (fans.Count == 0)
         {
-            return null;
+            return SplitFromPartners(tris, basePartner);
         }
         var budget = MaxAttempts;
         bool flipped;
