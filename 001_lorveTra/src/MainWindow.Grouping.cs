@@ -461,13 +461,13 @@ public partial class MainWindow
             Info("Select a mesh to separate.");
             return;
         }
-        // Each source is copied into new arrays, along with its name, color, hole flag and world
+        // Each source is copied into new arrays, along with its name, color, hole flag and local
         // matrix. Vertex colors are cloned only when present, otherwise they stay null.
         state.snaps = state.sources.Select(src => (
             src.Name,
             src.Color,
             src.IsHole,
-            src.WorldMatrix,
+            src.LocalMatrix,
             new EditMesh(src.Mesh.Positions.ToArray(), src.Mesh.Indices.ToArray(), (Vector3[])src.Mesh.VertexColors?.Clone())))
             .ToList();
         state.splits = new List<(int, List<SceneNode>)>();
@@ -663,7 +663,7 @@ public partial class MainWindow
         public MainWindow window;
         public List<SceneNode> sources;
         /// <summary>
-        /// One entry per source, in the same order: name, color, hole flag, world matrix and copied
+        /// One entry per source, in the same order: name, color, hole flag, local matrix and copied
         /// mesh.
         /// </summary>
         public List<(string, Vector3, bool, Matrix4x4, EditMesh)> snaps;
@@ -675,13 +675,13 @@ public partial class MainWindow
 
         /// <summary>
         /// Splits each snapshot into its connected pieces off the UI thread; a source of more than
-        /// one piece adds its pieces, placed in the world where the source stood, to splits.
+        /// one piece adds its pieces, placed where the source stood, to splits.
         /// </summary>
         public async Task Split(IProgress<double> progress)
         {
             for (int k = 0; k < snaps.Count; k++)
             {
-                var (name, color, hole, world, mesh) = snaps[k];
+                var (name, color, hole, local, mesh) = snaps[k];
                 progress.Report((double)k / snaps.Count);
                 var pieces = await MeshBoolean.RunBig(() => mesh.SplitComponents());
                 if (pieces.Count <= 1) continue;
@@ -690,7 +690,7 @@ public partial class MainWindow
                     var n = FileIO.Centered($"{name} {i + 1}", piece);
                     n.Color = color;
                     n.IsHole = hole;
-                    Matrix4x4.Decompose(n.LocalMatrix * world, out var scale, out var rotation, out var position);
+                    Matrix4x4.Decompose(n.LocalMatrix * local, out var scale, out var rotation, out var position);
                     new Xform(position, rotation, scale).Apply(n);
                     return n;
                 }).ToList();
