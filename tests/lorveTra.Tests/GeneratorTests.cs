@@ -51,6 +51,37 @@ public class GeneratorTests
                 }
     }
 
+    // A type's preset in the stored form: checks as 0/1, choices as their option's index.
+    static Dictionary<string, double> Preset(GenDef def, string type)
+    {
+        double Stored(string key, object value)
+        {
+            var f = def.Fields.Single(f => f.Key == key);
+            return value is string s ? Array.FindIndex(f.Options, o => o.Value == s) : value is bool on ? (on ? 1 : 0) : (double)value;
+        }
+        var stored = def.Presets!("type", type).ToDictionary(p => p.Key, p => Stored(p.Key, p.Value));
+        stored["type"] = Stored("type", type);
+        return stored;
+    }
+
+    // The back door is cut into the back wall, also where that wall has no windows.
+    [Theory]
+    [InlineData("modernHouse")]
+    [InlineData("carGarage")]
+    public void BackDoorIsCutWithoutBackWindows(string type)
+    {
+        var def = Def("building");
+        double Volume(double backDoor)
+        {
+            var v = new GenValues(def.Fields, Preset(def, type)).With(new Dictionary<string, double> { ["backDoor"] = backDoor, ["winBack"] = 0 });
+            Assert.Null(def.Validate(v));
+            var body = def.Build(v);
+            Assert.True(body.IsClosed());
+            return BooleanTests.Volume(body);
+        }
+        Assert.True(Volume(1) < Volume(0) - 0.1);
+    }
+
     [Fact]
     public void ValidateRefusesWithItsMessage()
     {

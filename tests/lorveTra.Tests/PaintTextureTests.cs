@@ -50,6 +50,10 @@ public class PaintTextureTests
             var upper = m.Positions.Where(p => p.Z > 1).ToArray();
             Assert.Equal(engraved ? 20f : 22f, upper.Max(p => p.Z), 2);
             Assert.Equal(engraved ? 18f : 20f, upper.Min(p => p.Z), 2);
+            // The light stripe rises, or sinks when engraved; the dark one stays on the face.
+            var face = upper.Where(p => p.Z > 15 && MathF.Abs(p.Y) < 9.5f).ToArray();
+            Assert.All(face.Where(p => p.X is > 0.5f and < 3.5f), p => Assert.Equal(engraved ? 18f : 22f, p.Z, 1));
+            Assert.All(face.Where(p => p.X is > 6.5f and < 8.5f), p => Assert.Equal(20f, p.Z, 1));
             Assert.All(m.Positions, p => Assert.True(p.Z >= 0 && MathF.Abs(p.X) <= 10 && MathF.Abs(p.Y) <= 10, p.ToString()));
         }
     }

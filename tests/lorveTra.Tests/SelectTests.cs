@@ -50,8 +50,23 @@ public class SelectTests
         Assert.False(g.Dragging);
     }
 
+    // A ring turns each object about the world axis, whatever its start rotation.
     [Fact]
-    public void ResizeByAFaceHandleKeepsTheOppositeFaceInPlace()
+    public void GizmoRotateTurnsAboutTheWorldAxis()
+    {
+        var turned = Quaternion.CreateFromAxisAngle(Vector3.UnitZ, MathF.PI / 2);
+        var node = new SceneNode { Rotation = turned };
+        var other = new SceneNode { Position = new(0, 30, 0), Rotation = turned };
+        var g = new Gizmo { Mode = TransformMode.Rotate, Node = node, Extras = [other] };
+        Assert.True(g.Begin(0, new Ray(new(100, 0, 10), -Vector3.UnitX), 100));
+        g.Update(new Ray(new(100, 10, 0), -Vector3.UnitX));
+        g.End();
+        foreach (var n in new[] { node, other })
+            Assert.Equal(1f, MathF.Abs(Vector3.Transform(Vector3.UnitX, n.Rotation).Z), 4);
+    }
+
+    [Fact]
+    public void ResizeKeepsTheOppositeFaceOrBottomCornerInPlace()
     {
         var node = Node(Vector3.Zero);
         var roots = new[] { node };
@@ -67,5 +82,17 @@ public class SelectTests
         tool.End();
         Assert.Equal(new Vector3(1.5f, 1, 1), node.Scale);
         Assert.Equal(new Vector3(5, 0, 0), node.Position);
+
+        // A corner cube with Shift scales uniformly about the opposite bottom corner.
+        node = Node(Vector3.Zero);
+        roots = [node];
+        tool.Layout(roots, cam);
+        var corner = tool.Handles.Single(h => h.Kind == HandleKind.Corner && h.Hx == 1 && h.Hy == 1);
+        Assert.True(tool.BeginHandle(corner, roots, RayTo(cam, corner.Center), cam));
+        tool.Drag(RayTo(cam, corner.Center + new Vector3(10, 10, 0)), true, 0);
+        tool.End();
+        Assert.Equal(new Vector3(1.5f), node.Scale);
+        var world = node.Mesh!.Positions.Select(p => Vector3.Transform(p, node.WorldMatrix)).ToArray();
+        Assert.Equal((-10f, -10f, 0f), (world.Min(p => p.X), world.Min(p => p.Y), world.Min(p => p.Z)));
     }
 }

@@ -13,7 +13,7 @@ public class SvgTests
     }
 
     [Fact]
-    public void ReadsPathRectAndCircleAndSkipsUnfilledShapes()
+    public void ReadsPathsArcsRectAndCircleAndSkipsUnfilledShapes()
     {
         var polys = Read("""
             <path d="M0 0 h10 v10 Z"/>
@@ -22,12 +22,16 @@ public class SvgTests
             <circle cx="50" cy="5" r="3" style="stroke:black; fill : none"/>
             <circle cx="50" cy="5" r="3"/>
             <defs><rect width="9" height="9"/></defs>
+            <path d="M0 0 a5 5 0 1010 0 Z"/>
             """);
-        Assert.Equal(3, polys.Count);
+        Assert.Equal(4, polys.Count);
         Assert.Equal([new(0, 0), new(10, 0), new(10, -10)], polys[0]);
         Assert.Equal([new(20, 0), new(25, 0), new(25, -4), new(20, -4)], polys[1]);
         Assert.All(polys[2], p => Assert.Equal(3f, Vector2.Distance(p, new(50, -5)), 4));
         Assert.True(polys[2].Count > 32);
+        // The arc's flags written run together with its end point: a half circle about (5, 0).
+        Assert.All(polys[3], p => Assert.Equal(5f, Vector2.Distance(p, new(5, 0)), 3));
+        Assert.Equal(new Vector2(10, 0), polys[3][^1]);
     }
 
     [Fact]
