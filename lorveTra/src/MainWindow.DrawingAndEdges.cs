@@ -20,7 +20,7 @@ namespace lorveTra;
 
 public partial class MainWindow
 {
-    // ---- free-form drawing (#79) -----------------------------------------
+    // ---- free-form drawing -----------------------------------------
 
     private void SelectAll()
     {
@@ -47,7 +47,7 @@ public partial class MainWindow
         if (kind != null)
         {
             // Drawing and plane-picking are the same kind of "pick a face" mode, so they
-            // take each other's place rather than layering (#130).
+            // take each other's place rather than layering.
             SetRuler(false);
             SetMagnet(false);
             if (_planePicking) SetEdgeOp(null);
@@ -57,7 +57,7 @@ public partial class MainWindow
         }
         else ClearDraw();
 
-        // Settled per #156: orient the plane looking down at the drawing, but only on the
+        // Orient the plane looking down at the drawing, but only on the
         // *first* click. Re-switching extrude/revolve mid-sketch or re-clicking the same
         // button must not snap the view.
         var fromIdle = kind != null && _drawKind == null;
@@ -135,7 +135,7 @@ public partial class MainWindow
         }
     }
 
-    /// <summary>Looks down the plane's normal, with its own up kept up (#156).</summary>
+    /// <summary>Looks down the plane's normal, with its own up kept up.</summary>
     private void TopDownView()
     {
         // The frame's second row is the plane's local +Y, kept pointing up on screen.
@@ -160,7 +160,7 @@ public partial class MainWindow
         _drawClickTick = now;
         _drawClickX = x;
         _drawClickY = y;
-        // A double-click finishes the draw once the outline has three points (#78).
+        // A double-click finishes the draw once the outline has three points.
         if (doubleClick && _drawPts.Count >= 3)
         {
             _drawDrag = null; // the second click is a close, not a drag
@@ -194,7 +194,7 @@ public partial class MainWindow
             // Out-tangent follows the drag...
             n.Out = p == n.P ? null : p;
             // ...and a revolve profile is kept on its side of the axis by clamping the
-            // bulge into the corner rather than dropping it (#91).
+            // bulge into the corner rather than dropping it.
             if (_drawKind == DrawKind.Revolve && n.Out is { } o)
                 n.Out = new Vector2(MathF.Min(o.X, 2 * n.P.X), o.Y);
             // The in-tangent mirrors the out-tangent, keeping the curve smooth
@@ -223,7 +223,7 @@ public partial class MainWindow
                 return true;
             case Key.Escape:
                 // First Esc clears the shape being drawn; pressed again on an empty
-                // page it exits the draw tool (#91).
+                // page it exits the draw tool.
                 if (_drawPts.Count > 0) ClearDraw();
                 else SetDrawKind(null);
                 return true;
@@ -275,7 +275,7 @@ public partial class MainWindow
             Name = $"{name} {++_counter}",
             Mesh = mesh,
             Color = NewShapeColor(),
-            // Drawn on the work plane, so the shape stands as the plane stands (#79);
+            // Drawn on the work plane, so the shape stands as the plane stands;
             // centred on the drawing.
             Rotation = Quaternion.Normalize(Quaternion.CreateFromRotationMatrix(_planeFrame)),
             Position = Vector3.Transform(new Vector3(center, 0), _planeFrame),
@@ -291,7 +291,7 @@ public partial class MainWindow
     }
 
     /// <summary>Lines for the drawing surface's points and the outline so far, each
-    /// point squared in like the sketch or texture handles (#79, #80, #111). Placed
+    /// point squared in like the sketch or texture handles. Placed
     /// points are green, the start point larger and pink, and curve handles with
     /// their links amber.</summary>
     private List<(Vector3 Color, Vector3[] Segments)> BuildDrawOverlay()
@@ -319,7 +319,7 @@ public partial class MainWindow
             layers.Add((DrawGreen, Segments(sampled.Select(W).ToList())));
             // Once the outline is closed, preview its closing segment - from the last
             // placed point around back to the start - so the result is visible before
-            // the draw is finished (#78).
+            // the draw is finished.
             if (cur.Count > 2)
             {
                 // The code treats the closed sample's points beyond the open sample's count as the
@@ -342,10 +342,10 @@ public partial class MainWindow
         {
             // The check compares identity, so only the first node is drawn pink.
             if (ReferenceEquals(node, _drawPts[0]))
-                start.AddRange(Square(W, node.P, s0 * 1.5f)); // pink: the loop closes onto it (#78)
+                start.AddRange(Square(W, node.P, s0 * 1.5f)); // pink: the loop closes onto it
             else
                 normal.AddRange(Square(W, node.P, s0));
-            // Each curving point shows its in-arm and out-arm (#80), with a small
+            // Each curving point shows its in-arm and out-arm, with a small
             // marker at each handle's end.
             if (node.In is { } qi)
             {
@@ -384,7 +384,7 @@ public partial class MainWindow
         return line;
     }
 
-    /// <summary>A curve handle's marker, squared in like the sketch's control points (#80).</summary>
+    /// <summary>A curve handle's marker, squared in like the sketch's control points.</summary>
     private static Vector3[] Square(Func<Vector2, Vector3> toWorld, Vector2 c, float s)
     {
         // Corners at ±s around c are mapped to world and returned as four edge pairs, so the side
@@ -396,7 +396,7 @@ public partial class MainWindow
         return [a, b, b, d, d, e, e, a];
     }
 
-    /// <summary>The keys for the active drawing tool (instruction #65: consolidated pill).</summary>
+    /// <summary>The keys for the active drawing tool.</summary>
     private void UpdateDrawHelp()
     {
         if (_drawKind is not { } kind)
