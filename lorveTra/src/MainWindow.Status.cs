@@ -36,8 +36,8 @@ public partial class MainWindow : Window
             }
         }
         else sel = "No selection";
-        // Only top-level nodes are summed, a node without a mesh counts as zero, and the 0L keeps
-        // the sum in long.
+        // Every node in the scene is summed (Scene.Nodes walks the whole tree), a node without a
+        // mesh counts as zero, and the 0L keeps the sum in long.
         var total = _scene.Nodes.Sum(static n2 => n2.Mesh?.TriangleCount ?? 0L);
         StatusText.Text = $"{sel}  |  {total:N0} tris total  |  {_gl.GlInfo}  |  " +
             "LMB: select/drag handle, RMB: orbit, MMB: pan, wheel: zoom, Q/W/E/R/B: select/move/rotate/scale/sculpt";
