@@ -427,12 +427,12 @@ public static partial class Generators
                 return "The dormers are too tall for this roof. Use a smaller dormer window, a steeper roof pitch, or a deeper building.";
             // Each dormer gets W / n of the roof width, and that share must exceed the dormer's
             // own width by at least SlideOverlap * K.
-            if (spec.W / n - d.Dw < SlideOverlap * spec.K)
+            if (spec.W / n - d.WindowW < SlideOverlap * spec.K)
                 return "Too many dormers, or dormers too wide, for the width of the roof. Use fewer or narrower dormers.";
             var shape = v.S("window") == "arched" ? "arch" : v.S("window") == "round" ? "circle" : "rect";
             // A sample hole of dormer window size, in a unit frame at the origin, is used only to
             // count the parts one dormer window produces.
-            var hole = new WallHole(new WallFrame(Vector3.Zero, Vector3.UnitX, Vector3.UnitY), shape, 0, d.Ww, 0, d.Wh, false, false, false, true);
+            var hole = new WallHole(new WallFrame(Vector3.Zero, Vector3.UnitX, Vector3.UnitY), shape, 0, d.BodyW, 0, d.Wh, false, false, false, true);
             // The per-window count is multiplied by the number of dormers, and doubled when both
             // slopes get them.
             dn = n * (v.S("dormerSide") == "both" ? 2 : 1) * HoleParts(spec, hole).Count;

@@ -383,9 +383,9 @@ private static string RoofStyle(BuildSpec b)
 private static bool HasDormers(BuildSpec b)
     => !b.HalfRound && b.V.Has("dormers") && b.V.I("dormers") > 0 && RoofStyle(b) == "gable";
 
-// Window and dormer widths, window height, slope run, the window's rise above the dormer foot,
+// Dormer body and window widths, window height, slope run, the window's rise above the dormer foot,
 // the foot (wall dip), wall and peak heights.
-private readonly record struct DormerSpec(double Ww, double Dw, double Wh, double Run, double Gap, double Foot, double Wall, double Peak);
+private readonly record struct DormerSpec(double BodyW, double WindowW, double Wh, double Run, double Gap, double Foot, double Wall, double Peak);
 
 // Geometry only: dormer widths, window height, slope run, wall dip, wall and peak heights.
 private static DormerSpec DormerGeom(BuildSpec b)
@@ -451,13 +451,13 @@ private static List<Tm> WithDormers(BuildSpec b, double zb, List<Tm> roof)
             // + Peak. It is extruded from the set-back frame to DoorFrameW·K past the half-depth.
             var gpts = new List<Vector2>
             {
-                P2(u - dm.Ww / 2, base0 - DoorFrameW * K), P2(u + dm.Ww / 2, base0 - DoorFrameW * K),
-                P2(u + dm.Ww / 2, base1), P2(u, d0 + dm.Peak), P2(u - dm.Ww / 2, base1),
+                P2(u - dm.BodyW / 2, base0 - DoorFrameW * K), P2(u + dm.BodyW / 2, base0 - DoorFrameW * K),
+                P2(u + dm.BodyW / 2, base1), P2(u, d0 + dm.Peak), P2(u - dm.BodyW / 2, base1),
             };
             parts.Add(Prism(df, gpts, 0, b.D / 2 + DoorFrameW * K - run));
             double zlow = base0 + dm.Gap;
-            // Each window hole is dw wide and Wh tall, starting Gap above base0.
-            holes.Add(new WallHole(df, style, u - dm.Dw / 2, u + dm.Dw / 2, zlow, zlow + dm.Wh, false, false, false, true));
+            // Each window hole is WindowW wide and Wh tall, starting Gap above base0.
+            holes.Add(new WallHole(df, style, u - dm.WindowW / 2, u + dm.WindowW / 2, zlow, zlow + dm.Wh, false, false, false, true));
         }
     }
 
