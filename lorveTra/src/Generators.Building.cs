@@ -432,7 +432,7 @@ public static partial class Generators
             var shape = v.S("window") == "arched" ? "arch" : v.S("window") == "round" ? "circle" : "rect";
             // A sample hole of dormer window size, in a unit frame at the origin, is used only to
             // count the parts one dormer window produces.
-            var hole = new WallHole(new WallFrame(Vector3.Zero, Vector3.UnitX, Vector3.UnitY), shape, 0, d.BodyW, 0, d.Wh, false, false, false, true);
+            var hole = new WallHole(new WallFrame(Vector3.Zero, Vector3.UnitX, Vector3.UnitY), shape, 0, d.WindowW, 0, d.Wh, false, false, false, true);
             // The per-window count is multiplied by the number of dormers, and doubled when both
             // slopes get them.
             dn = n * (v.S("dormerSide") == "both" ? 2 : 1) * HoleParts(spec, hole).Count;
