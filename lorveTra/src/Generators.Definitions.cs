@@ -136,10 +136,10 @@ public static partial class Generators {
     };
 
     /// <summary>Samples <paramref name="f"/> at n + 1 evenly spaced points from 0 to 1.</summary>
-    internal static (double u, double v)[] se(int n, Func<double, (double u, double v)> f) => [.. Enumerable.Range(0, n + 1).Select(i => f((double)i / n))];
+    internal static (double u, double v)[] SampleEvenly(int n, Func<double, (double u, double v)> f) => [.. Enumerable.Range(0, n + 1).Select(i => f((double)i / n))];
 
     /// <summary>Maps +z onto the unit vector <paramref name="d"/>, translated to <paramref name="p"/>.</summary>
-    internal static Matrix4x4 sk(Vector3 d, Vector3 p) =>
+    internal static Matrix4x4 AimZAt(Vector3 d, Vector3 p) =>
         Matrix4x4.CreateRotationY(MathF.Acos(Math.Clamp(d.Z, -1, 1))) * Matrix4x4.CreateRotationZ(MathF.Atan2(d.Y, d.X)) * Matrix4x4.CreateTranslation(p);
 
     /// <summary>
@@ -147,7 +147,7 @@ public static partial class Generators {
     /// spikeMax. With spikeChance 0.1 and a hash of 0.95 it gives spikeMax * 0.05 / 0.1, half of
     /// spikeMax. Otherwise it returns 0.
     /// </summary>
-    private static double ss(double i, double j, double k, double spikeChance, double spikeMax, double off) {
+    private static double SpikeHeight(double i, double j, double k, double spikeChance, double spikeMax, double off) {
         double id = Hash(i + off, j + 101.7, k + 53.1);
         return id > 1 - spikeChance ? spikeMax * (id - (1 - spikeChance)) / spikeChance : 0;
     }
@@ -159,8 +159,8 @@ public static partial class Generators {
     /// </summary>
     private static double SpikeLift(double i, double j, double k, (int, int, int)[] steps, [Optional, DefaultParameterValue(0)] int wrap,
         string shape, double cell, double spikeChance, double spikeMax, double off) {
-        double b = 0.25 * cell * Hash(i + off, j, k), v = ss(i, j, k, spikeChance, spikeMax, off);
-        foreach (var (di, dj, dk) in steps) { double x = i + di; if (wrap > 0) x = (x % wrap + wrap) % wrap; v = Math.Max(v, 0.5 * ss(x, j + dj, k + dk, spikeChance, spikeMax, off)); }
+        double b = 0.25 * cell * Hash(i + off, j, k), v = SpikeHeight(i, j, k, spikeChance, spikeMax, off);
+        foreach (var (di, dj, dk) in steps) { double x = i + di; if (wrap > 0) x = (x % wrap + wrap) % wrap; v = Math.Max(v, 0.5 * SpikeHeight(x, j + dj, k + dk, spikeChance, spikeMax, off)); }
         return b + v;
     }
     private static Vector3 DomeVertex(int i, int j, int sides, int rings, double ea, double eb, double eh, string shape, double cell,

@@ -637,19 +637,19 @@ namespace lorveTra
                 case "tapered":
                     return new[] { (0.0, 0.0), (t, H) };
                 case "curved":
-                    return se(16, u => (t * u * u, u * H));
+                    return SampleEvenly(16, u => (t * u * u, u * H));
                 case "hourglass":
                     // R equals t at u = 0 and u = 1 and narrows to 0.5·t at u = 0.5.
-                    return se(16, u => (t * (0.5 + (u - 0.5) * (u - 0.5) * 2), u * H));
+                    return SampleEvenly(16, u => (t * (0.5 + (u - 0.5) * (u - 0.5) * 2), u * H));
                 case "vase":
                     // The inverse of hourglass: 0.5·t at both ends and t at u = 0.5.
-                    return se(16, u => (t * (0.5 + u * (1 - u) * 2), u * H));
+                    return SampleEvenly(16, u => (t * (0.5 + u * (1 - u) * 2), u * H));
                 case "cove":
                     double cove = H * 0.15, bead = H * BarnFrameW;
                     var p = new List<( double R, double Z)> { (t, 0), (t, cove) };
                     // Skip(1) drops the first generated point; at u = 0 the lambda gives (t,
                     // cove), which is already in the list.
-                    p.AddRange(se(8, u => (t * (1 - Math.Sin(u * Math.PI / 2)), cove + (H - bead - cove) * Math.Sin(u * Math.PI / 2)))
+                    p.AddRange(SampleEvenly(8, u => (t * (1 - Math.Sin(u * Math.PI / 2)), cove + (H - bead - cove) * Math.Sin(u * Math.PI / 2)))
                         .Skip(1));
                     p.Add((t * 0.6, H - cove));
                     p.Add((t, H - cove));
@@ -657,7 +657,7 @@ namespace lorveTra
                     return p.ToArray();
                 case "doubleBulge":
                     // R runs from 0.6·t at the ends to t at u = 0.5.
-                    return se(32, u => (t * (0.6 + 0.4 * Math.Sin(u * Math.PI)), u * H));
+                    return SampleEvenly(32, u => (t * (0.6 + 0.4 * Math.Sin(u * Math.PI)), u * H));
                 default:
                     // Any style name not matched above throws, so a new style needs a case here.
                     throw new InvalidOperationException($"Unknown pedestal style: {style}");
