@@ -401,7 +401,7 @@ namespace lorveTra
             var imported = new Manifold[src.Count];
             // Each index writes only its own slot, so the parallel import needs no locking.
             Parallel.For(0, src.Count, i => imported[i] = ToManifold(src[i]));
-            var valid = imported.Where(m => m != null).Select(m => m).ToList();
+            var valid = imported.Where(m => m != null).ToList();
             if (valid.Count == 0) return null;
             // Union in parallel chunks, then union the chunk results.
             int chunks = Math.Min(Environment.ProcessorCount, Math.Max(1, valid.Count / 6));

@@ -68,11 +68,11 @@ public static partial class Generators
             // A face shorter than three peg sizes gets no block; with pegSize 2, a 5-long face is
             // skipped.
             if (fc.Length < 3 * sz) continue;
-            double cx = fc.Length;
+            double len = fc.Length;
             // The block spans the face from a quarter to three quarters of its length, widened by
             // the fit; a 20-long face with fit 0.2 gives 4.8 to 15.2. Across the face it runs from
             // wT − sz to wT, and it starts 0.05·K below the wall top so it overlaps the wall.
-            cs.Add(FBox(fc.F, (cx / 4) - fit, 3 * cx / 4 + fit,
+            cs.Add(FBox(fc.F, (len / 4) - fit, 3 * len / 4 + fit,
                 b.H - 0.05 * b.K, b.H + ph + fit, wT - sz - fit, wT + fit));
         }
         return cs;

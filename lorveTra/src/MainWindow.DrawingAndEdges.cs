@@ -539,11 +539,11 @@ public partial class MainWindow
                 var pb = project(b);
                 if (pb is not { } vp2) continue;
                 var ab = vp2 - vp1;
-                var len = ab.LengthSquared();
+                var lenSq = ab.LengthSquared();
                 // t is the cursor's position along the screen segment, clamped to [0,1]. For
                 // example, with ends (0,0) and (10,0) and the cursor at (4,3), t=0.4, the nearest
                 // point is (4,0) and d=3. A zero-length segment uses its first end.
-                var t = len < 1e-6f ? 0 : Math.Clamp(Vector2.Dot(cursor - vp1, ab) / len, 0f, 1f);
+                var t = lenSq < 1e-6f ? 0 : Math.Clamp(Vector2.Dot(cursor - vp1, ab) / lenSq, 0f, 1f);
                 var d = Vector2.Distance(cursor, vp1 + ab * t);
                 if (d > EdgePickPixels) continue;
                 candidates.Add((d, t, node, edge, a, b));
