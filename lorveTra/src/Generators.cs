@@ -489,11 +489,7 @@ public static partial class Generators
                     // (overhang included) times the slope; with width 12, overhang 0.5 and 30
                     // degrees that is about 3.75 above the eave.
                     double ridgeX = b.W / 2 + ovh;
-                    var endFrame = new WallFrame(System.Numerics.Vector3.Zero,
-                        System.Numerics.Vector3.UnitY, System.Numerics.Vector3.UnitX);
-                    var ridgeFrame = new WallFrame(System.Numerics.Vector3.Zero,
-                        System.Numerics.Vector3.UnitX, System.Numerics.Vector3.UnitY);
-                    built = GableRoof(endFrame, ridgeFrame, b.D / 2, ridgeX, b.D / 2 + ovh, zb, zt, slope, ovh)
+                    built = GableRoof(EndFrame, RidgeFrame, b.D / 2, ridgeX, b.D / 2 + ovh, zb, zt, slope, ovh)
                         .Xf(System.Numerics.Matrix4x4.CreateRotationZ((float)(Math.PI / 2)));
                     ridge = zt + ridgeX * slope;
                     break;
