@@ -192,12 +192,12 @@ public static partial class Generators
                                     * Math.PI / 180;
                 // Side branches sit 2π/nb apart around the parent, and each is pushed on by up to
                 // (0.2+vary) of a slot.
-                double yawn = TwoPi * (k + Rnd() * (0.2 + vary)) / nb;
+                double yaw = TwoPi * (k + Rnd() * (0.2 + vary)) / nb;
                 // the continuing branch carries on along the parent axis
                 Vector3 rel = cont && k == nb
                     ? new Vector3(0, 0, 1)
-                    : new Vector3((float)(Math.Sin(pit) * Math.Cos(yawn)),
-                                  (float)(Math.Sin(pit) * Math.Sin(yawn)),
+                    : new Vector3((float)(Math.Sin(pit) * Math.Cos(yaw)),
+                                  (float)(Math.Sin(pit) * Math.Sin(yaw)),
                                   (float)Math.Cos(pit));
                 // Builds a frame around the parent axis. The helper switches to X when the axis is
                 // within about 8° of vertical (|Z| ≥ 0.99), so the cross product cannot collapse

@@ -154,11 +154,11 @@ public static partial class Generators
             // partial doors.
             for (int i = 0; i < doors && M.Problem == null; i++)
             {
-                double mid2 = Math.Min(Math.Max((i + frac) * gap, i * gap + openingW / 2 + .2 * K),
+                double mid = Math.Min(Math.Max((i + frac) * gap, i * gap + openingW / 2 + .2 * K),
                     (i + 1) * gap - openingW / 2 - .2 * K);
-                M.Doors.Add(new WallHole(front.F, "rect", mid2 - openingW / 2, mid2 + openingW / 2,
+                M.Doors.Add(new WallHole(front.F, "rect", mid - openingW / 2, mid + openingW / 2,
                     b.Found, b.Found + b.M("doorH"), true, false, dbl, false));
-                Reserve(front, mid2 - openingW / 2, mid2 + openingW / 2);
+                Reserve(front, mid - openingW / 2, mid + openingW / 2);
             }
         }
         if (b.On("backDoor"))
@@ -260,7 +260,7 @@ public static partial class Generators
         string kind = winStyle == "arched" ? "arch" : winStyle == "round" ? "circle" : "rect";
         // Round windows use their width as their height, giving a square bounding box.
         double width2 = b.M("windowW"), height2 = winStyle == "round" ? width2 : b.M("windowH"), space = b.M("bayW");
-        double stillSill = b.M("storefrontSill"), stillH = b.M("storefrontH");
+        double frontSill = b.M("storefrontSill"), frontH = b.M("storefrontH");
         string storefront = b.S("storefront");
         foreach (StoreFace face in walls)
         {
@@ -291,7 +291,7 @@ public static partial class Generators
                     foreach (var span in FreeSpans(length, .4 * K, taken))
                         if (span.U1 - span.U0 >= 1 * K)
                             M.Windows.Add(new WallHole(face.F, "rect", span.U0, span.U1,
-                                b.Found + stillSill, b.Found + stillSill + stillH, false, true, false, false));
+                                b.Found + frontSill, b.Found + frontSill + frontH, false, true, false, false));
                     continue;
                 }
                 if (!b.On(per)) continue;
