@@ -20,10 +20,7 @@ using Microsoft.Win32;
 public sealed class AppSettings
 {
     private const string KeyPath = "Software\\lorveTra";
-    /// <summary>
-    /// These match the SnapStep and GridSize initialisers below, so changing a default means
-    /// changing both places.
-    /// </summary>
+    /// <summary>The SnapStep and GridSize defaults; the initialisers below use them.</summary>
     public const string DefaultSnapStep = "1";
     public const int DefaultGridSize = 200;
 
@@ -49,8 +46,8 @@ public sealed class AppSettings
     };
 
     public bool DarkTheme { get; set; } = true;
-    public string SnapStep { get; set; } = "1";
-    public int GridSize { get; set; } = 200;
+    public string SnapStep { get; set; } = DefaultSnapStep;
+    public int GridSize { get; set; } = DefaultGridSize;
     public Vector3 ShapeColor { get; set; } = DefaultShapeColor;
 
     public bool RandomShapeColors { get; set; }

@@ -201,7 +201,7 @@ public static class EdgeMods
         }
 
         // Faces folding by less than this angle meet smoothly, not at a sharp edge.
-        const float smooth = 30f * MathF.PI / 180f;
+        const float smooth = SharpDegrees * MathF.PI / 180f;
         float cosSharp = MathF.Cos(smooth);
 
         var split = new List<(int A, int B, Acc U)>();

@@ -56,7 +56,7 @@ public static partial class Generators {
     /// Never narrower than b.Min. For example, with K = 1 and Min = 0.2 the post is 0.2 rather than
     /// 0.12.
     /// </summary>
-    private static double DoorPost(BuildSpec b) => Math.Max(0.12 * b.K, b.Min); // narrow post flanking each door
+    private static double DoorPost(BuildSpec b) => Math.Max(DoorPostW * b.K, b.Min); // narrow post flanking each door
 
     // planar rim ring between outer (grow) and inner (grow - thick) rectangular
     // boundaries, four overlapping boxes
@@ -250,7 +250,7 @@ public static partial class Generators {
         string ws = b.S("window"), shape = ws == "arched" ? "arch" : ws == "round" ? "circle" : "rect";
         // A round window's height equals its width, matching the circle outline.
         double ww = b.M("windowW"), wh = ws == "round" ? ww : b.M("windowH"), gap = 0.8 * b.K;
-        double bayw = b.M("bayW"), doorC = b.W / 2, dw = b.M("doorW"), post = 0.12 * b.K;
+        double bayw = b.M("bayW"), doorC = b.W / 2, dw = b.M("doorW"), post = DoorPostW * b.K;
         bool frontDoor = b.On("door") && !b.Standalone, backDoor = b.On("backDoor");
         for (var i = 0; i < b.Floors; i++) {
             // Each storey's sills sit sillH above that storey's floor line.

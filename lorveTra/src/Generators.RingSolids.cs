@@ -333,7 +333,7 @@ public static partial class Generators
         // Positions are the first three properties of each vertex record; stepping by NumProp
         // skips any extra properties, and the bound drops a trailing partial record.
         for (var k = 0; k + cutStride <= cutMesh.VertProperties.Count; k += cutStride)
-            G.Add(new((float)cutMesh.VertProperties[k], (float)cutMesh.VertProperties[k + 1], (float)cutMesh.VertProperties[k + 2]));
+            G.Add(new(cutMesh.VertProperties[k], cutMesh.VertProperties[k + 1], cutMesh.VertProperties[k + 2]));
         foreach (var tri in cutMesh.TriVerts) G.I.Add((int)tri);
         return Finish(G.P, G.I, 30);
     }

@@ -285,7 +285,7 @@ private static List<Tm> PorchParts(BuildSpec b)
     bool full = b.On("porchFull");
     // half is half the porch width: half the door plus a 0.6·K margin. For double doors the / 2
     // applies only to 0.12·K, so the term is doorW + 0.06·K.
-    double half = (b.On("doubleDoor") ? b.M("doorW") + 0.12 * K / 2 : b.M("doorW") / 2) + 0.6 * K;
+    double half = (b.On("doubleDoor") ? b.M("doorW") + DoorPostW * K / 2 : b.M("doorW") / 2) + 0.6 * K;
     double x0 = full ? 0 : hw - half, x1 = full ? b.W : hw + half;
     // The deck top is at least 0.15·K even without a foundation.
     double slabTop = Math.Max(b.Found, 0.15 * K);

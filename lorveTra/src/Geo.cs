@@ -219,13 +219,12 @@ internal static class Geo
 
     public static EditMesh Icosahedron(float r)
     {
-        float phi = (1 + MathF.Sqrt(5)) / 2;
         var v = new[]
         {
-            new Vector3(-1, phi, 0), new Vector3(1, phi, 0), new Vector3(-1, -phi, 0),
-            new Vector3(1, -phi, 0), new Vector3(0, -1, phi), new Vector3(0, 1, phi),
-            new Vector3(0, -1, -phi), new Vector3(0, 1, -phi), new Vector3(phi, 0, -1),
-            new Vector3(phi, 0, 1), new Vector3(-phi, 0, -1), new Vector3(-phi, 0, 1),
+            new Vector3(-1, Phi, 0), new Vector3(1, Phi, 0), new Vector3(-1, -Phi, 0),
+            new Vector3(1, -Phi, 0), new Vector3(0, -1, Phi), new Vector3(0, 1, Phi),
+            new Vector3(0, -1, -Phi), new Vector3(0, 1, -Phi), new Vector3(Phi, 0, -1),
+            new Vector3(Phi, 0, 1), new Vector3(-Phi, 0, -1), new Vector3(-Phi, 0, 1),
         }.Select(p => Vector3.Normalize(p) * r).ToArray();
         var tris = new[]
         {
