@@ -352,13 +352,13 @@ public static partial class Generators
         var style = b.S("platform");
         if (style == "none") return parts;
         double k = b.K;
-        double x0 = b.M("platformW");
-        double y0 = b.M("platformD");
+        double platformW = b.M("platformW");
+        double platformD = b.M("platformD");
         double hp = b.M("platformH");
         // The platform is centred on the building width. If b.W is 28 and platformW gives 26, the
         // slab runs from x 1 to x 27.
-        double rx0 = (b.W - x0) / 2;
-        double rx1 = rx0 + x0;
+        double rx0 = (b.W - platformW) / 2;
+        double rx1 = rx0 + platformW;
         bool atFront = style == "front";
         // A front platform reaches DoorFrameW times K past the front face into the wall, so it
         // joins the body. Any other style stops short of the face by the platform gap, and both
@@ -367,7 +367,7 @@ public static partial class Generators
         // Tracing a depth of 3: a front platform spans y from -3 to the frame depth. With a gap of
         // 1, any other style spans y from -4 to -1. Either way the slab rises from the ground at z
         // 0 to the platform height.
-        double ry0 = (atFront ? 0 : -b.M("platformGap")) - y0;
+        double ry0 = (atFront ? 0 : -b.M("platformGap")) - platformD;
         parts.Add(BoxMesh(V3(rx0, ry0, 0), V3(rx1, ry1, hp)));
         return parts;
     }

@@ -1852,12 +1852,12 @@ void main(){
         var toCamera = Vector3.Normalize(CameraPosition - _target);
         var screenRight = new Vector3(-MathF.Sin(_yaw), MathF.Cos(_yaw), 0);
         // This cross product points up the screen: at yaw −π/2 and pitch 0 it is +Z.
-        var screenDown = Vector3.Cross(toCamera, screenRight);
+        var screenUp = Vector3.Cross(toCamera, screenRight);
         if (PresentationMode) _stageTowardCamera = new Vector3(MathF.Cos(_yaw), MathF.Sin(_yaw), 0);
         // Outside presentation the light follows the camera, lying toward it, above and to the
         // left of the view, so shading reads the same from any angle.
         var light = PresentationMode ? PresentationLight
-            : Vector3.Normalize(toCamera * 0.6f + screenDown * 0.7f - screenRight * 0.35f);
+            : Vector3.Normalize(toCamera * 0.6f + screenUp * 0.7f - screenRight * 0.35f);
         gl.Uniform3(_lightLoc, light.X, light.Y, light.Z);
         gl.Uniform3(_eyeLoc, CameraPosition.X, CameraPosition.Y, CameraPosition.Z);
         // Specular highlights only in presentation.

@@ -385,7 +385,7 @@ namespace lorveTra
             var center = (lo + hi) * 0.5f;
             // Half the model's largest side, a hair under, so a neighbor
             // that merely touches does not count as an overlap.
-            float lift = MathF.Max(size.X, MathF.Max(size.Y, size.Z)) / 2f - 0.01f;
+            float halfSide = MathF.Max(size.X, MathF.Max(size.Y, size.Z)) / 2f - 0.01f;
 
             // Each ring steps by about half the model's footprint, in
             // whole grid steps, and never less than one step.
@@ -393,7 +393,7 @@ namespace lorveTra
             float ring = pitch * MathF.Max(1f,
                 MathF.Round(MathF.Max(size.X, size.Y) / pitch / 2f));
             var others = _scene.Root.Children.SelectMany(WorldBounds).ToList();
-            var box = new Vector3(lift);
+            var box = new Vector3(halfSide);
 
             for (int radius = 0; radius < 40; radius++)
             {

@@ -63,8 +63,8 @@ namespace lorveTra
             {
                 // A miss keeps the previous end point and hover.
                 if (Scene.RaycastNode(tgt, ray) is not Hit h) { return; }
-                var world = HitPoint(h);
-                _sEnd = world; _sHover = new StrokePt(h.WorldPoint, WorldNormal(tgt, world.N)); // keep tip visibility current
+                var local = HitPoint(h);
+                _sEnd = local; _sHover = new StrokePt(h.WorldPoint, WorldNormal(tgt, local.N)); // keep tip visibility current
                 // Past MaxStrokePoints the end point and hover still update but no more points are
                 // stored.
                 if (_sPts.Count >= MaxStrokePoints) { return; }
@@ -79,7 +79,7 @@ namespace lorveTra
                 // _sPts gets the body-local point and _sTrail the world point with its normal, so
                 // the two lists stay the same length; _sHover was set just above, so the
                 // null-forgiving read holds.
-                _sPts.Add(world); _sTrail.Add(_sHover!.Value); _sLastWorld = h.WorldPoint;
+                _sPts.Add(local); _sTrail.Add(_sHover!.Value); _sLastWorld = h.WorldPoint;
                 return;
             }
             // Outside a stroke the hover is raycast against the whole scene, so any body can show

@@ -353,12 +353,12 @@ public static class Texturing
             groupLimit[g] = MathF.Max((float)Math.Sqrt(4 * area[g] / 700_000), th);
 
         // No group is refined finer than half the coarsest one.
-        float botand = 0f;
+        float coarsestLimit = 0f;
         for (int g = 0; g < 6; g++)
-            if (area[g] > 0) botand = MathF.Max(botand, groupLimit[g]);
+            if (area[g] > 0) coarsestLimit = MathF.Max(coarsestLimit, groupLimit[g]);
         for (int g = 0; g < 6; g++)
             if (area[g] > 0)
-                groupLimit[g] = MathF.Max(groupLimit[g], 0.5f * botand);
+                groupLimit[g] = MathF.Max(groupLimit[g], 0.5f * coarsestLimit);
 
         var selected = selection ?? Enumerable.Repeat(true, triCount).ToArray();
 
@@ -973,10 +973,8 @@ public static class Texturing
             improveBase = ImproveQualityCore(sub, other, groupLimit, out improveOther, ref improveFlat);
         }
 
-        var patch = RemeshPatch(
+        return RemeshPatch(
             improveBase, improveFlat!, improveOther, limit, normal, origin);
-        if (patch == null) return null;
-        return patch;
     }
 
     private static (EditMesh, bool[])? RemeshPatch(
