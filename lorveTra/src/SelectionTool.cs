@@ -148,31 +148,31 @@ public sealed class SelectionTool
             if (!LocalBounds(node, out var lmin, out var lmax)) return null;
             if (!Matrix4x4.Decompose(node.WorldMatrix, out var ws, out var wq, out _)) return null;
             wq = Quaternion.Normalize(wq);
-            var se = (lmax - lmin) * new Vector3(MathF.Abs(ws.X), MathF.Abs(ws.Y), MathF.Abs(ws.Z));
+            var size = (lmax - lmin) * new Vector3(MathF.Abs(ws.X), MathF.Abs(ws.Y), MathF.Abs(ws.Z));
             var col = new Vector3[3];
             for (int a = 0; a < 3; a++) col[a] = Vector3.Transform(Unit(a), wq);
-            int gi = 0;
-            for (int a = 1; a < 3; a++) if (MathF.Abs(col[a].Z) > MathF.Abs(col[gi].Z) + 1e-4f) gi = a;
-            int wl = -1;
-            for (int a = 0; a < 3; a++) if (a != gi && (wl < 0 || MathF.Abs(col[a].X) > MathF.Abs(col[wl].X) + 1e-4f)) wl = a;
-            int dx = 3 - gi - wl;
-            float glo = col[gi].Z < 0 ? -1f : 1f, wlo = col[wl].X < 0 ? -1f : 1f;
-            var p = col[gi] * glo;
-            var q = col[wl] * wlo;
+            int zAxis = 0;
+            for (int a = 1; a < 3; a++) if (MathF.Abs(col[a].Z) > MathF.Abs(col[zAxis].Z) + 1e-4f) zAxis = a;
+            int xAxis = -1;
+            for (int a = 0; a < 3; a++) if (a != zAxis && (xAxis < 0 || MathF.Abs(col[a].X) > MathF.Abs(col[xAxis].X) + 1e-4f)) xAxis = a;
+            int yAxis = 3 - zAxis - xAxis;
+            float zSign = col[zAxis].Z < 0 ? -1f : 1f, xSign = col[xAxis].X < 0 ? -1f : 1f;
+            var p = col[zAxis] * zSign;
+            var q = col[xAxis] * xSign;
             var dir = Vector3.Cross(p, q);
-            float dlo = Vector3.Dot(dir, col[dx]) < 0 ? -1f : 1f;
+            float ySign = Vector3.Dot(dir, col[yAxis]) < 0 ? -1f : 1f;
             var oq = Quaternion.Normalize(Quaternion.CreateFromRotationMatrix(new Matrix4x4(
                 q.X, q.Y, q.Z, 0, dir.X, dir.Y, dir.Z, 0, p.X, p.Y, p.Z, 0, 0, 0, 0, 1)));
-            var map = new[] { wl, dx, gi };
+            var map = new[] { xAxis, yAxis, zAxis };
             return new SelFrame
             {
                 Node = node,
                 Q = oq,
                 Center = Vector3.Transform((lmin + lmax) / 2, node.WorldMatrix),
-                Size = new Vector3(Comp(se, wl), Comp(se, dx), Comp(se, gi)),
+                Size = new Vector3(Comp(size, xAxis), Comp(size, yAxis), Comp(size, zAxis)),
                 LocalMin = lmin, LocalMax = lmax,
                 Map = map,
-                Sgn = new[] { wlo, dlo, glo },
+                Sgn = new[] { xSign, ySign, zSign },
             };
         }
         // Multi: one world AABB over all roots' mesh descendants.
