@@ -21,8 +21,7 @@ public sealed class NamePromptDialog : Window
         // A blank name is not offered back.
         _name.TextChanged += (_, _) => ok.IsEnabled = _name.Text.Trim().Length > 0;
         ok.Click += (_, _) => DialogResult = true;
-        var row = MessageDialog.OkCancel(ok);
-        panel.Children.Add(row);
+        panel.Children.Add(MessageDialog.OkCancel(ok));
         Content = panel;
         Loaded += (_, _) => { _name.Focus(); _name.SelectAll(); };
     }

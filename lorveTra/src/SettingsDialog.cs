@@ -58,8 +58,7 @@ public sealed class SettingsDialog : Window
             Result = settings;
             DialogResult = true;
         };
-        var row = MessageDialog.OkCancel(ok);
-        panel.Children.Add(row);
+        panel.Children.Add(MessageDialog.OkCancel(ok));
         Content = panel;
     }
 
