@@ -154,7 +154,7 @@ public static class EdgeMods
             solid = solid is null ? m : solid.Union(m);
         }
         if (solid is null || solid.Status() != Error.NoError || solid.NumTri() == 0) return null;
-        return ToMesh(solid, Vector3.One, false);
+        return ToMesh(solid);
     }
 
     private static List<SharpEdge> Find(EditMesh mesh)
@@ -382,22 +382,20 @@ public static class EdgeMods
         if (result.Status() != Error.NoError || result.NumTri() == 0 || !(result.Volume() > before * 0.05))
             throw new InvalidOperationException("The size is too large for this edge. Try a smaller one.");
 
-        return ToMesh(result, Vector3.One, false);
+        return ToMesh(result);
     }
 
-    /// <summary>Rebuilds a solid as an edit mesh back in unit space, with the winding flipped
-    /// back for a mirrored shape.</summary>
-    private static EditMesh ToMesh(Manifold solid, Vector3 scale, bool mirrored)
+    /// <summary>Rebuilds a solid as an edit mesh, at the size and winding it has.</summary>
+    private static EditMesh ToMesh(Manifold solid)
     {
         var gl = solid.GetMeshGL();
         int stride = (int)gl.NumProp;
         var pos = new List<Vector3>(gl.VertProperties.Count / stride);
         for (int i = 0; i + stride <= gl.VertProperties.Count; i += stride)
-            pos.Add(new Vector3(gl.VertProperties[i], gl.VertProperties[i + 1], gl.VertProperties[i + 2]) / scale);
+            pos.Add(new Vector3(gl.VertProperties[i], gl.VertProperties[i + 1], gl.VertProperties[i + 2]));
 
         var tris = new int[gl.TriVerts.Count];
         for (int i = 0; i < tris.Length; i++) tris[i] = (int)gl.TriVerts[i];
-        if (mirrored) FlipWinding(tris);
         return Generators.Finish(pos, tris, 35f, null, false);
     }
 
