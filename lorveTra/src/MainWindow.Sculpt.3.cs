@@ -74,7 +74,7 @@ public partial class MainWindow
     }
 
     private bool EffectiveAdd(bool shift) =>
-        CurTool is SculptTool.Add or SculptTool.Inflate == shift ? false : true;
+        CurTool is SculptTool.Add or SculptTool.Pull == shift ? false : true;
 
     private void CancelStroke()
     {
